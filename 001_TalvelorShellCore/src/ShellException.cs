@@ -1,0 +1,8 @@
+namespace Talvelor.Shell.Core;
+
+using System;
+
+/// <summary>
+/// A failure the shell reports to the user as a readable message.
+/// </summary>
+public sealed class ShellException(string message) : Exception(message);
