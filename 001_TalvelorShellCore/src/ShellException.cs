@@ -1,4 +1,4 @@
-namespace Talvelor.Shell.Core;
+namespace Talvelor.Shell.Core.App;
 
 using System;
 

@@ -13,11 +13,11 @@ internal sealed class ClipboardWatcher: IClipboardWatcher {
     const long MaxDibBytes=0x10000000;
     const int SettleMs=100;
     readonly object gate=new();
-    Action<ClipboardRead?>? copied;Task queue=Task.CompletedTask;
+    Action<ClipboardRead>? copied;Task queue=Task.CompletedTask;
     IntPtr window;ShellClipboard clipboard;Action<Action> runOnUi;TagLog log;
     [DllImport("user32.dll",SetLastError=true)] static extern bool AddClipboardFormatListener(IntPtr hwnd);
     [DllImport("kernel32.dll")] static extern nuint GlobalSize(IntPtr mem);
-    public void Watch(Action<ClipboardRead?> copied) {
+    public void Watch(Action<ClipboardRead> copied) {
         this.copied=copied;
         runOnUi(() => { if(!AddClipboardFormatListener(window)) log.Warn("clipboard history can't listen",new(){["error"]=Marshal.GetLastWin32Error()}); });
     }

@@ -20,6 +20,9 @@ using Microsoft.UI.Xaml.Media;
 using Talvelor.Shell.Native;
 using static Talvelor.Shell.Native.NativeMethods;
 using Point = Talvelor.Shell.Native.NativeMethods.Point;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace Talvelor.Shell;
 

@@ -15,6 +15,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Foundation;
 using Windows.UI.Text;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Talvelor.Shell;
 

@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace Talvelor.Shell;
 

@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Talvelor.Shell.App;
 using Talvelor.Shell.Core;
 using Talvelor.Shell.Core.App;
 using Talvelor.Shell.Core.Native;
@@ -84,6 +83,7 @@ internal sealed class ShellApp : IShellPlatform
     public bool SessionEnding { get; private set; }
 
     private const int TitleBarCenter = 16;
+    private const int VkEscape = 0x1B;
 
     private static string ShellVersion()
     {
@@ -128,6 +128,51 @@ internal sealed class ShellApp : IShellPlatform
     public ISystemAudio SystemAudio { get; }
 
     public string ResolveProxy(string url) => proxy.Resolve(url);
+
+    public ShellApp(DispatcherQueue queue, string[] args)
+    {
+        this.queue = queue;
+        this.args = args;
+        Log = new TagLog(TagLog.Dir());
+        appWindow = new MessageWindow(AppMessage, RunOnUi);
+        clipboard = new ShellClipboard(appWindow.Hwnd);
+        clipboardWatcher = new ClipboardWatcher(appWindow.Hwnd, clipboard, RunOnUi, Log);
+        proxy = new ProxyResolver(new WinHttpProxy());
+        paste = new Paste(clipboard, Log, After);
+
+        island = new IslandHost(windowById, paste, After, Log);
+        Island = island;
+        Selection = new SelectionHost(clipboard, paste);
+        popBarHost = PopBarHost.Live(Log);
+
+        Capture = new ScreenCapture();
+        Locator = new Locator();
+        Windows = new WindowReader(paste, RunOnUi);
+        WindowManager = new WindowManager(paste, RunOnUi);
+        FileManager = new FileManagerReader(paste, RunOnUi);
+        ComputerUse = new ComputerUseHost(Capture, Windows);
+        PopBar = popBarHost;
+        SnippetKeywords = new SnippetKeywordHost(clipboard, paste, Log);
+        attention = new AttentionReader(appWindow.Hwnd);
+        hud = new HudOverlay(Log);
+        fly = new FlyOverlay(Log, islandCaptureTile);
+        SmartBar = new SmartBarHost(windowById, island, paste, After, popBarHost.Read, popBarHost.ReadTab,
+            RunOnUi, smartBarClick, smartBarEscape, smartBarReturn, Log);
+        PopBarView = new PopBarViewHost(popBarView);
+        IslandView = new IslandViewHost(islandView);
+        Avatar = new AvatarHost(windowById, paste, sidePanelParent, currentTheme, After, Log);
+        AvatarMusic = new AvatarMusicHost(Log);
+        RemoteCursor = new RemoteCursorReader();
+        SidePanelPage = new SidePanelPageHost(allWindows);
+        DefaultApps = new DefaultAppReader(Path.Combine(
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Talvelor", "Icons"));
+        LiveScreen = new LiveScreenTargets(Capture, ComputerUse, iconForFile);
+        InstalledApplications = new InstalledApplicationReader();
+        Thumbnails = new ThumbnailReader();
+        PdfPages = new PdfPageRenderer();
+        Microphone = new WasapiCapture();
+        SystemAudio = new LoopbackRecorder();
+    }
 
     public bool Start(IEnumerable<string> links)
     {
@@ -918,4 +963,18 @@ internal sealed class ShellApp : IShellPlatform
             spec.Inline != "" && windows.GetValueOrDefault(spec.Inline) is { InlineBar: not null }
                 ? follow?.Host ?? 0 : 0, false);
     }
+
+    // --- lookups the services are built with
+    ShellWindow? windowById(string id) => windows.GetValueOrDefault(id);
+    void smartBarClick(string id, int x, int y) => Dispatcher.SmartBar.Clicked(id, x, y);
+    void smartBarEscape(string id) => Dispatcher.SmartBar.Key(id, VkEscape, false, false, false, false);
+    void smartBarReturn(string id) => Dispatcher.SmartBar.PrimaryResult(id);
+    ShellWindow? popBarView(string id) => windows.GetValueOrDefault(id);
+    ShellWindow? islandView(string id) => windows.GetValueOrDefault(id);
+    nint sidePanelParent() => appWindow.Hwnd;
+    string currentTheme() => Theme;
+    IEnumerable<ShellWindow> allWindows() => windows.Values;
+    string iconForFile(string path) => DefaultApps.IconForFile(path);
+    (double X, double Y, double Scale)? islandCaptureTile() =>
+        windows.Values.Select(w => w.Island?.CaptureTile()).FirstOrDefault(tile => tile is not null);
 }

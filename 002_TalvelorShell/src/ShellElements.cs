@@ -18,7 +18,6 @@ using StarCircleRadius = System.Double;
 using TextColor = Microsoft.UI.Xaml.Media.Brush;
 using System.Numerics;
 using FileDrop = Microsoft.UI.Xaml.DragEventArgs;
-using MoveKind = Microsoft.UI.Input.InputPointerSourceKind;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
 using WinRT.Interop;

@@ -1101,6 +1101,34 @@ internal sealed partial class ShellWindow
         }
     }
 
+    /// A download the page does not take itself is saved to the first free path beside the one
+    /// WebView2 suggests, and its progress is reported to the page.
+    private async void OnDownloadStarting(CoreWebView2 sender, CoreWebView2DownloadStartingEventArgs e)
+    {
+        var deferral = e.GetDeferral();
+        try
+        {
+            var op = e.DownloadOperation;
+            // A link chosen from the context menu is the user's own save; any other download is
+            // offered to the framed page first.
+            if (!menuDownload.Chose(op.Uri, Environment.TickCount64)
+                && FramedPagePolicy.Download(op.Uri) is { } ev && await AskFramedPage(ev))
+            {
+                e.Cancel = true;
+                return;
+            }
+            // A running download or an existing file at the same path is never overwritten.
+            var path = FramedPagePolicy.DownloadPath(Path.GetDirectoryName(e.ResultFilePath) ?? "",
+                Path.GetFileName(e.ResultFilePath), RunningDownloads, File.Exists);
+            e.ResultFilePath = path;
+            TrackDownload(op, path);
+        }
+        finally
+        {
+            deferral.Complete();
+        }
+    }
+
     /// Reports a download's progress and its end to the page, throttled.
     private void TrackDownload(CoreWebView2DownloadOperation op, string path)
     {

@@ -15,9 +15,10 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Foundation;
 using Windows.UI;
-using static Talvelor.Shell.Core.Native;
+using Talvelor.Shell.Core.Native;
 using static Talvelor.Shell.SmartBarRoot;
 using static Talvelor.Shell.SmartBarView;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Talvelor.Shell;
 

@@ -255,7 +255,7 @@ sealed class SmartBarHost(
     public void SetText(string id, string text, int caret)
         => window(id)?.SmartBar?.SetText(text, caret);
 
-    public (int start, int length)? InputSelection(string id)
+    public (int Location, int Length)? InputSelection(string id)
         => window(id)?.SmartBar?.InputSelection();
 
     public void After(System.TimeSpan delay, System.Action run) => after(delay, run);

@@ -3,6 +3,7 @@ namespace Talvelor.Shell.Core.Crypto;
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using Talvelor.Shell.Core.App;
 
 /// <summary>
 /// The 32-byte master key, stored on disk in the form produced by the

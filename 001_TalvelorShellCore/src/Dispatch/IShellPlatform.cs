@@ -63,8 +63,8 @@ public interface IShellPlatform
 
     // Native dialogs
 
-    List<string> OpenDialog(OpenDialogSpec spec);
-    string SaveDialog(SaveDialogSpec spec);
+    List<string>? OpenDialog(OpenDialogSpec spec);
+    string? SaveDialog(SaveDialogSpec spec);
     int MessageBox(MessageSpec spec);
     void Form(FormSpec spec, Action<FormAnswer> answer);
 
@@ -75,7 +75,7 @@ public interface IShellPlatform
     // Clipboard
 
     void ClipboardWriteText(string text, string? html = null, string? rtf = null);
-    string ClipboardReadText();
+    string? ClipboardReadText();
     ClipboardRichText ClipboardReadFormats();
     void ClipboardWriteFiles(IReadOnlyList<string> paths);
     void ClipboardWriteImage(byte[] encoded);
@@ -83,7 +83,7 @@ public interface IShellPlatform
     // System queries
 
     SystemInfo SystemInfo();
-    FrontApp FrontApp();
+    FrontApp? FrontApp();
     Attention Attention();
     IReadOnlyList<string> WindowsOnScreen();
     IReadOnlyList<KeyboardInputSource> InputSources();

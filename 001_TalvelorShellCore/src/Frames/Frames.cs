@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using Talvelor.Shell.Core.Ax;
 using Talvelor.Shell.Core.Frames;
-using Talvelor.Shell.Core.Session;
 
 namespace Talvelor.Shell.Core.Frames;
 

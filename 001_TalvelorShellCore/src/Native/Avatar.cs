@@ -63,14 +63,14 @@ public sealed class Avatar
 		{
 			log.Warn("avatar has no monitor", new Dictionary<string, object?> { ["window"] = op.Window });
 			// Without a monitor, 96 DPI is reported as the unscaled baseline.
-			return new AvatarPlaced(Shape: null, Dpi: 96, Monitor: "", Width: 0, Height: 0, Rate: 0);
+			return new AvatarPlaced(Frame: null, Dpi: 96, Display: "", Width: 0, Height: 0, Hz: 0);
 		}
 		Shown s = Get(op.Window);
 		// A window the host cannot show is marked unplaced, so the poll skips it.
 		if (host.Show(op.Window, target.Work) is not { } frame)
 		{
 			s.Placed = false;
-			return new AvatarPlaced(Shape: null, Dpi: target.Dpi, Monitor: target.Id, Width: 0, Height: 0, Rate: 0);
+			return new AvatarPlaced(Frame: null, Dpi: target.Dpi, Display: target.Id, Width: 0, Height: 0, Hz: 0);
 		}
 		// Whether the window shows in screen recordings is settled before it
 		// is clipped and polled.
@@ -83,12 +83,12 @@ public sealed class Avatar
 		// At 144 DPI the scale is 1.5, so a 300 px wide frame reports Width 200.
 		double scale = target.Dpi / 96.0;
 		return new AvatarPlaced(
-		   Shape: frame,
+		   Frame: frame,
 		   Dpi: target.Dpi,
-		   Monitor: target.Id,
+		   Display: target.Id,
 		   Width: frame.Width / scale,
 		   Height: frame.Height / scale,
-		   Rate: host.RefreshRate(target.Id));
+		   Hz: host.RefreshRate(target.Id));
 	}
 
 	/// <summary>Stores the avatar's draw rectangle and up to sixteen extra
@@ -304,13 +304,13 @@ public sealed class Avatar
 			s.Reached = on && moved;
 			if (on)
 			{
-				Signal?.Invoke(new AvatarSignal(Window: id, Entered: true, Reached: moved));
+				Signal?.Invoke(new AvatarSignal(Window: id, Hover: true, Moved: moved));
 			}
 		}
 		else if (on && moved && !s.Reached)
 		{
 			s.Reached = true;
-			Signal?.Invoke(new AvatarSignal(Window: id, Entered: true, Reached: true));
+			Signal?.Invoke(new AvatarSignal(Window: id, Hover: true, Moved: true));
 		}
 
 		Feed(id, s, cx, cy);
@@ -367,7 +367,7 @@ public sealed class Avatar
 			if (s.Sent is not null)
 			{
 				s.Sent = null;
-				Signal?.Invoke(new AvatarSignal(id, Entered: false, Reached: false, Gone: true));
+				Signal?.Invoke(new AvatarSignal(id, Hover: false, Moved: false, Away: true));
 			}
 			return;
 		}
@@ -380,9 +380,9 @@ public sealed class Avatar
 		s.Sent = (x, y);
 		Signal?.Invoke(new AvatarSignal(
 		   id,
-		   Entered: false,
-		   Reached: false,
-		   Gone: false,
+		   Hover: false,
+		   Moved: false,
+		   Away: false,
 		   X: Math.Round(x, 1),
 		   Y: Math.Round(y, 1)));
 	}

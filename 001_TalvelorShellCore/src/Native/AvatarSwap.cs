@@ -66,4 +66,4 @@ public sealed class AvatarMenuItem
 }
 public sealed class AvatarMenuOp{public string Window{get;set;}="";public List<AvatarMenuItem> Items{get;set;}=new();}
 public sealed record AvatarMenuChoice(string? Action);
-public sealed record AvatarSignal(string Window,bool Hover,bool Moved,bool Away,double X,double Y);
+public sealed record AvatarSignal(string Window,bool Hover,bool Moved,bool Away=false,double X=0,double Y=0);

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Talvelor.Shell.Core.App;
-using Talvelor.Shell.Core.Platform;
 
 namespace Talvelor.Shell.Core.Native;
 

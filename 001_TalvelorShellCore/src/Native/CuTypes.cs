@@ -31,4 +31,6 @@ public sealed class CuEvent
     /// </summary>
     public List<string> Mods { get; set; }
     public int Ms { get; set; }
+    /// <summary>Sent as the user's own input rather than to the window.</summary>
+    public bool User { get; set; }
 }

@@ -47,7 +47,7 @@ public static class CursorPixels
         // Every pixel goes into the key, so same-sized cursors with different
         // art get different ids.
         var id = Convert.ToHexString(SHA256.HashData(key.ToArray()), 0, 8).ToLowerInvariant();
-        var png = Png.Encode(image, keepTransparent: true);
+        var png = Png.Encode(image, alpha: true);
         // The limit is 49,152 bytes, exclusive.
         var data = png.Length < 48 * 1024 ? Convert.ToBase64String(png) : "";
         return new CursorShape(id, data, hotX, hotY, image.Width, image.Height);

@@ -7,5 +7,5 @@ public interface ILocator
     /// The caller sets the wait through timeout. Access is a separate check that takes no
     /// arguments.
     /// </summary>
-    LocationFix Fix(TimeSpan timeout);
+    LocationFix? Fix(TimeSpan timeout);
 }

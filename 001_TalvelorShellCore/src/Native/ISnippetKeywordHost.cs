@@ -7,5 +7,5 @@ public interface ISnippetKeywordHost
     /// <summary>
     /// Answers through an object-and-string callback, the same shape as IShellPlatform.Paste.
     /// </summary>
-    void Replace(int erase, string text, int cursorFromEnd, Action<object, string> answer);
+    void Replace(nint window, int erase, string text, int cursorFromEnd, Action<object, string> answer);
 }

@@ -11,4 +11,5 @@ public interface IWindowManager
     /// Returns App.FrontApp, the same record type as IShellPlatform.FrontApp.
     /// </summary>
     IReadOnlyList<Talvelor.Shell.Core.App.FrontApp> OpenApps();
+    WmWindowState Placement(long window, WmPlacement set, bool front);
 }

@@ -172,7 +172,7 @@ public static class PopBarGlyphs
         // Filled play triangle at 12pt.
         ["play"] = _ => new PopBarGlyph(12, 12, new PopBarGlyphPart[]
         {
-            new("M3.4 1.9 L10 6 L3.4 10.1 Z", 1.2, null, null, Fill: true),
+            new("M3.4 1.9 L10 6 L3.4 10.1 Z", 1.2, null, null, FillInk: true),
         }, Fit: 1.25),
         // Reload at 14pt stroke 1.3: translation retry button.
         ["retry"] = _ => new PopBarGlyph(14, 14, new PopBarGlyphPart[]
@@ -246,7 +246,7 @@ public static class PopBarGlyphs
         }, Fit: 1.1),
         ["spinner"] = _ => new PopBarGlyph(16, 16, new PopBarGlyphPart[]
         {
-            new(Circle(8, 8, 6), 2, null, null, Dim: 0.2),
+            new(Circle(8, 8, 6), 2, null, null, Opacity: 0.2),
             new("M14 8 A6 6 0 0 0 8 2", 2, null, null),
         }, 0.7, true),
         // Toast badges: solid discs with a white mark.
@@ -275,8 +275,8 @@ public static class PopBarGlyphs
             const double tone = 1;
             var parts = new[]
             {
-                new PopBarGlyphPart("M1.5 13.5 C5 13.2 9 11.6 13.2 8.6", 2, ink, null, Dim: tone, Track: DoodleArrow),
-                new PopBarGlyphPart("M9.2 8.3 L13.2 8.6 L12.2 12.5", 2, ink, null, Dim: tone, Track: DoodleArrow),
+                new PopBarGlyphPart("M1.5 13.5 C5 13.2 9 11.6 13.2 8.6", 2, ink, null, Opacity: tone, Replay: DoodleArrow),
+                new PopBarGlyphPart("M9.2 8.3 L13.2 8.6 L12.2 12.5", 2, ink, null, Opacity: tone, Replay: DoodleArrow),
                 new PopBarGlyphPart("M32.5 3.4 C28.6 1.2 20.6 2.4 19.4 6.8 C18.3 11 24.4 14.4 29.6 13.6 C34.8 12.8 37.4 8.8 35.6 5.4 C34.4 3.2 31 1.9 27.6 2.3",
                     2, ink, null, false, tone, null, 0, 0, new[]
                     {
@@ -298,10 +298,10 @@ public static class PopBarGlyphs
             const double w = 34, h = 16;
             var parts = new[]
             {
-                new PopBarGlyphPart("M1.5 3.5 L11 3.5", 1.8, teal, null, Track: KbLines),
-                new PopBarGlyphPart("M1.5 8 L13 8", 1.8, teal, null, Track: KbLines),
-                new PopBarGlyphPart("M1.5 12.5 L8.5 12.5", 1.8, teal, null, Track: KbLines),
-                new PopBarGlyphPart("M25.5 1.5 L32.5 5.5 L25.5 9.5 L18.5 5.5 Z", 1.8, teal, null, Track: new[]
+                new PopBarGlyphPart("M1.5 3.5 L11 3.5", 1.8, teal, null, Replay: KbLines),
+                new PopBarGlyphPart("M1.5 8 L13 8", 1.8, teal, null, Replay: KbLines),
+                new PopBarGlyphPart("M1.5 12.5 L8.5 12.5", 1.8, teal, null, Replay: KbLines),
+                new PopBarGlyphPart("M25.5 1.5 L32.5 5.5 L25.5 9.5 L18.5 5.5 Z", 1.8, teal, null, Replay: new[]
                 {
                     new PopBarTrack("y", -4d, new[] { new PopBarFrame(-4, 120, "linear"), new PopBarFrame(0.8, 220, "inOut"), new PopBarFrame(0, 140, "inOut") }),
                     new PopBarTrack("opacity", 0d, new[] { new PopBarFrame(0, 120, "linear"), new PopBarFrame(1, 160, "out") }),
@@ -319,19 +319,19 @@ public static class PopBarGlyphs
         ["island_home"] = dark => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
             new(Normalize("M2 12.6 L12 3.2 L22 12.6"), 2.5, null, null),
-            new(Normalize("M12 6.9 L19.3 13.6 V20.7 A1.8 1.8 0 0 1 17.5 22.5 H6.5 A1.8 1.8 0 0 1 4.7 20.7 V13.6 Z M9.5 15.3 V21 H14.5 V15.3 Z"), 0, null, null, Fill: true),
+            new(Normalize("M12 6.9 L19.3 13.6 V20.7 A1.8 1.8 0 0 1 17.5 22.5 H6.5 A1.8 1.8 0 0 1 4.7 20.7 V13.6 Z M9.5 15.3 V21 H14.5 V15.3 Z"), 0, null, null, FillInk: true),
             new(Normalize("M18.1 4.4 V7.5"), 2.2, null, null),
         }),
         ["island_history"] = dark => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
             new(Normalize("M4.2 11 A9.3 9.3 0 1 1 8 19.7"), 2.3, null, null),
-            new(Normalize("M1.1 10.8 H7.3 L4.2 14.8 Z"), 1, null, null, Fill: true),
+            new(Normalize("M1.1 10.8 H7.3 L4.2 14.8 Z"), 1, null, null, FillInk: true),
             new(Normalize("M13.1 6.5 V12.3 L16.6 15.9"), 1.9, null, null),
         }),
         // Settings gear: 8 teeth plus the hub hole.
         ["island_settings"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Normalize("M9.72 3.40 L9.78 0.82 L14.22 0.82 L14.28 3.40 L16.47 4.30 L18.33 2.52 L21.48 5.67 L19.70 7.53 L20.60 9.72 L23.18 9.78 L23.18 14.22 L20.60 14.28 L19.70 16.47 L21.48 18.33 L18.33 21.48 L16.47 19.70 L14.28 20.60 L14.22 23.18 L9.78 23.18 L9.72 20.60 L7.53 19.70 L5.67 21.48 L2.52 18.33 L4.30 16.47 L3.40 14.28 L0.82 14.22 L0.82 9.78 L3.40 9.72 L4.30 7.53 L2.52 5.67 L5.67 2.52 L7.53 4.30 Z M16.55 12 A4.55 4.55 0 1 1 7.45 12 A4.55 4.55 0 1 1 16.55 12 Z"), 1.2, null, null, Fill: true),
+            new(Normalize("M9.72 3.40 L9.78 0.82 L14.22 0.82 L14.28 3.40 L16.47 4.30 L18.33 2.52 L21.48 5.67 L19.70 7.53 L20.60 9.72 L23.18 9.78 L23.18 14.22 L20.60 14.28 L19.70 16.47 L21.48 18.33 L18.33 21.48 L16.47 19.70 L14.28 20.60 L14.22 23.18 L9.78 23.18 L9.72 20.60 L7.53 19.70 L5.67 21.48 L2.52 18.33 L4.30 16.47 L3.40 14.28 L0.82 14.22 L0.82 9.78 L3.40 9.72 L4.30 7.53 L2.52 5.67 L5.67 2.52 L7.53 4.30 Z M16.55 12 A4.55 4.55 0 1 1 7.45 12 A4.55 4.55 0 1 1 16.55 12 Z"), 1.2, null, null, FillInk: true),
         }),
         ["island_share"] = _ => Stroked(24, 2.5,
             "M8 8.5 H7.6 A3.2 3.2 0 0 0 4.35 11.7 V19.5 A3.2 3.2 0 0 0 7.6 22.75 H16.4 A3.2 3.2 0 0 0 19.65 19.5 V11.7 A3.2 3.2 0 0 0 16.4 8.5 H16",
@@ -350,9 +350,9 @@ public static class PopBarGlyphs
             "M2.55 9.4 V3.2 H9.2", "M2.55 3.2 L10.1 10.2", "M21.45 14.6 V20.8 H14.8", "M21.45 20.8 L13.9 13.8"),
         ["island_avatar"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Normalize("M15.1 2.4 A2.4 2.4 0 1 1 10.3 2.4 A2.4 2.4 0 1 1 15.1 2.4 Z"), 0, null, null, Fill: true),
+            new(Normalize("M15.1 2.4 A2.4 2.4 0 1 1 10.3 2.4 A2.4 2.4 0 1 1 15.1 2.4 Z"), 0, null, null, FillInk: true),
             new(Normalize("M7.6 .9 L8 6 Q8.2 7.8 10.3 7.9"), 1.5, null, null),
-            new(Normalize("M10.3 7.1 H15.6 V15.4 H10.3 Z"), 0, null, null, Fill: true),
+            new(Normalize("M10.3 7.1 H15.6 V15.4 H10.3 Z"), 0, null, null, FillInk: true),
             new(Normalize("M15 7.85 Q16.6 7.85 16.6 9.5 V14.8"), 1.5, null, null),
             new(Normalize("M11.3 15 V23"), 2, null, null), new(Normalize("M14.3 15 V23"), 2, null, null),
         }),
@@ -360,7 +360,7 @@ public static class PopBarGlyphs
             "M14.536 21.686a.5.5 0 0 0 .937-.024l6.5-19a.496.496 0 0 0-.635-.635l-19 6.5a.5.5 0 0 0-.024.937l7.93 3.18a2 2 0 0 1 1.112 1.11z",
             "m21.854 2.147-10.94 10.939"),
         ["island_more"] = _ => new PopBarGlyph(24, 24, Enumerable.Range(0, 3)
-            .Select(i => new PopBarGlyphPart(Normalize(Circle(3.2 + i * 8.8, 12, 2.9)), 0, null, null, Fill: true)).ToArray()),
+            .Select(i => new PopBarGlyphPart(Normalize(Circle(3.2 + i * 8.8, 12, 2.9)), 0, null, null, FillInk: true)).ToArray()),
         // Quick capture: four viewfinder corners around a filled camera.
         ["island_quickCapture"] = dark => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
@@ -368,12 +368,12 @@ public static class PopBarGlyphs
             new(Normalize("M16.8 2.75 H18.8 A3.2 3.2 0 0 1 22 6 V7.6"), 2.6, null, null),
             new(Normalize("M22 16.4 V18 A3.2 3.2 0 0 1 18.8 21.25 H16.8"), 2.6, null, null),
             new(Normalize("M7.2 21.25 H5.2 A3.2 3.2 0 0 1 2 18 V16.4"), 2.6, null, null),
-            new(Normalize("M7.2 8.4 H9.2 L10 7 H14 L14.8 8.4 H16.8 A1.6 1.6 0 0 1 18.4 10 V15.4 A1.6 1.6 0 0 1 16.8 17 H7.2 A1.6 1.6 0 0 1 5.6 15.4 V10 A1.6 1.6 0 0 1 7.2 8.4 Z M14.6 12.6 A2.6 2.6 0 1 1 9.4 12.6 A2.6 2.6 0 1 1 14.6 12.6 Z"), 0, null, null, Fill: true),
+            new(Normalize("M7.2 8.4 H9.2 L10 7 H14 L14.8 8.4 H16.8 A1.6 1.6 0 0 1 18.4 10 V15.4 A1.6 1.6 0 0 1 16.8 17 H7.2 A1.6 1.6 0 0 1 5.6 15.4 V10 A1.6 1.6 0 0 1 7.2 8.4 Z M14.6 12.6 A2.6 2.6 0 1 1 9.4 12.6 A2.6 2.6 0 1 1 14.6 12.6 Z"), 0, null, null, FillInk: true),
         }, Fit: 1.136),
         // Voice note: filled microphone with stand.
         ["island_voiceNote"] = dark => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Normalize("M12 1 A4 4 0 0 1 16 5 V11.4 A4 4 0 0 1 8 11.4 V5 A4 4 0 0 1 12 1 Z"), 0, null, null, Fill: true),
+            new(Normalize("M12 1 A4 4 0 0 1 16 5 V11.4 A4 4 0 0 1 8 11.4 V5 A4 4 0 0 1 12 1 Z"), 0, null, null, FillInk: true),
             new(Normalize("M5.9 10 V11.6 A6.1 6.1 0 0 0 18.1 11.6 V10"), 2.2, null, null),
             new(Normalize("M12 18.2 V22.6"), 2.2, null, null),
             new(Normalize("M8.4 22.8 H15.6"), 2.2, null, null),
@@ -388,16 +388,16 @@ public static class PopBarGlyphs
         // Actions sparkle: one large filled star and two smaller companions.
         ["island_sparkles"] = dark => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Sparkle(13.6, 15.2, 8.4), 0.5, null, null, Fill: true),
-            new(Sparkle(6.4, 8, 4.4), 0.5, null, null, Fill: true),
-            new(Sparkle(11.6, 2.7, 2.4), 0.5, null, null, Fill: true),
+            new(Sparkle(13.6, 15.2, 8.4), 0.5, null, null, FillInk: true),
+            new(Sparkle(6.4, 8, 4.4), 0.5, null, null, FillInk: true),
+            new(Sparkle(11.6, 2.7, 2.4), 0.5, null, null, FillInk: true),
         }, Fit: 1.13),
         // Media picker: rounded image frame with a filled landscape and sun.
         ["island_photo"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
             new(Normalize("M5.2 4.45 H18.8 A3 3 0 0 1 21.8 7.45 V16.55 A3 3 0 0 1 18.8 19.55 H5.2 A3 3 0 0 1 2.2 16.55 V7.45 A3 3 0 0 1 5.2 4.45 Z"), 1.96, null, null),
-            new(Normalize("M2.4 18.6 V17 L8.2 12 L11.9 15 L15.8 11 L21.6 16 V18.6 Z"), 0.6, null, null, Fill: true),
-            new(Normalize("M9.2 9 A1.6 1.6 0 1 1 6 9 A1.6 1.6 0 1 1 9.2 9 Z"), 0, null, null, Fill: true),
+            new(Normalize("M2.4 18.6 V17 L8.2 12 L11.9 15 L15.8 11 L21.6 16 V18.6 Z"), 0.6, null, null, FillInk: true),
+            new(Normalize("M9.2 9 A1.6 1.6 0 1 1 6 9 A1.6 1.6 0 1 1 9.2 9 Z"), 0, null, null, FillInk: true),
         }),
         // Doodle: a freehand scribble in three tapering strokes.
         ["island_doodle"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
@@ -417,43 +417,43 @@ public static class PopBarGlyphs
         ["island_workflow"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
             new(Circle(2.455, 5.35, 3.09), 2.55, null, null), new(Circle(21.545, 5.35, 3.09), 2.55, null, null), new(Circle(12, 18.65, 3.09), 2.55, null, null),
-            new(Circle(8.86, 5.35, 0.98), 0, null, null, Fill: true), new(Circle(12, 5.35, 0.98), 0, null, null, Fill: true),
-            new(Circle(15.14, 5.35, 0.98), 0, null, null, Fill: true), new(Circle(5.45, 10.8, 0.98), 0, null, null, Fill: true),
-            new(Circle(7.91, 13.42, 0.98), 0, null, null, Fill: true), new(Circle(18.55, 10.8, 0.98), 0, null, null, Fill: true),
-            new(Circle(16.09, 13.42, 0.98), 0, null, null, Fill: true),
+            new(Circle(8.86, 5.35, 0.98), 0, null, null, FillInk: true), new(Circle(12, 5.35, 0.98), 0, null, null, FillInk: true),
+            new(Circle(15.14, 5.35, 0.98), 0, null, null, FillInk: true), new(Circle(5.45, 10.8, 0.98), 0, null, null, FillInk: true),
+            new(Circle(7.91, 13.42, 0.98), 0, null, null, FillInk: true), new(Circle(18.55, 10.8, 0.98), 0, null, null, FillInk: true),
+            new(Circle(16.09, 13.42, 0.98), 0, null, null, FillInk: true),
         }),
         // Warning: filled triangle with an orange exclamation mark.
         ["island_warning"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Normalize("m21.73 18-8-14a2 2 0 0 0-3.48 0l-8 14A2 2 0 0 0 4 21h16a2 2 0 0 0 1.73-3"), 2, null, null, Fill: true),
+            new(Normalize("m21.73 18-8-14a2 2 0 0 0-3.48 0l-8 14A2 2 0 0 0 4 21h16a2 2 0 0 0 1.73-3"), 2, null, null, FillInk: true),
             new(Normalize("M12 9.5v3.5"), 2.4, PopBarPaint.Solid(Argb(1, 0xF6, 0x84, 0x30)), null),
             new(Normalize("M12 17h.01"), 2.6, PopBarPaint.Solid(Argb(1, 0xF6, 0x84, 0x30)), null),
         }, Fit: 1.2),
         // Alert: filled triangle with a black exclamation mark.
         ["island_alert"] = dark => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Normalize("m21.73 18-8-14a2 2 0 0 0-3.48 0l-8 14A2 2 0 0 0 4 21h16a2 2 0 0 0 1.73-3"), 2, null, null, Fill: true),
+            new(Normalize("m21.73 18-8-14a2 2 0 0 0-3.48 0l-8 14A2 2 0 0 0 4 21h16a2 2 0 0 0 1.73-3"), 2, null, null, FillInk: true),
             new(Normalize("M12 9.5v3.5"), 2.4, PopBarPaint.Solid(Argb(1, 0, 0, 0)), null),
             new(Normalize("M12 17h.01"), 2.6, PopBarPaint.Solid(Argb(1, 0, 0, 0)), null),
         }, Fit: 1.2),
         // Filled sparkles with a slightly heavier outline.
         ["island_sparkles_fill"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Sparkle(13.6, 15.2, 8.4), 0.6, null, null, Fill: true),
-            new(Sparkle(6.4, 8, 4.4), 0.6, null, null, Fill: true),
-            new(Sparkle(11.6, 2.7, 2.4), 0.6, null, null, Fill: true),
+            new(Sparkle(13.6, 15.2, 8.4), 0.6, null, null, FillInk: true),
+            new(Sparkle(6.4, 8, 4.4), 0.6, null, null, FillInk: true),
+            new(Sparkle(11.6, 2.7, 2.4), 0.6, null, null, FillInk: true),
         }),
         // Filled circle with a black check mark.
         ["island_check_circle"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
-            new(Normalize(Circle(12, 12, 10)), 1, null, null, Fill: true),
+            new(Normalize(Circle(12, 12, 10)), 1, null, null, FillInk: true),
             new(Normalize("m7.5 12.2 3.1 3.1 6-6.3"), 2.4, PopBarPaint.Solid(Argb(1, 0, 0, 0)), null),
         }),
         ["island_shield_alert"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
             new(Normalize("M12 1.6 L22.3 4.6 V11.6 C22.3 17 18 20.6 12 22.4 C6 20.6 1.7 17 1.7 11.6 V4.6 Z " +
                 "M10.2 6.2 H13.8 V13.8 H10.2 Z " + Circle(12, 17.3, 2.1)), 1,
-                null, null, Fill: true),
+                null, null, FillInk: true),
         }, Fit: 1.09),
         ["island_close"] = _ => Stroked(24, 2.8, "M18 6 6 18", "m6 6 12 12") with { Fit = 1.33 },
         ["island_check"] = _ => Stroked(24, 2.15, "M7.66 12.87 L10.56 16.68 L16.61 7.93"),
@@ -467,7 +467,7 @@ public static class PopBarGlyphs
         ["island_record"] = _ => new PopBarGlyph(24, 24, new PopBarGlyphPart[]
         {
             new(Normalize(Circle(12, 12, 10.8)), 2.3, null, null),
-            new(Normalize(Circle(12, 12, 5.6)), 0, null, null, Fill: true),
+            new(Normalize(Circle(12, 12, 5.6)), 0, null, null, FillInk: true),
         }, Fit: 1.04)
     };
 

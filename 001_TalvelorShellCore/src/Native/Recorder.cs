@@ -128,6 +128,65 @@ public sealed class Recorder
     }
 
     /// <summary>
+    /// Starts a take in <paramref name="slot"/> into the wav file at <paramref name="path"/>: the
+    /// microphone, the system's sound (or one app's, when <paramref name="app"/> names it and app
+    /// capture is supported), or both mixed.
+    /// </summary>
+    public void Start(string path, string? device, bool withMicrophone, bool withSystem, string slot = "", string? app = null)
+    {
+        var state = new State(path);
+        lock (gate)
+        {
+            // The take holds its slot before its captures open, so a second start waits for Stop.
+            if (!recordings.TryAdd(slot, state))
+            {
+                throw new ShellException("busy");
+            }
+        }
+
+        try
+        {
+            state.Wav = new WavWriter(path, SampleRate);
+            state.Mix = new AudioMix(state.Wav.Append, withMicrophone, withSystem, SampleRate);
+            state.StartedAt = now();
+            var usedDefault = false;
+            if (withMicrophone)
+            {
+                state.Microphone = Open(device ?? "", state.Mix.Microphone, out usedDefault);
+            }
+
+            if (withSystem)
+            {
+                state.System = !string.IsNullOrEmpty(app) && appAudio is { Supported: true }
+                    ? appAudio.Start(app, SampleRate, state.Mix.System)
+                    : (systemAudio ?? throw new ShellException("unsupported")).Start(SampleRate, state.Mix.System);
+            }
+
+            // Without the microphone, silence fills the gaps the system stream leaves.
+            state.Clock = new Timer(_ => state.Mix.Pad((now() - state.StartedAt).TotalSeconds), null, WatchEvery, WatchEvery);
+            state.Watch = new Timer(_ => CheckInputs(slot, state), null, WatchEvery, WatchEvery);
+            log.Info("recording started", new Dictionary<string, object?>
+            {
+                ["slot"] = slot,
+                ["microphone"] = withMicrophone,
+                ["system"] = withSystem,
+                ["defaultDevice"] = usedDefault,
+            });
+        }
+        catch
+        {
+            lock (gate)
+            {
+                recordings.Remove(slot);
+            }
+
+            Release(state);
+            state.Wav?.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Stops the take in <paramref name="slot"/>, finishes its file and reports what it holds.
     /// </summary>
     public RecordingResult Stop(string slot = "")

@@ -497,7 +497,7 @@ public sealed class SmartBar
             var fitted = SizeOf(bar).Height;
             if (fitted != height)
             {
-                frame.Height = Px(fitted, monitor.Dpi);
+                frame = frame with { Height = Px(fitted, monitor.Dpi) };
             }
         }
         // A full bar always takes the keyboard, a small one only when asked. A failed show leaves

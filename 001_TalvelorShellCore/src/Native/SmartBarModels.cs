@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Talvelor.Shell.Core.BarActions;
 using Talvelor.Shell.Core.Windows;
 
 namespace Talvelor.Shell.Core.Native

@@ -1,13 +1,6 @@
 using System.Security.Cryptography;
 using Talvelor.Shell.Core.App;
-using Talvelor.Shell.Core.Ax;
-using Talvelor.Shell.Core.Capture;
 using Talvelor.Shell.Core.Frames;
-using Talvelor.Shell.Core.Input;
-using Talvelor.Shell.Core.Scroll;
-using Talvelor.Shell.Core.Selection;
-using Talvelor.Shell.Core.Session;
-using Talvelor.Shell.Core.Wm;
 
 namespace Talvelor.Shell.Core.Native;
 
@@ -24,6 +17,19 @@ public sealed record WmScreen(int Id, WmRect Frame, WmRect Visible);
 /// resize would fail against, that is why a request is refused before the system sees it. Id is
 /// zero when the frame had to stand in for the window.
 public sealed record WmTarget(long Id, WmRect Frame, bool Fullscreen, bool Movable, bool Resizable, IReadOnlyList<WmScreen> Screens);
+
+/// <summary>
+/// A window's own words about where it sits: how it is shown, and the place it goes back to.
+/// </summary>
+public sealed record WmPlacement(int ShowCmd, int Flags, int MinX, int MinY, int MaxX, int MaxY,
+    WmRect Normal);
+
+/// <summary>
+/// What the window says about its state, along with the screens and the window's own
+/// rectangle.
+/// </summary>
+public sealed record WmWindowState(WmPlacement Placement, WmRect Frame, bool Minimized,
+    bool Maximized, bool Front, IReadOnlyList<WmScreen> Screens);
 
 public sealed class WindowManagement
 {

@@ -40,7 +40,7 @@ public sealed class EventWriter
     /// Answers one host request: the same `id` the request carried, and either `value` or
     /// `error`. Every op that carries an id must be answered exactly once.
     /// </summary>
-    public void Result(long id, object value, string error)
+    public void Result(long id, object? value = null, string? error = null)
     {
         var line = new Dictionary<string, object> { ["ev"] = "result", ["id"] = id };
         // An error wins: value is dropped whenever error is non-null, even if a value was also

@@ -85,9 +85,9 @@ public static partial class ShellScheme
     // unchanged.
     public static string ToShellUrl(string raw)
     {
-        if (raw.Length < 10 || !raw[..10].Equals("talvelor://", StringComparison.OrdinalIgnoreCase))
+        if (raw.Length < 11 || !raw[..11].Equals("talvelor://", StringComparison.OrdinalIgnoreCase))
             return raw;
-        var rest = raw[10..];
+        var rest = raw[11..];
         if (rest.StartsWith('/'))
             return "http://" + LocalHost + "." + Domain + rest;
         if (DrivePath().IsMatch(rest))

@@ -54,7 +54,7 @@ public static partial class SidePanelPagePolicy
     [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Za-z_$][A-Za-z0-9_$]*$")]
     private static partial System.Text.RegularExpressions.Regex Identifier();
 
-    public static string Expression(string body, IReadOnlyDictionary<string, JsonElement>? args)
+    public static string? Expression(string body, IReadOnlyDictionary<string, JsonElement>? args)
     {
         var names = new List<string>();
         var values = new List<JsonElement>();

@@ -1,0 +1,18 @@
+using Talvelor.Shell.Core.Native;
+
+namespace Talvelor.Shell;
+
+internal sealed partial class PopBarView
+{
+    // what TrackValue reads of a replayed track: the track itself
+    private struct mv
+    {
+        public PopBarTrack track;
+    }
+
+    // and the draw scale, the path's length over its stroke
+    private struct mw
+    {
+        public double scale;
+    }
+}
