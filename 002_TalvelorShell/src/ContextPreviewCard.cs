@@ -41,8 +41,8 @@ internal sealed class ContextPreviewCard(
 
     // Popover style: no drop shadow, a clear fill and a one-pixel stroke.
     public static Microsoft.UI.Xaml.Style PopoverStyle() =>
-        SmartBarView.PanelStyle(shadow: false, width: 392, pad: 14,
-            clear: SmartBarView.ClearFill, stroke: 1);
+        SmartBarView.PanelStyle(light: false, maxWidth: 392, corner: 14,
+            fill: SmartBarView.ClearFill, rim: 1);
 
     public FrameworkElement Content(SmartBarPreview card, string icon)
     {
@@ -293,7 +293,7 @@ internal sealed class ContextPreviewCard(
             status.Children.Add(card.Status == "unreadable"
                 ? ContextSymbols.Draw("exclamationmark.triangle.fill", 18,
                     new SolidColorBrush(Windows.UI.Color.FromArgb(219, 255, 214, 0)))
-                : ContextSymbols.Crystal(26, card.Status == "failed"));
+                : ContextSymbols.Crystal(26, card.Status == "failed", false));
             status.Children.Add(new TextBlock
             {
                 Text = card.Message,

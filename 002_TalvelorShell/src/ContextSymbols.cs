@@ -11,6 +11,7 @@ using Windows.Foundation;
 using Talvelor.Shell.Core.Native;
 using MicaMath = System.Math;
 using UIColor = Windows.UI.Color;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Talvelor.Shell;
 

@@ -7,6 +7,9 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
+// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+using Com = Talvelor.Shell.Native.Com;
+
 internal static partial class Dialogs
 {
     static readonly Guid ClsidFileOpenDialog = new("dc1c5a9c-e88a-4dde-a5a1-60f82a20aef7");
@@ -103,6 +106,18 @@ internal static partial class Dialogs
             return Com.Call(dlg, FdShow, owner);
         }
         finally { StopRaising(); }
+    }
+
+    /// Raises the dialog once it is up: a thread timer looks for the owner's popup every
+    /// RaiseTickMs, for at most RaiseTicksMax ticks.
+    static unsafe void RaiseWhenUp(nint owner)
+    {
+        StopRaising();
+        if (owner == 0) return;
+        raiseOwner = owner;
+        raiseTicks = 0;
+        raiseTimer = NativeMethods.SetTimer(0, 0, RaiseTickMs,
+            (nint)(delegate* unmanaged<nint, uint, nuint, uint, void>)&RaiseTick);
     }
 
     static void StopRaising()

@@ -5,6 +5,9 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
+// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+using Com = Talvelor.Shell.Native.Com;
+
 // File manager source: the folder and the selection of an Explorer window, read over COM on a short-lived STA thread.
 internal sealed partial class FileManagerReader : IFileManagerReader
 {
@@ -170,6 +173,15 @@ internal sealed partial class FileManagerReader : IFileManagerReader
         nint item;
         if (Com.Failed(Com.Call(windows, 15, (nint)(&none), (nint)(&empty), (nint)SwcDesktop,
             (nint)(&hwndValue), (nint)SwfoNeedDispatch, (nint)(&item))) || item == 0) return 0;
+        return BrowserOf(item);
+    }
+
+    // IShellWindows.Item: the window at an index, given as a VT_I4 variant.
+    private static unsafe nint BrowserAt(nint windows, int index)
+    {
+        Variant at = new() { Vt = 3, Value = index };
+        nint item;
+        if (Com.Failed(Com.Call(windows, 8, (nint)(&at), (nint)(&item))) || item == 0) return 0;
         return BrowserOf(item);
     }
 

@@ -2,6 +2,9 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
+// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+using Com = Talvelor.Shell.Native.Com;
+
 internal static class FocusedField
 {
     private const int UiaTextPatternId = 10014;

@@ -5,6 +5,9 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
+// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+using Com = Talvelor.Shell.Native.Com;
+
 internal sealed partial class InstalledApplicationReader : IInstalledApplications
 {
     private const string Prefix = "shell:AppsFolder\\";
@@ -125,6 +128,29 @@ internal sealed partial class InstalledApplicationReader : IInstalledApplication
         thread.Start();
         // On timeout this returns false, even if activation succeeds later.
         return thread.Join(TimeSpan.FromSeconds(15)) && started;
+    }
+
+    // IApplicationActivationManager.ActivateForFile, with the files as one shell item array.
+    private static unsafe bool Activate(string aumid, IReadOnlyList<string> files)
+    {
+        var pidls = files.Select(Com.ILCreateFromPathW).ToArray();
+        nint array = 0, manager = 0;
+        try
+        {
+            if (pidls.Any(pidl => pidl == 0) ||
+                Com.Failed(Com.SHCreateShellItemArrayFromIDLists((uint)pidls.Length, pidls, out array)) ||
+                Com.Failed(Com.CoCreateInstance(ActivationManager, 0, Com.ClsctxLocalServer,
+                    IApplicationActivationManager, out manager))) return false;
+            uint pid;
+            fixed (char* id = aumid, verb = "open")
+                return !Com.Failed(Com.Call(manager, 4, (nint)id, array, (nint)verb, (nint)(&pid)));
+        }
+        finally
+        {
+            foreach (var pidl in pidls) if (pidl != 0) Com.ILFree(pidl);
+            Com.Release(array);
+            Com.Release(manager);
+        }
     }
 
     private static void Release(object? value)

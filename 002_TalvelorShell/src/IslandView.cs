@@ -36,6 +36,7 @@ internal sealed partial class IslandView
     private readonly Canvas overlay;
     // each shown section with the look it was built from, in the order they stack
     private readonly Dictionary<string, (string Key, FrameworkElement Part)> shown = [];
+    private readonly Dictionary<string, (string Key, FrameworkElement Panel)> panels = [];
     private static readonly string[] Order =
         ["pill", "buttons", "field", "shortcuts", "answer", "ask", "avatar", "capture", "download", "save", "voice", "voiceReply"];
     private static readonly JsonSerializerOptions Keys = new() { IncludeFields = false };
@@ -46,7 +47,6 @@ internal sealed partial class IslandView
     private FrameworkElement? captureTile;
     private FrameworkElement? pillFace;
     private ModelsPanel? models;
-    private int modelsOpened = -1;
 
     public UIElement Root => root;
 
@@ -127,10 +127,37 @@ internal sealed partial class IslandView
         if (!shown.ContainsKey("pill")) pillFace = null;
         surface.Visibility = shown.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        overlay.Children.Clear();
-        if (look.AgentPicker is { } agents) Place(agents.Box, AgentPicker(agents));
-        RenderModels(look.Models);
-        if (look.Permissions is { } permissions) Place(permissions.Box, Permissions(permissions));
+        // the rows and the search text change with every key, so they are left out of the panel's key
+        Panel("agentPicker", look.AgentPicker, agents => new
+        {
+            agents.Box.Height, agents.Name, agents.Configure, agents.Hint,
+            Search = agents.Search is { } search ? search.Placeholder : null,
+        }, agents => agents.Box, AgentPicker);
+        if (look.AgentPicker is { } picker) AgentRows(picker);
+        Panel("models", look.Models, picker => picker.Opened, picker => picker.Box, RenderModels);
+        Panel("permissions", look.Permissions, permissions => permissions, permissions => permissions.Box, Permissions);
+        if (look.Models is { } models) this.models?.Render(models);
+        else this.models = null;
+    }
+
+    // a picker's panel at its box, built again only when its look changed
+    private void Panel<T>(string name, T? part, Func<T, object> shape, Func<T, IslandArea> box, Func<T, FrameworkElement> build)
+        where T : class
+    {
+        if (part is null)
+        {
+            if (panels.Remove(name, out var gone)) overlay.Children.Remove(gone.Panel);
+            return;
+        }
+        var key = JsonSerializer.Serialize(shape(part), Keys);
+        if (!panels.TryGetValue(name, out var was) || was.Key != key)
+        {
+            if (was.Panel is not null) overlay.Children.Remove(was.Panel);
+            var panel = build(part);
+            overlay.Children.Add(panel);
+            panels[name] = (key, panel);
+        }
+        Place(box(part), panels[name].Panel);
     }
 
     /// <summary>Where a capture flies in the island: the pill's middle, in screen pixels.</summary>
@@ -195,45 +222,32 @@ internal sealed partial class IslandView
     private static string NameOf(UIElement element) => (element as FrameworkElement)?.Tag as string ?? "";
 
     // a panel at its box in the window
-    private void Place(IslandArea box, FrameworkElement panel)
+    private static void Place(IslandArea box, FrameworkElement panel)
     {
         panel.Width = box.Width;
         panel.Height = box.Height;
         Canvas.SetLeft(panel, box.X);
         Canvas.SetTop(panel, box.Y);
-        overlay.Children.Add(panel);
     }
 
-    private void RenderModels(IslandModelsLook? picker)
+    // a new picker opening: a fresh panel, its search focused
+    private FrameworkElement RenderModels(IslandModelsLook picker)
     {
-        if (picker is null)
-        {
-            models = null;
-            modelsOpened = -1;
-            return;
-        }
-        if (models is null || picker.Opened != modelsOpened)
-        {
-            modelsOpened = picker.Opened;
-            ModelsPanel panel = null!;
-            panel = new ModelsPanel(
-                false,
-                Click,
-                text => Send(IslandAction.Text("modelSearch", text)),
-                SearchBox,
-                (mark, size, radius) => Icon(mark, size, Ink(0.7)),
-                Hovers,
-                (button, bar) => Menu(button, bar.Efforts.Select(effort => (effort.Id, effort.Title, effort.Selected))),
-                () => models == panel);
-            models = panel;
-            modelsFace = Card(panel.Build(picker.Agent is not null));
-            models.FocusSearch();
-        }
-        models.Render(picker);
-        if (modelsFace is not null) Place(picker.Box, modelsFace);
+        ModelsPanel panel = null!;
+        panel = new ModelsPanel(
+            false,
+            Click,
+            text => Send(IslandAction.Text("modelSearch", text)),
+            SearchBox,
+            (mark, size, radius) => Icon(mark, size, Ink(0.7)),
+            Hovers,
+            (button, bar) => Menu(button, bar.Efforts.Select(effort => (effort.Id, effort.Title, effort.Selected))),
+            () => models == panel);
+        models = panel;
+        var face = Card(panel.Build(picker.Agent is not null));
+        panel.FocusSearch();
+        return face;
     }
-
-    private FrameworkElement? modelsFace;
 
     // a menu of choices at the element; a choice goes out as a click by its id
     private void Menu(FrameworkElement anchor, IEnumerable<(string Id, string Title, bool Selected)> choices)
@@ -274,6 +288,8 @@ internal sealed partial class IslandView
     private string fieldSent = "";
     private bool fieldSetting;
     private bool fieldComposing;
+    private Border? fieldResults;
+    private string resultsKey = "";
 
     private void Field(IslandFieldLook? field)
     {
@@ -287,12 +303,20 @@ internal sealed partial class IslandView
         var key = JsonSerializer.Serialize(new
         {
             field.Placeholder, field.Send, field.SendTitle, field.Contexts, field.Tools, field.Actions,
-            field.Results, field.Stop, field.History,
+            field.Stop, field.History,
         }, Keys);
         if (!shown.TryGetValue("field", out var was) || was.Key != key)
         {
             (input.Parent as Panel)?.Children.Remove(input);
             Put("field", key, Composer(field, input));
+            resultsKey = "";
+        }
+        // the results follow the typing, so they change without taking the box out of the tree
+        var results = JsonSerializer.Serialize(field.Results, Keys);
+        if (results != resultsKey && fieldResults is { } holder)
+        {
+            resultsKey = results;
+            holder.Child = field.Results is { } list ? Results(list) : null;
         }
         input.PlaceholderText = field.Placeholder;
         // a look that only echoes what was typed leaves the box alone

@@ -233,7 +233,7 @@ static partial class MenuWatch
                 row = null;
             }
             double share = 1 - Math.Clamp((elapsed - hold) / (double)FadeTime, 0.0, 1.0);
-            foreach ((nint hwnd, _) in going.Windows)
+            foreach ((nint hwnd, nint _) in going.Windows)
                 SetLayeredWindowAttributes(hwnd, 0, (byte)(255 * share * share), LwaAlpha);
             if (share == 0)
             {
@@ -578,6 +578,42 @@ static partial class MenuWatch
         WmXButtonDown => WmXButtonUp,
         _ => 0,
     };
+
+    // A press outside the shell's windows closes every open menu; the press and its release are
+    // kept from the app beneath, so the click that closes a menu does nothing else.
+    private static nint Mouse(Hooks h, int code, nint wp, nint lp)
+    {
+        if (code >= 0 && !h.Stopped)
+        {
+            uint message = (uint)wp;
+            if (h.EatUp != 0 && message == h.EatUp)
+            {
+                h.EatUp = 0;
+                return 1;
+            }
+            uint up = Release(message);
+            if (up != 0 && !Ours(Marshal.PtrToStructure<MsLlHookStruct>(lp).Pt))
+            {
+                h.EatUp = up;
+                CloseAll();
+                return 1;
+            }
+        }
+        return CallNextHookEx(0, code, wp, lp);
+    }
+
+    // Escape closes the menus while another app has the keyboard; with the shell in front the
+    // menu takes its own keys.
+    private static nint Key(int code, nint wp, nint lp)
+    {
+        if (code >= 0 && (uint)wp is WmKeyDown or WmSysKeyDown && !OwnForeground()
+            && Marshal.PtrToStructure<KbdLlHookStruct>(lp).VkCode == VkEscape)
+        {
+            CloseAll();
+            return 1;
+        }
+        return CallNextHookEx(0, code, wp, lp);
+    }
 
     private static bool Ours(Point pt)
     {

@@ -321,7 +321,7 @@ internal sealed class Paste
         var app = AppOf(pid);
         if (app is null) return null;
         var browser = BrowserRegistry.Contains(app.Path);
-        return app.Value with { Browser = browser, WindowTitle = browser ? ScreenCapture.WindowTitle(hwnd) : null };
+        return app with { Browser = browser, WindowTitle = browser ? ScreenCapture.WindowTitle(hwnd) : null };
     }
 
     internal static FrontApp? AppOf(uint pid)

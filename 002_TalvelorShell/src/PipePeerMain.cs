@@ -23,7 +23,7 @@ internal static class PipePeerMain
         var raw = new byte[size];
         System.Runtime.InteropServices.Marshal.Copy(si.Reserved2, raw, 0, size);
         // Handles in the block are pointer-sized, hence IntPtr.Size.
-        if (Core.App.PipePeer.InheritedHandle(raw, 3, IntPtr.Size) is not { } h)
+        if (Core.Shared.PipePeer.InheritedHandle(raw, 3, IntPtr.Size) is not { } h)
         {
             Console.Error.WriteLine("talvelor --pipe-client-pid: no pipe at fd 3");
             return 2;

@@ -100,6 +100,15 @@ internal static partial class PopupMenu
 
     static string Label(string label) => label.Replace("&", "&&");
 
+    /// Win32 popup menus drawn in the theme: "dark" forces the dark menus, any other the light ones.
+    public static unsafe void UseTheme(string theme)
+    {
+        var found = themes.Value;
+        if (!found.Ready) return;
+        found.SetMode(theme == "dark" ? 2 : 3); // ForceDark, ForceLight
+        found.Flush();
+    }
+
     static readonly unsafe Lazy<MenuThemes> themes = new Lazy<MenuThemes>(() =>
     {
         var found = new MenuThemes();

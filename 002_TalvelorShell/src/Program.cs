@@ -42,7 +42,7 @@ internal static class Program
         {
             SynchronizationContext.SetSynchronizationContext(
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            _ = new App(args, links);
+            new App(args, links);
         });
         return App.ExitCode;
     }

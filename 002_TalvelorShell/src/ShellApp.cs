@@ -5,7 +5,6 @@ using Talvelor.Shell.Core.App;
 using Talvelor.Shell.Core.Native;
 using Talvelor.Shell.Core.Dispatch;
 using Talvelor.Shell.Core.Frames;
-using Talvelor.Shell.Core.Platform;
 using Talvelor.Shell.Core.Protocol;
 using Talvelor.Shell.Core.Proxy;
 using Talvelor.Shell.Native;

@@ -888,33 +888,34 @@ internal sealed partial class ShellWindow
             kind == CoreWebView2NavigationKind.Reload,
             remote, !remote && InRemotePage(state.Parent)) is { } local)
         {
-            if (local == FrameNavigation.Follow) { Going(state, e); return; }
+            if (local is FrameNavigation.Stay or FrameNavigation.Allow) { Going(state, e); return; }
 
             e.Cancel = true;
-            if (local == FrameNavigation.OpenInBrowser) OpenFromRemotePage(raw);
+            if (local == FrameNavigation.External) OpenFromRemotePage(raw);
             return;
         }
 
         switch (FramedPagePolicy.Frame(address, raw, byClick,
             kind == CoreWebView2NavigationKind.Reload, origin, opened))
         {
-            case FrameNavigation.Observe:
+            case FrameNavigation.Tell:
                 AskFramedPage(FramedPagePolicy.Navigate(address, raw));
                 Going(state, e);
                 break;
-            case FrameNavigation.AskLink:
+            case FrameNavigation.Confirm:
+            case FrameNavigation.ConfirmLeaveFrame:
                 e.Cancel = true;
                 FollowOrOpen(frame, state, address, raw);
                 break;
-            case FrameNavigation.OpenInBrowser:
+            case FrameNavigation.External:
                 e.Cancel = true;
                 app.OpenExternal(raw);
                 break;
-            case FrameNavigation.AskThenPage:
+            case FrameNavigation.Link:
                 e.Cancel = true;
                 FollowLink(raw);
                 break;
-            case FrameNavigation.BlockLocalFile:
+            case FrameNavigation.Block:
                 e.Cancel = true;
                 if (NavigationPolicy.ShellOwnPage(raw))
                 {
@@ -1431,7 +1432,7 @@ internal sealed partial class ShellWindow
         var raw = e.Uri;
         switch (NavigationPolicy.Decide(raw, origin, opened))
         {
-            case Navigation.Ask:
+            case Navigation.Link:
                 e.Cancel = true;
                 // A deep link waits for a real click.
                 if (!e.IsUserInitiated || e.IsRedirected)
@@ -1442,13 +1443,13 @@ internal sealed partial class ShellWindow
                 }
                 FollowLink(raw);
                 break;
-            case Navigation.Local:
+            case Navigation.Allow:
                 // A local navigation marks the page context stale until ContextReady opens the
                 // gate again.
                 gate.Navigating();
                 app.Dispatcher.Events.PageReset(spec.Id, "navigating");
                 break;
-            case Navigation.Otherwise:
+            case Navigation.External:
                 e.Cancel = true;
                 app.OpenExternal(raw);
                 break;

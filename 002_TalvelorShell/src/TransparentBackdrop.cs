@@ -142,7 +142,7 @@ internal sealed class TransparentBackdrop : SystemBackdrop
     internal static void EnsureSystemQueue()
     {
         // Skip when the thread already has a queue, or when this class has already created one.
-        if (DispatcherQueue.GetForCurrentThread() is not null || queueController != 0) return;
+        if (Windows.System.DispatcherQueue.GetForCurrentThread() is not null || queueController != 0) return;
         var options = new DispatcherQueueOptions
         {
             Size = Marshal.SizeOf<DispatcherQueueOptions>(),

@@ -89,6 +89,23 @@ internal static partial class Uipi
         var (level, id) = Describe((int)pid);
         return ((int)pid, level, id);
     }
+    /// A process's integrity level and image, read now; a process that can no longer be read is
+    /// described as it was last seen, for up to Keep.
+    private static (int? Level, string Id) Describe(int pid)
+    {
+        var now = DateTime.UtcNow;
+        var level = LevelOf(pid);
+        var id = ImagePath(pid);
+        lock (Gate)
+        {
+            foreach (var old in Seen.Where(entry => now - entry.Value.Seen > Keep).Select(entry => entry.Key).ToList())
+                Seen.Remove(old);
+            if (level is null && id == "" && Seen.TryGetValue(pid, out var known)) return (known.Level, known.Id);
+            Seen[pid] = (level, id, now);
+        }
+        return (level, id);
+    }
+
     public static (int Pid, int? Level, string Id) Under(int x, int y)
     {
         return Window(WindowFromPoint(new PointI { X = x, Y = y }));

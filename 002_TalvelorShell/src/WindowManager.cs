@@ -6,6 +6,9 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
+// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+using Com = Talvelor.Shell.Native.Com;
+
 internal sealed class WindowManager : IWindowManager
 {
     private static readonly TimeSpan Settle = TimeSpan.FromMilliseconds(600);

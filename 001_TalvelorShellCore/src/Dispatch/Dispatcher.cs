@@ -52,6 +52,10 @@ public sealed partial class Dispatcher
         "system.showProcess", "island.fly", "window.onScreen", "hotkey.available",
     };
 
+    /// <summary>Requests that run off the UI thread as they arrive: a clipboard read blocks until
+    /// WebView2 has let go of the clipboard.</summary>
+    public static readonly IReadOnlySet<string> OffUi = new HashSet<string> { "clipboard.readText" };
+
     /// Operations named by actions but unavailable on this platform. The
     /// caller gets a clean failure now rather than after its own timeout.
     public static readonly IReadOnlySet<string> Unavailable = new HashSet<string>();
@@ -199,6 +203,10 @@ public sealed partial class Dispatcher
 
     public bool Quitting { get; private set; }
 
+    /// <summary>True once the platform's own shutdown has begun, after recordings and hotkeys are
+    /// released.</summary>
+    public bool ShuttingDown { get; private set; }
+
     public void Link(string url)
     {
         // Before Init these are held so Node gets Ready first; Init replays them in arrival order.
@@ -273,6 +281,10 @@ public sealed partial class Dispatcher
         }
     }
 
+    /// <summary>Runs a request from <see cref="OffUi"/> on a worker; it answers like any other
+    /// request.</summary>
+    public void HandleOffUi(Op op) => Task.Run(() => Handle(op));
+
     public void Quit()
     {
         // Quit can be reached from a "quit" op and from elsewhere. The second call is a no-op, so
@@ -283,6 +295,7 @@ public sealed partial class Dispatcher
         // UnregisterHotkey changes hotkeyIds, so the keys are copied first.
         foreach (var key in hotkeyIds.Keys.ToList()) UnregisterHotkey(key);
         // Platform shutdown comes last, after recordings and hotkeys are released.
+        ShuttingDown = true;
         platform.Quit();
     }
 

@@ -146,10 +146,14 @@ public sealed class EventSink
         Emit("theme", new Dictionary<string, object> { ["theme"] = theme });
     }
 
+    /// <summary>True once the shell has asked the host to quit.</summary>
+    public bool QuitRequested { get; private set; }
+
     /// <summary>The shell is quitting.</summary>
     [ShellEvent("quit")]
     public void Quit()
     {
+        QuitRequested = true;
         Emit("quit", null);
     }
 

@@ -12,11 +12,15 @@ public sealed class EventWriter
 {
     private Stream output;
     private readonly object gate;
+    private readonly Action<Exception>? onError;
 
     /// <param name="output">The stream to write lines to.</param>
-    public EventWriter(Stream output)
+    /// <param name="onError">Takes a write that failed because the stream is gone; without it, the
+    /// failure reaches the caller.</param>
+    public EventWriter(Stream output, Action<Exception>? onError = null)
     {
         this.output = output;
+        this.onError = onError;
         gate = new object();
     }
 
@@ -56,11 +60,18 @@ public sealed class EventWriter
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(line, ShellJson.Options);
         lock (gate)
         {
-            output.Write(bytes);
-            output.WriteByte((byte)'\n');
-            // The flush happens under the lock, so each line is handed on whole before another
-            // thread can write.
-            output.Flush();
+            try
+            {
+                output.Write(bytes);
+                output.WriteByte((byte)'\n');
+                // The flush happens under the lock, so each line is handed on whole before another
+                // thread can write.
+                output.Flush();
+            }
+            catch (Exception e) when (onError is not null && e is IOException or ObjectDisposedException)
+            {
+                onError(e);
+            }
         }
     }
 }

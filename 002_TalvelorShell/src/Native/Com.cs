@@ -37,6 +37,35 @@ internal static class Com
         return ((nint*)(*(nint*)obj))[index];
     }
 
+    /// <summary>
+    /// Calls vtable entry <paramref name="index"/> of <paramref name="obj"/> with pointer-sized
+    /// arguments and returns its HRESULT.
+    /// </summary>
+    public static unsafe int Call(nint obj, int index, params nint[] args)
+    {
+        var f = Slot(obj, index);
+        return args.Length switch
+        {
+            0 => ((delegate* unmanaged[Stdcall]<nint, int>)f)(obj),
+            1 => ((delegate* unmanaged[Stdcall]<nint, nint, int>)f)(obj, args[0]),
+            2 => ((delegate* unmanaged[Stdcall]<nint, nint, nint, int>)f)(obj, args[0], args[1]),
+            3 => ((delegate* unmanaged[Stdcall]<nint, nint, nint, nint, int>)f)(obj, args[0], args[1], args[2]),
+            4 => ((delegate* unmanaged[Stdcall]<nint, nint, nint, nint, nint, int>)f)(
+                obj, args[0], args[1], args[2], args[3]),
+            5 => ((delegate* unmanaged[Stdcall]<nint, nint, nint, nint, nint, nint, int>)f)(
+                obj, args[0], args[1], args[2], args[3], args[4]),
+            6 => ((delegate* unmanaged[Stdcall]<nint, nint, nint, nint, nint, nint, nint, int>)f)(
+                obj, args[0], args[1], args[2], args[3], args[4], args[5]),
+            _ => throw new ArgumentOutOfRangeException(nameof(args)),
+        };
+    }
+
+    /// <summary>Releases a COM reference; a null one is skipped.</summary>
+    public static void Release(nint obj)
+    {
+        if (obj != 0) Marshal.Release(obj);
+    }
+
     /// <summary>Takes a task-allocated string (LPWSTR) and frees it.</summary>
     public static string TakeString(nint p)
     {

@@ -30,6 +30,39 @@ internal static class ToastActivator
     // Captured by UnmanagedCallersOnly trampolines, which carry no instance context.
     private static Action<string>? activated;
 
+    /// <summary>
+    /// Builds the class factory and the callback object once, and registers the factory for
+    /// <paramref name="clsid"/>; returns the registration's HRESULT.
+    /// </summary>
+    public static unsafe int Register(Guid clsid, Action<string> onActivated)
+    {
+        activated = onActivated;
+        if (factory != IntPtr.Zero) return 0;
+
+        // Each object is one pointer, its vtable; both live for the whole process.
+        var factoryTable = (IntPtr*)NativeMemory.Alloc(5, (nuint)sizeof(IntPtr));
+        factoryTable[0] = (IntPtr)(delegate* unmanaged<IntPtr, Guid*, IntPtr*, int>)&FactoryQueryInterface;
+        factoryTable[1] = (IntPtr)(delegate* unmanaged<IntPtr, uint>)&AddRef;
+        factoryTable[2] = (IntPtr)(delegate* unmanaged<IntPtr, uint>)&Release;
+        factoryTable[3] = (IntPtr)(delegate* unmanaged<IntPtr, IntPtr, Guid*, IntPtr*, int>)&CreateInstance;
+        factoryTable[4] = (IntPtr)(delegate* unmanaged<IntPtr, int, int>)&LockServer;
+        var callbackTable = (IntPtr*)NativeMemory.Alloc(4, (nuint)sizeof(IntPtr));
+        callbackTable[0] = (IntPtr)(delegate* unmanaged<IntPtr, Guid*, IntPtr*, int>)&CallbackQueryInterface;
+        callbackTable[1] = (IntPtr)(delegate* unmanaged<IntPtr, uint>)&AddRef;
+        callbackTable[2] = (IntPtr)(delegate* unmanaged<IntPtr, uint>)&Release;
+        callbackTable[3] = (IntPtr)(delegate* unmanaged<IntPtr, char*, char*, IntPtr, uint, int>)&Activate;
+
+        var factoryObject = (IntPtr*)NativeMemory.Alloc((nuint)sizeof(IntPtr));
+        *factoryObject = (IntPtr)factoryTable;
+        var callbackObject = (IntPtr*)NativeMemory.Alloc((nuint)sizeof(IntPtr));
+        *callbackObject = (IntPtr)callbackTable;
+        factory = (IntPtr)factoryObject;
+        callback = (IntPtr)callbackObject;
+
+        // CLSCTX_LOCAL_SERVER: Windows starts or reaches this process for a toast click.
+        return CoRegisterClassObject(clsid, factory, 4, RegclsMultipleUse, out cookie);
+    }
+
     // IUnknown and the object's own interface get the object itself; anything else gets
     // E_NOINTERFACE with a null out pointer.
     private static unsafe int Answer(IntPtr self, Guid* iid, IntPtr* ppv, Guid own)
