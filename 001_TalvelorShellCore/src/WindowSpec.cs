@@ -62,6 +62,12 @@ public sealed class WindowSpec
 
     public string CloseScript { get; set; } = "";
 
+    // The installed app this window stands for: its taskbar identity and icon. Null for the shell's own.
+    public App.WindowAppSpec? AppWindow { get; set; }
+
+    // The window whose screen this window's page captures. Empty: none.
+    public string CaptureSource { get; set; } = "";
+
     // Fills in a default size when Width or Height is missing.
     public WindowSpec WithDefaults()
     {

@@ -373,14 +373,14 @@ internal sealed partial class PopBarView
         box.PlaceholderForeground = Placeholder();
     }
 
-    Brush Primary(double alpha) => Brush(PrimaryArgb(alpha));
+    Brush Primary(double alpha = 1) => Brush(PrimaryArgb(alpha));
     uint PrimaryArgb(double alpha) => PopBarGlyphs.Argb(alpha * 0.847, dark ? (byte)255 : (byte)0, dark ? (byte)255 : (byte)0, dark ? (byte)255 : (byte)0);
     Brush Secondary() => Brush(dark ? PopBarGlyphs.Argb(0.549, 255, 255, 255) : PopBarGlyphs.Argb(0.498, 0, 0, 0));
-    Brush SystemBlue(double alpha) => Brush(PopBarGlyphs.Argb(alpha, 0, dark ? (byte)145 : (byte)136, 255));
+    Brush SystemBlue(double alpha = 1) => Brush(PopBarGlyphs.Argb(alpha, 0, dark ? (byte)145 : (byte)136, 255));
     Brush Placeholder() => Brush(dark ? PopBarGlyphs.Argb(0.25, 255, 255, 255) : PopBarGlyphs.Argb(0.25, 0, 0, 0));
-    Brush Ink(double alpha) => Brush(InkArgb(alpha));
+    Brush Ink(double alpha = 1) => Brush(InkArgb(alpha));
     uint InkArgb(double alpha) => dark ? PopBarGlyphs.Argb(alpha, 255, 255, 255) : PopBarGlyphs.Argb(alpha, 15, 23, 42);
-    Brush White(double alpha) => Brush(PopBarGlyphs.Argb(alpha, 255, 255, 255));
+    Brush White(double alpha = 1) => Brush(PopBarGlyphs.Argb(alpha, 255, 255, 255));
     Brush Clear() => Brush(0x00000000);
     // Links skip the primary ink's 0.847 scaling: the theme's own control hue at full opacity.
     Brush Link() => Brush(dark ? PopBarGlyphs.Argb(1.0, 91, 140, 255) : PopBarGlyphs.Argb(1.0, 37, 99, 235));

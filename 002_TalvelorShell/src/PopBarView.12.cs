@@ -35,7 +35,7 @@ internal sealed partial class PopBarView
             }
 
             this.fitted = room;
-            if (this.ccr(this.full.Length, this.full.Length) <= room + 0.5) {
+            if (this.Measure(this.full.Length, this.full.Length) <= room + 0.5) {
                 PopBarView.Fill(this.text, this.full, this.full.Length, this.full.Length, this.match);
                 return;
             }
@@ -45,7 +45,7 @@ internal sealed partial class PopBarView
             while (lo < hi) {
                 int mid = (lo + hi + 1) / 2;
                 var (start, end) = PopBarView.CutAt(this.full, mid);
-                if (this.ccr(start, end) <= room + 0.5) {
+                if (this.Measure(start, end) <= room + 0.5) {
                     lo = mid;
                 }
                 else {

@@ -41,7 +41,7 @@ internal sealed partial class PopBarView
       };
       if (multiline)
          ScrollViewer.SetVerticalScrollBarVisibility(box, ScrollBarVisibility.Auto);
-      PopBarView.Plain(box);
+      Plain(box);
       box.TextChanging += (sender, _) =>
       {
          if (settingText || !shows())
@@ -107,7 +107,7 @@ internal sealed partial class PopBarView
    {
       createLaidOut = null;
       foreach (Microsoft.UI.Xaml.Controls.TextBox textBox in CreateBoxes())
-         PopBarView.Plain(textBox);
+         Plain(textBox);
    }
 
    /// <summary>
@@ -126,11 +126,11 @@ internal sealed partial class PopBarView
             this.CrossfadeStep(create, PopBarView.CreateBodyOf(create, step), PopBarView.CreateBodyOf(create, str));
       }
       this.createLaidOut = str;
-      create.Header.Foreground = PopBarView.Primary(1.0);
+      create.Header.Foreground = Primary(1.0);
       foreach (Microsoft.UI.Xaml.Controls.Border frame in create.Frames)
       {
-         frame.Background = PopBarView.Primary(0.045);
-         frame.BorderBrush = PopBarView.Primary(0.1);
+         frame.Background = Primary(0.045);
+         frame.BorderBrush = Primary(0.1);
       }
       create.Header.Text = card.Title;
       create.HeaderRow.Padding = new Thickness(str == "icon" ? 10.0 : 20.0, 0.0, 20.0, 0.0);
@@ -292,9 +292,9 @@ internal sealed partial class PopBarView
   PopBarCreateDescribeLook describe)
    {
       parts.Hint.Text = describe.Hint;
-      parts.Hint.Foreground = PopBarView.Secondary();
+      parts.Hint.Foreground = Secondary();
       parts.Label.Text = describe.Label;
-      parts.Label.Foreground = PopBarView.Primary(0.85);
+      parts.Label.Foreground = Primary(0.85);
       this.SetCreateText(parts.Text, describe.Text, describe.Placeholder);
       parts.Text.IsReadOnly = describe.Drafting;
       parts.Frames[0].Opacity = describe.Drafting ? 0.6 : 1.0;
@@ -317,9 +317,9 @@ internal sealed partial class PopBarView
          child1.Children.Add(frameworkElement);
       }
       parts.Examples.Child = child1;
-      parts.DescribeError.Child = create.Error != "" ? PopBarView.ErrorLine(create.Error, new Thickness(0.0, 12.0, 0.0, 0.0)) : null;
-      FrameworkElement child2 = describe.Drafting ? PopBarView.CardButton("createDraft", describe.Draft, "spinner", true, null, true, true) : PopBarView.CardButton("createDraft", describe.Draft, "sparkles", true, "↵", describe.CanDraft);
-      parts.Footer.Child = PopBarView.CardFooter(PopBarView.CardLink("createWriteMyself", describe.WriteMyself, "pencil", true), PopBarView.CardButton("createCancel", describe.Cancel), child2);
+      parts.DescribeError.Child = create.Error != "" ? ErrorLine(create.Error, new Thickness(0.0, 12.0, 0.0, 0.0)) : null;
+      FrameworkElement child2 = describe.Drafting ? CardButton("createDraft", describe.Draft, "spinner", true, null, true, true) : CardButton("createDraft", describe.Draft, "sparkles", true, "↵", describe.CanDraft);
+      parts.Footer.Child = PopBarView.CardFooter(CardLink("createWriteMyself", describe.WriteMyself, "pencil", true), CardButton("createCancel", describe.Cancel), child2);
    }
 
    /// <summary>
@@ -328,7 +328,7 @@ internal sealed partial class PopBarView
    /// </summary>
    private FrameworkElement ExampleChip(string id, string title, bool enabled)
    {
-      TextBlock textBlock = PopBarView.Label(title, 12.5, Microsoft.UI.Text.FontWeights.Normal, PopBarView.Primary(0.7));
+      TextBlock textBlock = PopBarView.Label(title, 12.5, Microsoft.UI.Text.FontWeights.Normal, Primary(0.7));
       Microsoft.UI.Xaml.Controls.Border border1 = new Border()
       {
          Height = 28.0,
@@ -339,13 +339,13 @@ internal sealed partial class PopBarView
       {
          InvokeBorder overlay = this.Pressable(title, null, InvokeBorder.Role.Button);
          overlay.Enabled = false;
-         overlay.Children.Add(PopBarView.ControlRest(14.0));
+         overlay.Children.Add(ControlRest(14.0));
          overlay.Children.Add(border1);
          return overlay;
       }
-      Grid grid = this.Button(new PopBarItemLook() { Id = id }, border1, PopBarView.ControlRest(14.0), PopBarView.ControlLit(14.0), false, false, on =>
+      Grid grid = this.Button(new PopBarItemLook() { Id = id }, border1, ControlRest(14.0), ControlLit(14.0), false, false, on =>
      {
-        textBlock.Foreground = PopBarView.Primary(on ? 0.9 : 0.7);
+        textBlock.Foreground = Primary(on ? 0.9 : 0.7);
      });
       AutomationProperties.SetName(  grid, title);
       return ( FrameworkElement ) grid;
@@ -361,22 +361,22 @@ internal sealed partial class PopBarView
   PopBarCreateFormLook form)
    {
       bool flag = form.Icon.StartsWith("glyph:", StringComparison.Ordinal);
-      parts.Tile.Background = PopBarView.Primary(0.06);
+      parts.Tile.Background = Primary(0.06);
       parts.Tile.BorderThickness = new Thickness(1.0);
-      parts.Tile.BorderBrush = PopBarView.Primary(0.1);
+      parts.Tile.BorderBrush = Primary(0.1);
       Microsoft.UI.Xaml.Controls.Grid grid = new Microsoft.UI.Xaml.Controls.Grid();
-      grid.Children.Add(PopBarView.Centered<FrameworkElement>(this.Icon(form.Icon, flag ? 37 : 74, flag ? PopBarView.SuggestedBlue() : PopBarView.Ink(0.85), false), true));
+      grid.Children.Add(PopBarView.Centered<FrameworkElement>(this.Icon(form.Icon, flag ? 37 : 74, flag ? SuggestedBlue() : Ink(0.85), false), true));
       Microsoft.UI.Xaml.Controls.Border pencil = new Border()
       {
          Width = 18.0,
          Height = 18.0,
          CornerRadius = new CornerRadius(9.0),
-         Background = PopBarView.SuggestedBlue(),
+         Background = SuggestedBlue(),
          HorizontalAlignment = HorizontalAlignment.Right,
          VerticalAlignment = VerticalAlignment.Bottom,
          Margin = new Thickness(0.0, 0.0, 3.0, 3.0),
          Opacity = 0.0,
-         Child = PopBarView.Centered<FrameworkElement>(PopBarView.Glyph("pencil", 9.0, PopBarView.Brush(PopBarGlyphs.Argb(1.0, byte.MaxValue, byte.MaxValue, byte.MaxValue)), out Action<bool> _), true)
+         Child = PopBarView.Centered<FrameworkElement>(PopBarView.Glyph("pencil", 9.0, Brush(PopBarGlyphs.Argb(1.0, byte.MaxValue, byte.MaxValue, byte.MaxValue)), out Action<bool> _), true)
       };
       grid.Children.Add(pencil);
       parts.Tile.Child = grid;
@@ -390,7 +390,7 @@ internal sealed partial class PopBarView
             Click = "createChangeIcon",
             Paint = on =>
            {
-              parts.Tile.BorderBrush = PopBarView.Primary(on ? 0.3 : 0.1);
+              parts.Tile.BorderBrush = Primary(on ? 0.3 : 0.1);
               pencil.Opacity = on ? 1.0 : 0.0;
            }
          });
@@ -401,7 +401,7 @@ internal sealed partial class PopBarView
       this.SetCreateText(parts.Summary, form.Summary, form.SummaryPlaceholder);
       parts.Summary.IsReadOnly = form.Saving;
       parts.InstructionsLabel.Text = form.InstructionsLabel;
-      parts.InstructionsLabel.Foreground = PopBarView.Primary(0.85);
+      parts.InstructionsLabel.Foreground = Primary(0.85);
       this.SetCreateText(parts.Instructions, form.Instructions, form.InstructionsPlaceholder);
       parts.Instructions.IsReadOnly = form.Saving || form.Revising;
       parts.Frames[3].Opacity = form.Revising ? 0.6 : 1.0;
@@ -409,11 +409,11 @@ internal sealed partial class PopBarView
       parts.Try.Child = this.CreateTry(form);
       this.SetCreateText(parts.FollowUp, form.FollowUp, form.FollowUpPlaceholder);
       parts.FollowUp.IsReadOnly = form.Saving;
-      parts.Redraft.Child = form.Revising ? PopBarView.CardButton("createRedraft", form.Redraft, "spinner", false, null, true, true) : PopBarView.CardButton("createRedraft", form.Redraft, "wand", false, null, form.CanRevise && !form.Saving);
+      parts.Redraft.Child = form.Revising ? CardButton("createRedraft", form.Redraft, "spinner", false, null, true, true) : CardButton("createRedraft", form.Redraft, "wand", false, null, form.CanRevise && !form.Saving);
       parts.Placement.Child = this.CreatePlacement(form);
-      parts.FormError.Child = create.Error != "" ? PopBarView.ErrorLine(create.Error, new Thickness(20.0, 10.0, 20.0, 10.0)) : null;
-      FrameworkElement child = form.Saving ? PopBarView.CardButton("createSave", form.Save, "spinner", true, null, true, true) : PopBarView.CardButton("createSave", form.Save, null, true, "Ctrl ↵", form.CanSave);
-      parts.Footer.Child = PopBarView.CardFooter(PopBarView.CardLink("createDescribe", form.DescribeInstead, "sparkles", !form.Saving), PopBarView.CardButton("createCancel", form.Cancel, enabled: !form.Saving), child);
+      parts.FormError.Child = create.Error != "" ? ErrorLine(create.Error, new Thickness(20.0, 10.0, 20.0, 10.0)) : null;
+      FrameworkElement child = form.Saving ? CardButton("createSave", form.Save, "spinner", true, null, true, true) : CardButton("createSave", form.Save, null, true, "Ctrl ↵", form.CanSave);
+      parts.Footer.Child = PopBarView.CardFooter(CardLink("createDescribe", form.DescribeInstead, "sparkles", !form.Saving), CardButton("createCancel", form.Cancel, enabled: !form.Saving), child);
    }
 
    /// <summary>
@@ -446,8 +446,8 @@ internal sealed partial class PopBarView
             Orientation = Orientation.Horizontal,
             Spacing = 6.0
          };
-         child2.Children.Add(PopBarView.Centered<FrameworkElement>(PopBarView.Glyph("check_circle", 12.0, PopBarView.Green(1.0), out Action<bool> _), false));
-         child2.Children.Add(PopBarView.Label(changes.Note, 12.0, Microsoft.UI.Text.FontWeights.Normal, PopBarView.Secondary()));
+         child2.Children.Add(PopBarView.Centered<FrameworkElement>(PopBarView.Glyph("check_circle", 12.0, Green(1.0), out Action<bool> _), false));
+         child2.Children.Add(PopBarView.Label(changes.Note, 12.0, Microsoft.UI.Text.FontWeights.Normal, Secondary()));
          parts.ChangeNote.Child = child2;
          StackPanel content = new StackPanel() { Padding = new Thickness(12.0, 10.0, 12.0, 10.0) };
          foreach (PopBarPromptLine line in changes.Lines)
@@ -463,19 +463,19 @@ internal sealed partial class PopBarView
                LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                TextWrapping = TextWrapping.Wrap,
                TextDecorations = removed ? TextDecorations.Strikethrough : TextDecorations.None,
-               Foreground = removed ? PopBarView.Red(1.0) : (added ? PopBarView.Green(1.0) : PopBarView.Primary(0.8))
+               Foreground = removed ? Red(1.0) : (added ? Green(1.0) : Primary(0.8))
             };
             content.Children.Add(new Border()
             {
                CornerRadius = new CornerRadius(3.0),
-               Background = removed ? PopBarView.Red(0.1) : (added ? PopBarView.Green(0.14) : PopBarView.Clear()),
+               Background = removed ? Red(0.1) : (added ? Green(0.14) : Clear()),
                Child = child3
             });
          }
          ScrollViewer changesScroller =  PopBarView.Scroller(true);
          changesScroller.Content = content;
-         parts.Changes.Background = PopBarView.Primary(0.045);
-         parts.Changes.BorderBrush = PopBarView.Primary(0.1);
+         parts.Changes.Background = Primary(0.045);
+         parts.Changes.BorderBrush = Primary(0.1);
          parts.Changes.Child = changesScroller;
          AutomationProperties.SetName(parts.Changes, form.InstructionsLabel);
          this.AddSpot(new PopBarView.Spot(parts.Changes, "createEditInstructions")
@@ -496,11 +496,11 @@ internal sealed partial class PopBarView
          FontFamily = PopBarView.Text,
          FontSize = 12.0,
          FontWeight = Microsoft.UI.Text.FontWeights.Medium,
-         Foreground = PopBarView.Link(),
+         Foreground = Link(),
          VerticalAlignment = VerticalAlignment.Center
       };
       InvokeBorder border = this.Pressable(title);
-      border.Background = PopBarView.Clear();
+      border.Background = Clear();
       border.Child = label;
       border.Opacity = enabled ? 1.0 : 0.4;
       border.Enabled = enabled;

@@ -31,7 +31,7 @@ internal sealed partial class PopBarView {
     private readonly Dictionary<string, string> iconSwaps = new();
     private readonly List<FrameworkElement> moreEntrance = new();
     private DateTime moreEnteredAt = DateTime.MinValue;
-    private readonly Dictionary<string, (double, double, int, double, double, DateTime)> segmentedThumbs = new();
+    private readonly Dictionary<string, (double Left, double Width, int Gen, double Left0, double Width0, DateTime At)> segmentedThumbs = new();
     /// What the typing boxes were last shown holding, by which box it is.
     private readonly Dictionary<TextBox, string> createTyped = new();
     private string sizedMode = "bar";

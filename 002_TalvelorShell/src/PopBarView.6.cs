@@ -213,7 +213,7 @@ internal sealed partial class PopBarView
                 stack.Children.Add(MenuItem(entry, menu.Checks, entry.Id == menu.Lit));
                 break;
         }
-        var card = new Container(AutomationControlType.Menu, modal: true)
+        var card = new Container(AutomationControlType.Menu, inView: true)
             { Background = Clear(), Children = { stack } };
         AddSpot(new Spot(card, "menu") { Hover = "menu" });
         buttonMenuScroller.Width = menu.Width;

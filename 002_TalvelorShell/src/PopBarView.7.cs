@@ -63,18 +63,9 @@ internal sealed partial class PopBarView
             Visibility = chosen != null ? Visibility.Visible : Visibility.Collapsed,
         };
         var key = choices.Length > 0 ? choices[0].Item1 : "";
-        var settledOn = buildGen;
-        options.SizeChanged += (_, e) =>
-        {
-            if ((thumb.Width > 0 && e.NewSize.Width == e.PreviousSize.Width) || buildGen != settledOn)
-                return;
-            if (chosen == null) { thumb.Visibility = Visibility.Collapsed; return; }
-            var (offset, width) = SegmentInterval(options, chosen, key == key);
-            key = key;
-            thumb.Visibility = Visibility.Visible;            // width>0 must mean "laid out" (the guard above)
-            thumb.Width = width;
-            SlideThumb(thumb, offset - e.NewSize.Width / 2, SEGMENTED_THUMB_RELAX, MOTION_RELAX);
-        };
+        // the thumb is placed on the chosen cell once laid out, gliding from where it was in the last build
+        var placement = new ThumbPlacement { chosen = chosen!, options = options, thumb = thumb, view = this, key = key, gen = buildGen };
+        options.SizeChanged += placement.OnOptionsSizeChanged;
         var c = new Grid { Children = { thumb, options } };
         var outer = new Border
         {

@@ -230,7 +230,7 @@ internal void OnTick(Microsoft.UI.Dispatching.DispatcherQueueTimer a, object b)
     timer.Stop();
     if (rest.round.light.round == rest.round.now) rest.Apply();
 } }
-    sealed partial class TextFit { public Microsoft.UI.Xaml.Controls.TextBlock probe; public Microsoft.UI.Xaml.Controls.TextBlock text; public string full; public MiddleMatch? match; public double fitted;
+    sealed partial class MiddleFit { public Microsoft.UI.Xaml.Controls.TextBlock probe; public Microsoft.UI.Xaml.Controls.TextBlock text; public string full; public MiddleMatch? match; public double fitted;
 internal double Measure(int head, int tail)
 {
     probe.FontFamily = text.FontFamily;

@@ -27,7 +27,7 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.Effects;
 using Windows.Storage.Streams;
 using Windows.UI.ViewManagement;
-using VkKey = Talvelor.Shell.Core.Native.VkKey;
+using VkKey = Talvelor.Shell.Core.Native.CuKeys.Key;
 
 namespace Talvelor.Shell;
 

@@ -21,7 +21,7 @@ using Windows.Foundation;
 using Windows.Graphics;
 using Windows.System;
 using Windows.UI;
-using static Talvelor.Shell.Win32;
+using static Talvelor.Shell.Native.NativeMethods;
 using Border = Microsoft.UI.Xaml.Controls.Border;
 using CheckBox = Microsoft.UI.Xaml.Controls.CheckBox;
 using ColumnDefinition = Microsoft.UI.Xaml.Controls.ColumnDefinition;

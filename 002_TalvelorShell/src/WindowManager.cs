@@ -303,7 +303,7 @@ internal sealed class WindowManager : IWindowManager
     }
 
     private static bool Cloaked(nint hwnd) =>
-        DwmGetWindowAttribute(hwnd, DwmwaCloaked, out var value, 4) == 0 && value != 0;
+        DwmGetWindowAttribute(hwnd, DwmwaCloaked, out int value, 4) == 0 && value != 0;
 
     private static List<WmScreen> Screens()
     {

@@ -201,6 +201,9 @@ public sealed partial class Dispatcher
 
     public PopBar PopBar => popBar;
 
+    /// <summary>The host's translations of the shell's own phrases.</summary>
+    public IReadOnlyDictionary<string, string> Words => smartBar.Words;
+
     public bool Quitting { get; private set; }
 
     /// <summary>True once the platform's own shutdown has begun, after recordings and hotkeys are

@@ -1138,6 +1138,9 @@ public sealed class SmartBar
     /// </summary>
     public void Forget(string window) => bars.Remove(window);
 
+    /// <summary>The host's translations, shared by every bar.</summary>
+    public IReadOnlyDictionary<string, string> Words => words;
+
     /// <summary>The field's text changed.</summary>
     public void TextChanged(string window, string text)
     {

@@ -59,7 +59,7 @@ public sealed class CaptureJobsTests : IDisposable
         Assert.Equal([shot, "island", "notch"], h.Platform.Last("FlyCapture"));
 
         // the pick answers once the user has dragged out an area
-        Assert.Empty(h.Events("result").Where(r => r.GetProperty("id").GetInt64() == 4));
+        Assert.DoesNotContain(h.Events("result"), r => r.GetProperty("id").GetInt64() == 4);
         capture.Picker!(FakeHost.Image(2, 2));
         var area = h.Value(4);
         Assert.Equal(2, Saved(area));
