@@ -1,20 +1,127 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
 using Talvelor.Shell.Core;
+using Talvelor.Shell.Core.App;
 using Talvelor.Shell.Core.Native;
+using Windows.Media.Control;
 
 namespace Talvelor.Shell;
 
+/// <summary>
+/// What Dance Along hears: the running processes, the system's media sessions, and one process
+/// tree's own audio through WASAPI process loopback.
+/// </summary>
 internal sealed class AvatarMusicHost : IAvatarMusicHost
 {
+    private const uint Th32csSnapProcess = 0x2;
+    private static readonly nint InvalidHandle = -1;
+
     private readonly TagLog log;
+    private GlobalSystemMediaTransportControlsSessionManager? sessions;
 
     public AvatarMusicHost(TagLog log) => this.log = log;
 
-    public bool Supported => throw new NotImplementedException();
-    public IReadOnlyList<MusicApp> Apps => throw new NotImplementedException();
-    public IReadOnlyList<MusicProcess> Processes() => throw new NotImplementedException();
-    public IReadOnlyList<MusicSession> Sessions() => throw new NotImplementedException();
-    public IMicrophoneCapture Capture(int pid, int sampleRate, Action<ReadOnlyMemory<byte>> write) => throw new NotImplementedException();
-    public IDisposable Every(TimeSpan interval, Action tick) => throw new NotImplementedException();
+    /// <summary>Process loopback is asked for from Windows 11 (build 22000) on, as the core's message says.</summary>
+    public bool Supported => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000);
+
+    public IReadOnlyList<MusicApp> Apps => MusicApp.Known;
+
+    /// <summary>Every running process with its parent, from a Toolhelp snapshot.</summary>
+    public IReadOnlyList<MusicProcess> Processes()
+    {
+        var found = new List<MusicProcess>();
+        var snapshot = CreateToolhelp32Snapshot(Th32csSnapProcess, 0);
+        if (snapshot == InvalidHandle) throw new ShellException("cannot list processes");
+        try
+        {
+            var entry = new ProcessEntry { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
+            for (var more = Process32FirstW(snapshot, ref entry); more; more = Process32NextW(snapshot, ref entry))
+                found.Add(new MusicProcess((int)entry.ProcessId, (int)entry.ParentProcessId, entry.ExeFile));
+        }
+        finally { Native.NativeMethods.CloseHandle(snapshot); }
+        return found;
+    }
+
+    /// <summary>The media sessions, each by the app id that reports it and its status in lower case.</summary>
+    public IReadOnlyList<MusicSession> Sessions()
+    {
+        sessions ??= GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask().GetAwaiter().GetResult();
+        return sessions.GetSessions()
+            .Select(s => new MusicSession(s.SourceAppUserModelId ?? "",
+                s.GetPlaybackInfo()?.PlaybackStatus.ToString().ToLowerInvariant() ?? ""))
+            .ToList();
+    }
+
+    /// <summary>
+    /// The audio of process <paramref name="pid"/> and its children, asked for as 16-bit stereo at
+    /// the rate and handed on as mono. A refusal is a ShellException, which the caller skips.
+    /// </summary>
+    public IMicrophoneCapture Capture(int pid, int sampleRate, Action<ReadOnlyMemory<byte>> write)
+    {
+        WasapiRecorder? recorder = null;
+        try
+        {
+            recorder = new WasapiRecorderBuilder()
+                .WithProcessLoopback((uint)pid, ProcessLoopbackMode.IncludeTargetProcessTree)
+                .WithFormat(new WaveFormat(sampleRate, 16, 2))
+                .BuildAsync().GetAwaiter().GetResult();
+            var run = new WasapiCapture.Running(recorder.WaveFormat, sampleRate, write);
+            run.Own(recorder);
+            recorder.DataAvailable += (data, flags, _, _) => run.Heard(data, (flags & AudioClientBufferFlags.Silent) != 0);
+            recorder.RecordingStopped += (_, e) => run.Ended(e.Exception);
+            recorder.StartRecording();
+            return run;
+        }
+        catch (Exception e) when (e is COMException or InvalidOperationException or ArgumentException or ShellException)
+        {
+            recorder?.Dispose();
+            throw e as ShellException ?? new ShellException("no process loopback: " + e.Message);
+        }
+    }
+
+    /// <summary>
+    /// Calls <paramref name="tick"/> every interval until the handle is disposed. The next tick is
+    /// set only once one is done, so slow lookups never pile up.
+    /// </summary>
+    public IDisposable Every(TimeSpan interval, Action tick)
+    {
+        Timer? timer = null;
+        timer = new Timer(_ =>
+        {
+            // an exception on a timer thread would take the shell down
+            try { tick(); }
+            catch (Exception e) { log.Warn("avatar music tick failed", new() { ["error"] = e.Message }); }
+            try { timer!.Change(interval, Timeout.InfiniteTimeSpan); }
+            catch (ObjectDisposedException) { }
+        }, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+        timer.Change(interval, Timeout.InfiniteTimeSpan);
+        return timer;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct ProcessEntry
+    {
+        public uint Size;
+        public uint Usage;
+        public uint ProcessId;
+        public nuint DefaultHeapId;
+        public uint ModuleId;
+        public uint Threads;
+        public uint ParentProcessId;
+        public int PriorityClassBase;
+        public uint Flags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string ExeFile;
+    }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint CreateToolhelp32Snapshot(uint flags, uint processId);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern bool Process32FirstW(nint snapshot, ref ProcessEntry entry);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern bool Process32NextW(nint snapshot, ref ProcessEntry entry);
 }

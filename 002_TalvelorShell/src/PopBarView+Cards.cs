@@ -172,7 +172,7 @@ internal sealed partial class PopBarView
     // A card control: either the secondary pill, or the primary filled capsule
     // with its optional glyph and keycap. Its title is 13pt, or 12pt when small.
     private FrameworkElement CardButton(
-        string id, string title, string? glyph, bool primary, string? keys, bool enabled, bool busy, bool small = false)
+        string id, string title, string? glyph = null, bool primary = false, string? keys = null, bool enabled = true, bool busy = false, bool small = false)
     {
         var fillLike = primary ? (dark ? Brush(PopBarGlyphs.Argb(1, 11, 15, 20)) : White()) : Primary(enabled || busy ? 0.85 : 0.35);
         var content = new StackPanel

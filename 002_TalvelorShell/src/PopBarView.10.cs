@@ -303,7 +303,7 @@ internal sealed partial class PopBarView
 		// A bare file: prefix is dropped; file:// URIs are kept as they are.
 		var raw = icon.StartsWith("file:", StringComparison.Ordinal) && !icon.StartsWith("file://", StringComparison.Ordinal)
 			? icon[5..] : icon;
-		if (Path.IsPathFullyQualified(raw))
+		if (System.IO.Path.IsPathFullyQualified(raw))
 			return new Uri(raw);
 		if (!(Uri.TryCreate(raw, UriKind.Absolute, out var uri) && uri.Scheme is "file" or "http" or "https"))
 			return null;

@@ -93,7 +93,7 @@ internal sealed partial class PopBarView
         string full = text.Text;
         Fill(text, full, full.Length, full.Length, match);
         if (full.Length < 2) return text;
-        TextBlock probe = new() { TextWrapping = TextWrapping.NoWrap };
+        TextBlock probe = new() { TextWrapping = TextWrapping.Wrap };
         double fitted = double.NaN;
         void Apply()
         {
@@ -311,12 +311,12 @@ internal sealed partial class PopBarView
     }
 
     /// <summary>A scroller along one axis: the other axis is disabled, and no tab stop.</summary>
-    static ScrollViewer Scroller(bool vertical) => new()
+    static ScrollViewer Scroller(bool unbounded) => new()
     {
-        HorizontalScrollMode = vertical ? ScrollMode.Disabled : ScrollMode.Enabled,
-        HorizontalScrollBarVisibility = vertical ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Hidden,
-        VerticalScrollMode = vertical ? ScrollMode.Enabled : ScrollMode.Disabled,
-        VerticalScrollBarVisibility = vertical ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled,
+        HorizontalScrollMode = unbounded ? ScrollMode.Disabled : ScrollMode.Enabled,
+        HorizontalScrollBarVisibility = unbounded ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Hidden,
+        VerticalScrollMode = unbounded ? ScrollMode.Enabled : ScrollMode.Disabled,
+        VerticalScrollBarVisibility = unbounded ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled,
         IsTabStop = false,
     };
 

@@ -207,6 +207,7 @@ internal sealed partial class PopBarView
       if (this.compositor == null)
          this.compositor = CompositionTarget.GetCompositorForCurrentThread();
       CompositionEasingFunction ease = this.compositor.CreateCubicBezierEasingFunction(new System.Numerics.Vector2(0.25f, 0.1f), new System.Numerics.Vector2(0.25f, 1.0f));
+      void CrossFade(FrameworkElement element, float from, float to, float fromY, float toY) => new CreateMotion { owner = this, ease = ease }.Animate(element, from, to, fromY, toY);
       CrossFade(gone, 1f, 0f, 0f, 6f);
       CrossFade(coming, 0f, 1f, 6f, 0f);
       DispatcherQueueTimer timer =  parts .Panel .DispatcherQueue.CreateTimer();
@@ -376,7 +377,7 @@ internal sealed partial class PopBarView
          VerticalAlignment = VerticalAlignment.Bottom,
          Margin = new Thickness(0.0, 0.0, 3.0, 3.0),
          Opacity = 0.0,
-         Child = PopBarView.Centered<FrameworkElement>(PopBarView.Glyph("pencil", 9.0, Brush(PopBarGlyphs.Argb(1.0, byte.MaxValue, byte.MaxValue, byte.MaxValue)), out Action<bool> _), true)
+         Child = PopBarView.Centered<FrameworkElement>(Glyph("pencil", 9.0, Brush(PopBarGlyphs.Argb(1.0, byte.MaxValue, byte.MaxValue, byte.MaxValue)), out Action<bool> _), true)
       };
       grid.Children.Add(pencil);
       parts.Tile.Child = grid;
@@ -446,7 +447,7 @@ internal sealed partial class PopBarView
             Orientation = Orientation.Horizontal,
             Spacing = 6.0
          };
-         child2.Children.Add(PopBarView.Centered<FrameworkElement>(PopBarView.Glyph("check_circle", 12.0, Green(1.0), out Action<bool> _), false));
+         child2.Children.Add(PopBarView.Centered<FrameworkElement>(Glyph("check_circle", 12.0, Green(1.0), out Action<bool> _), false));
          child2.Children.Add(PopBarView.Label(changes.Note, 12.0, Microsoft.UI.Text.FontWeights.Normal, Secondary()));
          parts.ChangeNote.Child = child2;
          StackPanel content = new StackPanel() { Padding = new Thickness(12.0, 10.0, 12.0, 10.0) };

@@ -17,7 +17,7 @@ using Windows.UI.Core;
 namespace Talvelor.Shell;
 
 internal sealed partial class PopBarView {
-    private readonly GlassBackdrop backdrop = new GlassBackdrop(opaqueInDark: true);
+    private readonly GlassBackdrop backdrop = new GlassBackdrop(light: true);
     private readonly Border tint = new Border { IsHitTestVisible = false };
     private readonly List<Spot> spots = new();
     private readonly Dictionary<UIElement, Spot> spotOf = new();

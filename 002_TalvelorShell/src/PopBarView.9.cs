@@ -322,6 +322,7 @@ internal sealed partial class PopBarView
         if (!point.Properties.IsLeftButtonPressed) return;
         var spot = Top(under).FirstOrDefault(s => s.Click != null);
         pressed = spot == null ? null : (spot.Click, spot.Part);
+        if (spot != null) spot.Held = true;
         drag = spot is { Part: null, Click: var item } && item.StartsWith("a:yours-", StringComparison.Ordinal) && yoursGrid != null
             ? new AskDrag(item, e.GetCurrentPoint(yoursGrid).Position) : null;
         editHold = spot is { Part: null, Click: var option } && option.StartsWith("e:", StringComparison.Ordinal) && editList != null
@@ -336,7 +337,8 @@ internal sealed partial class PopBarView
         if (drag != null && e.GetCurrentPoint(null).Properties.IsLeftButtonPressed) Drag(e);
         if (editHold != null && e.GetCurrentPoint(null).Properties.IsLeftButtonPressed) EditMove(e);
         var here = ((UIElement)sender, e.GetCurrentPoint(null).Position);
-        var moved = here is not var (source, at) || lastPoint is not var (lastSource, lastAt) ||
+        var (source, at) = here;
+        var moved = lastPoint is not var (lastSource, lastAt) ||
             source != lastSource || at != lastAt;
         Track(here, moved);
     }
@@ -374,6 +376,7 @@ internal sealed partial class PopBarView
         if (point.Properties.PointerUpdateKind == Microsoft.UI.Input.PointerUpdateKind.LeftButtonReleased)
         {
             drag = null; editHold = null; pressed = null; barFrom = null;
+            foreach (var held in spots) held.Held = false;
         }
     }
 }

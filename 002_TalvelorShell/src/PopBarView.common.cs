@@ -64,6 +64,8 @@ internal sealed partial class PopBarView
         public string? Context { get; init; }
         public Action<bool>? Paint { get; init; }
         public bool On { get; set; }
+        // pressed and not yet released: it stays lit while the pointer strays
+        public bool Held { get; set; }
     }
 
     sealed record MiddleMatch(int Start, int Length, Microsoft.UI.Xaml.Media.Brush Dim, Microsoft.UI.Xaml.Media.Brush Lit);

@@ -71,7 +71,7 @@ internal sealed partial class SmartBarView
     {
         var face = Themed(WhiteColor(0.9), InkColor(0.9));
         var lit = Themed(WhiteColor(1), InkColor(1));
-        var button = new ButtonBox(() => bar.Cancel())
+        var button = new ButtonBox(() => bar.Key(id, 27, false, false, false, false))
         {
             Width = GlyphFade, Height = GlyphFade, CornerRadius = new CornerRadius(AgentPickerBarSide),
             Background = face, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed, Tag = "button",
@@ -87,7 +87,7 @@ internal sealed partial class SmartBarView
         Leaves(button, () => button.Background = face);
         button.Tapped += (_, e) =>
         {
-            bar.Cancel();
+            bar.Key(id, 27, false, false, false, false);
             e.Handled = true;
         };
         Tip(button, "Stop (Esc)");

@@ -47,11 +47,11 @@ sealed partial class SmartBarView
         footer = new Grid {Height = BottomBarHeight, Margin = new Thickness(8, 0, 8, 8), Visibility = Visibility.Collapsed};
 
         var controls = new StackPanel {Orientation = Controls.Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center};
-        var settings = footerGear = Button("Settings (Ctrl+,)", () => bar.Activate(id, ActionGear), true);
+        var settings = footerGear = Button("Settings (Ctrl+,)", () => bar.Toolbar(id, "settings"), true);
         SetChild(settings, Centered(IslandView.Lucide(ActionGear, WindowRadius, 1.8, gearInk)));
         Label("Settings", word => AutomationProperties.SetName(settings, word));
         controls.Children.Add(Slot(settings));
-        footerPin = Button("Pin Window (Ctrl+P)", () => bar.Activate(id, ActionPin), true);
+        footerPin = Button("Pin Window (Ctrl+P)", () => bar.Toolbar(id, "pin"), true);
         var pinIcon = IslandView.Lucide(ActionPin, 20.9, 1.84, pinInk);
         pinIcon.RenderTransform = footerPinTurn;
         footerPinShape = (Path)((Canvas)pinIcon.Child).Children[0];
@@ -79,15 +79,15 @@ sealed partial class SmartBarView
         actionsButtonKeys = new StackPanel {Orientation = Controls.Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center};
         action.Children.Add(actionsButtonKeys);
         actionsButton = BarButton(action);
-        actionsButtonBox = new ButtonBox(() => bar.Activate(id, look?.ActionsAction ?? 0)) {VerticalAlignment = VerticalAlignment.Center};
+        actionsButtonBox = new ButtonBox(() => bar.ActionsButton(id)) {VerticalAlignment = VerticalAlignment.Center};
         actionsButtonBox.Children.Add(actionsButton);
         actionsCapsule = GlassGroup(actionsButtonBox, 40, 6);
         actionsCapsule.HorizontalAlignment = HorizontalAlignment.Right;
         actionsCapsule.Visibility = Visibility.Collapsed;
-        actionsButton.PointerEntered += (_, _) => bar.HoverAction(id, look?.ActionsAction ?? 0);
-        actionsButton.PointerMoved += (_, _) => bar.HoverAction(id, look?.ActionsAction ?? 0);
-        Leaves(actionsButton, () => bar.Hover(id, 0));
-        actionsButton.Tapped += (_, _) => bar.Activate(id, look?.ActionsAction ?? 0);
+        actionsButton.PointerEntered += (_, _) => PaintBarButton(actionsButton, true);
+        actionsButton.PointerMoved += (_, _) => PaintBarButton(actionsButton, true);
+        Leaves(actionsButton, () => PaintBarButton(actionsButton, false));
+        actionsButton.Tapped += (_, _) => bar.ActionsButton(id);
         Label("Actions", word => AutomationProperties.SetName(actionsButton, word));
         footer.Children.Add(actionsCapsule);
         return footer;
@@ -265,7 +265,7 @@ sealed partial class SmartBarView
             fill = new Media.SolidColorBrush(color);
             pill.Background = fill;
         }
-        var box = new ButtonBox(() => bar.Activate(id, ActionInstallUpdate))
+        var box = new ButtonBox(() => bar.Toolbar(id, "update"))
         {
             VerticalAlignment = VerticalAlignment.Center,
             Visibility = Visibility.Collapsed,
@@ -273,7 +273,7 @@ sealed partial class SmartBarView
         };
         pill.PointerEntered += (_, _) => {hot = true; Paint();};
         Leaves(pill, () => {hot = false; Paint();});
-        pill.Tapped += (_, _) => bar.Activate(id, ActionInstallUpdate);
+        pill.Tapped += (_, _) => bar.Toolbar(id, "update");
         Label("Install Available Update", word => AutomationProperties.SetName(pill, word));
         Label("Install Available Update", word => AutomationProperties.SetName(box, word));
         return box;

@@ -263,7 +263,7 @@ internal sealed partial class SmartBarView
         }
         Grid.SetColumn(trailing, 3);
         grid.Children.Add(trailing);
-        var row = new InvokeBorder(() => bar.SuggestionPicked(HandleOf(root), index), null, InvokeBorder.Role.Button)
+        var row = new InvokeBorder(() => bar.AddSuggestion(id, s.Id), null, InvokeBorder.Role.Button)
         {
             Child = grid, Enabled = !s.Loading,
             Padding = new Thickness(8, 5, 8, 5), MinHeight = AgentPickerRow,

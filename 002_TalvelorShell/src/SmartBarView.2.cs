@@ -142,7 +142,7 @@ internal sealed partial class SmartBarView
                     muted
                 )
         );
-        left.Children.Add(ActionGroup(tasksAction.Button, trailing: true));
+        left.Children.Add(ActionGroup(tasksAction.Button, shown: true));
         audioAction = RowButton(
             "Play Audio",
             () => bar.Toolbar(id, "audio")
@@ -151,7 +151,7 @@ internal sealed partial class SmartBarView
         left.Children.Add(audioGroup);
         // One capsule behind the scrollee's whole content, its ends the rows'
         // own left and right.
-        var rail = GlassGroup(left, ToolbarCapsule, spacing: 3);
+        var rail = GlassGroup(left, ToolbarCapsule, inset: 3);
         rail.HorizontalAlignment = HorizontalAlignment.Left;
         glyphScroll = new ScrollViewer
         {

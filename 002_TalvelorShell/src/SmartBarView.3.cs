@@ -61,8 +61,8 @@ namespace Talvelor.Shell
             var learnText = new TextBlock { Text = Word("Learn more"), FontSize = 12, LineHeight = 14.3, LineStackingStrategy = LineStackingStrategy.BlockLineHeight, Foreground = muted };
             var learn = new Border { Background = clear, HorizontalAlignment = HorizontalAlignment.Left, Child = learnText, Tag = "button" };
             learn.PointerEntered += (_, _) => learnText.TextDecorations = Windows.UI.Text.TextDecorations.Underline;
-            SmartBarView.Leaves(learn, () => learnText.TextDecorations = Windows.UI.Text.TextDecorations.None);
-            learn.Tapped += (_, _) => bar.Link(id, ShieldLearnURL);
+            Leaves(learn, () => learnText.TextDecorations = Windows.UI.Text.TextDecorations.None);
+            learn.Tapped += (_, _) => bar.Toolbar(id, "permissionsLearnMore");
             AutomationProperties.SetName(learn, Word("Learn more"));
             header.Children.Add(learn);
             stack.Children.Add(header);
@@ -83,7 +83,7 @@ namespace Talvelor.Shell
                 var row = PermissionRow(option, current);
                 rows.Add((row, current));
                 row.PointerEntered += (_, _) => { hovered = rows.FindIndex(state => state.row == row); Hover(); };
-                SmartBarView.Leaves(row, () => { hovered = null; Hover(); });
+                Leaves(row, () => { hovered = null; Hover(); });
                 stack.Children.Add(row);
             }
             foreach (var option in shield.Options)
@@ -129,7 +129,7 @@ namespace Talvelor.Shell
             if (sandbox.Available)
             {
                 row.PointerEntered += (_, _) => row.Background = lit;
-                SmartBarView.Leaves(row, () => row.Background = clear);
+                Leaves(row, () => row.Background = clear);
                 row.Tapped += (_, args) => { args.Handled = true; bar.Toolbar(id, "permissionSandbox"); };
             }
             return row;
@@ -219,7 +219,7 @@ namespace Talvelor.Shell
         {
             var button = new ButtonBox(press) { Width = 28, Height = 28, CornerRadius = new CornerRadius(14), BorderThickness = IslandView.CrystalEdge, VerticalAlignment = VerticalAlignment.Center, Tag = "button" };
             var action = new ActionButton(button, rest);
-            if (rest == Rest.Circle) GlassBead(button, 14);
+            if (rest == Rest.Bead) GlassBead(button, 14);
             PaintAction(action);
             Flexes(button);
             button.PointerEntered += (_, _) => { action.Hovered = true; PaintAction(action); };

@@ -327,6 +327,6 @@ internal sealed partial class SmartBarView
 		}
 		MenuWatch.Track(menu);
 		effortsMenu = menu;
-		button.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => menu.ShowAt(button));
+		button.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => menu.ShowAt(button));
 	}
 }

@@ -260,7 +260,7 @@ sealed partial class SmartBarView
         foreach (var delay in new[] { 160, 200, 300 })
         {
             await System.Threading.Tasks.Task.Delay(delay);
-            var web = this.web.Child as Control;
+            var web = this.web.Child as FrameworkElement;
             var pageHolds = web is WebView2 page ? page.FocusState != FocusState.Unfocused
                 : web != null && VisualTreeHelper.GetOpenPopupsForXamlRoot(web.XamlRoot).Count > 0;
             if (pageHolds) continue;
@@ -277,7 +277,7 @@ sealed partial class SmartBarView
     {
         if (frame) FocusInput();
         await System.Threading.Tasks.Task.Delay(100);
-        look?.PickerKeys?.NoModifiers?.Action(null);
+        RefocusChatInput(frame);
     }
 
     void OnKey(object sender, KeyRoutedEventArgs e)

@@ -65,9 +65,9 @@ internal sealed partial class SmartBarView
         };
         dots.PointerEntered += delegate { hovered = index; PaintRow(index); };
         Leaves(dots, delegate { hovered = -1; PaintRow(index); });
-        dots.Tapped += delegate { look!.RowActions(id, index); };
+        dots.Tapped += delegate { bar.RowMore(id, index); };
         ToolTipService.SetToolTip(dots, Word("Actions"));
-        var hit = new ButtonBox(delegate { look!.RowActions(id, index); }) { VerticalAlignment = VerticalAlignment.Center };
+        var hit = new ButtonBox(delegate { bar.RowMore(id, index); }) { VerticalAlignment = VerticalAlignment.Center };
         hit.Children.Add(dots);
         AutomationProperties.SetName(hit, Word("Row Actions"));
         return new Microsoft.UI.Xaml.Controls.StackPanel
@@ -200,7 +200,7 @@ internal sealed partial class SmartBarView
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight, FontWeight = FontWeights.Medium,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        var tab = new InvokeBorder(delegate { look!.SelectPromptGroup(index); }, role: InvokeBorder.Role.Button)
+        var tab = new InvokeBorder(delegate { bar.PromptGroup(id, index); }, role: InvokeBorder.Role.Button)
         {
             Child = content, Padding = new Thickness(15.5, 7.5, 15.5, 7.5), CornerRadius = new CornerRadius(13),
             BorderThickness = IslandView.CrystalEdge, Tag = "button",
@@ -209,7 +209,7 @@ internal sealed partial class SmartBarView
         tab.PointerEntered += delegate { tabHovered = index; RefreshTabs(); };
         tab.PointerMoved += delegate { if (tabHovered != index) SetIndex(ref tabHovered, index, RefreshTabs); };
         Leaves(tab, delegate { if (tabHovered == index) { tabHovered = -1; RefreshTabs(); } });
-        tab.Tapped += delegate { look?.SelectPromptGroup(index); };
+        tab.Tapped += delegate { bar.PromptGroup(id, index); };
         return tab;
     }
 
@@ -232,7 +232,7 @@ internal sealed partial class SmartBarView
 
     private InvokeBorder PromptRow(string prompt, int index)
     {
-        var row = new InvokeBorder(delegate { look!.ChoosePrompt(index); }, role: InvokeBorder.Role.Button)
+        var row = new InvokeBorder(delegate { bar.PromptClick(id, index); }, role: InvokeBorder.Role.Button)
         {
             Child = new TextBlock
             {
@@ -246,7 +246,7 @@ internal sealed partial class SmartBarView
         row.PointerEntered += delegate { promptHovered = index; PaintPrompt(index); };
         row.PointerMoved += delegate { if (promptHovered != index) { promptHovered = index; PaintPrompt(index); } };
         Leaves(row, delegate { if (promptHovered == index) { promptHovered = -1; PaintPrompt(index); } });
-        row.Tapped += delegate { look!.ChoosePrompt(index); };
+        row.Tapped += delegate { bar.PromptClick(id, index); };
         return row;
     }
 
@@ -264,7 +264,7 @@ internal sealed partial class SmartBarView
     private InvokeBorder SwitchTab(string title, string mode)
     {
         var text = new TextBlock { FontSize = 10.5 };
-        var tab = new InvokeBorder(delegate { look!.SwitchEmptyView(mode); }, role: InvokeBorder.Role.Button)
+        var tab = new InvokeBorder(delegate { bar.SwitchEmptyView(id, mode); }, role: InvokeBorder.Role.Button)
         {
             Child = text, Padding = new Thickness(8.5, 2.5, 8.5, 2.5),
             CornerRadius = new CornerRadius(10), BorderThickness = IslandView.CrystalEdge, Tag = "button",
@@ -273,7 +273,7 @@ internal sealed partial class SmartBarView
         tab.PointerEntered += delegate { switchHovered = mode; RefreshSwitch(); };
         tab.PointerMoved += delegate { if (switchHovered != mode) SetValue(ref switchHovered, mode, RefreshSwitch); };
         Leaves(tab, delegate { if (switchHovered == mode) { switchHovered = null; RefreshSwitch(); } });
-        tab.Tapped += delegate { look!.SwitchEmptyView(mode); };
+        tab.Tapped += delegate { bar.SwitchEmptyView(id, mode); };
         return tab;
     }
 
@@ -332,16 +332,16 @@ internal sealed partial class SmartBarView
         };
         var face = ChipFace(content, tag, out var hover);
         tag.Children.Add(Centered(IslandView.Lucide(MarkChipX, 8.6, 2.8, White(0.86))));
-        tag.Tapped += delegate { look!.RemoveContext(context.Id); };
+        tag.Tapped += delegate { bar.RemoveContext(id, context.Id); };
         ToolTipService.SetToolTip(tag, Word("Remove"));
-        var chipBox = new ButtonBox(delegate { look!.FireChip(context.Id); })
+        var chipBox = new ButtonBox(delegate { bar.PreviewContext(id, context.Id); })
         {
             Width = 168, Height = 32, Tag = "button", Background = clear,
         };
         chipBox.Children.Add(face);
         chipBox.Children.Add(tag);
         AutomationProperties.SetName(chipBox, context.Title);
-        chipBox.Tapped += (_, e) => { e.Handled = true; look!.FireChip(context.Id); };
+        chipBox.Tapped += (_, e) => { e.Handled = true; bar.PreviewContext(id, context.Id); };
         chipBoxes[context.Id] = chipBox;
         ChipDrag(chipBox, context.Drag);
         // Hover grows the chip on its spring; leaving shrinks it back.
@@ -363,7 +363,7 @@ internal sealed partial class SmartBarView
                 Spring.Set(hover, new Spring(ChipSpringResponse, ChipSpringDamping), 0, () => { ArmChipSettle(); Chips(); });
         }
         chipBox.PointerEntered += delegate { ArmClickToMove(); grow(); };
-        chipBox.PointerMoved += delegate { if (inside && look?.Enabled == true && look.Kind != ViewKind.Unhandled && hoveredChip == null) grow(); };
+        chipBox.PointerMoved += delegate { if (inside && HoverAllowed() && hoveredChip == null) grow(); };
         Leaves(chipBox, release);
         return chipBox;
     }

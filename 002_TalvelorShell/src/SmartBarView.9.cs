@@ -319,7 +319,7 @@ internal sealed partial class SmartBarView {
         var inner = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 4 };
         inner.Children.Add(new TextBlock { Text = "esc", FontSize = 13, Foreground = muted, VerticalAlignment = VerticalAlignment.Center });
         inner.Children.Add(Centered(IslandView.Lucide(MarkEscX, 16, 1.88, muted)));
-        var button = new InvokeBorder(() => bar.PopTool(), null, InvokeBorder.Role.Button) {
+        var button = new InvokeBorder(() => bar.DismissTrigger(id), null, InvokeBorder.Role.Button) {
             Child = inner,
             Padding = new Thickness(5.5, 1.5, 5.5, 1.5),
             CornerRadius = new CornerRadius(7),
@@ -336,7 +336,7 @@ internal sealed partial class SmartBarView {
         button.PointerEntered += (_, _) => { over = HoverAllowed(); button.BorderBrush = over ? controlHoverStroke : controlStroke; };
         button.PointerMoved += (_, _) => { if (!over) { over = HoverAllowed(); button.BorderBrush = over ? controlHoverStroke : controlStroke; } };
         Leaves(button, () => { over = false; button.BorderBrush = controlStroke; });
-        button.Tapped += (_, _) => bar.PopTool();
+        button.Tapped += (_, _) => bar.DismissTrigger(id);
         Label("esc", text => { inner.Children[0] = new TextBlock { Text = text, FontSize = 13, Foreground = foreground, VerticalAlignment = VerticalAlignment.Center }; });
         return button;
     }

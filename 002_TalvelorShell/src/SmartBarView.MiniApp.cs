@@ -166,7 +166,7 @@ internal sealed partial class SmartBarView
         pulse.InsertKeyFrame(0f, 0.65f, curve);
         pulse.InsertKeyFrame(1f, 1f, curve);
         pulse.Duration = TimeSpan.FromSeconds(1.5);
-        pulse.Direction = AnimationDirection.Alternate;
+        pulse.Direction = Microsoft.UI.Composition.AnimationDirection.Alternate;
         pulse.IterationBehavior = AnimationIterationBehavior.Forever;
         loadingHalo.StartAnimation("Opacity", pulse);
 

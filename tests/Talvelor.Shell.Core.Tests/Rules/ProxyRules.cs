@@ -22,6 +22,7 @@ public class ProxyRules
     [InlineData("hd", "h[^a-c]", true)]
     [InlineData("hb", "h[^a-c]", false)]
     [InlineData("h-", "h[a-b-n]", true)]
+    [InlineData("ha", "h[]a]", true)]
     [InlineData("h5", "h[0-\\\\]", true)]
     [InlineData("h[", "h[", false)]
     [InlineData("a.b", "a\\.b", true)]

@@ -1,0 +1,101 @@
+using System.Runtime.InteropServices;
+using Talvelor.Shell.Core.Native;
+using Talvelor.Shell.Native;
+
+namespace Talvelor.Shell;
+
+/// <summary>
+/// The selection read's platform half: the copy chord sent to the app a paste would land in, the
+/// clipboard held and read around it, and the raise every shell window uses to take or hand back
+/// the foreground.
+/// </summary>
+internal sealed class SelectionHost(ShellClipboard clipboard, Paste paste) : ISelectionHost
+{
+    // the most a held clipboard snapshot may take, as for a paste
+    private const long MaxHeldBytes = 64L << 20;
+    private const ushort VkShift = 0x10, VkControl = 0x11, VkMenu = 0x12, VkLWin = 0x5B, VkRWin = 0x5C;
+    private const uint GaRoot = 2;
+    private const uint EmSetSel = 0x00B1;
+
+    public bool HasTarget => paste.Target() != 0;
+
+    public bool ModifiersHeld() =>
+        new[] { VkShift, VkControl, VkMenu, VkLWin, VkRWin }.Any(vk => (NativeMethods.GetAsyncKeyState(vk) & 0x8000) != 0);
+
+    public uint Sequence() => NativeMethods.GetClipboardSequenceNumber();
+
+    public IClipboardSnapshot? Snapshot() => clipboard.Hold(MaxHeldBytes);
+
+    /// <summary>Ctrl+C, or Ctrl+Insert in a terminal, sent to the target once it is in front.</summary>
+    public void Copy()
+    {
+        var target = paste.Target();
+        if (target == 0) return;
+        if (GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) != target) Raise(target);
+        Paste.SendKeys(Selection.CopyKey(NativeMethods.ClassName(target)), VkControl);
+    }
+
+    public string ReadText() => clipboard.ReadText();
+
+    public bool ClipboardRestorePending => paste.ClipboardRestorePending;
+
+    public IDisposable? HoldHistory() => clipboard.HoldHistory();
+
+    public bool CopiedObject() => clipboard.HoldsObject();
+
+    /// <summary>
+    /// Selects all of the focused field when it is a plain edit control, which takes EM_SETSEL;
+    /// other fields can't be told to and answer false.
+    /// </summary>
+    public bool SelectAllInFocusedField()
+    {
+        var target = paste.Target();
+        if (target == 0) return false;
+        var info = new GuiThreadInfo { Size = Marshal.SizeOf<GuiThreadInfo>() };
+        if (!GetGUIThreadInfo(NativeMethods.GetWindowThreadProcessId(target, out _), ref info) || info.Focus == 0)
+            return false;
+        var cls = NativeMethods.ClassName(info.Focus);
+        if (!cls.Equals("Edit", StringComparison.OrdinalIgnoreCase)
+            && !cls.StartsWith("RichEdit", StringComparison.OrdinalIgnoreCase)) return false;
+        NativeMethods.SendMessageW(info.Focus, EmSetSel, 0, -1);
+        return true;
+    }
+
+    /// <summary>
+    /// Puts hwnd frontmost, restored when minimised. Joining the foreground thread's input queue
+    /// lets SetForegroundWindow take effect from a process that is not in front.
+    /// </summary>
+    public static void Raise(nint hwnd)
+    {
+        if (hwnd == 0 || !NativeMethods.IsWindow(hwnd)) return;
+        if (NativeMethods.IsIconic(hwnd)) NativeMethods.ShowWindow(hwnd, NativeMethods.SW_RESTORE);
+        var foreground = NativeMethods.GetForegroundWindow();
+        if (foreground == hwnd) return;
+        var self = GetCurrentThreadId();
+        var theirs = foreground != 0 ? NativeMethods.GetWindowThreadProcessId(foreground, out _) : 0u;
+        var attached = theirs != 0 && theirs != self && AttachThreadInput(self, theirs, true);
+        try
+        {
+            NativeMethods.BringWindowToTop(hwnd);
+            NativeMethods.SetForegroundWindow(hwnd);
+        }
+        finally
+        {
+            if (attached) AttachThreadInput(self, theirs, false);
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct GuiThreadInfo
+    {
+        public int Size;
+        public uint Flags;
+        public nint Active, Focus, Capture, MenuOwner, MoveSize, Caret;
+        public NativeMethods.Rect CaretRect;
+    }
+
+    [DllImport("user32.dll")] private static extern bool GetGUIThreadInfo(uint thread, ref GuiThreadInfo info);
+    [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint attach, uint to, bool on);
+    [DllImport("user32.dll")] private static extern nint GetAncestor(nint hwnd, uint flags);
+    [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
+}
