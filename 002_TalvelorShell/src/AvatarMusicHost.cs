@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Threading;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
@@ -27,6 +28,7 @@ internal sealed class AvatarMusicHost : IAvatarMusicHost
     public AvatarMusicHost(TagLog log) => this.log = log;
 
     /// <summary>Process loopback is asked for from Windows 11 (build 22000) on, as the core's message says.</summary>
+    [SupportedOSPlatformGuard("windows10.0.22000")]
     public bool Supported => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000);
 
     public IReadOnlyList<MusicApp> Apps => MusicApp.Known;
@@ -63,25 +65,15 @@ internal sealed class AvatarMusicHost : IAvatarMusicHost
     /// </summary>
     public IMicrophoneCapture Capture(int pid, int sampleRate, Action<ReadOnlyMemory<byte>> write)
     {
-        WasapiRecorder? recorder = null;
-        try
+        // process loopback is activated asynchronously, so the recorder is built and waited for here
+        return WasapiCapture.Running.Open(() =>
         {
-            recorder = new WasapiRecorderBuilder()
+            if (!Supported) throw new ShellException("no process loopback");
+            return new WasapiRecorderBuilder()
                 .WithProcessLoopback((uint)pid, ProcessLoopbackMode.IncludeTargetProcessTree)
                 .WithFormat(new WaveFormat(sampleRate, 16, 2))
                 .BuildAsync().GetAwaiter().GetResult();
-            var run = new WasapiCapture.Running(recorder.WaveFormat, sampleRate, write);
-            run.Own(recorder);
-            recorder.DataAvailable += (data, flags, _, _) => run.Heard(data, (flags & AudioClientBufferFlags.Silent) != 0);
-            recorder.RecordingStopped += (_, e) => run.Ended(e.Exception);
-            recorder.StartRecording();
-            return run;
-        }
-        catch (Exception e) when (e is COMException or InvalidOperationException or ArgumentException or ShellException)
-        {
-            recorder?.Dispose();
-            throw e as ShellException ?? new ShellException("no process loopback: " + e.Message);
-        }
+        }, sampleRate, write);
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Talvelor.Shell.Core.Native;
+using static Talvelor.Shell.Native.Com;
 using Microsoft.Win32;
 
 namespace Talvelor.Shell;
@@ -61,39 +62,36 @@ internal static partial class KeyboardProfiles
 			uint flags = DontCareCurrentInputLanguage | (process != 0 ? ForProcess : ForSession);
 			With((manager, profiles) =>
 			{
-				By(manager, 27, profiles, flags, (ushort)profile.LangId, profile.Clsid, profile.GuidProfile, profile.Hkl, true,
-						ForThread);
-				By(manager, 20, profiles, flags, (ushort)profile.LangId, profile.Clsid, profile.GuidProfile, profile.Hkl, false,
-						ForThread);
-				By(manager, 21, profiles, flags, (ushort)profile.LangId, default, default, default, true, SetForeground);
-				done = true;
+				// ITfInputProcessorProfileMgr::ActivateProfile
+				unsafe
+				{
+					Guid clsid = profile.Clsid, guid = profile.GuidProfile;
+					done = Call(manager, 3, (nint)profile.ProfileType, (ushort)profile.LangId, (nint)(&clsid), (nint)(&guid), profile.Hkl, (nint)flags) >= 0;
+				}
 			});
 			return true;
 		});
 		return done;
 	}
 
-	private static void Each(Func<Profile, nint, bool> visit) => With((_, profiles) =>
+	// ITfInputProcessorProfileMgr::EnumProfiles (langid 0: every language), then IEnumTfInputProcessorProfiles::Next
+	private static void Each(Func<Profile, nint, bool> visit) => With((manager, profiles) =>
 	{
-		object item = Call(profiles, 15);
-		nint ptr = Pointer(item); Ref(ptr);
-		nint array = ptr; Release(item);
-		object ppv = new DataBox<nint>();
-		Call(array, 7, IidEnuKeyboardProfiles, ppv);
-		nint next; ptr = Pointer(ppv); Marshal.Release(array); next = ptr;
-		for (uint read; Call(next, 4, 1u, out item, out read) == 0 && read == 1;)
+		unsafe
 		{
-			nint profile = Pointer(item); Ref(profile);
-			nint subscreen = Pointer(Pointer(Pointer(profile)) + Pointer(Pointer(profile)) % 32);
-			Profile current = Marshal.PtrToStructure<Profile>(subscreen);
-			Release(item);
-			if (visit(current, profiles))
+			nint next;
+			if (Call(manager, 6, 0, (nint)(&next)) < 0) return;
+			Profile current;
+			for (uint read; Call(next, 4, 1, (nint)(&current), (nint)(&read)) == 0 && read == 1;)
 			{
-				Release(next);
-				return;
+				if (visit(current, profiles))
+				{
+					Release(next);
+					return;
+				}
 			}
+			Release(next);
 		}
-		Release(next);
 	});
 
 	private static string Id(Profile profile) => profile.ProfileType == TypeKeyboardLayout
@@ -116,6 +114,37 @@ internal static partial class KeyboardProfiles
 			return device.ToString("X8");
 		}
 		finally { layouts?.Dispose(); }
+	}
+
+	// a text service's own description, or a layout's name from the registry, after the language's
+	private static string Name(Profile profile, nint profiles)
+	{
+		string name = "";
+		if (profile.ProfileType != TypeKeyboardLayout)
+			unsafe
+			{
+				// ITfInputProcessorProfiles::GetLanguageProfileDescription, a BSTR
+				Guid clsid = profile.Clsid, guid = profile.GuidProfile;
+				nint text = 0;
+				if (Call(profiles, 12, (nint)(&clsid), profile.LangId, (nint)(&guid), (nint)(&text)) >= 0 && text != 0)
+				{
+					name = Marshal.PtrToStringBSTR(text);
+					Marshal.FreeBSTR(text);
+				}
+			}
+		else
+			using (RegistryKey? layout = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Keyboard Layouts\" + LayoutId(profile.Hkl)))
+				name = Indirect(layout?.GetValue("Layout Display Name") as string) ?? layout?.GetValue("Layout Text") as string ?? "";
+		string language = Language(profile.LangId);
+		return name.Length == 0 ? language : $"{language} - {name}";
+	}
+
+	// "@file.dll,-id" resource strings
+	private static unsafe string? Indirect(string? source)
+	{
+		if (source is null) return null;
+		char* text = stackalloc char[512];
+		return SHLoadIndirectString(source, text, 512, 0) == 0 ? new string(text) : null;
 	}
 
 	private static string Language(ushort langId)

@@ -10,5 +10,5 @@ namespace Talvelor.Shell;
 internal sealed class LoopbackRecorder : ISystemAudio
 {
     public IMicrophoneCapture Start(int sampleRate, Action<ReadOnlyMemory<byte>> write) =>
-        WasapiCapture.Running.Open(() => new NAudio.Wave.WasapiLoopbackCapture(), sampleRate, write);
+        WasapiCapture.Running.Open(() => new NAudio.Wave.WasapiRecorderBuilder().WithLoopbackCapture().Build(), sampleRate, write);
 }

@@ -145,8 +145,11 @@ internal sealed class PopBarHost : IPopBarHost
         if (code >= 0 && (uint)wp is WmKeyDown or WmSysKeyDown)
         {
             var k = Marshal.PtrToStructure<KbdLlHookStruct>(lp);
-            // our own keystrokes (a copy, a paste) and modifiers alone close nothing
-            if (k.Extra != NativeMethods.OwnKeystroke && k.Vk is not (0x10 or 0x11 or 0x12 or 0x5B or 0x5C or >= 0xA0 and <= 0xA5))
+            // our own keystrokes (a copy, a paste), modifiers alone and typing into the shell's own
+            // windows (the bar's own field among them) close nothing
+            NativeMethods.GetWindowThreadProcessId(NativeMethods.GetForegroundWindow(), out var pid);
+            if (k.Extra != NativeMethods.OwnKeystroke && pid != CurrentPid
+                && k.Vk is not (0x10 or 0x11 or 0x12 or 0x5B or 0x5C or >= 0xA0 and <= 0xA5))
             {
                 var copy = Down(VkControl) && k.Vk is VkC or VkInsert;
                 inputs.Add(new PopBarInput(copy ? PopBarInputKind.CopyKey : PopBarInputKind.Key, Ms: Environment.TickCount64));
@@ -168,7 +171,8 @@ internal sealed class PopBarHost : IPopBarHost
                 if (inputs.TryTake(out var input, wait)) Emit(gestures.Feed(input));
                 Emit(gestures.Tick(Environment.TickCount64));
             }
-            catch (Exception e) when (e is COMException or InvalidOperationException)
+            // a failed read drops the one input; the watch lives on
+            catch (Exception e)
             {
                 log.Warn("pop bar input dropped", new() { ["error"] = e.Message });
             }

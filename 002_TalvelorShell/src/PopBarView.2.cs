@@ -207,7 +207,7 @@ internal sealed partial class PopBarView
       if (this.compositor == null)
          this.compositor = CompositionTarget.GetCompositorForCurrentThread();
       CompositionEasingFunction ease = this.compositor.CreateCubicBezierEasingFunction(new System.Numerics.Vector2(0.25f, 0.1f), new System.Numerics.Vector2(0.25f, 1.0f));
-      void CrossFade(FrameworkElement element, float from, float to, float fromY, float toY) => new CreateMotion { owner = this, ease = ease }.Animate(element, from, to, fromY, toY);
+      void CrossFade(FrameworkElement element, float from, float to, float fromY, float toY) => new CreateMotion { owner = this, ease = (CubicBezierEasingFunction)ease }.Animate(element, from, to, fromY, toY);
       CrossFade(gone, 1f, 0f, 0f, 6f);
       CrossFade(coming, 0f, 1f, 6f, 0f);
       DispatcherQueueTimer timer =  parts .Panel .DispatcherQueue.CreateTimer();
@@ -320,7 +320,7 @@ internal sealed partial class PopBarView
       parts.Examples.Child = child1;
       parts.DescribeError.Child = create.Error != "" ? ErrorLine(create.Error, new Thickness(0.0, 12.0, 0.0, 0.0)) : null;
       FrameworkElement child2 = describe.Drafting ? CardButton("createDraft", describe.Draft, "spinner", true, null, true, true) : CardButton("createDraft", describe.Draft, "sparkles", true, "↵", describe.CanDraft);
-      parts.Footer.Child = PopBarView.CardFooter(CardLink("createWriteMyself", describe.WriteMyself, "pencil", true), CardButton("createCancel", describe.Cancel), child2);
+      parts.Footer.Child = CardFooter(CardLink("createWriteMyself", describe.WriteMyself, "pencil", true), CardButton("createCancel", describe.Cancel), child2);
    }
 
    /// <summary>
@@ -414,7 +414,7 @@ internal sealed partial class PopBarView
       parts.Placement.Child = this.CreatePlacement(form);
       parts.FormError.Child = create.Error != "" ? ErrorLine(create.Error, new Thickness(20.0, 10.0, 20.0, 10.0)) : null;
       FrameworkElement child = form.Saving ? CardButton("createSave", form.Save, "spinner", true, null, true, true) : CardButton("createSave", form.Save, null, true, "Ctrl ↵", form.CanSave);
-      parts.Footer.Child = PopBarView.CardFooter(CardLink("createDescribe", form.DescribeInstead, "sparkles", !form.Saving), CardButton("createCancel", form.Cancel, enabled: !form.Saving), child);
+      parts.Footer.Child = CardFooter(CardLink("createDescribe", form.DescribeInstead, "sparkles", !form.Saving), CardButton("createCancel", form.Cancel, enabled: !form.Saving), child);
    }
 
    /// <summary>

@@ -149,7 +149,7 @@ namespace Talvelor.Shell
             if (bar.Suggested != null)
                 content.Children.Add(SuggestedRow(bar.Suggested));
             foreach (var r in bar.Rows)
-                content.Children.Add(r.Style == "separator" ? SoftLine(new Thickness(0, 2, 0, 2)) : Row(r, bar.SplitTip));
+                content.Children.Add(r.Style == "separator" ? SoftLine(new Thickness(0, 2, 0, 2)) : MenuRow(r, bar.SplitTip));
             listScroller.Content = content;
             this.content.Children.Add(listScroller);
 

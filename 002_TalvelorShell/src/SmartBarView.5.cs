@@ -274,8 +274,8 @@ internal sealed partial class SmartBarView
 
     private Grid ChipFace(UIElement content, FrameworkElement remove, out Action<bool> hover)
     {
-        var rest = cst(0.11, 0.035, 0.1, 1);
-        var lit = cst(SuggestionSeconds, 0.07, SuggestionSeconds, 0);
+        var rest = ChipSurface(0.11, 0.035, 0.1, 1);
+        var lit = ChipSurface(SuggestionSeconds, 0.07, SuggestionSeconds, 0);
         var lift = new ScaleTransform();
         var body = new Grid { RenderTransform = lift, RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5) };
         body.Children.Add(rest);
@@ -286,7 +286,7 @@ internal sealed partial class SmartBarView
         remove.RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5);
         remove.Opacity = 0;
         remove.Visibility = Visibility.Collapsed;
-        e1? run = null;
+        SpringGroup? run = null;
         hover = live =>
         {
             if (IslandView.ReduceMotion)
@@ -300,17 +300,17 @@ internal sealed partial class SmartBarView
                 return;
             }
             run?.Complete();
-            run = new e1();
+            run = new SpringGroup();
             if (live) lit.Duration = 0.08;
             lit.From = live ? lit.Running : 0;
             lit.To = live ? 0.55 : 0;
             lit.BeginAnimation();
             remove.Visibility = Visibility.Visible;
-            if (!live) Rest(remove, false);
+            if (!live) RestRemove(remove, false);
             var target = live ? 1.0 : 0;
-            SpringRun(grow.ScaleX, target, ChipSpringResponse, 22.81 * 0.2, small: true, onValue: v => grow.ScaleX = v, onRest: () => Rest(remove, false));
+            SpringRun(grow.ScaleX, target, ChipSpringResponse, 22.81 * 0.2, small: true, onValue: v => grow.ScaleX = v, onRest: () => RestRemove(remove, false));
             SpringRun(grow.ScaleY, target, ChipSpringResponse, 22.81 * 0.2, small: true, onValue: v => grow.ScaleY = v);
-            CubicRun(live ? 0.08 : ChipSpringResponse, v => remove.Opacity = v);
+            CubicRun(remove.Opacity, live ? 1 : 0, live ? 0.08 : ChipSpringResponse, v => remove.Opacity = v);
         };
         return body;
     }

@@ -395,14 +395,7 @@ internal sealed partial class SmartBarView
         {
             ColumnSpacing = 8, VerticalAlignment = WinUI.VerticalAlignment.Center,
         };
-        // each part takes the next column; a filling part takes the rest
-        void Add(WinUI.FrameworkElement part, bool fill)
-        {
-            leading.ColumnDefinitions.Add(new Controls.ColumnDefinition { Width = fill ? new WinUI.GridLength(1, WinUI.GridUnitType.Star) : WinUI.GridLength.Auto });
-            Controls.Grid.SetColumn(part, leading.Children.Count);
-            part.VerticalAlignment = WinUI.VerticalAlignment.Center;
-            leading.Children.Add(part);
-        }
+        void Add(WinUI.FrameworkElement part, bool fills) => AddLeading(leading, part, fills);
         if (app.Status is { } status)
         {
             leading.ColumnSpacing = 6;

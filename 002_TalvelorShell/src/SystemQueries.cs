@@ -75,7 +75,8 @@ internal static class SystemQueries
     // the machine's id (MachineGuid); empty where it can't be read
     private static byte[] MachineId()
     {
-        using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(MachineKey);
+        using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var key = machine.OpenSubKey(MachineKey);
         return System.Text.Encoding.UTF8.GetBytes(key?.GetValue("MachineGuid") as string ?? "");
     }
 
