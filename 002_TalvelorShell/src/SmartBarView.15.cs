@@ -272,7 +272,7 @@ internal sealed partial class SmartBarView
         row.PointerEntered += (_, e) => { suggestionHovered = index; PaintSuggestion(index); };
         row.PointerMoved += (_, e) => { suggestionHovered = index; PaintAll(); };
         Leaves(row, () => { Paint(row, false, false); });
-        row.Tapped += (_, _) => Press(HandleOf(root), index);
+        row.Tapped += (_, _) => row.Invoke();
         AutomationProperties.SetName(row, s.Title + ": " + snippet);
         if (snippet != "") ToolTipService.SetToolTip(row, snippet);
         return row;

@@ -274,12 +274,12 @@ internal sealed partial class SmartBarView
 		PaintBarButton(copyAnswer, on);
 	}
 
-	private bool InlineModeOn()
+	private bool InlineModeEnabled()
 	{
 		return look?.InlineMode ?? false;
 	}
 
-	private void CatchInlineHover()
+	private void HoverInlineMode()
 	{
 		if (!inlineHovered && CursorOver(inlineButton))
 		{

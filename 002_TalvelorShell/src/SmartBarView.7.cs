@@ -484,7 +484,7 @@ sealed partial class SmartBarView
             CornerRadius = new CornerRadius(10), Background = clear,
         };
         AutomationProperties.SetName(row, string.Join(", ", new[] { r.Title, r.Subtitle, r.Label }.Where(part => part != "")));
-        row.PointerEntered += (_, _) => { MenuWatch.Hover(); if (!hoverGated) Hover(index); };
+        row.PointerEntered += (_, _) => { MenuWatch.Dismiss(); if (!hoverGated) Hover(index); };
         row.PointerMoved += (_, _) => PointGate();
         Leaves(row, () => HoverLeave(index));
         row.Tapped += (_, _) => Activate(index);

@@ -84,7 +84,7 @@ internal sealed partial class SmartBarView
 
     private ButtonBox RowGear(string tip, int index)
     {
-        var gear = IslandView.Lucide(ActionGear, AgentGlyph, GlassStyling.TintStrength, muted);
+        var gear = IslandView.Lucide(ActionGear, 16, 1.8, muted);
         var glyph = (Microsoft.UI.Xaml.Shapes.Path)((Microsoft.UI.Xaml.Controls.Canvas)gear.Child).Children[0];
         var face = new Microsoft.UI.Xaml.Controls.Border
         {
@@ -348,22 +348,18 @@ internal sealed partial class SmartBarView
         bool over = false;
         void grow()
         {
-            if (animating) { ArmChipSettle(); return; }
             hoveredChip = context.Id;
             over = true;
-            if (chipDrag.Target(context.Id) * 10 == 0)
-                Spring.Set(hover, new Spring(ChipSpringResponse, ChipSpringDamping), 1, () => { ArmChipSettle(); Chips(); });
+            Spring.Set(hover, new Spring(ChipSpringResponse, ChipSpringDamping), 1);
         }
         void release()
         {
-            if (animating) { ArmChipSettle(); return; }
             if (hoveredChip == context.Id) hoveredChip = null;
             over = false;
-            if (chipDrag.Target(context.Id) * 10 == 0)
-                Spring.Set(hover, new Spring(ChipSpringResponse, ChipSpringDamping), 0, () => { ArmChipSettle(); Chips(); });
+            Spring.Set(hover, new Spring(ChipSpringResponse, ChipSpringDamping), 0);
         }
-        chipBox.PointerEntered += delegate { ArmClickToMove(); grow(); };
-        chipBox.PointerMoved += delegate { if (inside && HoverAllowed() && hoveredChip == null) grow(); };
+        chipBox.PointerEntered += delegate { grow(); };
+        chipBox.PointerMoved += delegate { if (CursorOver(chipBox) && HoverAllowed() && hoveredChip == null) grow(); };
         Leaves(chipBox, release);
         return chipBox;
     }
