@@ -439,7 +439,7 @@ internal sealed partial class SmartBarView
     private InvokeBorder inlineButton;
     private Border inlineRest;
     private Border inlineLit;
-    private (bool visible, bool on)? inlineShown;
+    private (bool on, bool lit)? inlineShown;
     private Storyboard inlineRun;
     private bool inlineHovered;
     private const string InlineTip = "Inline Mode: run this command without a result window. A compact indicator appears at your selection and the result is pasted in place";
