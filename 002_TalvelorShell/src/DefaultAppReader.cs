@@ -27,6 +27,9 @@ internal sealed class DefaultAppReader : IDefaultApps
 
     public DefaultAppReader(string iconFolder) => this.iconFolder = iconFolder;
 
+    // a file's own icon, as a base64 PNG
+    public string IconForFile(string path) => InstalledApplicationIcon.Read(path);
+
     public DefaultApp? App(Association association)
     {
         DefaultApp? app = null;

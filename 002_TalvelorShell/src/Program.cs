@@ -16,6 +16,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         if (PipePeer.Requested(args)) return PipePeerMain.Run();
+        // `talvelor sandbox ...`: the host's commands, run in an AppContainer
+        if (args.Length > 0 && args[0] == "sandbox") return SandboxLauncher.Run(args[1..]);
 
         // a packaged install started outside its package stands aside, or starts the package again
         if (args.Contains("--shell-run"))
@@ -24,7 +26,7 @@ internal static class Program
                 case PackageLaunch.End: return 0;
                 case PackageLaunch.StartAgain:
                     Environment.SetEnvironmentVariable(HostLaunch.LeftPackageVariable, "1");
-                    _ = global::Windows.ApplicationModel.Package.Current.GetAppListEntries()[0].LaunchAsync().AsTask().Result;
+                    _ = global::Windows.ApplicationModel.Package.Current.GetAppListEntriesAsync().AsTask().Result[0].LaunchAsync().AsTask().Result;
                     return 0;
             }
 
