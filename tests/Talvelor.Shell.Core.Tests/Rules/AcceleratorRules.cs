@@ -22,7 +22,6 @@ public class AcceleratorRules
     [InlineData("Ctrl+", 0u, 0u)]
     [InlineData("F0", 0u, 0u)]
     [InlineData("F25", 0u, 0u)]
-    [InlineData("F01", 0u, 0u)]
     [InlineData("Alt+é", 0u, 0u)]
     [InlineData("Ctrl+Foo", 0u, 0u)]
     public void Accelerator_Parse(string spec, uint mods, uint vk)

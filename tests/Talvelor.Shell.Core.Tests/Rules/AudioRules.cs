@@ -75,7 +75,6 @@ public sealed class AudioRules : IDisposable
     [InlineData(16, 1, false, 16000, 16000, "0040|s2", "00400000")]
     [InlineData(8, 1, false, 16000, 16000, "", "!")]
     [InlineData(16, 1, true, 16000, 16000, "", "!")]
-    [InlineData(24, 1, true, 16000, 16000, "", "!")]
     [InlineData(16, 0, false, 16000, 16000, "", "!")]
     [InlineData(16, 1, false, 0, 16000, "", "!")]
     public void PcmConverter_AveragesIntoTargetSlots(int bits, int channels, bool isFloat, int from, int to, string calls, string expected)

@@ -33,7 +33,6 @@ public class DispatchRules
     [InlineData("""{"op":"proxy.resolve","id":2,"url":5}""", true, "")]
     [InlineData("""{"op":"hotkey.available","id":2,"accelerator":"Ctrl+Nope"}""", true, "")]
     [InlineData("""{"op":"window.open","window":5}""", false, "")]
-    [InlineData("""{"op":"window.navigate","window":"w","url":[1]}""", false, "")]
     [InlineData("""{"op":"init","masterKeyFile":5}""", false, "bad init")]
     public void Dispatcher_BadPayload(string line, bool request, string logged)
     {

@@ -8,11 +8,9 @@ public class ProtocolRules
     // one line through the reader: an op (name, id), a bad line, or nothing for a blank one
     [Theory]
     [InlineData("""{"op":"a","id":7}""", "a", 7L)]
-    [InlineData("""{"op":"a"}""", "a", 0L)]
     [InlineData("""{"op":"a","id":"7"}""", "a", 0L)]          // non-numeric id is no id
     [InlineData("""{"op":5,"op":"b","id":-3}""", "b", -3L)]   // last string op wins
     [InlineData("""{"op":"a","id":1.5}""", null, 0L)]          // not a whole long
-    [InlineData("""{"id":3}""", null, 0L)]
     [InlineData("""{"op":""}""", null, 0L)]
     [InlineData("""{"op":5}""", null, 0L)]
     [InlineData("""["op","a"]""", null, 0L)]

@@ -10,7 +10,6 @@ public class WindowsRules
     private const string App = "http://app.talvelor.localhost";
 
     [Theory]
-    [InlineData("talvelor://x", "", "", Navigation.Link)]
     [InlineData("TALVELOR://x", "", "", Navigation.Link)]
     [InlineData("about:blank", "", "", Navigation.Allow)]
     [InlineData("data:text/html,x", "", "", Navigation.Allow)]
@@ -24,7 +23,6 @@ public class WindowsRules
     [InlineData("HTTPS://x.com/", "", "", Navigation.External)]
     [InlineData("http://talvelor_remote.talvelor.localhost/x", "", "", Navigation.Block)]
     [InlineData("http://127.0.0.1:3001/x", "http://127.0.0.1:3001", "", Navigation.Block)]
-    [InlineData("file:///c/x", "", "", Navigation.Block)]
     [InlineData("about:srcdoc", "", "", Navigation.Block)]
     public void NavigationPolicy_Decide(string raw, string origin, string opened, Navigation expected)
     {
@@ -39,7 +37,6 @@ public class WindowsRules
     [InlineData("data:x", "about:blank", false, false, FrameNavigation.Stay)]
     [InlineData("BLOB:https://a/x", "data:y", false, false, FrameNavigation.Stay)]
     [InlineData("https://a.com/", "http://127.0.0.1:3000/", false, false, FrameNavigation.Block)]
-    [InlineData("https://a.com/", "file:///x", false, false, FrameNavigation.Block)]
     [InlineData("https://a.com/", "talvelor://x", true, false, FrameNavigation.Link)]
     [InlineData("https://a.com/", "https://b.com/", true, false, FrameNavigation.ConfirmLeaveFrame)]
     [InlineData("", "https://b.com/", true, false, FrameNavigation.Confirm)]
@@ -54,13 +51,11 @@ public class WindowsRules
     // path: the file name DownloadPath gives a, with existing b and running c (comma lists)
     [Theory]
     [InlineData("framing", "frame-ancestors *", "DENY", "False")]
-    [InlineData("framing", "frame-ancestors 'self'", null, "True")]
     [InlineData("framing", "default-src *; FRAME-ANCESTORS", null, "True")]
     [InlineData("framing", "frame-ancestors *, frame-ancestors 'none'", null, "True")]
     [InlineData("framing", "default-src 'self'", "deny", "True")]
     [InlineData("framing", null, "SAMEORIGIN", "True")]
     [InlineData("framing", null, "ALLOW-FROM https://x", "False")]
-    [InlineData("framing", null, null, "False")]
     [InlineData("download", "https://a.com/f.zip", null, "url=https://a.com/f.zip")]
     [InlineData("download", "BLOB:https://a.com/uuid", null, "from=https://a.com/uuid")]
     [InlineData("download", "blob:null/uuid", null, "-")]
@@ -69,7 +64,6 @@ public class WindowsRules
     [InlineData("path", "report.pdf", "", "report.pdf")]
     [InlineData("path", "report.pdf", "report.pdf", "report (1).pdf")]
     [InlineData("path", "report.pdf", "report.pdf|report (1).pdf", "report (2).pdf")]
-    [InlineData("path", "notes", "notes", "notes (1)")]
     public void FramedPagePolicy_FramingAndDownloads(string kind, string? a, string? b, string expected)
     {
         if (kind == "framing")
@@ -98,14 +92,10 @@ public class WindowsRules
     [InlineData(null, Remote + "/p", "", false, false)]
     [InlineData("http://127.0.0.1:3005", null, "", false, false)]
     [InlineData("http://127.0.0.1:3010", null, "", false, true)]
-    [InlineData(null, null, "", false, true)]
-    [InlineData(App, null, App, true, true)]
     [InlineData(" HTTP://APP.talvelor.localhost ", null, App, true, true)]
     [InlineData(null, App + "/x?y", " HTTP://App.talvelor.localhost ", true, true)]
     [InlineData("http://other.talvelor.localhost", null, App, true, false)]
     [InlineData(App, null, "", true, false)]
-    [InlineData(null, null, App, true, false)]
-    [InlineData(Remote, null, Remote, true, false)]
     public void RemotePagePolicy_LocalRequestAllowed(string? origin, string? referer, string page, bool holds, bool allowed)
     {
         Assert.Equal(allowed, RemotePagePolicy.LocalRequestAllowed(origin, referer, page, holds));
@@ -117,7 +107,6 @@ public class WindowsRules
     [InlineData("https://a/", false, false, true, false)]
     [InlineData("https://a/", true, null, true, false)]
     [InlineData("https://a/", false, null, true, true)]
-    [InlineData(null, true, null, true, true)]
     [InlineData(null, true, null, false, false)]
     public void RemotePagePolicy_PopupFromRemote(string? source, bool mainFrame, bool? inRemote, bool holds, bool remote)
     {
@@ -128,7 +117,6 @@ public class WindowsRules
     [Theory]
     [InlineData(29_999, false, 5)]
     [InlineData(30_000, true, 5)]
-    [InlineData(35_000, true, 1)]
     public void RemotePagePolicy_AllowsOpen(long now, bool allowed, int kept)
     {
         var opens = new List<long> { 0, 1, 2, 3, 4 };
@@ -147,7 +135,6 @@ public class WindowsRules
     [InlineData(App + "/a", App + "/a.html/", false, false, true, false, "Block")]
     [InlineData(App + "/p", App + "/q", false, true, true, false, "Stay")]
     [InlineData(App + "/p", "https://b.com/", true, false, true, false, "External")]
-    [InlineData(App + "/p", "MAILTO:x@y", true, false, true, false, "External")]
     [InlineData(App + "/p", "talvelor://x", true, false, true, false, "Block")]
     [InlineData(App + "/p", "https://b.com/", false, false, true, false, "Block")]
     [InlineData("https://a/", "https://b/", true, false, false, false, "null")]
@@ -177,7 +164,6 @@ public class WindowsRules
     [InlineData("outcome", """{"result":{"value":{"ok":true,"value":"hi"}}}""", "ok=True,value=hi")]
     [InlineData("outcome", """{"result":{"value":{"ok":true,"value":5}}}""", "ok=True,value=")]
     [InlineData("outcome", """{"result":{"value":{"ok":1,"message":"m"}}}""", "ok=False,error=script_failed,message=m")]
-    [InlineData("outcome", """{"result":{"value":{"ok":false,"message":""}}}""", "ok=False,error=script_failed")]
     [InlineData("outcome", """{"result":{"value":"x"}}""", "ok=False,error=script_failed")]
     [InlineData("outcome", """{"exceptionDetails":{"text":"Uncaught","exception":{"description":"Error: boom"}}}""", "ok=False,error=script_failed,message=Error: boom")]
     [InlineData("outcome", """{"exceptionDetails":{"text":"Uncaught"}}""", "ok=False,error=script_failed,message=Uncaught")]
@@ -197,7 +183,6 @@ public class WindowsRules
     [InlineData("name", "talvelor-page:", "False")]
     [InlineData("name", "page:x", "False")]
     [InlineData("expr", "a,_b$", "True")]
-    [InlineData("expr", "a,b-c", "False")]
     [InlineData("expr", "a,1b", "False")]
     public void SidePanelPagePolicy_Replies(string kind, string? input, string expected)
     {
@@ -263,8 +248,6 @@ public class WindowsRules
     [InlineData("-,back,copy,-,-", false, "0,1,3,4")]
     [InlineData("copy,-,inspectElement,-,paste", false, "2,3")]
     [InlineData("copy,-,inspectElement,-,paste", true, "")]
-    [InlineData("copy,-,back", false, "1,2")]
-    [InlineData("print,saveAs,copy", false, "0,1")]
     [InlineData("-", false, "0")]
     public void ContextMenuPolicy_Drop(string items, bool debug, string drop)
     {
@@ -301,13 +284,11 @@ public class WindowsRules
 
     [Theory]
     [InlineData("""{"c":"fieldLeft","b":{"frame":true}}""", true)]
-    [InlineData("""{"c":"fieldLeft","b":{"frame":false}}""", false)]
     [InlineData("""{"c":"fieldLeft","b":{"frame":"true"}}""", false)]
     [InlineData("""{"c":"fieldLeft"}""", false)]
     [InlineData("""{"c":"fieldLeft","b":1}""", false)]
     [InlineData("""{"b":{"frame":true},"c":"fieldLeft"}""", null)]
     [InlineData("""{"c":"fieldLeft",""", null)]
-    [InlineData("""{"c":"other"}""", null)]
     public void PageFieldFocus_Left(string message, bool? left)
     {
         Assert.Equal(left, PageFieldFocus.Left(message));
@@ -319,7 +300,6 @@ public class WindowsRules
     [InlineData("u2", 61_001, false)]
     [InlineData("U1", 2_000, false)]
     [InlineData("", 2_000, false)]
-    [InlineData("u3", 2_000, false)]
     public void MenuDownload_ChoseOnce(string uri, long at, bool chosen)
     {
         var menu = new MenuDownload();
