@@ -46,6 +46,8 @@ internal static class Program
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
             new App(args, links);
         });
+        // the loop has ended: the host hears its shutdown signal and gets its time to flush
+        App.Shell?.StopHost();
         return App.ExitCode;
     }
 
