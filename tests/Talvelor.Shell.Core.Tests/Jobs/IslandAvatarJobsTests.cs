@@ -105,12 +105,13 @@ public sealed class IslandAvatarJobsTests
         Assert.Equal([40, AvatarMusic.SampleRate], music.Last("Capture"));   // the app's root process
         Assert.Equal("other", Str(Assert.Single(h.Events("avatar.musicPlayer")), "state"));
 
-        // one chunk of 16-bit samples at half scale comes out as float32
+        // one chunk of 16-bit samples at half scale comes out as float32 (behind any silence the
+        // tick filled in for the time the test took)
         var pcm = new byte[AvatarMusic.ChunkFrames * 2];
         for (var i = 0; i < pcm.Length; i += 2) BitConverter.TryWriteBytes(pcm.AsSpan(i), (short)16384);
         music.Write!(pcm);
         Assert.Contains(h.Events("avatar.musicAudio"), e => e.GetProperty("rate").GetInt32() == AvatarMusic.SampleRate
-            && BitConverter.ToSingle(Convert.FromBase64String(Str(e, "data"))) == 0.5f);
+            && System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(Convert.FromBase64String(Str(e, "data"))).Contains(0.5f));
 
         h.Send("""{"op":"avatar.music","id":2,"on":false}""");
         Assert.Equal(JsonValueKind.Null, h.Value(2).ValueKind);

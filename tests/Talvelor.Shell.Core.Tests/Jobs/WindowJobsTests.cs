@@ -36,8 +36,8 @@ public sealed class WindowJobsTests
 
         Assert.Equal(5, h.Value(2).GetProperty("id").GetInt64());
 
-        Assert.Equal([5L, new WmRect(10, 20, 640, 480), true], manager.Last("Place"));
         Assert.Equal(12, h.Value(3).GetProperty("frame").GetProperty("x").GetInt32());   // the frame the window really got
+        Assert.Equal([5L, new WmRect(10, 20, 640, 480), true], manager.Last("Place"));
 
         Assert.True(h.Value(4).GetBoolean());
         Assert.Equal([5L], manager.Last("Fullscreen"));

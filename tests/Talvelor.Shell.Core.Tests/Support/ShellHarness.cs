@@ -6,8 +6,9 @@ using Talvelor.Shell.Core.Protocol;
 namespace Talvelor.Shell.Core.Tests;
 
 /// <summary>
-/// Drives a Dispatcher the way ShellApp does: op lines through OpReader into Dispatcher.Handle,
-/// events read back from what its EventWriter wrote. Disposing deletes the log folder.
+/// Drives a Dispatcher the way ShellApp does: op lines through OpReader into Dispatcher.Handle
+/// (HandleOffUi for the requests in Dispatcher.OffUi), events read back from what its EventWriter
+/// wrote. Disposing deletes the log folder.
 /// </summary>
 public sealed class ShellHarness : IDisposable
 {
@@ -29,7 +30,11 @@ public sealed class ShellHarness : IDisposable
 
     /// <summary>Feeds one or more op lines, in order, as the host's stdout would.</summary>
     public void Send(params string[] lines) =>
-        OpReader.Read(new StringReader(string.Join("\n", lines)), Dispatcher.Handle,
+        OpReader.Read(new StringReader(string.Join("\n", lines)), op =>
+            {
+                if (op.IsRequest && Dispatcher.OffUi.Contains(op.Name)) Dispatcher.HandleOffUi(op);
+                else Dispatcher.Handle(op);
+            },
             bad => throw new Xunit.Sdk.XunitException("not an op: " + bad));
 
     /// <summary>Every line written so far, parsed.</summary>
