@@ -126,26 +126,27 @@ internal sealed class DefaultAppReader : IDefaultApps
         }
     }
 
-    // One 64-px rendering of an icon over one background, drawn into a 32-bit DIB section.
-    private static unsafe Pixels? Draw(IntPtr icon, byte background)
+    // One 64-px rendering of an icon over one background, drawn into a 32-bit DIB section (a
+    // cursor is drawn at its own size).
+    internal static unsafe Pixels? Draw(IntPtr icon, byte background, int width = IconSize, int height = IconSize)
     {
         IntPtr dc = ScreenCapture.CreateCompatibleDC(0);
         if (dc == 0) return null;
         try
         {
-            IntPtr dib = ScreenCapture.CreateDib(dc, IconSize, IconSize, out IntPtr bits);
+            IntPtr dib = ScreenCapture.CreateDib(dc, width, height, out IntPtr bits);
             if (dib == 0) return null;
             IntPtr previous = ScreenCapture.SelectObject(dc, dib);
             try
             {
-                var data = new byte[IconSize * IconSize * 4];
+                var data = new byte[width * height * 4];
                 Array.Fill(data, background);
                 Marshal.Copy(data, 0, bits, data.Length);
-                if (!DrawIconEx(dc, 0, 0, icon, IconSize, IconSize, 0, 0, DiNormal))
+                if (!DrawIconEx(dc, 0, 0, icon, width, height, 0, 0, DiNormal))
                     return null;
                 GdiFlush();
                 Marshal.Copy(bits, data, 0, data.Length);
-                return new Pixels(IconSize, IconSize, data);
+                return new Pixels(width, height, data);
             }
             finally
             {

@@ -10,7 +10,6 @@ namespace Talvelor.Shell;
 internal sealed class RemoteCursorReader : IRemoteCursorReader
 {
     private const uint CursorShowing = 0x1;
-    private const uint DiNormal = 0x3;
 
     /// <summary>The cursor now; null when the system won't say (a secure desktop, for one).</summary>
     public CursorSample Read()
@@ -31,8 +30,8 @@ internal sealed class RemoteCursorReader : IRemoteCursorReader
             if (GetObjectW(bitmap, Marshal.SizeOf<BitmapHeader>(), out var bm) == 0) return null!;
             int width = bm.Width, height = icon.Color != 0 ? bm.Height : bm.Height / 2;
             if (width <= 0 || height <= 0) return null!;
-            var onBlack = Draw(handle, width, height, 0);
-            var onWhite = Draw(handle, width, height, 255);
+            var onBlack = DefaultAppReader.Draw(handle, 0, width, height)?.Bgra;
+            var onWhite = DefaultAppReader.Draw(handle, 255, width, height)?.Bgra;
             if (onBlack is null || onWhite is null) return null!;
             var image = CursorPixels.FromBackgrounds(width, height, onBlack, onWhite);
             return CursorPixels.Shape(image, (int)icon.HotX, (int)icon.HotY);
@@ -42,35 +41,6 @@ internal sealed class RemoteCursorReader : IRemoteCursorReader
             if (icon.Mask != 0) ScreenCapture.DeleteObject(icon.Mask);
             if (icon.Color != 0) ScreenCapture.DeleteObject(icon.Color);
         }
-    }
-
-    // the cursor drawn at its own size over one background, as BGRA bytes
-    private static byte[]? Draw(nint cursor, int width, int height, byte background)
-    {
-        var dc = ScreenCapture.CreateCompatibleDC(0);
-        if (dc == 0) return null;
-        try
-        {
-            var dib = ScreenCapture.CreateDib(dc, width, height, out var bits);
-            if (dib == 0) return null;
-            var previous = ScreenCapture.SelectObject(dc, dib);
-            try
-            {
-                var data = new byte[width * height * 4];
-                Array.Fill(data, background);
-                Marshal.Copy(data, 0, bits, data.Length);
-                if (!DrawIconEx(dc, 0, 0, cursor, width, height, 0, 0, DiNormal)) return null;
-                GdiFlush();
-                Marshal.Copy(bits, data, 0, data.Length);
-                return data;
-            }
-            finally
-            {
-                ScreenCapture.SelectObject(dc, previous);
-                ScreenCapture.DeleteObject(dib);
-            }
-        }
-        finally { ScreenCapture.DeleteDC(dc); }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -107,6 +77,4 @@ internal sealed class RemoteCursorReader : IRemoteCursorReader
     [DllImport("user32.dll")] private static extern bool GetCursorInfo(ref CursorInfo info);
     [DllImport("user32.dll")] private static extern bool GetIconInfo(nint icon, out IconInfo info);
     [DllImport("gdi32.dll")] private static extern int GetObjectW(nint obj, int size, out BitmapHeader bitmap);
-    [DllImport("user32.dll")] private static extern bool DrawIconEx(nint dc, int x, int y, nint icon, int width, int height, uint step, nint brush, uint flags);
-    [DllImport("gdi32.dll")] private static extern bool GdiFlush();
 }
