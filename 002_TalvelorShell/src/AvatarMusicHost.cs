@@ -19,9 +19,6 @@ namespace Talvelor.Shell;
 /// </summary>
 internal sealed class AvatarMusicHost : IAvatarMusicHost
 {
-    private const uint Th32csSnapProcess = 0x2;
-    private static readonly nint InvalidHandle = -1;
-
     private readonly TagLog log;
     private GlobalSystemMediaTransportControlsSessionManager? sessions;
 
@@ -37,12 +34,12 @@ internal sealed class AvatarMusicHost : IAvatarMusicHost
     public IReadOnlyList<MusicProcess> Processes()
     {
         var found = new List<MusicProcess>();
-        var snapshot = CreateToolhelp32Snapshot(Th32csSnapProcess, 0);
-        if (snapshot == InvalidHandle) throw new ShellException("cannot list processes");
+        var snapshot = Native.NativeMethods.CreateToolhelp32Snapshot(Native.NativeMethods.Th32csSnapProcess, 0);
+        if (snapshot == Native.NativeMethods.InvalidHandleValue) throw new ShellException("cannot list processes");
         try
         {
-            var entry = new ProcessEntry { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
-            for (var more = Process32FirstW(snapshot, ref entry); more; more = Process32NextW(snapshot, ref entry))
+            var entry = new Native.NativeMethods.ProcessEntry32 { Size = (uint)Marshal.SizeOf<Native.NativeMethods.ProcessEntry32>() };
+            for (var more = Native.NativeMethods.Process32FirstW(snapshot, ref entry); more; more = Native.NativeMethods.Process32NextW(snapshot, ref entry))
                 found.Add(new MusicProcess((int)entry.ProcessId, (int)entry.ParentProcessId, entry.ExeFile));
         }
         finally { Native.NativeMethods.CloseHandle(snapshot); }
@@ -94,26 +91,4 @@ internal sealed class AvatarMusicHost : IAvatarMusicHost
         timer.Change(interval, Timeout.InfiniteTimeSpan);
         return timer;
     }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct ProcessEntry
-    {
-        public uint Size;
-        public uint Usage;
-        public uint ProcessId;
-        public nuint DefaultHeapId;
-        public uint ModuleId;
-        public uint Threads;
-        public uint ParentProcessId;
-        public int PriorityClassBase;
-        public uint Flags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string ExeFile;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint CreateToolhelp32Snapshot(uint flags, uint processId);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool Process32FirstW(nint snapshot, ref ProcessEntry entry);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool Process32NextW(nint snapshot, ref ProcessEntry entry);
 }

@@ -1257,7 +1257,7 @@ internal sealed partial class IslandView
         return row;
     }
 
-    private static TextBlock Words(string text, double size, Brush ink, Windows.UI.Text.FontWeight weight, bool center = false, string tip = "")
+    internal static TextBlock Words(string text, double size, Brush ink, Windows.UI.Text.FontWeight weight, bool center = false, string tip = "")
     {
         var block = new TextBlock
         {
