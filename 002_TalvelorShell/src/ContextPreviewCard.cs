@@ -579,7 +579,7 @@ internal sealed class ContextPreviewCard(
     static Windows.UI.Color WhiteColor(double alpha) =>
         Windows.UI.Color.FromArgb(Alpha(alpha), 255, 255, 255);
 
-    static byte Alpha(double alpha) =>
+    internal static byte Alpha(double alpha) =>
         (byte)Math.Round(Math.Clamp(alpha, 0.0, 1.0) * 255.0);
 
     static SolidColorBrush White(double alpha) => new(WhiteColor(alpha));

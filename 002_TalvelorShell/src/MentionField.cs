@@ -33,7 +33,7 @@ internal sealed class MentionField
     private readonly MentionChips chips;
     private readonly Action<string> changed;
     private List<Chip> shown = [];
-    // the box's text as last set or read, with the chips' runs in it
+    // The box's text as last set or read, with the chips' runs in it.
     private string display = "";
     private bool setting;
 
@@ -50,7 +50,7 @@ internal sealed class MentionField
         input.SizeChanged += (_, _) => Redraw();
         input.Loaded += (_, _) =>
         {
-            // a scrolled box moves its text under the faces
+            // A scrolled box moves its text under the faces.
             if (Find<ScrollViewer>(input, "ContentElement") is { } scroller)
                 scroller.ViewChanged += (_, _) => Redraw();
             Redraw();
@@ -106,7 +106,7 @@ internal sealed class MentionField
             }
             return;
         }
-        // a selection that takes part of a chip takes all of it
+        // A selection that takes part of a chip takes all of it.
         var from = start;
         var to = end;
         foreach (var chip in shown)
@@ -130,7 +130,7 @@ internal sealed class MentionField
         var here = Line(caret, text);
         var edge = Line(up ? 0 : text.Length, text);
         if (here is not { } a || edge is not { } b) return true;
-        // half a line apart is another line
+        // Half a line apart is another line.
         return Math.Abs(a.Y - b.Y) < Math.Max(a.Height, 1) / 2;
     }
 
@@ -147,7 +147,7 @@ internal sealed class MentionField
         return null;
     }
 
-    // the edge of the character before index, or of the one at it when at the start
+    /// <summary>The edge of the character before index, or of the one at it when at the start.</summary>
     private Rect? Line(int index, string text)
     {
         try
@@ -159,13 +159,13 @@ internal sealed class MentionField
         catch (ArgumentException) { return null; }
     }
 
-    // token text laid out for the box: every readable token becomes its chip's run
+    /// <summary>Token text laid out for the box: every readable token becomes its chip's run.</summary>
     private (string Display, List<Chip> Chips) Lay(string text)
     {
         var plain = new StringBuilder();
         var list = new List<Chip>();
         var at = 0;
-        foreach (var (start, end) in Tokens(text))
+        foreach (var (start, end) in Core.Native.SmartBar.TokenRanges(text))
         {
             if (Read(text[start..end]) is not { } chip) continue;
             plain.Append(text, at, start - at);
@@ -180,8 +180,8 @@ internal sealed class MentionField
         return (plain.ToString(), list);
     }
 
-    // the user edited the box: the changed stretch is found by what stayed the same at both ends,
-    // a chip it cuts into is dropped whole, and the token text is laid out again
+    /// <summary>The user edited the box: the changed stretch is found by what stayed the same at
+    /// both ends, a chip it cuts into is dropped whole, and the token text is laid out again.</summary>
     private void Edited()
     {
         if (setting) return;
@@ -205,7 +205,7 @@ internal sealed class MentionField
         }
         else
         {
-            // the box already shows the right runs: only the chips' places move
+            // The box already shows the right runs: only the chips' places move.
             var delta = now.Length - was.Length;
             foreach (var chip in shown)
                 if (chip.Start >= oldEnd) chip.Start += delta;
@@ -215,7 +215,8 @@ internal sealed class MentionField
         changed(text);
     }
 
-    // the old display's stretch [from, to) as token text; a chip only partly inside gives nothing
+    /// <summary>The old display's stretch [from, to) as token text; a chip only partly inside
+    /// gives nothing.</summary>
     private string Tokened(int from, int to)
     {
         var text = new StringBuilder();
@@ -231,7 +232,7 @@ internal sealed class MentionField
         return text.ToString();
     }
 
-    // a box index in token text; inside a run it goes to the run's end, or its start
+    /// <summary>A box index in token text; inside a run it goes to the run's end, or its start.</summary>
     private int ToToken(int index, bool after)
     {
         var offset = 0;
@@ -244,9 +245,9 @@ internal sealed class MentionField
         return index + offset;
     }
 
-    // the caret in the new token text while an edit is read: before the edit it counts the old
-    // text up to it, in the inserted text it counts from the edit's start, after it from the
-    // old text's end
+    /// <summary>The caret in the new token text while an edit is read: before the edit it counts
+    /// the old text up to it, in the inserted text it counts from the edit's start, after it from
+    /// the old text's end.</summary>
     private int TokenCaret(int caret, int prefix, int inserted, int oldEnd, int delta)
     {
         if (caret <= prefix) return Tokened(0, caret).Length;
@@ -255,13 +256,13 @@ internal sealed class MentionField
         return head + Tokened(oldEnd, Math.Min(caret - delta, display.Length)).Length;
     }
 
-    // a token text index in the box; inside a token it stands after the chip
+    /// <summary>A token text index in the box; inside a token it stands after the chip.</summary>
     private int ToDisplay(int caret, string text)
     {
         var at = Math.Clamp(caret, 0, text.Length);
         var shift = 0;
         var chip = 0;
-        foreach (var (start, end) in Tokens(text))
+        foreach (var (start, end) in Core.Native.SmartBar.TokenRanges(text))
         {
             if (chip >= shown.Count || shown[chip].Token != text[start..end]) continue;
             var run = shown[chip++].Length;
@@ -272,7 +273,7 @@ internal sealed class MentionField
         return at - shift;
     }
 
-    // once the box has laid out its new text
+    /// <summary>Redraws the faces once the box has laid out its new text.</summary>
     private void Later() =>
         input.DispatcherQueue?.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, Redraw);
 
@@ -299,7 +300,7 @@ internal sealed class MentionField
         }
     }
 
-    // a token's json: its title, icon and command type; null when it reads as none
+    /// <summary>A token's JSON: its title, icon and command type; null when it reads as none.</summary>
     private static Chip? Read(string token)
     {
         try
@@ -312,30 +313,5 @@ internal sealed class MentionField
             return new Chip(token, Text("title"), Text("icon"), Text("commandType"));
         }
         catch (JsonException) { return null; }
-    }
-
-    /// <summary>Every [[{...}]] token's [start, end), braces nested, in text order.</summary>
-    private static List<(int Start, int End)> Tokens(string text)
-    {
-        var ranges = new List<(int, int)>();
-        var start = 0;
-        while ((start = text.IndexOf("[[{", start, StringComparison.Ordinal)) >= 0)
-        {
-            var level = 0;
-            var end = -1;
-            for (var i = start + 2; i < text.Length; i++)
-            {
-                if (text[i] == '{') level++;
-                else if (text[i] == '}' && --level == 0)
-                {
-                    if (i + 2 < text.Length && text[i + 1] == ']' && text[i + 2] == ']') end = i + 3;
-                    break;
-                }
-            }
-            if (end < 0) { start++; continue; }
-            ranges.Add((start, end));
-            start = end;
-        }
-        return ranges;
     }
 }

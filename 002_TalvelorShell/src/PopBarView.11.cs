@@ -100,6 +100,12 @@ internal sealed partial class PopBarView
             double width = text.ActualWidth;
             if (width <= 0 || width == fitted) return;
             fitted = width;
+            probe.FontFamily = text.FontFamily;
+            probe.FontSize = text.FontSize;
+            probe.FontWeight = text.FontWeight;
+            probe.Text = "Ag";
+            probe.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            double line = probe.DesiredSize.Height;
             int lowest = 1, highest = full.Length - 1;
             while (lowest < highest)
             {
@@ -111,7 +117,7 @@ internal sealed partial class PopBarView
                 probe.MaxWidth = double.IsFinite(text.MaxWidth) ? text.MaxWidth : width;
                 probe.Text = text.Text;
                 probe.Measure(new Size(probe.MaxWidth, double.PositiveInfinity));
-                if (probe.DesiredSize.Height <= PopBarFlags.TextHeight + 0.5) lowest = half;
+                if (probe.DesiredSize.Height <= line + 0.5) lowest = half;
                 else highest = half - 1;
             }
             (int best, int tailEnd) = CutAt(full, lowest);

@@ -16,7 +16,7 @@ namespace Talvelor.Shell;
 
 internal sealed partial class PopBarView
 {
-    // ----- bar pieces -----
+    // ----- Bar pieces. -----
 
     /// A run of commands joined in one capsule; a hairline parts each pair, hidden while either side is lit.
     private FrameworkElement Group(PopBarRunLook run, string splitTip)
@@ -46,7 +46,7 @@ internal sealed partial class PopBarView
             if (iconOnly && !item.Split) body.HorizontalAlignment = HorizontalAlignment.Center;
             if (item.Split)
             {
-                // the split part opens the command's menu, with its own spot
+                // The split part opens the command's menu, with its own spot.
                 var split = Pressable(splitTip);
                 split.Background = Clear();
                 split.Width = 20;
@@ -145,7 +145,7 @@ internal sealed partial class PopBarView
         return row.grid;
     }
 
-    // ----- input -----
+    // ----- Input. -----
 
     /// A card link that took its own press: clicks now, and clears the press so the release sends no second click.
     private void SetInvoked(string id)
@@ -169,7 +169,7 @@ internal sealed partial class PopBarView
             keys.AnyOtherDown([VirtualKey.LeftWindows, VirtualKey.RightWindows]))));
     }
 
-    // ----- icons -----
+    // ----- Icons. -----
 
     /// Notes the commands whose icon changed with this look (by id, the icon each had) and drops
     /// the white rasters of the icons they left.
@@ -202,7 +202,7 @@ internal sealed partial class PopBarView
         var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
         var pixels = new byte[4 * bitmap.PixelWidth * bitmap.PixelHeight];
         bitmap.CopyToBuffer(pixels.AsBuffer());
-        // premultiplied white carries the alpha in every channel
+        // Premultiplied white carries the alpha in every channel.
         for (var i = 0; i < pixels.Length; i += 4)
             pixels[i] = pixels[i + 1] = pixels[i + 2] = pixels[i + 3];
         bitmap.CopyFromBuffer(pixels.AsBuffer());

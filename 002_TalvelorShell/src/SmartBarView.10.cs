@@ -281,7 +281,7 @@ internal sealed partial class SmartBarView
 
     /// <summary>The thin line around a glass control: blue when active, else a faint dark edge.</summary>
     Color EdgeColor(bool active) => active ? Blue(light ? 0.2 : 0.4)
-        : light ? InkColor(0.12) : ColorHelper.FromArgb(Alpha(0.18), 0, 0, 0);
+        : light ? InkColor(0.12) : ColorHelper.FromArgb(ContextPreviewCard.Alpha(0.18), 0, 0, 0);
 
     /// <summary>Lays one colour over another.</summary>
     static Color Over(Color top, Color bottom)

@@ -19,55 +19,52 @@ namespace Talvelor.Shell;
 /// <summary>The fields and helpers of the bar's later parts (.10 to .19).</summary>
 internal sealed partial class SmartBarView
 {
-    // white copies of template icons for the dark palette, by size and address (LoadWhite)
+    // White copies of template icons for the dark palette, by size and address (LoadWhite).
     private readonly Dictionary<string, ImageSource> whites = new(StringComparer.Ordinal);
 
-    // the switcher thumb's slide (PlaceThumb)
+    // The switcher thumb's slide (PlaceThumb).
     private readonly TranslateTransform thumbShift = new();
 
-    // the inline-mode toggle's glyph ink, track, knob and knob slide (PaintInlineMode)
+    // The inline-mode toggle's glyph ink, track, knob and knob slide (PaintInlineMode).
     private readonly SolidColorBrush inlineInk = new();
     private readonly SolidColorBrush inlineTrackFill = new();
     private readonly SolidColorBrush inlineKnobFill = new();
     private readonly TranslateTransform inlineKnobShift = new();
 
-    // the resize grips and the edges each one moves (Grip, ShowGrips)
+    // The resize grips and the edges each one moves (Grip, ShowGrips).
     private readonly List<(Border grip, int edges)> grips = new();
 
-    // the result buttons' drawn key and their glass beads' forgets (RenderResults)
+    // The result buttons' drawn key and their glass beads' forgets (RenderResults).
     private string shownResultsKey = "";
     private readonly List<Action> resultBeads = new();
 
-    // the row actions panel's rows and the footer's drawn Actions key (RenderRowActions, RenderFooter)
+    // The row actions panel's rows and the footer's drawn Actions key (RenderRowActions, RenderFooter).
     private readonly List<Border> actionRows = new();
     private string shownActionsKey = "";
 
-    // the pins turn about their glyph's centre: 20.9 in the footer, 15.8 on the toolbar
+    // The pins turn about their glyph's centre: 20.9 in the footer, 15.8 on the toolbar.
     private readonly RotateTransform footerPinTurn = new() { CenterX = 10.45, CenterY = 10.45 };
     private readonly RotateTransform toolPinTurn = new() { CenterX = 7.9, CenterY = 7.9 };
 
-    // the select card's rows: face, dot, title and the lit row's hint (PaintSelectRow)
+    // The select card's rows: face, dot, title and the lit row's hint (PaintSelectRow).
     private readonly List<(Border button, Ellipse dot, TextBlock text, TextBlock text2)> selectFaces = new();
 
-    // the sign-in card's drawn state (ShowSignIn)
+    // The sign-in card's drawn state (ShowSignIn).
     private string shownSignIn = "";
 
-    // the suggested-context list: serial, rows by index, their ids, the drawn key and the rows sliding out
+    // The suggested-context list: serial, rows by index, their ids, the drawn key and the rows sliding out.
     private int suggestionSerial;
     private readonly List<InvokeBorder> suggestionViews = new();
     private List<string> suggestionOrder = new();
     private string shownSuggestions = "";
     private readonly List<UIElement> suggestionsGoing = new();
 
-    // the dictation bars' heights now, at the last target and at the next (OnVoiceFrame)
+    // The dictation bars' heights now, at the last target and at the next (OnVoiceFrame).
     private readonly double[] voiceShown = new double[IslandVoiceBars.Count];
     private readonly double[] voiceFrom = new double[IslandVoiceBars.Count];
     private readonly double[] voiceTo = new double[IslandVoiceBars.Count];
-    // the transcribing fill over the dictation capsule, its pill's radius
+    // The transcribing fill over the dictation capsule, its pill's radius.
     private readonly TranscribingBar voiceProgress = new(AgentPickerBarSide);
-
-    /// <summary>An alpha from 0 to 1 as a colour byte.</summary>
-    private static byte Alpha(double alpha) => (byte)Math.Round(Math.Clamp(alpha, 0.0, 1.0) * 255.0);
 
     /// <summary>Whether a press is the element's to take: a primary press, not a right click.</summary>
     private static bool Consumes(object sender, PointerRoutedEventArgs e) =>
@@ -150,10 +147,10 @@ internal sealed partial class SmartBarView
 
     internal sealed partial class LiveScreenPicker
     {
-        // app icons by app path and pictures by pick, kept for the next opening
+        // App icons by app path and pictures by pick, kept for the next opening.
         private static readonly Dictionary<string, ImageSource> Icons = new(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, ImageSource> Thumbnails = new(StringComparer.Ordinal);
-        // screen captures run one at a time
+        // Screen captures run one at a time.
         private static readonly SemaphoreSlim ScreenGate = new(1, 1);
         private const int TileColumns = 3;
         private const double PreviewHeight = 96;
@@ -223,7 +220,7 @@ internal sealed partial class SmartBarView
 
         /// <summary>Text ink for the panel's scheme.</summary>
         private SolidColorBrush Tone(double alpha) => new(light
-            ? Color.FromArgb(Alpha(alpha), 0, 0, 0) : Color.FromArgb(Alpha(alpha), 255, 255, 255));
+            ? Color.FromArgb(ContextPreviewCard.Alpha(alpha), 0, 0, 0) : Color.FromArgb(ContextPreviewCard.Alpha(alpha), 255, 255, 255));
 
         /// <summary>Lays one tile per target, row by row.</summary>
         private void Fill(Grid grid, IReadOnlyList<LiveScreenTile> list)
@@ -281,7 +278,7 @@ internal sealed partial class SmartBarView
         private SoftwareBitmap? Capture(LiveScreenTile target)
         {
             if (targets.Thumbnail(target) is not { } pixels) return null;
-            // captures carry no alpha worth keeping
+            // Captures carry no alpha worth keeping.
             return SoftwareBitmap.CreateCopyFromBuffer(pixels.Bgra.AsBuffer(), BitmapPixelFormat.Bgra8,
                 pixels.Width, pixels.Height, BitmapAlphaMode.Ignore);
         }

@@ -46,7 +46,7 @@ public sealed class ClipboardHistory
             entries.Add(read);
             if (entries.Count > MaxEntries) entries.RemoveAt(0);
         }
-        // the kind of copy, never its content
+        // The log takes the kind of copy, never its content.
         log.Info("clipboard copied", new Dictionary<string, object?>
         {
             ["kind"] = read.Files is not null ? "files" : read.Text is not null ? "text" : "image",
@@ -104,7 +104,7 @@ public sealed class ClipboardHistory
         if (compression == 3)
         {
             // BI_BITFIELDS: the masks sit at byte 40, after a plain header or inside a longer
-            // one; only plain BGR order is read
+            // one. Only plain BGR order is read.
             const int masks = 40;
             if (bits != 32) return null;
             if (dib.Length < masks + 12
@@ -122,7 +122,7 @@ public sealed class ClipboardHistory
         var step = bits / 8;
         for (var y = 0; y < rows; y++)
         {
-            // a positive height stores the bottom row first
+            // A positive height stores the bottom row first.
             var from = offset + (height > 0 ? rows - 1 - y : y) * stride;
             var to = y * width * 4;
             for (var x = 0; x < width; x++, from += step, to += 4)

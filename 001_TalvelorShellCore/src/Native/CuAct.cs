@@ -65,7 +65,7 @@ public sealed record CuGuidePlan(int FromX, int FromY, int ToX, int ToY, double 
         var length = Math.Sqrt(dx * dx + dy * dy);
         if (length == 0) return (ax, ay);
         var bow = Math.Min(length * Bow, MaxBow * (scale > 0 ? scale : 1));
-        // (dy, -dx) is perpendicular to the travel
+        // (dy, -dx) is perpendicular to the travel.
         return ((ax + bx) / 2 + dy / length * bow, (ay + by) / 2 - dx / length * bow);
     }
 
@@ -76,7 +76,7 @@ public sealed record CuGuidePlan(int FromX, int FromY, int ToX, int ToY, double 
     public static (double X, double Y) At((double X, double Y) from, (double X, double Y) control, (double X, double Y) to, double fraction)
     {
         var t = Math.Clamp(fraction, 0, 1);
-        // smoothstep: slow to start, slow to land
+        // Smoothstep: slow to start, slow to land.
         t = t * t * (3 - 2 * t);
         var u = 1 - t;
         return (u * u * from.X + 2 * u * t * control.X + t * t * to.X,

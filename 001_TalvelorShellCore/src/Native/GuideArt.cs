@@ -10,7 +10,7 @@ public static class GuideArt
     public const double Pad = 4, Outline = 1.5;
     public const double BubblePadX = 10, BubblePadY = 7, BubbleRadius = 8, BubbleGap = 8;
 
-    // the pointer shape, pointing up and left from its tip at 0, 0, in dips
+    // The pointer shape, pointing up and left from its tip at 0, 0, in dips.
     private static readonly (double X, double Y)[] Shape =
         [(0, 0), (0, 25.5), (6.75, 19.5), (11.25, 30), (15, 28.5), (10.5, 18.3), (18.75, 18.3)];
     private const double ShapeWidth = 18.75, ShapeHeight = 30;
@@ -65,33 +65,13 @@ public static class GuideArt
         return (x, y);
     }
 
-    /// <summary>A dark rounded card with white text; alpha is the text's coverage, one byte per
-    /// pixel at y * width + x.</summary>
-    public static Pixels Bubble(int width, int height, double scale, byte[] alpha)
-    {
-        var radius = Math.Min(Math.Min(width, height) / 2.0, BubbleRadius * scale);
-        var bgra = new byte[width * height * 4];
-        Span<double> px = stackalloc double[4];
-        for (var y = 0; y < height; y++)
-        {
-            for (var x = 0; x < width; x++)
-            {
-                var d = CaptureFlyArt.Distance(x + 0.5, y + 0.5, 0, 0, width, height, radius);
-                var cover = Math.Clamp(0.5 - d, 0, 1);
-                if (cover <= 0) continue;
-                px.Clear();
-                HudArt.Over(px, 0x1C1C1E, 0.92 * cover);
-                HudArt.Over(px, 0xFFFFFF, alpha[y * width + x] / 255.0 * cover);
-                // a faint light rim along the edge
-                HudArt.Over(px, 0xFFFFFF, 0.12 * cover * Math.Clamp(scale / 2 + 0.5 - Math.Abs(d + scale / 2), 0, 1));
-                var o = (y * width + x) * 4;
-                for (var c = 0; c < 4; c++) bgra[o + c] = (byte)Math.Round(Math.Clamp(px[c], 0, 1) * 255);
-            }
-        }
-        return new Pixels(width, height, bgra);
-    }
+    /// <summary>A dark rounded card with white text and a faint light rim; alpha is the text's
+    /// coverage, one byte per pixel at y * width + x.</summary>
+    public static Pixels Bubble(int width, int height, double scale, byte[] alpha) =>
+        HudArt.Card(width, height, Math.Min(Math.Min(width, height) / 2.0, BubbleRadius * scale),
+            0x1C1C1E, 0.92, 0xFFFFFF, alpha, 0xFFFFFF, 0.12, scale);
 
-    // signed distance in dips to the pointer shape: negative inside
+    // The signed distance in dips to the pointer shape: negative inside.
     private static double Distance(double x, double y)
     {
         var nearest = double.MaxValue;
@@ -100,7 +80,7 @@ public static class GuideArt
         {
             var (ax, ay) = Shape[j];
             var (bx, by) = Shape[i];
-            // even-odd crossing test for the sign
+            // An even-odd crossing test gives the sign.
             if ((by > y) != (ay > y) && x < (ax - bx) * (y - by) / (ay - by) + bx) inside = !inside;
             var (ex, ey) = (ax - bx, ay - by);
             var t = Math.Clamp(((x - bx) * ex + (y - by) * ey) / (ex * ex + ey * ey), 0, 1);

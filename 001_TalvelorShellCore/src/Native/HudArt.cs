@@ -62,21 +62,29 @@ public static class HudArt
     public static int Visible(int height, double offset, double scale) =>
         Math.Clamp(height - Px(offset, scale), 0, height);
 
-    /// <summary>glyphs holds one coverage byte per pixel at y * width + x.</summary>
+    /// <summary>The pill; glyphs holds one coverage byte per pixel at y * width + x.</summary>
     public static Pixels Pill(int width, int height, double scale, byte[] glyphs, bool dark, HudStyle style)
     {
         var radius = Math.Min(height / 2.0, Radius * scale);
-        var rim = Rim * scale;
         var (fill, fillAlpha) = dark ? (0x1E1E1Eu, 0.94) : (0xF7F7F7u, 0.96);
         var text = dark ? 0xFFFFFFu : 0x1A1A1Au;
         var (edge, edgeAlpha) = style switch
         {
             HudStyle.Success => (0x34C759u, 0.9),
             HudStyle.Error => (0xFF453Au, 0.9),
-            // info keeps only a faint rim in the text's colour
+            // Info keeps only a faint rim in the text's colour.
             _ => (text, 0.12),
         };
+        return Card(width, height, radius, fill, fillAlpha, text, glyphs, edge, edgeAlpha, Rim * scale);
+    }
 
+    /// <summary>
+    /// A rounded card: fill at fillAlpha, the glyphs' coverage (one byte per pixel at
+    /// y * width + x) in text, and edge at edgeAlpha along a rim this wide just inside the edge.
+    /// </summary>
+    internal static Pixels Card(int width, int height, double radius, uint fill, double fillAlpha,
+        uint text, byte[] glyphs, uint edge, double edgeAlpha, double rim)
+    {
         var bgra = new byte[width * height * 4];
         Span<double> px = stackalloc double[4];
         for (var y = 0; y < height; y++)
@@ -90,7 +98,7 @@ public static class HudArt
                 px.Clear();
                 Over(px, fill, fillAlpha * cover);
                 Over(px, text, glyphs[y * width + x] / 255.0 * cover);
-                // the rim runs just inside the edge
+                // The rim runs just inside the edge.
                 Over(px, edge, edgeAlpha * cover * Math.Clamp(rim / 2 + 0.5 - Math.Abs(d + rim / 2), 0, 1));
                 for (var c = 0; c < 4; c++) bgra[o + c] = (byte)Math.Round(Math.Clamp(px[c], 0, 1) * 255);
             }
@@ -98,7 +106,7 @@ public static class HudArt
         return new Pixels(width, height, bgra);
     }
 
-    // source-over of an rgb colour at alpha onto premultiplied b, g, r, a
+    /// <summary>Source-over of an rgb colour at alpha onto premultiplied b, g, r, a.</summary>
     internal static void Over(Span<double> px, uint rgb, double alpha)
     {
         if (alpha <= 0) return;

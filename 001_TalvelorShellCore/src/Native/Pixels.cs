@@ -36,7 +36,7 @@ public static class Png
     {
         var channels = alpha ? 4 : 3;
         var row = image.Width * channels;
-        // each row starts with its filter byte, 0 for none
+        // Each row starts with its filter byte, 0 for none.
         var raw = new byte[(row + 1) * image.Height];
         for (var y = 0; y < image.Height; y++)
         {
@@ -75,7 +75,7 @@ public static class Png
         return file.ToArray();
     }
 
-    // length, type, data, then the CRC of type and data
+    // Writes the length, type, data, then the CRC of type and data.
     private static void Chunk(Stream file, string type, byte[] data)
     {
         Span<byte> number = stackalloc byte[4];

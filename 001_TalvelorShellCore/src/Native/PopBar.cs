@@ -15,7 +15,7 @@ public sealed class PopBar
     private readonly object gate = new();
     private Action<PopBarOutput>? output;
     private bool watching;
-    // the window that shows the bar, whose frame the host last heard of
+    // The window that shows the bar, whose frame the host last heard of.
     private string? barWindow;
 
     public PopBar(IPopBarHost host, Selection selection, TagLog log)
@@ -52,7 +52,7 @@ public sealed class PopBar
     {
         var frame = PopBarPlacement.Place(op, host.Monitor(op.X, op.Y));
         barWindow = op.Window;
-        // the frame the window really got, when the host reports one
+        // The host is told the frame the window really got, when it reports one.
         host.Bar(host.Show(op.Window, frame) ?? frame);
     }
 
@@ -109,7 +109,7 @@ public sealed class PopBar
             else
                 read = new PopBarRead("", "none", found.X, found.Y, App: found.App ?? "");
         }
-        // the log takes the length, never the text
+        // The log takes the length, never the text.
         log.Info("popbar read", new Dictionary<string, object?>
         {
             ["via"] = read.Via,
@@ -139,6 +139,6 @@ public sealed class PopBar
         catch (JsonException) { return null; }
     }
 
-    // the monitor's scale at a point; 1 where it reports no dpi
+    // The monitor's scale at a point; 1 where it reports no dpi.
     private double Scale(int x, int y) => host.Monitor(x, y).Dpi is > 0 and var dpi ? dpi / 96.0 : 1;
 }

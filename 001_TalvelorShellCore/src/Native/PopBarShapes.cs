@@ -1,7 +1,7 @@
 namespace Talvelor.Shell.Core.Native;
 
-// the pop bar's small shapes: screen rects, the window under the pointer,
-// the host's pointer input, what the gestures put out, and path geometry
+// The pop bar's small shapes: screen rects, the window under the pointer,
+// the host's pointer input, what the gestures put out, and path geometry.
 
 /// <summary>A screen rectangle by its edges, top-left origin; Right and Bottom are exclusive.</summary>
 public readonly record struct PopBarRect(int Left, int Top, int Right, int Bottom)

@@ -3680,7 +3680,7 @@ public sealed class SmartBar
     /// <summary>
     /// Every [[{...}]] token's [start, end) span, nested braces included.
     /// </summary>
-    private static List<(int, int)> TokenRanges(string text)
+    internal static List<(int, int)> TokenRanges(string text)
     {
         var ranges = new List<(int, int)>();
         var start = 0;

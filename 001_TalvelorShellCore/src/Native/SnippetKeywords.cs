@@ -69,7 +69,7 @@ public sealed class SnippetKeywords
             answer(false, null);
             return;
         }
-        lock (gate) if (last == match) last = null; // one expansion per match
+        lock (gate) if (last == match) last = null; // One expansion per match.
         host.Replace(match.Window, match.Keyword.Length, op.Text, op.CursorFromEnd, answer);
     }
 }
