@@ -181,7 +181,7 @@ internal sealed partial class IslandView
         }
         board.Completed += (_, _) =>
         {
-            // a later press has its own run to finish
+            // A later press has its own run to finish.
             if (current() != board) return;
             scale.ScaleX = scale.ScaleY = 1;
         };

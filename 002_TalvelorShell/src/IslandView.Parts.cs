@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Talvelor.Shell.Core.Native;
+using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Windows.UI;
 
@@ -28,7 +29,7 @@ internal sealed partial class IslandView
     private static SolidColorBrush Ink(double alpha) =>
         new(Color.FromArgb((byte)Math.Round(Math.Clamp(alpha, 0, 1) * 255), 255, 255, 255));
 
-    // --- pill ---
+    // --- The pill. ---
 
     private FrameworkElement Pill(IslandPillLook pill)
     {
@@ -57,7 +58,7 @@ internal sealed partial class IslandView
         return pillFace = face;
     }
 
-    // the glyph's frames, each a closed outline of x, y pairs, played over its duration
+    /// <summary>The glyph's frames, each a closed outline of x, y pairs, played over its duration.</summary>
     private FrameworkElement Glyph(IslandGlyphLook glyph)
     {
         var ink = glyph.Color == "" ? Ink(0.92) : new SolidColorBrush(Tint(glyph.Color, Color.FromArgb(255, 255, 255, 255)));
@@ -99,7 +100,7 @@ internal sealed partial class IslandView
         return box;
     }
 
-    // the character's sprite: one cell of its atlas, the play look's first frame
+    /// <summary>The character's sprite: one cell of its atlas, the play look's first frame.</summary>
     private static FrameworkElement? Character(IslandCharacterLook character)
     {
         var source = character.Cover ?? character.Path;
@@ -126,7 +127,51 @@ internal sealed partial class IslandView
         return slot;
     }
 
-    // --- buttons ---
+    /// <summary>
+    /// The character's icon for the host: the square around the head in the sprite's cell,
+    /// scaled to the icon's side and sent as a base64 PNG.
+    /// </summary>
+    private async void SendIcon(IslandCharacterLook character)
+    {
+        if (PopBarView.IconUri(character.Cover ?? character.Path) is not { } uri) return;
+        try
+        {
+            using var stream = await RandomAccessStreamReference.CreateFromUri(uri).OpenReadAsync();
+            var decoder = await BitmapDecoder.CreateAsync(stream);
+            var (column, row) = IslandCharacterLook.Cell(character.Play.Frame(0).Frame, character.Columns, character.Rows);
+            double cellWidth = decoder.PixelWidth / (double)Math.Max(character.Columns, 1);
+            double cellHeight = decoder.PixelHeight / (double)Math.Max(character.Rows, 1);
+            var (x, y, side) = IslandCharacterLook.HeadCrop(character.Lifelike, cellWidth, cellHeight);
+            if (side <= 0) return;
+            const int icon = IslandCharacterLook.IconSide;
+            // The transform scales before it crops, so the square is taken in scaled pixels.
+            var scale = icon / (double)side;
+            var transform = new BitmapTransform
+            {
+                ScaledWidth = (uint)Math.Round(decoder.PixelWidth * scale),
+                ScaledHeight = (uint)Math.Round(decoder.PixelHeight * scale),
+                InterpolationMode = BitmapInterpolationMode.Fant,
+            };
+            transform.Bounds = new BitmapBounds
+            {
+                X = (uint)Math.Min(Math.Round((column * cellWidth + x) * scale), transform.ScaledWidth - icon),
+                Y = (uint)Math.Min(Math.Round((row * cellHeight + y) * scale), transform.ScaledHeight - icon),
+                Width = icon,
+                Height = icon,
+            };
+            var pixels = await decoder.GetPixelDataAsync(
+                BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, transform,
+                ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage);
+            Send(IslandAction.Icon(character.Id,
+                Convert.ToBase64String(Png.Encode(new Pixels(icon, icon, pixels.DetachPixelData()), alpha: true))));
+        }
+        catch (Exception error)
+        {
+            app.Log.Warn("island icon not drawn", new Dictionary<string, object?> { ["error"] = error.Message });
+        }
+    }
+
+    // --- The buttons. ---
 
     private FrameworkElement Buttons(List<IslandButtonLook> buttons)
     {
@@ -153,7 +198,7 @@ internal sealed partial class IslandView
         return face;
     }
 
-    // --- the composer ---
+    // --- The composer. ---
 
     private FrameworkElement Composer(IslandFieldLook field, TextBox input)
     {
@@ -225,7 +270,7 @@ internal sealed partial class IslandView
         return row;
     }
 
-    // the tool buttons both strips share, left to right
+    /// <summary>The tool buttons both strips share, left to right.</summary>
     private void Strip(StackPanel row, IslandPermissionsButtonLook? permissions, IslandLiveScreenLook? live,
         IslandToolButtonLook? doodle, IslandToolButtonLook? voice, IslandVoiceInputLook? voiceInput,
         IslandPlayAudioLook? audio, IslandModelButtonLook? model, IslandToolButtonLook more)
@@ -371,7 +416,7 @@ internal sealed partial class IslandView
         return stack;
     }
 
-    // --- shortcuts ---
+    // --- The shortcuts. ---
 
     private FrameworkElement Shortcuts(IslandShortcutsLook look)
     {
@@ -557,7 +602,7 @@ internal sealed partial class IslandView
         return face;
     }
 
-    // a ring filled to a fraction, from twelve o'clock clockwise
+    /// <summary>A ring filled to a fraction, from twelve o'clock clockwise.</summary>
     private static FrameworkElement Ring(double fraction, Color accent)
     {
         const double size = IslandWidgetsLook.RingSize, width = IslandWidgetsLook.RingWidth;
@@ -587,7 +632,7 @@ internal sealed partial class IslandView
         return grid;
     }
 
-    // --- answer ---
+    // --- The answer. ---
 
     private FrameworkElement Answer(IslandAnswerLook answer)
     {
@@ -648,7 +693,7 @@ internal sealed partial class IslandView
         return stack;
     }
 
-    // --- ask ---
+    // --- The ask. ---
 
     private FrameworkElement Ask(IslandAskLook ask)
     {
@@ -713,7 +758,7 @@ internal sealed partial class IslandView
         return stack;
     }
 
-    // --- avatar ---
+    // --- The avatar. ---
 
     private FrameworkElement Avatar(IslandAvatarLook avatar)
     {
@@ -814,7 +859,7 @@ internal sealed partial class IslandView
         return face;
     }
 
-    // --- capture, download and save ---
+    // --- The capture, the download and the save. ---
 
     private FrameworkElement Capture(IslandCaptureLook capture)
     {
@@ -827,7 +872,7 @@ internal sealed partial class IslandView
             Height = CaptureFly.TileHeight,
             CornerRadius = new CornerRadius(CaptureFly.TileRadius),
             Background = Ink(0.08),
-            // a landing capture flies into the tile, so the tile waits for it
+            // A landing capture flies into the tile, so the tile waits for it.
             Opacity = capture.Landing ? 0 : 1,
         };
         if (capture.HasPicture && Picture(capture.Image, CaptureFly.TileWidth, CaptureFly.TileHeight) is { } picture)
@@ -905,7 +950,7 @@ internal sealed partial class IslandView
         return stack;
     }
 
-    // --- voice ---
+    // --- The voice. ---
 
     private FrameworkElement Voice(IslandVoiceLook voice)
     {
@@ -988,7 +1033,7 @@ internal sealed partial class IslandView
         return stack;
     }
 
-    // --- the pickers ---
+    // --- The pickers. ---
 
     private TextBox? agentSearch;
     private bool agentSetting;
@@ -1005,7 +1050,7 @@ internal sealed partial class IslandView
         return box;
     }
 
-    // the picker's frame: the search box, the rows (filled by AgentRows) and the footer
+    /// <summary>The picker's frame: the search box, the rows (filled by AgentRows) and the footer.</summary>
     private FrameworkElement AgentPicker(IslandAgentPickerLook picker)
     {
         var stack = new StackPanel { Spacing = IslandAgentPickerLook.RowGap, Padding = new Thickness(IslandAgentPickerLook.Padding) };
@@ -1026,7 +1071,7 @@ internal sealed partial class IslandView
         return card;
     }
 
-    // the rows change as the search filters them; the search box keeps its caret meanwhile
+    /// <summary>The rows change as the search filters them; the search box keeps its caret meanwhile.</summary>
     private void AgentRows(IslandAgentPickerLook picker)
     {
         if (picker.Search is { } search && agentSearch is { } box && box.Text != search.Text
@@ -1147,9 +1192,9 @@ internal sealed partial class IslandView
         return card;
     }
 
-    // --- pieces ---
+    // --- The pieces they are made of. ---
 
-    // a picker's card: dark glass with the hairline edge
+    /// <summary>A picker's card: dark glass with the hairline edge.</summary>
     private static Border Card(UIElement content, double radius = IslandResultsListLook.Radius) => new()
     {
         Child = content,
@@ -1159,14 +1204,19 @@ internal sealed partial class IslandView
         Background = new SolidColorBrush(Color.FromArgb(246, 28, 28, 30)),
     };
 
-    // a face that lights under the pointer and presses
-    private Border Pressable(UIElement content, Action press)
+    /// <summary>
+    /// A face that lights under the pointer and presses. A panel with its own palette passes its
+    /// <paramref name="ink"/> and its <paramref name="hover"/>; the island's are the defaults.
+    /// </summary>
+    internal static Border Pressable(UIElement content, Action press,
+        Func<double, Brush>? ink = null, Action<FrameworkElement, Action<bool>>? hover = null)
     {
+        ink ??= Ink;
         var face = new Border { Child = content, Background = Clear };
         Brush? rest = null;
-        Hovers(face, on =>
+        (hover ?? Hovers)(face, on =>
         {
-            if (on) { rest = face.Background; face.Background = Ink(0.12); }
+            if (on) { rest = face.Background; face.Background = ink(0.12); }
             else if (rest is not null) { face.Background = rest; rest = null; }
         });
         face.Tapped += (_, e) =>
@@ -1179,15 +1229,18 @@ internal sealed partial class IslandView
         return face;
     }
 
-    private Border PillButton(string title, Action press)
+    /// <summary>A labelled pill; a panel with its own palette passes its label's brush as well.</summary>
+    internal static Border PillButton(string title, Action press, Brush? label = null,
+        Func<double, Brush>? ink = null, Action<FrameworkElement, Action<bool>>? hover = null)
     {
-        var face = Pressable(Words(title, 12.5, Ink(0.92), FontWeights.Medium), press);
+        ink ??= Ink;
+        var face = Pressable(Words(title, 12.5, label ?? ink(0.92), FontWeights.Medium), press, ink, hover);
         face.Height = 28;
         face.Padding = new Thickness(12, 0, 12, 0);
         face.CornerRadius = new CornerRadius(14);
         face.BorderThickness = CrystalEdge;
-        face.BorderBrush = Ink(0.12);
-        face.Background = Ink(0.08);
+        face.BorderBrush = ink(0.12);
+        face.Background = ink(0.08);
         AutomationProperties.SetName(face, title);
         return face;
     }
@@ -1203,7 +1256,7 @@ internal sealed partial class IslandView
         return face;
     }
 
-    // the labelled actions of a part, each left out when it has no label
+    /// <summary>The labelled actions of a part, each left out when it has no label.</summary>
     private FrameworkElement? Actions(params (string Click, string Label)[] actions)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -1241,7 +1294,7 @@ internal sealed partial class IslandView
         VerticalAlignment = VerticalAlignment.Center,
     };
 
-    // level bars, one a sample, grown from the middle
+    /// <summary>Level bars, one a sample, grown from the middle.</summary>
     private static FrameworkElement Levels(IReadOnlyList<double> levels, double height)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Height = height, VerticalAlignment = VerticalAlignment.Center };
@@ -1298,7 +1351,7 @@ internal sealed partial class IslandView
         return new FontIcon { Glyph = glyph, FontFamily = Fluent, FontSize = Math.Max(size - 4, 8), Foreground = ink, Width = size, Height = size };
     }
 
-    // a picture from a data: address, a file or a web address; null when it names none
+    /// <summary>A picture from a data: address, a file or a web address; null when it names none.</summary>
     private static Image? Picture(string source, double width, double height)
     {
         var image = new Image { Stretch = Stretch.UniformToFill, IsHitTestVisible = false };
@@ -1335,7 +1388,7 @@ internal sealed partial class IslandView
         catch (Exception e) when (e is ArgumentException or System.Runtime.InteropServices.COMException) { }
     }
 
-    // a colour from #RRGGBB or #AARRGGBB, or the fallback
+    /// <summary>A colour from #RRGGBB or #AARRGGBB, or the fallback.</summary>
     private static Color Tint(string text, Color fallback)
     {
         if (!text.StartsWith('#')) return text == "" ? fallback : Accent(text);
@@ -1349,7 +1402,7 @@ internal sealed partial class IslandView
         };
     }
 
-    // the named accents of widgets and shoulders
+    /// <summary>The named accents of widgets and shoulders.</summary>
     private static Color Accent(string name) => name switch
     {
         "blue" => ActionBlue,

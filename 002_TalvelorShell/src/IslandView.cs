@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Talvelor.Shell.Core.Native;
 using Talvelor.Shell.Native;
+using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
@@ -34,7 +35,7 @@ internal sealed partial class IslandView
     private readonly Border surface;
     private readonly StackPanel sections;
     private readonly Canvas overlay;
-    // each shown section with the look it was built from, in the order they stack
+    /// <summary>Each shown section with the look it was built from, in the order they stack.</summary>
     private readonly Dictionary<string, (string Key, FrameworkElement Part)> shown = [];
     private readonly Dictionary<string, (string Key, FrameworkElement Panel)> panels = [];
     private static readonly string[] Order =
@@ -43,10 +44,12 @@ internal sealed partial class IslandView
 
     private IslandLook? look;
     private bool active;
-    // the capture's picture tile and the pill, where captures fly to
+    /// <summary>The capture's picture tile and the pill, where captures fly to.</summary>
     private FrameworkElement? captureTile;
     private FrameworkElement? pillFace;
     private ModelsPanel? models;
+    /// <summary>The characters whose icon was sent, by id.</summary>
+    private readonly HashSet<string> icons = [];
 
     public UIElement Root => root;
 
@@ -77,8 +80,12 @@ internal sealed partial class IslandView
         surface.PointerEntered += (_, _) => Send(IslandAction.Enter());
         surface.PointerExited += (_, _) => Send(IslandAction.Leave());
         surface.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => Send(IslandAction.PointerDown())), true);
-        // the host fits the window and its clickable area to what the surface takes
+        // The host fits the window and its clickable area to what the surface takes.
         surface.SizeChanged += (_, e) => Send(IslandAction.Size("surface", e.NewSize.Width, e.NewSize.Height));
+        surface.AllowDrop = true;
+        surface.AddHandler(UIElement.DragEnterEvent, new DragEventHandler(OnDragOver), true);
+        surface.AddHandler(UIElement.DragOverEvent, new DragEventHandler(OnDragOver), true);
+        surface.AddHandler(UIElement.DropEvent, new DragEventHandler(OnDrop), true);
     }
 
     /// <summary>A rebuilt web view goes where the old one was.</summary>
@@ -112,6 +119,7 @@ internal sealed partial class IslandView
     {
         this.look = look;
         Section("pill", look.Pill, Pill);
+        if (look.Pill?.Character is { Icon: true } character && icons.Add(character.Id)) SendIcon(character);
         Section("buttons", look.Buttons.Count > 0 ? look.Buttons : null, Buttons);
         Field(look.Field);
         Section("shortcuts", look.Shortcuts, Shortcuts);
@@ -127,7 +135,7 @@ internal sealed partial class IslandView
         if (!shown.ContainsKey("pill")) pillFace = null;
         surface.Visibility = shown.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        // the rows and the search text change with every key, so they are left out of the panel's key
+        // The rows and the search text change with every key, so they are left out of the panel's key.
         Panel("agentPicker", look.AgentPicker, agents => new
         {
             agents.Box.Height, agents.Name, agents.Configure, agents.Hint,
@@ -140,7 +148,7 @@ internal sealed partial class IslandView
         else this.models = null;
     }
 
-    // a picker's panel at its box, built again only when its look changed
+    /// <summary>A picker's panel at its box, built again only when its look changed.</summary>
     private void Panel<T>(string name, T? part, Func<T, object> shape, Func<T, IslandArea> box, Func<T, FrameworkElement> build)
         where T : class
     {
@@ -188,7 +196,42 @@ internal sealed partial class IslandView
 
     private void Click(string target) => Send(IslandAction.Click(target));
 
-    // a click that opens something anchored to the element: its box in the window, in DIPs
+    /// <summary>The island takes whatever the drop reader can read.</summary>
+    private void OnDragOver(object sender, DragEventArgs e)
+    {
+        e.AcceptedOperation = DropReader.Takes(e.DataView) ? DataPackageOperation.Copy : DataPackageOperation.None;
+        e.Handled = true;
+    }
+
+    /// <summary>A drop is read while the drag waits, then goes to the host.</summary>
+    private async void OnDrop(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        if (!DropReader.Takes(e.DataView)) { e.AcceptedOperation = DataPackageOperation.None; return; }
+        e.AcceptedOperation = DataPackageOperation.Copy;
+        var deferral = e.GetDeferral();
+        List<IslandDroppedFile> files;
+        string urls, text;
+        try
+        {
+            (files, urls, text) = await DropReader.Read(e.DataView, app.Log, "island");
+        }
+        finally { deferral.Complete(); }
+        Send(IslandAction.Drop(files, urls, text));
+    }
+
+    /// <summary>A paste that holds files or a picture goes to the host through the same reader as a drop.</summary>
+    private async void OnAttachmentPaste(object sender, TextControlPasteEventArgs e)
+    {
+        DataPackageView view;
+        try { view = Clipboard.GetContent(); }
+        catch (Exception) { return; }
+        if (!DropReader.PasteHolds(view)) return;
+        e.Handled = true;
+        Send(IslandAction.Paste(await DropReader.ReadPaste(view, app.Log, "island")));
+    }
+
+    /// <summary>A click that opens something anchored to the element: its box in the window, in DIPs.</summary>
     private void ClickAt(string target, FrameworkElement anchor)
     {
         if (anchor.XamlRoot is null) { Click(target); return; }
@@ -196,7 +239,7 @@ internal sealed partial class IslandView
         Send(IslandAction.Click(target, new IslandArea(at.X, at.Y, anchor.ActualWidth, anchor.ActualHeight)));
     }
 
-    // builds a section again only when its look changed, and keeps the sections in order
+    /// <summary>Builds a section again only when its look changed, and keeps the sections in order.</summary>
     private void Section<T>(string name, T? part, Func<T, FrameworkElement> build) where T : class
     {
         if (part is null)
@@ -221,7 +264,7 @@ internal sealed partial class IslandView
 
     private static string NameOf(UIElement element) => (element as FrameworkElement)?.Tag as string ?? "";
 
-    // a panel at its box in the window
+    /// <summary>A panel at its box in the window.</summary>
     private static void Place(IslandArea box, FrameworkElement panel)
     {
         panel.Width = box.Width;
@@ -230,7 +273,7 @@ internal sealed partial class IslandView
         Canvas.SetTop(panel, box.Y);
     }
 
-    // a new picker opening: a fresh panel, its search focused
+    /// <summary>A new picker opening: a fresh panel, its search focused.</summary>
     private FrameworkElement RenderModels(IslandModelsLook picker)
     {
         ModelsPanel panel = null!;
@@ -249,7 +292,7 @@ internal sealed partial class IslandView
         return face;
     }
 
-    // a menu of choices at the element; a choice goes out as a click by its id
+    /// <summary>A menu of choices at the element; a choice goes out as a click by its id.</summary>
     private void Menu(FrameworkElement anchor, IEnumerable<(string Id, string Title, bool Selected)> choices)
     {
         var menu = new MenuFlyout { ShouldConstrainToRootBounds = false };
@@ -282,7 +325,7 @@ internal sealed partial class IslandView
         element.PointerCaptureLost += (_, _) => on(false);
     }
 
-    // --- the composer's field, kept across looks so focus and caret stay ---
+    // --- The composer's field, kept across looks so focus and caret stay. ---
 
     private TextBox? fieldInput;
     private string fieldSent = "";
@@ -299,7 +342,7 @@ internal sealed partial class IslandView
             return;
         }
         var input = fieldInput ??= FieldInput();
-        // the text and caret change with every key, so they are left out of the section's key
+        // The text and caret change with every key, so they are left out of the section's key.
         var key = JsonSerializer.Serialize(new
         {
             field.Placeholder, field.Send, field.SendTitle, field.Contexts, field.Tools, field.Actions,
@@ -311,7 +354,7 @@ internal sealed partial class IslandView
             Put("field", key, Composer(field, input));
             resultsKey = "";
         }
-        // the results follow the typing, so they change without taking the box out of the tree
+        // The results follow the typing, so they change without taking the box out of the tree.
         var results = JsonSerializer.Serialize(field.Results, Keys);
         if (results != resultsKey && fieldResults is { } holder)
         {
@@ -319,7 +362,7 @@ internal sealed partial class IslandView
             holder.Child = field.Results is { } list ? Results(list) : null;
         }
         input.PlaceholderText = field.Placeholder;
-        // a look that only echoes what was typed leaves the box alone
+        // A look that only echoes what was typed leaves the box alone.
         if (!fieldComposing && field.Text != input.Text && field.Text != fieldSent)
         {
             fieldSetting = true;
@@ -350,6 +393,7 @@ internal sealed partial class IslandView
             TextWrapping = TextWrapping.Wrap,
             AcceptsReturn = false,
             IsSpellCheckEnabled = false,
+            AllowDrop = false,
             VerticalAlignment = VerticalAlignment.Center,
         };
         input.Resources["TextControlBackgroundFocused"] = Clear;
@@ -370,10 +414,11 @@ internal sealed partial class IslandView
         input.TextCompositionStarted += (_, _) => fieldComposing = true;
         input.TextCompositionEnded += (_, _) => fieldComposing = false;
         input.PreviewKeyDown += FieldKey;
+        input.Paste += OnAttachmentPaste;
         return input;
     }
 
-    // the keys the host acts on; the rest type into the box
+    /// <summary>The keys the host acts on; the rest type into the box.</summary>
     private void FieldKey(object sender, KeyRoutedEventArgs e)
     {
         if (fieldComposing) return;
@@ -394,11 +439,11 @@ internal sealed partial class IslandView
         var ctrl = Down(VirtualKey.Control);
         var shift = Down(VirtualKey.Shift);
         var alt = e.KeyStatus.IsMenuKeyDown;
-        // vim's Control+J and Control+K walk the history too
+        // Vim's Control+J and Control+K walk the history too.
         if (key is null && ctrl && history?.Vim == true && e.Key is VirtualKey.J or VirtualKey.K)
             key = e.Key == VirtualKey.J ? "ArrowDown" : "ArrowUp";
         if (key is null) return;
-        // Shift+Enter breaks the line where the caret stands
+        // Shift+Enter breaks the line where the caret stands.
         if (key == "Enter" && shift && !ctrl && sender is TextBox box)
         {
             e.Handled = true;

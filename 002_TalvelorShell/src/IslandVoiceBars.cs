@@ -9,7 +9,7 @@ internal static class IslandVoiceBars
     /// <summary>How many bars the row holds.</summary>
     public const int Count = 5;
 
-    // each bar's share of the full height: the middle one reaches highest
+    /// <summary>Each bar's share of the full height: the middle one reaches highest.</summary>
     private static readonly double[] Envelope = [0.55, 0.8, 1, 0.8, 0.55];
 
     /// <summary>The bars' heights for a level from 0 to 1, between least and height.</summary>

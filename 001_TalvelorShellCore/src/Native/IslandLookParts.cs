@@ -1,8 +1,8 @@
 namespace Talvelor.Shell.Core.Native;
 
-// the parts the island looks hold, grouped by the look that holds them
+// The parts the island looks hold, grouped by the look that holds them.
 
-// --- answer ---
+// --- The answer. ---
 
 /// <summary>One block of an answer: body text, or code ("code") on its own line height.</summary>
 public sealed class IslandAnswerBlock
@@ -14,11 +14,10 @@ public sealed class IslandAnswerBlock
 /// <summary>The language an answer is given in.</summary>
 public sealed class IslandLanguageLook
 {
-    public string Id { get; set; } = "";
     public string Title { get; set; } = "";
 }
 
-// --- ask and avatar ---
+// --- The ask and the avatar. ---
 
 /// <summary>One choice of an ask; several may be selected when the ask is Multiple.</summary>
 public sealed class IslandAskOptionLook
@@ -53,7 +52,7 @@ public sealed class IslandAvatarChipLook
     public string Title { get; set; } = "";
 }
 
-// --- agent picker ---
+// --- The agent picker. ---
 
 /// <summary>A row is DescribedRowHeight tall when it has a description.</summary>
 public sealed class IslandAgentRowLook
@@ -70,7 +69,7 @@ public sealed class IslandAgentHintLook
     public string Text { get; set; } = "";
 }
 
-// --- shortcuts ---
+// --- The shortcuts. ---
 
 /// <summary>One shortcut cell, with its own menu.</summary>
 public sealed class IslandCellLook
@@ -81,7 +80,7 @@ public sealed class IslandCellLook
     public List<IslandCellMenuLook> Menu { get; set; } = [];
 }
 
-// --- composer ---
+// --- The composer. ---
 
 /// <summary>A context chip on the composer.</summary>
 public sealed class IslandContextLook
@@ -100,7 +99,7 @@ public sealed class IslandResultsListRowLook
     public string Title { get; set; } = "";
 }
 
-// --- model picker ---
+// --- The model picker. ---
 
 /// <summary>One provider row of a section.</summary>
 public sealed class IslandModelProviderLook
@@ -160,7 +159,7 @@ public sealed class IslandModelFastOptionLook
     public bool Selected { get; set; }
 }
 
-// --- permissions ---
+// --- The permissions. ---
 
 /// <summary>The sandbox switch of the permissions menu.</summary>
 public sealed class IslandSandboxLook
