@@ -62,7 +62,7 @@ internal sealed class AvatarMusicHost : IAvatarMusicHost
     /// </summary>
     public IMicrophoneCapture Capture(int pid, int sampleRate, Action<ReadOnlyMemory<byte>> write)
     {
-        // process loopback is activated asynchronously, so the recorder is built and waited for here
+        // Process loopback is activated asynchronously, so the recorder is built and waited for here.
         return WasapiCapture.Running.Open(() =>
         {
             if (!Supported) throw new ShellException("no process loopback");
@@ -82,7 +82,7 @@ internal sealed class AvatarMusicHost : IAvatarMusicHost
         Timer? timer = null;
         timer = new Timer(_ =>
         {
-            // an exception on a timer thread would take the shell down
+            // An exception on a timer thread would take the shell down.
             try { tick(); }
             catch (Exception e) { log.Warn("avatar music tick failed", new() { ["error"] = e.Message }); }
             try { timer!.Change(interval, Timeout.InfiniteTimeSpan); }

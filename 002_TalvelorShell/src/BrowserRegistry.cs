@@ -9,7 +9,7 @@ namespace Talvelor.Shell;
 /// </summary>
 internal static class BrowserRegistry
 {
-    // every paste asks, and browsers are seldom installed: the registry is read at most once a minute
+    // Every paste asks, and browsers are seldom installed, so the registry is read at most once a minute.
     private static readonly TimeSpan Keep = TimeSpan.FromMinutes(1);
     private static readonly object Gate = new();
     private static IReadOnlyList<BrowserClient> clients = [];

@@ -53,7 +53,7 @@ internal sealed class MessageWindow
             ClassName = ClassName,
         };
         if (NativeMethods.RegisterClassExW(ref cls) == 0) throw Failure();
-        // never shown; a tool window gets no taskbar button
+        // The window is never shown, and a tool window gets no taskbar button.
         Hwnd = NativeMethods.CreateWindowExW((uint)NativeMethods.WsExToolWindow, ClassName, ClassName,
             NativeMethods.WsPopup, 0, 0, 0, 0, 0, 0, NativeMethods.Instance, 0);
         if (Hwnd == 0) throw Failure();
@@ -77,7 +77,7 @@ internal sealed class MessageWindow
         }
         catch (Exception e)
         {
-            // an exception may not unwind through the native caller: it is thrown again on the UI queue
+            // An exception may not unwind through the native caller, so it is thrown again on the UI queue.
             var thrown = ExceptionDispatchInfo.Capture(e);
             runOnUi(thrown.Throw);
         }

@@ -10,11 +10,11 @@ namespace Talvelor.Shell;
 internal sealed class PasteLedger(IPasteClipboard clipboard)
 {
     private int last;
-    // the newest paste not yet finished, 0 when none is open
+    // The newest paste not yet finished, 0 when none is open.
     private int open;
-    // the user's clipboard from before the first open paste; null when it could not be held
+    // The user's clipboard from before the first open paste; null when it could not be held.
     private IClipboardSnapshot? held;
-    // the sequence number right after the newest temporary write
+    // The sequence number right after the newest temporary write.
     private uint written;
 
     /// <summary>Whether a paste still owes the user their clipboard back.</summary>
@@ -26,8 +26,8 @@ internal sealed class PasteLedger(IPasteClipboard clipboard)
     /// </summary>
     public (int Id, bool Held) Begin(string text, string? html = null, string? rtf = null)
     {
-        // while a paste is open the clipboard holds its temporary text, and the user's is held
-        // already
+        // While a paste is open the clipboard holds its temporary text, and the user's is held
+        // already.
         var snapshot = open != 0 ? held : clipboard.Snapshot();
         clipboard.WriteTemporary(text, html, rtf);
         held = snapshot;

@@ -59,7 +59,7 @@ internal static class ProcessWindowHost
             return true;
         };
         EnumWindows(collect, 0);
-        // keeps the callback delegate reachable until EnumWindows has returned
+        // This keeps the callback delegate reachable until EnumWindows has returned.
         GC.KeepAlive(collect);
         return found;
     }

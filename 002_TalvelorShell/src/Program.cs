@@ -9,17 +9,17 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
-// the entry point: the pipe peer, a second instance's links, or the shell itself
+/// <summary>The entry point: the pipe peer, a second instance's links, or the shell itself.</summary>
 internal static class Program
 {
     [STAThread]
     private static int Main(string[] args)
     {
         if (PipePeer.Requested(args)) return PipePeerMain.Run();
-        // `talvelor sandbox ...`: the host's commands, run in an AppContainer
+        // `talvelor sandbox ...` runs the host's commands in an AppContainer.
         if (args.Length > 0 && args[0] == "sandbox") return SandboxLauncher.Run(args[1..]);
 
-        // a packaged install started outside its package stands aside, or starts the package again
+        // A packaged install started outside its package stands aside, or starts the package again.
         if (args.Contains("--shell-run"))
             switch (HostLaunch.OutsidePackage(HasPackage(), Environment.GetEnvironmentVariable(HostLaunch.LeftPackageVariable)))
             {
@@ -34,7 +34,7 @@ internal static class Program
         using var instance = new Mutex(true, ShellIds.MutexName, out var first);
         if (!first)
         {
-            // hand the links to the running instance's message window, which brings it forward
+            // The links go to the running instance's message window, which brings it forward.
             HandOver(links);
             return 0;
         }
@@ -46,7 +46,7 @@ internal static class Program
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
             new App(args, links);
         });
-        // the loop has ended: the host hears its shutdown signal and gets its time to flush
+        // The loop has ended: the host hears its shutdown signal and gets its time to flush.
         App.Shell?.StopHost();
         return App.ExitCode;
     }
@@ -61,6 +61,9 @@ internal static class Program
     {
         var window = NativeMethods.FindWindowW(MessageWindow.ClassName, null);
         if (window == 0) return;
+        // The running shell is not in front, so it may come forward only when this instance lets it.
+        NativeMethods.GetWindowThreadProcessId(window, out var pid);
+        NativeMethods.AllowSetForegroundWindow(pid);
         var payload = DeepLinks.Payload(links);
         fixed (byte* buffer = payload)
         {

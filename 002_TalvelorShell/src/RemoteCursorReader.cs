@@ -25,7 +25,7 @@ internal sealed class RemoteCursorReader : IRemoteCursorReader
         if (!GetIconInfo(handle, out var icon)) return null!;
         try
         {
-            // a monochrome cursor's mask holds the AND and XOR halves one above the other
+            // A monochrome cursor's mask holds the AND and XOR halves one above the other.
             var bitmap = icon.Color != 0 ? icon.Color : icon.Mask;
             if (GetObjectW(bitmap, Marshal.SizeOf<BitmapHeader>(), out var bm) == 0) return null!;
             int width = bm.Width, height = icon.Color != 0 ? bm.Height : bm.Height / 2;

@@ -86,7 +86,7 @@ internal static class Sandbox
         return new Request(Mode.Run, name, argv, read, write, shared, net, drive);
     }
 
-    // "~" and "~\..." are the home folder; the rest is taken as given
+    /// <summary>"~" and "~\..." are the home folder; the rest is taken as given.</summary>
     private static string Expand(string path, string home) =>
         path == "~" ? home
         : path.StartsWith("~\\", StringComparison.Ordinal) || path.StartsWith("~/", StringComparison.Ordinal)
@@ -113,12 +113,12 @@ internal static class Sandbox
             foreach (var c in arg)
             {
                 if (c == '\\') { slashes++; continue; }
-                // backslashes before a quote are doubled, and the quote escaped
+                // Backslashes before a quote are doubled, and the quote is escaped.
                 line.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
                 slashes = 0;
                 line.Append(c);
             }
-            // before the closing quote every backslash is doubled
+            // Before the closing quote every backslash is doubled.
             line.Append('\\', slashes * 2);
             line.Append('"');
         }
@@ -134,7 +134,7 @@ internal static class Sandbox
         const byte Open = 0x01; // FOPEN
         if (buffer.Length < 4) yield break;
         var count = BitConverter.ToInt32(buffer, 0);
-        // a count past the block's end is cut to what it holds
+        // A count past the block's end is cut to what it holds.
         count = Math.Min(Math.Max(count, 0), (buffer.Length - 4) / (1 + pointerSize));
         var handles = 4 + count;
         for (var n = 0; n < count; n++)

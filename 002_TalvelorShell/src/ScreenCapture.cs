@@ -18,9 +18,6 @@ internal sealed class ScreenCapture : IScreenCapture
     private const uint SrcCopy = 0x00CC0020;
     private const uint CaptureBlt = 0x40000000;
     private const uint PwRenderFullContent = 2;
-    private const uint MonitorDefaultToNull = 0;
-    private const uint WdaExcludeFromCapture = 0x11;
-    private const int DwmwaExtendedFrameBounds = 9;
     private static readonly uint CurrentPid = (uint)Environment.ProcessId;
 
     /// <summary>BITMAPINFOHEADER; a 32-bit BI_RGB bitmap needs no colour table after it.</summary>
@@ -40,29 +37,17 @@ internal sealed class ScreenCapture : IScreenCapture
         public uint ClrImportant;
     }
 
-    /// <summary>Whether GDI capture can run here: a desktop with a screen DC.</summary>
-    public bool IsSupported
-    {
-        get
-        {
-            var screen = GetDC(0);
-            if (screen == 0) return false;
-            ReleaseDC(0, screen);
-            return true;
-        }
-    }
-
     public IReadOnlyList<ScreenDisplay> Displays()
     {
         NativeMethods.GetCursorPos(out var pointer);
-        var current = NativeMethods.MonitorFromPoint(pointer, MonitorDefaultToNull);
+        var current = NativeMethods.MonitorFromPoint(pointer, NativeMethods.MonitorDefaultToNull);
         var displays = new List<ScreenDisplay>();
         var number = 0;
         NativeMethods.EnumDisplayMonitors(0, 0, (nint monitor, nint _, ref NativeMethods.Rect _, nint _) =>
         {
             number++;
             if (Monitor(monitor) is { } info)
-                displays.Add(new ScreenDisplay(info.Device, "Display " + number, monitor == current, Frame(info.Monitor)));
+                displays.Add(new ScreenDisplay(info.Device, "Display " + number, monitor == current, WindowManager.ToWm(info.Monitor)));
             return true;
         }, 0);
         return displays;
@@ -82,15 +67,15 @@ internal sealed class ScreenCapture : IScreenCapture
             if (screen == 0) throw new ShellException("unavailable");
             try
             {
-                return Copy(screen, frame.X, frame.Y, frame.Width, frame.Height,
-                    (dc, source) => BitBlt(dc, 0, 0, frame.Width, frame.Height, source, frame.X, frame.Y, SrcCopy | CaptureBlt))
+                return GuideOverlay.Hidden(() => Copy(screen, frame.X, frame.Y, frame.Width, frame.Height,
+                    (dc, source) => BitBlt(dc, 0, 0, frame.Width, frame.Height, source, frame.X, frame.Y, SrcCopy | CaptureBlt)))
                     ?? throw new ShellException("unavailable");
             }
             finally { ReleaseDC(0, screen); }
         }
         finally
         {
-            foreach (var (hwnd, affinity) in hidden) SetWindowDisplayAffinity(hwnd, affinity);
+            foreach (var (hwnd, affinity) in hidden) NativeMethods.SetWindowDisplayAffinity(hwnd, affinity);
         }
     }
 
@@ -102,25 +87,22 @@ internal sealed class ScreenCapture : IScreenCapture
     {
         var hwnd = window != 0 ? (nint)window : Frontmost();
         if (hwnd == 0 || !NativeMethods.IsWindow(hwnd)) return null!;
-        if (!Bounds(hwnd, out var outer)) return null!;
+        if (WindowManager.Frame(hwnd) is not { Width: > 0, Height: > 0 } outer) return null!;
         NativeMethods.GetWindowRect(hwnd, out var whole);
-        int width = outer.Right - outer.Left, height = outer.Bottom - outer.Top;
-        if (width <= 0 || height <= 0) return null!;
         var screen = GetDC(0);
         Pixels? image;
         try
         {
-            // PrintWindow draws the whole window rect; the visible frame sits inside its shadow
-            image = Copy(screen, 0, 0, whole.Right - whole.Left, whole.Bottom - whole.Top,
-                (dc, _) => PrintWindow(hwnd, dc, PwRenderFullContent));
+            // PrintWindow draws the whole window rect; the visible frame sits inside its shadow.
+            image = GuideOverlay.Hidden(() => Copy(screen, 0, 0, whole.Right - whole.Left, whole.Bottom - whole.Top,
+                (dc, _) => PrintWindow(hwnd, dc, PwRenderFullContent)));
         }
         finally { ReleaseDC(0, screen); }
         if (image is null) return null!;
-        image = Crop(image, outer.Left - whole.Left, outer.Top - whole.Top, width, height);
+        image = Crop(image, outer.X - whole.Left, outer.Y - whole.Top, outer.Width, outer.Height);
         NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
         var app = Paste.AppOf(pid);
-        return new WindowShot(image, app?.Name ?? "", WindowTitle(hwnd),
-            new WmRect(outer.Left, outer.Top, width, height), app?.Path ?? "");
+        return new WindowShot(image, app?.Name ?? "", WindowTitle(hwnd), outer, app?.Path ?? "");
     }
 
     /// <summary>The user drags out an area of the display under the pointer; null when cancelled.</summary>
@@ -170,7 +152,7 @@ internal sealed class ScreenCapture : IScreenCapture
         return read > 0 ? new string(text, 0, read) : "";
     }
 
-    // draws into a fresh DIB of the size and reads its pixels back; null when drawing fails
+    /// <summary>Draws into a fresh DIB of the size and reads its pixels back; null when drawing fails.</summary>
     private static Pixels? Copy(nint like, int x, int y, int width, int height, Func<nint, nint, bool> draw)
     {
         if (width <= 0 || height <= 0) return null;
@@ -182,10 +164,10 @@ internal sealed class ScreenCapture : IScreenCapture
         try
         {
             if (!draw(dc, like)) return null;
-            GdiFlush();
+            GuideOverlay.GdiFlush();
             var bytes = new byte[width * height * 4];
             Marshal.Copy(bits, bytes, 0, bytes.Length);
-            // GDI leaves alpha 0 on what it copies: the picture is opaque
+            // GDI leaves alpha 0 on what it copies: the picture is opaque.
             for (var i = 3; i < bytes.Length; i += 4) bytes[i] = 255;
             return new Pixels(width, height, bytes);
         }
@@ -210,7 +192,7 @@ internal sealed class ScreenCapture : IScreenCapture
         return new Pixels(width, height, bytes);
     }
 
-    // the display's frame, by id, or the one under the pointer for ""
+    /// <summary>The display's frame, by id, or the one under the pointer for "".</summary>
     private WmRect? FindDisplay(string display)
     {
         foreach (var shown in Displays())
@@ -225,14 +207,7 @@ internal sealed class ScreenCapture : IScreenCapture
         return monitor != 0 && NativeMethods.GetMonitorInfoExW(monitor, ref info) && !string.IsNullOrEmpty(info.Device) ? info : null;
     }
 
-    private static WmRect Frame(NativeMethods.Rect r) => new(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
-
-    // the window's visible frame, without the invisible resize borders
-    private static bool Bounds(nint hwnd, out NativeMethods.Rect rect) =>
-        DwmGetWindowAttribute(hwnd, DwmwaExtendedFrameBounds, out rect, Marshal.SizeOf<NativeMethods.Rect>()) == 0
-        || NativeMethods.GetWindowRect(hwnd, out rect);
-
-    // the topmost visible window of another process
+    /// <summary>The topmost visible window of another process.</summary>
     private static nint Frontmost()
     {
         var front = NativeMethods.GetForegroundWindow();
@@ -245,34 +220,28 @@ internal sealed class ScreenCapture : IScreenCapture
         return 0;
     }
 
-    // the shell's visible windows, kept out of capture until the picture is taken; each with the
-    // affinity it had
+    /// <summary>
+    /// The shell's visible windows, kept out of capture until the picture is taken, each with the
+    /// affinity it had.
+    /// </summary>
     private static List<(nint Hwnd, uint Affinity)> HideOwn()
     {
         var hidden = new List<(nint, uint)>();
-        EnumWindows((hwnd, _) =>
+        NativeMethods.EnumWindows((hwnd, _) =>
         {
             NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
             if (pid != CurrentPid || !NativeMethods.IsWindowVisible(hwnd)) return true;
-            if (!GetWindowDisplayAffinity(hwnd, out var affinity) || affinity == WdaExcludeFromCapture) return true;
-            if (SetWindowDisplayAffinity(hwnd, WdaExcludeFromCapture)) hidden.Add((hwnd, affinity));
+            if (!GetWindowDisplayAffinity(hwnd, out var affinity) || affinity == NativeMethods.WdaExcludeFromCapture) return true;
+            if (NativeMethods.SetWindowDisplayAffinity(hwnd, NativeMethods.WdaExcludeFromCapture)) hidden.Add((hwnd, affinity));
             return true;
         }, 0);
-        // the change shows from the next composed frame
-        if (hidden.Count > 0) DwmFlush();
+        // The change shows from the next composed frame.
+        if (hidden.Count > 0) GuideOverlay.DwmFlush();
         return hidden;
     }
 
-    private delegate bool EnumWindowsProc(nint hwnd, nint data);
-
-    [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc proc, nint data);
     [DllImport("user32.dll")] private static extern bool GetWindowDisplayAffinity(nint hwnd, out uint affinity);
-    [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
     [DllImport("user32.dll")] private static extern bool PrintWindow(nint hwnd, nint dc, uint flags);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextLengthW(nint hwnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(nint hwnd, [Out] char[] text, int max);
-    [DllImport("gdi32.dll")] private static extern bool GdiFlush();
-    [DllImport("dwmapi.dll")] private static extern int DwmFlush();
-    [DllImport("dwmapi.dll")]
-    private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out NativeMethods.Rect value, int size);
 }

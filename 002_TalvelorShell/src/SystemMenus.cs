@@ -28,7 +28,7 @@ internal static class SystemMenus
         };
         foreach (var item in items)
             flyout.Items.Add(Item(item, Finish));
-        // a pick's click may land after the close, so the dismissal waits its turn behind it
+        // A pick's click may land after the close, so the dismissal waits its turn behind it.
         flyout.Closed += (_, _) => root.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => Finish(""));
         flyout.ShowAt(root, new FlyoutShowOptions { Position = at, ShowMode = FlyoutShowMode.Standard });
     }

@@ -41,7 +41,7 @@ internal static class SystemQueries
         using var key = Registry.CurrentUser.CreateSubKey(Registration.AppIdKey);
         foreach (var (name, data) in Registration.AppIdValues(icon))
             key.SetValue(name, data, RegistryValueKind.String);
-        // an icon that is gone is not left behind from an earlier launch
+        // An icon that is gone is not left behind from an earlier launch.
         if (icon is null) key.DeleteValue("IconUri", throwOnMissingValue: false);
     }
 
@@ -54,13 +54,14 @@ internal static class SystemQueries
     }
 
     /// <summary>
-    /// The master key at file, sealed with DPAPI for this user and mixed with the machine id, so
-    /// the file opens only for this user on this machine. A file that can't be read or unsealed
-    /// raises a ShellException, as MasterKey.Load does for a bad seal.
+    /// The master key at file, sealed with DPAPI for this user and mixed with the machine id and
+    /// the serial number of the volume the file lives on, so the file opens only for this user on
+    /// this machine and volume. A file that can't be read or unsealed raises a ShellException, as
+    /// MasterKey.Load does for a bad seal.
     /// </summary>
     public static byte[] MasterKey(string file)
     {
-        var entropy = MachineId();
+        byte[] entropy = [.. MachineId(), .. VolumeId(file)];
         try
         {
             return Core.Crypto.MasterKey.Load(file, key => Seal(key, entropy, protect: true),
@@ -72,7 +73,7 @@ internal static class SystemQueries
         }
     }
 
-    // the machine's id (MachineGuid); empty where it can't be read
+    /// <summary>The machine's id (MachineGuid); empty where it can't be read.</summary>
     private static byte[] MachineId()
     {
         using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -80,7 +81,15 @@ internal static class SystemQueries
         return System.Text.Encoding.UTF8.GetBytes(key?.GetValue("MachineGuid") as string ?? "");
     }
 
-    // CryptProtectData / CryptUnprotectData for the current user; a failure is a CryptographicException
+    /// <summary>
+    /// The serial number of the volume at the file's root, asked of the root because a new key's
+    /// file does not exist yet; empty where it can't be read.
+    /// </summary>
+    private static byte[] VolumeId(string file) =>
+        NativeMethods.GetVolumeInformationW(Path.GetPathRoot(file), null, 0, out var serial, out _, out _, null, 0)
+            ? BitConverter.GetBytes(serial) : [];
+
+    /// <summary>CryptProtectData or CryptUnprotectData for the current user; a failure is a CryptographicException.</summary>
     private static byte[] Seal(byte[] data, byte[] entropy, bool protect)
     {
         var input = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -110,19 +119,9 @@ internal static class SystemQueries
     public static string SystemProxy()
     {
         if (!WinHttpGetDefaultProxyConfiguration(out var info)) return "";
-        var proxy = Take(info.Proxy);
-        Take(info.ProxyBypass);
-        return info.AccessType == AccessTypeNamedProxy ? proxy : "";
-    }
-
-    private const uint AccessTypeNamedProxy = 3;
-
-    private static string Take(nint p)
-    {
-        if (p == 0) return "";
-        var s = Marshal.PtrToStringUni(p) ?? "";
-        NativeMethods.GlobalFree(p);
-        return s;
+        var proxy = WinHttpProxy.Take(info.Proxy);
+        WinHttpProxy.Take(info.ProxyBypass);
+        return info.AccessType == WinHttpProxy.AccessTypeNamedProxy ? proxy : "";
     }
 
     /// <summary>The user's folders, locale, theme, proxy, languages and number separators.</summary>
@@ -144,7 +143,7 @@ internal static class SystemQueries
 
     private static readonly Guid DownloadsFolder = new("374DE290-123F-4565-9164-39C4925E467B");
 
-    // the Downloads known folder; the profile's Downloads when it can't be asked
+    /// <summary>The Downloads known folder; the profile's Downloads when it can't be asked.</summary>
     private static string Downloads()
     {
         if (SHGetKnownFolderPath(DownloadsFolder, 0, 0, out var path) >= 0)
@@ -160,14 +159,6 @@ internal static class SystemQueries
         public nint Data;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct ProxyInfo
-    {
-        public uint AccessType;
-        public nint Proxy;
-        public nint ProxyBypass;
-    }
-
     [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool CryptProtectData(ref DataBlob data, string? description, ref DataBlob entropy,
         nint reserved, nint prompt, uint flags, out DataBlob output);
@@ -180,7 +171,7 @@ internal static class SystemQueries
     private static extern nint LocalFree(nint mem);
 
     [DllImport("winhttp.dll")]
-    private static extern bool WinHttpGetDefaultProxyConfiguration(out ProxyInfo info);
+    private static extern bool WinHttpGetDefaultProxyConfiguration(out WinHttpProxy.ProxyInfo info);
 
     [DllImport("shell32.dll")]
     private static extern int SHGetKnownFolderPath(in Guid id, uint flags, nint token, out nint path);

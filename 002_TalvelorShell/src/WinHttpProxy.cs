@@ -77,7 +77,7 @@ internal sealed class WinHttpProxy : IProxyWinHttp
 
     public string SystemProxy() => SystemQueries.SystemProxy();
 
-    private static string Take(nint p)
+    internal static string Take(nint p)
     {
         if (p == 0)
         {
@@ -90,7 +90,7 @@ internal sealed class WinHttpProxy : IProxyWinHttp
     }
 
     private const uint AccessTypeNoProxy = 1;
-    private const uint AccessTypeNamedProxy = 3;
+    internal const uint AccessTypeNamedProxy = 3;
     private const uint AutoproxyAutoDetect = 1;
     private const uint AutoproxyConfigUrl = 2;
     private const uint AutoDetectTypeDhcp = 1;
@@ -117,7 +117,7 @@ internal sealed class WinHttpProxy : IProxyWinHttp
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct ProxyInfo
+    internal struct ProxyInfo
     {
         public uint AccessType;
         public nint Proxy;

@@ -292,7 +292,7 @@ internal sealed class WindowManager : IWindowManager
     }
 
     /// <summary>The frame the user sees — the DWM extended frame, or the GetWindowRect one where DWM gives none.</summary>
-    private static WmRect Frame(nint hwnd)
+    internal static WmRect Frame(nint hwnd)
     {
         if (!NativeMethods.GetWindowRect(hwnd, out var window)) return null;
         NativeMethods.Rect bounds;
@@ -319,7 +319,7 @@ internal sealed class WindowManager : IWindowManager
         return list;
     }
 
-    private static WmRect ToWm(NativeMethods.Rect r) => new(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
+    internal static WmRect ToWm(NativeMethods.Rect r) => new(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
 
     /// <summary>
     /// The desktop count, the current one's index (-1 when unknown), and the list the index runs against.
