@@ -28,16 +28,16 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     private const int WheelDelta = 120;
     private const ushort VkReturn = 0x0D, VkTab = 0x09;
     private const uint WmSetText = 0x000C, BmClick = 0x00F5;
-    private const int FileNameId = 1148, IdOk = 1;   // cmb13, the common file dialogs' file name box
+    private const int FileNameId = 1148, IdOk = 1;   // FileNameId is cmb13, the common file dialogs' file name box.
     private const uint CoinitMultithreaded = 0;
 
-    // UI Automation pattern ids and the interfaces they are asked for as
+    // The UI Automation pattern ids, and the interfaces they are asked for as.
     private const int InvokeId = 10000, ValueId = 10002, ExpandCollapseId = 10005, SelectionItemId = 10010, TextId = 10014, ToggleId = 10015;
     private static readonly Guid InvokeIid = new("FB377FBE-8EA6-46D5-9C73-6499642D3059");
-    private static readonly Guid ValueIid = new("A94CD8B1-0844-4CD6-9D2D-640537AB39E9");
+    internal static readonly Guid ValueIid = new("A94CD8B1-0844-4CD6-9D2D-640537AB39E9");
     private static readonly Guid ExpandCollapseIid = new("619BE086-1F4E-4EE4-BAFA-210128738730");
     private static readonly Guid SelectionItemIid = new("A8EFA66A-0FDA-421A-9194-38021F3578EA");
-    private static readonly Guid TextIid = new("32EBA289-3583-42C9-9C59-3B6D9A1E9B6A");
+    internal static readonly Guid TextIid = new("32EBA289-3583-42C9-9C59-3B6D9A1E9B6A");
     private static readonly Guid ToggleIid = new("94CF8058-9B8D-4AB9-8BFD-4CD0A33C8C70");
     private const int EditType = 50004, DocumentType = 50030;
 
@@ -61,7 +61,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
             if (!listed.TryGetValue(hwnd, out var w))
             {
                 var owner = NativeMethods.GetWindow(hwnd, GwOwner);
-                if (owner == 0 || !listed.TryGetValue(GetAncestor(owner, GaRootOwner), out w) || !NativeMethods.IsWindowVisible(hwnd)
+                if (owner == 0 || !listed.TryGetValue(NativeMethods.GetAncestor(owner, GaRootOwner), out w) || !NativeMethods.IsWindowVisible(hwnd)
                     || (NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GwlStyle) & WsCaption) != WsCaption) continue;
                 NativeMethods.GetWindowThreadProcessId(owner, out var op);
                 ownerPid = (int)op;
@@ -149,17 +149,17 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
                     try
                     {
                         visited++;
-                        if (path.Length > 0 && Int(element, 38) != 0) continue;   // offscreen
+                        if (path.Length > 0 && Int(element, 38) != 0) continue;   // Offscreen.
                         var node = Node(element, path);
                         if (ComputerUse.Keep(node, path.Length <= 1)) nodes.Add(node);
-                        var kids = Children(walker, element, ComputerUse.TreeMaxKids + 1);
+                        var kids = WindowReader.Children(walker, element, ComputerUse.TreeMaxKids + 1);
                         if (kids.Count > ComputerUse.TreeMaxKids)
                         {
                             truncated = true;
                             Release(kids[^1]);
                             kids.RemoveAt(kids.Count - 1);
                         }
-                        // backwards, so popping reads top to bottom
+                        // Backwards, so popping reads top to bottom.
                         for (var i = kids.Count - 1; i >= 0; i--) pending.Push((kids[i], [.. path, i]));
                     }
                     finally { Release(element); }
@@ -234,7 +234,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
             "collapse" => (ExpandCollapseId, ExpandCollapseIid, 4),
             _ => (SelectionItemId, SelectionItemIid, 3),
         };
-        var pattern = Pattern(element, id, iid);
+        var pattern = WindowReader.Pattern(element, id, iid);
         try
         {
             if (pattern == 0 || Failed(Call(pattern, slot))) throw new ShellException("action_failed");
@@ -244,7 +244,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
 
     private static void SetValue(nint element, string value)
     {
-        var pattern = Pattern(element, ValueId, ValueIid);
+        var pattern = WindowReader.Pattern(element, ValueId, ValueIid);
         if (pattern == 0) throw new ShellException("not_settable");
         var bstr = Marshal.StringToBSTR(value);
         try
@@ -261,17 +261,17 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     /// <summary>Selects the one place the text stands, found in the element's whole text.</summary>
     private static unsafe void SelectText(nint element, CuTextSelect select)
     {
-        var pattern = Pattern(element, TextId, TextIid);
+        var pattern = WindowReader.Pattern(element, TextId, TextIid);
         if (pattern == 0) throw new ShellException("action_failed");
         nint range = 0, bstr = 0;
         try
         {
             if (Failed(Call(pattern, 7, (nint)(&range))) || range == 0) throw new ShellException("action_failed");
             if (Failed(Call(range, 12, -1, (nint)(&bstr)))) throw new ShellException("action_failed");
-            var full = Bstr(bstr);
+            var full = WindowReader.TakeBstr(bstr);
             var (start, end) = ComputerUse.FindText(full, select.Text, select.Prefix, select.Suffix);
             int moved = 0;
-            // the end moves back first, so the start never passes it; 1 is the end point, 0 a character
+            // The end moves back first, so the start never passes it; 1 is the end point, 0 a character.
             if (Failed(Call(range, 14, 1, 0, end - full.Length, (nint)(&moved))) ||
                 Failed(Call(range, 14, 0, 0, start, (nint)(&moved))) ||
                 Failed(Call(range, 16))) throw new ShellException("action_failed");
@@ -293,7 +293,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
         SendMessageW(edit, WmSetText, 0, file.Path);
         if (!file.Confirm) return;
         var ok = Descendant(dialog, c => GetDlgCtrlID(c) == IdOk && NativeMethods.ClassName(c) == "Button");
-        // posted, since the dialog closing can outlast a sent message
+        // Posted, since the dialog closing can outlast a sent message.
         if (ok == 0 || !NativeMethods.PostMessageW(ok, BmClick, 0, 0)) throw new ShellException("action_failed");
     }
 
@@ -316,14 +316,11 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     /// <summary>Runs <paramref name="use"/> with the automation object and its control view walker.</summary>
     private static unsafe void Automation(Action<nint, nint> use)
     {
-        var hr = CoInitializeEx(0, CoinitMultithreaded);
-        nint automation = 0, walker = 0;
+        var hr = NativeMethods.CoInitializeEx(0, CoinitMultithreaded);
+        nint automation = WindowReader.Automation(), walker = 0;
         try
         {
-            var clsid = new Guid("FF48DBA4-60EF-4201-AA87-54103EEF594E");   // CUIAutomation
-            var iid = new Guid("30CBE57D-D9D0-452A-AB13-7AC5AC4825EE");     // IUIAutomation
-            if (Failed(CoCreateInstance(in clsid, 0, ClsctxInprocServer, in iid, out automation))
-                || Failed(Call(automation, 14, (nint)(&walker))) || walker == 0)
+            if (automation == 0 || Failed(Call(automation, 14, (nint)(&walker))) || walker == 0)
                 throw new ShellException("unavailable");
             use(automation, walker);
         }
@@ -331,7 +328,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
         {
             Release(walker);
             Release(automation);
-            if (hr >= 0) CoUninitialize();
+            if (hr >= 0) NativeMethods.CoUninitialize();
         }
     }
 
@@ -341,12 +338,12 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
         var password = Int(element, 35) != 0;
         string value = "";
         bool hasValue = false, settable = false;
-        var pattern = Pattern(element, ValueId, ValueIid);
+        var pattern = WindowReader.Pattern(element, ValueId, ValueIid);
         if (pattern != 0)
         {
             hasValue = true;
-            if (!password) value = BstrProperty(pattern, 4);
-            settable = Int(pattern, 5) == 0;   // not read-only
+            if (!password) value = WindowReader.BstrProperty(pattern, 4);
+            settable = Int(pattern, 5) == 0;   // Not read-only.
             Release(pattern);
         }
         var (invoke, toggle, expand, selected) = States(element);
@@ -356,8 +353,8 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
             Path = path,
             Depth = path.Length,
             Role = ComputerUse.Role(type, password),
-            Name = ComputerUse.CleanText(BstrProperty(element, 23)),
-            Description = ComputerUse.CleanText(BstrProperty(element, 31)),
+            Name = ComputerUse.CleanText(WindowReader.BstrProperty(element, 23)),
+            Description = ComputerUse.CleanText(WindowReader.BstrProperty(element, 31)),
             Value = ComputerUse.CleanText(value),
             Frame = Bounds(element),
             Actions = actions.Count > 0 ? actions.Take(ComputerUse.TreeMaxActs).ToList() : null,
@@ -366,7 +363,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
             Editable = type is EditType or DocumentType && (hasValue ? settable : Int(element, 27) != 0),
             Settable = settable,
             Selectable = selected is not null,
-            // toggle state 2 is indeterminate; expand state 3 a leaf with nothing to open
+            // Toggle state 2 is indeterminate; expand state 3 is a leaf with nothing to open.
             Checked = toggle is 0 or 1 ? toggle == 1 : null,
             Selected = selected is { } s ? s != 0 : null,
             Expanded = expand is 0 or 1 or 2 ? expand != 0 : null,
@@ -377,7 +374,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     /// <summary>Whether it invokes, and the toggle, expand-collapse and selected states of the patterns it has.</summary>
     private static (bool Invoke, int? Toggle, int? Expand, int? Selected) States(nint element)
     {
-        var invoke = Pattern(element, InvokeId, InvokeIid);
+        var invoke = WindowReader.Pattern(element, InvokeId, InvokeIid);
         Release(invoke);
         return (invoke != 0, State(element, ToggleId, ToggleIid, 4), State(element, ExpandCollapseId, ExpandCollapseIid, 5),
             State(element, SelectionItemId, SelectionItemIid, 6));
@@ -402,16 +399,10 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
 
     private static int? State(nint element, int id, Guid iid, int slot)
     {
-        var pattern = Pattern(element, id, iid);
+        var pattern = WindowReader.Pattern(element, id, iid);
         if (pattern == 0) return null;
         try { return Int(pattern, slot); }
         finally { Release(pattern); }
-    }
-
-    private static unsafe nint Pattern(nint element, int id, Guid iid)
-    {
-        nint pattern = 0;
-        return Call(element, 14, id, (nint)(&iid), (nint)(&pattern)) >= 0 ? pattern : 0;
     }
 
     private static unsafe int Int(nint obj, int slot)
@@ -426,37 +417,6 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
         NativeMethods.Rect r = default;
         if (Failed(Call(element, 43, (nint)(&r))) || r.Right <= r.Left || r.Bottom <= r.Top) return null;
         return new WmRect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
-    }
-
-    private static unsafe List<nint> Children(nint walker, nint element, int max)
-    {
-        var kids = new List<nint>();
-        nint child = 0;
-        if (Failed(Call(walker, 4, element, (nint)(&child)))) return kids;
-        while (child != 0 && kids.Count < max)
-        {
-            kids.Add(child);
-            nint next = 0;
-            if (Failed(Call(walker, 6, child, (nint)(&next)))) break;
-            child = next;
-        }
-        // one past the cap is still held
-        if (child != 0 && kids.Count >= max && !kids.Contains(child)) Release(child);
-        return kids;
-    }
-
-    private static unsafe string BstrProperty(nint obj, int slot)
-    {
-        nint bstr = 0;
-        return Failed(Call(obj, slot, (nint)(&bstr))) ? "" : Bstr(bstr);
-    }
-
-    private static string Bstr(nint bstr)
-    {
-        if (bstr == 0) return "";
-        var text = Marshal.PtrToStringBSTR(bstr);
-        Marshal.FreeBSTR(bstr);
-        return text;
     }
 
     // --- input
@@ -513,7 +473,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
             case 1: Mouse(down ? MouseLeftDown : MouseLeftUp, 0, extra); break;
             case 2: Mouse(down ? MouseMiddleDown : MouseMiddleUp, 0, extra); break;
             case 3: Mouse(down ? MouseRightDown : MouseRightUp, 0, extra); break;
-            // a wheel button turns one notch as it goes down
+            // A wheel button turns one notch as it goes down.
             case 4 or 5 when down: Mouse(MouseWheel, button == 4 ? WheelDelta : -WheelDelta, extra); break;
             case 6 or 7 when down: Mouse(MouseHWheel, button == 7 ? WheelDelta : -WheelDelta, extra); break;
             case 8 or 9: Mouse(down ? MouseXDown : MouseXUp, button - 7, extra); break;
@@ -545,7 +505,7 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     {
         Type = NativeMethods.InputKeyboard,
         Vk = vk,
-        // the Windows keys are extended keys
+        // The Windows keys are extended keys.
         Flags = (up ? NativeMethods.KeyeventfKeyUp : 0) | (extended || vk is 0x5B or 0x5C ? KeyeventfExtendedKey : 0),
         Extra = extra,
     };
@@ -628,8 +588,6 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     [DllImport("user32.dll")]
     private static extern bool SetCursorPos(int x, int y);
     [DllImport("user32.dll")]
-    private static extern nint GetAncestor(nint hwnd, uint flags);
-    [DllImport("user32.dll")]
     private static extern bool EnumChildWindows(nint parent, EnumChildProc proc, nint param);
     [DllImport("user32.dll")]
     private static extern int GetDlgCtrlID(nint hwnd);
@@ -637,8 +595,4 @@ internal sealed class ComputerUseHost(IScreenCapture capture, IWindowReader wind
     private static extern nint SendMessageW(nint hwnd, uint msg, nint wParam, string lParam);
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out NativeMethods.Rect value, int size);
-    [DllImport("ole32.dll")]
-    private static extern int CoInitializeEx(nint reserved, uint coInit);
-    [DllImport("ole32.dll")]
-    private static extern void CoUninitialize();
 }

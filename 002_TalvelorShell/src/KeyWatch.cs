@@ -175,10 +175,10 @@ internal sealed class KeyWatch(string name, Action<TimeSpan, Action> after, TagL
 
 	// Win32 async key state, not just our toggles -- shortcut letters arrive while the
 	// modifiers are held by others.
-	private static bool Held(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
+	internal static bool Held(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
 
 	// VK_SHIFT, VK_CONTROL, VK_MENU, VK_LWIN, VK_RWIN, VK_CAPITAL, and the L/R/generic modifiers.
-	private static bool IsModifier(uint vk) => vk is >= 0xa0 and <= 0xa5 or 0x10 or 0x11 or 0x12 or 0x14 or 0x5b or 0x5c;
+	internal static bool IsModifier(uint vk) => vk is >= 0xa0 and <= 0xa5 or 0x10 or 0x11 or 0x12 or 0x14 or 0x5b or 0x5c;
 
 	// Whether the foreground window belongs to this process.
 	private static bool OwnForeground()

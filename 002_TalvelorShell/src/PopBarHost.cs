@@ -26,17 +26,17 @@ internal sealed class PopBarHost : IPopBarHost
     private readonly TagLog log;
     private readonly DispatcherQueue? ui;
     private readonly object gate = new();
-    // the windows that show the bar, by id
+    // The windows that show the bar, by id.
     private readonly Dictionary<string, ShellWindow> bars = [];
     private readonly BlockingCollection<PopBarInput> inputs = new();
     private readonly PopBarGestures gestures;
     private Action<PopBarOutput>? output;
     private bool watching;
     private volatile bool leftDown;
-    // the app that had the foreground before a bar took it; it gets it back when the bar lets go
+    // The app that had the foreground before a bar took it; it gets it back when the bar lets go.
     private nint prior;
-    // held in fields so the delegates outlive the hooks that call them
-    private HookProc? mouse, keys;
+    // Held in fields so the delegates outlive the hooks that call them.
+    private NativeMethods.HookProc? mouse, keys;
 
     private PopBarHost(TagLog log, DispatcherQueue? ui)
     {
@@ -81,7 +81,9 @@ internal sealed class PopBarHost : IPopBarHost
             if (watching) return;
             watching = true;
         }
-        new Thread(Hooks) { IsBackground = true, Name = "pop bar hooks" }.Start();
+        mouse = Mouse;
+        keys = Keys;
+        new Thread(() => Hooks(mouse, keys, log, "cannot watch for the pop bar")) { IsBackground = true, Name = "pop bar hooks" }.Start();
         new Thread(Gestures) { IsBackground = true, Name = "pop bar gestures" }.Start();
     }
 
@@ -90,16 +92,16 @@ internal sealed class PopBarHost : IPopBarHost
             ? new PopBarInput(PopBarInputKind.Shown, Ms: Environment.TickCount64, Bar: shown)
             : new PopBarInput(PopBarInputKind.Hidden, Ms: Environment.TickCount64));
 
-    // the hooks are served by this thread's message loop; they only queue what they see
-    private void Hooks()
+    /// <summary>
+    /// Sets low-level mouse and keyboard hooks and serves them with the calling thread's message loop
+    /// for the life of the app; a hook that can't be set is logged with <paramref name="failed"/>.
+    /// </summary>
+    internal static void Hooks(NativeMethods.HookProc mouse, NativeMethods.HookProc keys, TagLog log, string failed)
     {
-        mouse = Mouse;
-        keys = Keys;
         var module = NativeMethods.GetModuleHandleW(null);
         var mouseHook = SetWindowsHookExW(WhMouseLl, mouse, module, 0);
         var keyHook = SetWindowsHookExW(WhKeyboardLl, keys, module, 0);
-        if (mouseHook == 0 || keyHook == 0)
-            log.Warn("cannot watch for the pop bar", new() { ["error"] = Marshal.GetLastPInvokeError() });
+        if (mouseHook == 0 || keyHook == 0) log.Warn(failed, new() { ["error"] = Marshal.GetLastPInvokeError() });
         while (GetMessageW(out _, 0, 0, 0) > 0) { }
         if (mouseHook != 0) UnhookWindowsHookEx(mouseHook);
         if (keyHook != 0) UnhookWindowsHookEx(keyHook);
@@ -118,13 +120,13 @@ internal sealed class PopBarHost : IPopBarHost
                 {
                     case WmLButtonDown:
                         leftDown = true;
-                        inputs.Add(new PopBarInput(PopBarInputKind.LeftDown, x, y, ms, Shift: Down(VkShift)));
+                        inputs.Add(new PopBarInput(PopBarInputKind.LeftDown, x, y, ms, Shift: KeyWatch.Held(VkShift)));
                         break;
                     case WmLButtonUp:
                         leftDown = false;
                         inputs.Add(new PopBarInput(PopBarInputKind.LeftUp, x, y, ms));
                         break;
-                    // moves count only while the button is held
+                    // Moves count only while the button is held.
                     case WmMouseMove when leftDown:
                         inputs.Add(new PopBarInput(PopBarInputKind.Move, x, y, ms));
                         break;
@@ -137,31 +139,31 @@ internal sealed class PopBarHost : IPopBarHost
                 }
             }
         }
-        return CallNextHookEx(0, code, wp, lp);
+        return NativeMethods.CallNextHookEx(0, code, wp, lp);
     }
 
     private nint Keys(int code, nint wp, nint lp)
     {
         if (code >= 0 && (uint)wp is WmKeyDown or WmSysKeyDown)
         {
-            var k = Marshal.PtrToStructure<KbdLlHookStruct>(lp);
-            // our own keystrokes (a copy, a paste), modifiers alone and typing into the shell's own
-            // windows (the bar's own field among them) close nothing
+            var k = Marshal.PtrToStructure<NativeMethods.KbdLlHookStruct>(lp);
+            // Our own keystrokes (a copy, a paste), modifiers alone and typing into the shell's own
+            // windows (the bar's own field among them) close nothing.
             NativeMethods.GetWindowThreadProcessId(NativeMethods.GetForegroundWindow(), out var pid);
             if (k.Extra != NativeMethods.OwnKeystroke && pid != CurrentPid
                 && k.Vk is not (0x10 or 0x11 or 0x12 or 0x5B or 0x5C or >= 0xA0 and <= 0xA5))
             {
-                var copy = Down(VkControl) && k.Vk is VkC or VkInsert;
+                var copy = KeyWatch.Held(VkControl) && k.Vk is VkC or VkInsert;
                 inputs.Add(new PopBarInput(copy ? PopBarInputKind.CopyKey : PopBarInputKind.Key, Ms: Environment.TickCount64));
             }
         }
-        return CallNextHookEx(0, code, wp, lp);
+        return NativeMethods.CallNextHookEx(0, code, wp, lp);
     }
 
-    // feeds the gestures and ticks them when something is due; outputs go to the UI thread
+    // Feeds the gestures and ticks them when something is due; outputs go to the UI thread.
     private void Gestures()
     {
-        CoInitializeEx(0, 0);
+        NativeMethods.CoInitializeEx(0, 0);
         while (true)
         {
             var due = gestures.NextDue;
@@ -171,7 +173,7 @@ internal sealed class PopBarHost : IPopBarHost
                 if (inputs.TryTake(out var input, wait)) Emit(gestures.Feed(input));
                 Emit(gestures.Tick(Environment.TickCount64));
             }
-            // a failed read drops the one input; the watch lives on
+            // A failed read drops the one input; the watch lives on.
             catch (Exception e)
             {
                 log.Warn("pop bar input dropped", new() { ["error"] = e.Message });
@@ -194,16 +196,16 @@ internal sealed class PopBarHost : IPopBarHost
         public PopBarWindow At(int x, int y)
         {
             var pt = new NativeMethods.Point { X = x, Y = y };
-            var root = GetAncestor(WindowFromPoint(pt), GaRoot);
+            var root = NativeMethods.GetAncestor(WindowFromPoint(pt), GaRoot);
             if (root == 0 || !NativeMethods.GetWindowRect(root, out var r)) return null!;
             var thread = NativeMethods.GetWindowThreadProcessId(root, out var pid);
             var own = pid == CurrentPid;
-            // only the client area is content; a timeout or a hung window counts as content
+            // Only the client area is content; a timeout or a hung window counts as content.
             var frame = SendMessageTimeoutW(root, WmNcHitTest, 0, (nint)((y << 16) | (x & 0xFFFF)), SmtoAbortIfHung, 50, out var hit) != 0
                 && hit != HtClient;
-            var info = new GuiThreadInfo { Size = Marshal.SizeOf<GuiThreadInfo>() };
-            var drag = GetGUIThreadInfo(thread, ref info) && (info.Flags & GuiInMoveSize) != 0;
-            // the shell's own pages are read in the page, so they count as text
+            var info = new NativeMethods.GuiThreadInfo { Size = Marshal.SizeOf<NativeMethods.GuiThreadInfo>() };
+            var drag = NativeMethods.GetGUIThreadInfo(thread, ref info) && (info.Flags & GuiInMoveSize) != 0;
+            // The shell's own pages are read in the page, so they count as text.
             var text = own || (TextAt(x, y) ?? true);
             return new PopBarWindow(root, new PopBarRect(r.Left, r.Top, r.Right, r.Bottom), text,
                 own, own && host.IsBar(root), frame, drag);
@@ -256,7 +258,7 @@ internal sealed class PopBarHost : IPopBarHost
             HandBack(w);
             return;
         }
-        var front = GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot);
+        var front = NativeMethods.GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot);
         if (front != w.Hwnd) prior = front;
         w.Focusable = true;
         SelectionHost.Raise(w.Hwnd);
@@ -272,12 +274,12 @@ internal sealed class PopBarHost : IPopBarHost
         w.Park();
     }
 
-    // the app the bar took the foreground from gets it back, if the bar still has it
+    // The app the bar took the foreground from gets it back, if the bar still has it.
     private void HandBack(ShellWindow w)
     {
         var back = prior;
         prior = 0;
-        if (back != 0 && GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) == w.Hwnd) SelectionHost.Raise(back);
+        if (back != 0 && NativeMethods.GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) == w.Hwnd) SelectionHost.Raise(back);
     }
 
     /// <summary>The bar's native menu at the pointer; "" when dismissed or when the window is unknown.</summary>
@@ -298,7 +300,7 @@ internal sealed class PopBarHost : IPopBarHost
         finally { held(); }
     }
 
-    // the focused element's selected text, its screen extent and whether it can be edited, through UI Automation
+    // The focused element's selected text, its screen extent and whether it can be edited, through UI Automation.
     private unsafe PopBarSelection ReadSelection(Action? held)
     {
         NativeMethods.GetCursorPos(out var cursor);
@@ -314,7 +316,7 @@ internal sealed class PopBarHost : IPopBarHost
             Native.Com.Call(element, 35, (nint)(&password));  // get_CurrentIsPassword
             var app = Paste.AppOf((uint)pid)?.Name ?? "";
             var editable = Editable(element, type);
-            if (password != 0 || (pattern = Uia.Pattern(element, Uia.TextPattern)) == 0
+            if (password != 0 || (pattern = WindowReader.Pattern(element, Uia.TextPattern, ComputerUseHost.TextIid)) == 0
                 || Native.Com.Call(pattern, 5, (nint)(&ranges)) < 0 || ranges == 0)  // GetSelection
                 return new PopBarSelection("", app, cursor.X, cursor.Y, editable);
             int count = 0;
@@ -328,7 +330,7 @@ internal sealed class PopBarHost : IPopBarHost
                 try
                 {
                     nint bstr = 0, rects = 0;
-                    if (Native.Com.Call(range, 12, -1, (nint)(&bstr)) >= 0) text.Append(Uia.Take(bstr));  // GetText
+                    if (Native.Com.Call(range, 12, -1, (nint)(&bstr)) >= 0) text.Append(WindowReader.TakeBstr(bstr));  // GetText
                     if (Native.Com.Call(range, 10, (nint)(&rects)) >= 0) quads.AddRange(Uia.Doubles(rects));  // GetBoundingRectangles
                 }
                 finally { Native.Com.Release(range); }
@@ -345,10 +347,10 @@ internal sealed class PopBarHost : IPopBarHost
         }
     }
 
-    // a value that can be written is editable; an edit control without the value pattern is too
+    // A value that can be written is editable; an edit control without the value pattern is too.
     private static unsafe bool? Editable(nint element, int type)
     {
-        var value = Uia.Pattern(element, Uia.ValuePattern);
+        var value = WindowReader.Pattern(element, Uia.ValuePattern, ComputerUseHost.ValueIid);
         if (value == 0) return type == Uia.Edit ? true : null;
         try
         {
@@ -361,7 +363,7 @@ internal sealed class PopBarHost : IPopBarHost
     /// <summary>The front window's page address when it is a browser; null otherwise.</summary>
     public string? ReadSite()
     {
-        var front = GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot);
+        var front = NativeMethods.GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot);
         return front == 0 ? null : ReadTab(front).address;
     }
 
@@ -381,10 +383,10 @@ internal sealed class PopBarHost : IPopBarHost
             if (uia == 0 || Native.Com.Call(uia, 6, hwnd, (nint)(&root)) < 0 || root == 0    // ElementFromHandle
                 || Native.Com.Call(uia, 23, Uia.ControlTypeProperty, (nint)variant, (nint)(&condition)) < 0  // CreatePropertyCondition
                 || Native.Com.Call(root, 5, Uia.Descendants, condition, (nint)(&edit)) < 0 || edit == 0     // FindFirst
-                || (value = Uia.Pattern(edit, Uia.ValuePattern)) == 0
+                || (value = WindowReader.Pattern(edit, Uia.ValuePattern, ComputerUseHost.ValueIid)) == 0
                 || Native.Com.Call(value, 4, (nint)(&bstr)) < 0)                                  // get_CurrentValue
                 return (null, title);
-            var address = Uia.Take(bstr).Trim();
+            var address = WindowReader.TakeBstr(bstr).Trim();
             return (WebAddress(address) ? address : null, title);
         }
         finally
@@ -397,7 +399,7 @@ internal sealed class PopBarHost : IPopBarHost
         }
     }
 
-    // "https://example.com/a" or the scheme-less "example.com/a" a browser shows
+    // Whether the text reads as a web address: "https://example.com/a", or the scheme-less "example.com/a" a browser shows.
     private static bool WebAddress(string text) =>
         text.Length > 0 && !text.Any(char.IsWhiteSpace)
         && (Uri.TryCreate(text, UriKind.Absolute, out var full) && full.Scheme is "http" or "https" or "file"
@@ -408,10 +410,10 @@ internal sealed class PopBarHost : IPopBarHost
     /// <summary>The selection in the shell's own window at the point, read in its page on the UI thread.</summary>
     public string? ReadOwn(int x, int y)
     {
-        var root = GetAncestor(WindowFromPoint(new NativeMethods.Point { X = x, Y = y }), GaRoot);
+        var root = NativeMethods.GetAncestor(WindowFromPoint(new NativeMethods.Point { X = x, Y = y }), GaRoot);
         ShellWindow? w;
         lock (gate) w = bars.Values.FirstOrDefault(b => b.Hwnd == root);
-        // the page read awaits the UI thread, so it can't be waited for there
+        // The page read awaits the UI thread, so it can't be waited for there.
         if (w is null || ui is null || ui.HasThreadAccess) return null;
         string? text = null;
         using var done = new ManualResetEventSlim();
@@ -423,8 +425,8 @@ internal sealed class PopBarHost : IPopBarHost
         return done.Wait(TimeSpan.FromSeconds(2)) ? text : null;
     }
 
-    // whether UI Automation finds text at the point: an edit, a document, a text element or
-    // anything with the text pattern; null when it finds nothing
+    // Whether UI Automation finds text at the point: an edit, a document, a text element or
+    // anything with the text pattern; null when it finds nothing.
     private static unsafe bool? TextAt(int x, int y)
     {
         nint uia = Uia.Create(), element = 0;
@@ -435,7 +437,7 @@ internal sealed class PopBarHost : IPopBarHost
             int type = 0;
             Native.Com.Call(element, 21, (nint)(&type));
             if (type is Uia.Edit or Uia.Document or Uia.Text) return true;
-            var text = Uia.Pattern(element, Uia.TextPattern);
+            var text = WindowReader.Pattern(element, Uia.TextPattern, ComputerUseHost.TextIid);
             Native.Com.Release(text);
             return text != 0;
         }
@@ -446,35 +448,19 @@ internal sealed class PopBarHost : IPopBarHost
         }
     }
 
-    /// <summary>UI Automation through its COM vtables: the client object, patterns, strings and arrays.</summary>
+    /// <summary>UI Automation through its COM vtables: the client object and arrays.</summary>
     private static class Uia
     {
         public const int TextPattern = 10014, ValuePattern = 10002, ControlTypeProperty = 30003;
         public const int Edit = 50004, Text = 50020, Document = 50030, Descendants = 4;
-        private static readonly Guid Class = new("FF48DBA4-60EF-4201-AA87-54103EEF594E");
-        private static readonly Guid Id = new("30CBE57D-D9D0-452A-AB13-7AC5AC4825EE");
 
         public static nint Create()
         {
-            CoInitializeEx(0, 0);
-            return Native.Com.CoCreateInstance(Class, 0, Native.Com.ClsctxInprocServer, Id, out var uia) >= 0 ? uia : 0;
+            NativeMethods.CoInitializeEx(0, 0);
+            return WindowReader.Automation();
         }
 
-        public static unsafe nint Pattern(nint element, int id)
-        {
-            nint pattern = 0;
-            return Native.Com.Call(element, 16, id, (nint)(&pattern)) >= 0 ? pattern : 0;  // GetCurrentPattern
-        }
-
-        public static string Take(nint bstr)
-        {
-            if (bstr == 0) return "";
-            var s = Marshal.PtrToStringBSTR(bstr);
-            Marshal.FreeBSTR(bstr);
-            return s;
-        }
-
-        // a SAFEARRAY of doubles, destroyed once read
+        // A SAFEARRAY of doubles, destroyed once read.
         public static double[] Doubles(nint array)
         {
             if (array == 0) return [];
@@ -491,39 +477,19 @@ internal sealed class PopBarHost : IPopBarHost
         }
     }
 
-    private static bool Down(ushort vk) => (NativeMethods.GetAsyncKeyState(vk) & 0x8000) != 0;
-
-    private delegate nint HookProc(int code, nint wParam, nint lParam);
-
     [StructLayout(LayoutKind.Sequential)]      // MSLLHOOKSTRUCT
     private struct MsLlHookStruct { public NativeMethods.Point Pt; public uint MouseData, Flags, Time; public nint Extra; }
-
-    [StructLayout(LayoutKind.Sequential)]      // KBDLLHOOKSTRUCT
-    private struct KbdLlHookStruct { public uint Vk, Scan, Flags, Time; public nint Extra; }
 
     [StructLayout(LayoutKind.Sequential)]      // MSG
     private struct Msg { public nint Hwnd; public uint Message; public nint WParam, LParam; public uint Time; public NativeMethods.Point Pt; public uint Private; }
 
-    [StructLayout(LayoutKind.Sequential)]      // GUITHREADINFO
-    private struct GuiThreadInfo
-    {
-        public int Size;
-        public uint Flags;
-        public nint Active, Focus, Capture, MenuOwner, MoveSize, Caret;
-        public NativeMethods.Rect CaretRect;
-    }
-
-    [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookExW(int id, HookProc proc, nint module, uint thread);
+    [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookExW(int id, NativeMethods.HookProc proc, nint module, uint thread);
     [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hook);
-    [DllImport("user32.dll")] private static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
     [DllImport("user32.dll")] private static extern int GetMessageW(out Msg msg, nint hwnd, uint min, uint max);
     [DllImport("user32.dll")] private static extern nint WindowFromPoint(NativeMethods.Point pt);
-    [DllImport("user32.dll")] private static extern nint GetAncestor(nint hwnd, uint flags);
     [DllImport("user32.dll")] private static extern uint GetDoubleClickTime();
-    [DllImport("user32.dll")] private static extern bool GetGUIThreadInfo(uint thread, ref GuiThreadInfo info);
     [DllImport("user32.dll")]
     private static extern nint SendMessageTimeoutW(nint hwnd, uint msg, nint wParam, nint lParam, uint flags, uint timeout, out nint result);
-    [DllImport("ole32.dll")] private static extern int CoInitializeEx(nint reserved, uint model);
     [DllImport("oleaut32.dll")] private static extern int SafeArrayGetUBound(nint array, uint dim, out int upper);
     [DllImport("oleaut32.dll")] private static extern int SafeArrayAccessData(nint array, out nint data);
     [DllImport("oleaut32.dll")] private static extern int SafeArrayUnaccessData(nint array);

@@ -15,9 +15,6 @@ internal static class PopBarHotkeyKeys
         return held;
     }
 
-    // VK_SHIFT, VK_CONTROL, VK_MENU, VK_CAPITAL, VK_LWIN, VK_RWIN, and the left/right modifiers.
-    public static bool IsModifier(int vk) => vk is >= 0xa0 and <= 0xa5 or 0x10 or 0x11 or 0x12 or 0x14 or 0x5b or 0x5c;
-
     /// The key's name, or null for a key a hotkey can't use.
     public static string? Name(int vk) => vk switch
     {

@@ -134,7 +134,7 @@ internal sealed partial class PopBarView
 		{
 			e.Handled = true;
 			var held = PopBarHotkeyKeys.Modifiers(ctrl, alt || Down(VirtualKey.Menu), shift, Down(VirtualKey.LeftWindows) || Down(VirtualKey.RightWindows));
-			if (PopBarHotkeyKeys.IsModifier((int)e.Key))
+			if (KeyWatch.IsModifier((uint)e.Key))
 			{
 				Send(PopBarAction.HotkeyHeld(held));
 				return;

@@ -158,7 +158,7 @@ internal sealed partial class PopBarView
     /// While a hotkey is recorded, letting go of a modifier reports the ones still held.
     private void OnKeyUp(object sender, KeyRoutedEventArgs e)
     {
-        if (look?.Create?.Recorder == null || !PopBarHotkeyKeys.IsModifier((int)e.Key))
+        if (look?.Create?.Recorder == null || !KeyWatch.IsModifier((uint)e.Key))
             return;
         e.Handled = true;
         var keys = new OtherKeys { up = e.Key };

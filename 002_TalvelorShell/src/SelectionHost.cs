@@ -11,16 +11,15 @@ namespace Talvelor.Shell;
 /// </summary>
 internal sealed class SelectionHost(ShellClipboard clipboard, Paste paste) : ISelectionHost
 {
-    // the most a held clipboard snapshot may take, as for a paste
+    // The most a held clipboard snapshot may take, as for a paste.
     private const long MaxHeldBytes = 64L << 20;
     private const ushort VkShift = 0x10, VkControl = 0x11, VkMenu = 0x12, VkLWin = 0x5B, VkRWin = 0x5C;
     private const uint GaRoot = 2;
-    private const uint EmSetSel = 0x00B1;
 
     public bool HasTarget => paste.Target() != 0;
 
     public bool ModifiersHeld() =>
-        new[] { VkShift, VkControl, VkMenu, VkLWin, VkRWin }.Any(vk => (NativeMethods.GetAsyncKeyState(vk) & 0x8000) != 0);
+        new[] { VkShift, VkControl, VkMenu, VkLWin, VkRWin }.Any(vk => KeyWatch.Held(vk));
 
     public uint Sequence() => NativeMethods.GetClipboardSequenceNumber();
 
@@ -31,7 +30,7 @@ internal sealed class SelectionHost(ShellClipboard clipboard, Paste paste) : ISe
     {
         var target = paste.Target();
         if (target == 0) return;
-        if (GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) != target) Raise(target);
+        if (NativeMethods.GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) != target) Raise(target);
         Paste.SendKeys(Selection.CopyKey(NativeMethods.ClassName(target)), VkControl);
     }
 
@@ -43,23 +42,7 @@ internal sealed class SelectionHost(ShellClipboard clipboard, Paste paste) : ISe
 
     public bool CopiedObject() => clipboard.HoldsObject();
 
-    /// <summary>
-    /// Selects all of the focused field when it is a plain edit control, which takes EM_SETSEL;
-    /// other fields can't be told to and answer false.
-    /// </summary>
-    public bool SelectAllInFocusedField()
-    {
-        var target = paste.Target();
-        if (target == 0) return false;
-        var info = new GuiThreadInfo { Size = Marshal.SizeOf<GuiThreadInfo>() };
-        if (!GetGUIThreadInfo(NativeMethods.GetWindowThreadProcessId(target, out _), ref info) || info.Focus == 0)
-            return false;
-        var cls = NativeMethods.ClassName(info.Focus);
-        if (!cls.Equals("Edit", StringComparison.OrdinalIgnoreCase)
-            && !cls.StartsWith("RichEdit", StringComparison.OrdinalIgnoreCase)) return false;
-        NativeMethods.SendMessageW(info.Focus, EmSetSel, 0, -1);
-        return true;
-    }
+    public bool SelectAllInFocusedField() => FocusedField.SelectAll();
 
     /// <summary>
     /// Puts hwnd frontmost, restored when minimised. Joining the foreground thread's input queue
@@ -85,17 +68,6 @@ internal sealed class SelectionHost(ShellClipboard clipboard, Paste paste) : ISe
         }
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct GuiThreadInfo
-    {
-        public int Size;
-        public uint Flags;
-        public nint Active, Focus, Capture, MenuOwner, MoveSize, Caret;
-        public NativeMethods.Rect CaretRect;
-    }
-
-    [DllImport("user32.dll")] private static extern bool GetGUIThreadInfo(uint thread, ref GuiThreadInfo info);
     [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint attach, uint to, bool on);
-    [DllImport("user32.dll")] private static extern nint GetAncestor(nint hwnd, uint flags);
     [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
 }

@@ -151,7 +151,7 @@ internal sealed class ShellApp : IShellPlatform
         FileManager = new FileManagerReader(paste, RunOnUi);
         ComputerUse = new ComputerUseHost(Capture, Windows);
         PopBar = popBarHost;
-        SnippetKeywords = new SnippetKeywordHost(clipboard, paste, Log);
+        SnippetKeywords = new SnippetKeywordHost(paste, Log);
         attention = new AttentionReader(appWindow.Hwnd);
         hud = new HudOverlay(Log);
         fly = new FlyOverlay(Log, islandCaptureTile);

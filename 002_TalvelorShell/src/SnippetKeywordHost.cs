@@ -10,10 +10,9 @@ namespace Talvelor.Shell;
 /// foreground window and reports a keyword as soon as the typing ends with one. An expansion
 /// erases the keyword with Backspace and pastes the snippet where it was typed.
 /// </summary>
-internal sealed class SnippetKeywordHost(ShellClipboard clipboard, Paste paste, TagLog log) : ISnippetKeywordHost
+internal sealed class SnippetKeywordHost(Paste paste, TagLog log) : ISnippetKeywordHost
 {
-    private const int WhKeyboardLl = 13, WhMouseLl = 14;
-    private const uint WmQuit = 0x0012, WmKeyDown = 0x0100, WmSysKeyDown = 0x0104;
+    private const uint WmKeyDown = 0x0100, WmSysKeyDown = 0x0104;
     private const uint WmLButtonDown = 0x0201, WmRButtonDown = 0x0204, WmMButtonDown = 0x0207;
     private const ushort VkBack = 0x08, VkShift = 0x10, VkControl = 0x11, VkMenu = 0x12, VkCapital = 0x14;
     private const uint ToUnicodeKeepState = 0x4;
@@ -26,8 +25,8 @@ internal sealed class SnippetKeywordHost(ShellClipboard clipboard, Paste paste, 
     private SnippetKeywordMatch? current;
     private long serial;
     private Thread? thread;
-    // held in fields so the delegates outlive the hooks that call them
-    private HookProc? keys, mouse;
+    // Held in fields so the delegates outlive the hooks that call them.
+    private NativeMethods.HookProc? keys, mouse;
 
     public void Watch(IReadOnlyList<string> keywords, Action<SnippetKeywordOutput> output)
     {
@@ -64,49 +63,42 @@ internal sealed class SnippetKeywordHost(ShellClipboard clipboard, Paste paste, 
     {
         keys = Key;
         mouse = Click;
-        var module = NativeMethods.GetModuleHandleW(null);
-        var keyHook = SetWindowsHookExW(WhKeyboardLl, keys, module, 0);
-        var mouseHook = SetWindowsHookExW(WhMouseLl, mouse, module, 0);
-        if (keyHook == 0) log.Warn("cannot watch for snippet keywords", new() { ["error"] = Marshal.GetLastPInvokeError() });
-        // the hooks are served by this thread's message loop for the life of the app
-        while (GetMessageW(out _, 0, 0, 0) > 0) { }
-        if (keyHook != 0) UnhookWindowsHookEx(keyHook);
-        if (mouseHook != 0) UnhookWindowsHookEx(mouseHook);
+        PopBarHost.Hooks(mouse, keys, log, "cannot watch for snippet keywords");
     }
 
     private nint Click(int code, nint wp, nint lp)
     {
         if (code >= 0 && (uint)wp is WmLButtonDown or WmRButtonDown or WmMButtonDown)
             lock (gate) Input(SnippetInputKind.Click, '\0', 0);
-        return CallNextHookEx(0, code, wp, lp);
+        return NativeMethods.CallNextHookEx(0, code, wp, lp);
     }
 
     private nint Key(int code, nint wp, nint lp)
     {
         if (code >= 0 && (uint)wp is WmKeyDown or WmSysKeyDown)
         {
-            var k = Marshal.PtrToStructure<KbdLlHookStruct>(lp);
-            // our own keystrokes (a paste, a Backspace run) are not typing
+            var k = Marshal.PtrToStructure<NativeMethods.KbdLlHookStruct>(lp);
+            // Our own keystrokes (a paste, a Backspace run) are not typing.
             if (k.Extra != NativeMethods.OwnKeystroke) Typed(k);
         }
-        return CallNextHookEx(0, code, wp, lp);
+        return NativeMethods.CallNextHookEx(0, code, wp, lp);
     }
 
-    private void Typed(KbdLlHookStruct k)
+    private void Typed(NativeMethods.KbdLlHookStruct k)
     {
         var vk = (ushort)k.Vk;
         if (vk is VkShift or VkControl or VkMenu or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5 or VkCapital) return;
         var window = NativeMethods.GetForegroundWindow();
-        bool ctrl = Down(VkControl), alt = Down(VkMenu);
+        bool ctrl = KeyWatch.Held(VkControl), alt = KeyWatch.Held(VkMenu);
         SnippetKeywordOutput? found = null;
         Action<SnippetKeywordOutput>? to;
         lock (gate)
         {
             to = output;
-            // typing moved to another window starts over
+            // Typing moved to another window starts over.
             if (window != typedIn) { Input(SnippetInputKind.Reset, '\0', 0); typedIn = window; }
             if (vk == VkBack) Input(SnippetInputKind.Backspace, '\0', window);
-            // a shortcut (Ctrl or Alt alone; both together is AltGr typing) breaks the run
+            // A shortcut (Ctrl or Alt alone; both together is AltGr typing) breaks the run.
             else if (ctrl != alt) Input(SnippetInputKind.Reset, '\0', window);
             else if (Character(k, window) is { } c) found = Input(SnippetInputKind.Typed, c, window);
             else Input(SnippetInputKind.Reset, '\0', window);
@@ -114,7 +106,7 @@ internal sealed class SnippetKeywordHost(ShellClipboard clipboard, Paste paste, 
         if (found is not null && to is not null) ThreadPool.QueueUserWorkItem(_ => to(found));
     }
 
-    // one input applied to the typed run; a keyword the run now ends with becomes the current match
+    // Applies one input to the typed run; a keyword the run now ends with becomes the current match.
     private SnippetKeywordOutput? Input(SnippetInputKind kind, char c, nint window)
     {
         current = null;
@@ -141,13 +133,13 @@ internal sealed class SnippetKeywordHost(ShellClipboard clipboard, Paste paste, 
         }
     }
 
-    // the printable character the key makes in the window's keyboard layout, without touching dead-key state
-    private static char? Character(KbdLlHookStruct k, nint window)
+    // The printable character the key makes in the window's keyboard layout, read without touching dead-key state.
+    private static char? Character(NativeMethods.KbdLlHookStruct k, nint window)
     {
         var state = new byte[256];
-        if (Down(VkShift)) state[VkShift] = 0x80;
-        if (Down(VkControl)) state[VkControl] = 0x80;
-        if (Down(VkMenu)) state[VkMenu] = 0x80;
+        if (KeyWatch.Held(VkShift)) state[VkShift] = 0x80;
+        if (KeyWatch.Held(VkControl)) state[VkControl] = 0x80;
+        if (KeyWatch.Held(VkMenu)) state[VkMenu] = 0x80;
         if ((GetKeyState(VkCapital) & 1) != 0) state[VkCapital] = 1;
         var layout = GetKeyboardLayout(NativeMethods.GetWindowThreadProcessId(window, out _));
         var buffer = new char[4];
@@ -155,20 +147,6 @@ internal sealed class SnippetKeywordHost(ShellClipboard clipboard, Paste paste, 
         return n == 1 && !char.IsControl(buffer[0]) ? buffer[0] : null;
     }
 
-    private static bool Down(ushort vk) => (NativeMethods.GetAsyncKeyState(vk) & 0x8000) != 0;
-
-    private delegate nint HookProc(int code, nint wParam, nint lParam);
-
-    [StructLayout(LayoutKind.Sequential)]      // KBDLLHOOKSTRUCT
-    private struct KbdLlHookStruct { public uint Vk, Scan, Flags, Time; public nint Extra; }
-
-    [StructLayout(LayoutKind.Sequential)]      // MSG
-    private struct Msg { public nint Hwnd; public uint Message; public nint WParam, LParam; public uint Time; public NativeMethods.Point Pt; public uint Private; }
-
-    [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookExW(int id, HookProc proc, nint module, uint thread);
-    [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hook);
-    [DllImport("user32.dll")] private static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern int GetMessageW(out Msg msg, nint hwnd, uint min, uint max);
     [DllImport("user32.dll")] private static extern short GetKeyState(int vk);
     [DllImport("user32.dll")] private static extern nint GetKeyboardLayout(uint thread);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]

@@ -109,9 +109,7 @@ internal sealed class WindowReader(Paste paste, Action<Action> runOnUi) : IWindo
 
         try
         {
-            var clsid = new Guid("FF48DBA4-60EF-4201-AA87-54103EEF594E");
-            var iid = new Guid("30CBE57D-D9D0-452A-AB13-7AC5AC4825EE");
-            if (Failed(CoCreateInstance(in clsid, 0, ClsctxInprocServer, in iid, out automation))) return "";
+            if ((automation = Automation()) == 0) return "";
             nint root = 0;
             if (Failed(Call(automation, 6, hwnd, (nint)(&root))) || root == 0) return "";
 
@@ -218,28 +216,45 @@ internal sealed class WindowReader(Paste paste, Action<Action> runOnUi) : IWindo
         }
     }
 
-    private static unsafe List<nint> Children(nint walker, nint element)
+    /// The UI Automation client object; 0 when it can't be made.
+    internal static nint Automation()
+    {
+        var clsid = new Guid("FF48DBA4-60EF-4201-AA87-54103EEF594E");
+        var iid = new Guid("30CBE57D-D9D0-452A-AB13-7AC5AC4825EE");
+        return Failed(CoCreateInstance(in clsid, 0, ClsctxInprocServer, in iid, out var automation)) ? 0 : automation;
+    }
+
+    /// The element's pattern asked for as its interface; 0 when the element has none.
+    internal static unsafe nint Pattern(nint element, int id, Guid iid)
+    {
+        nint pattern = 0;
+        return Call(element, 14, id, (nint)(&iid), (nint)(&pattern)) >= 0 ? pattern : 0;
+    }
+
+    internal static unsafe List<nint> Children(nint walker, nint element, int max = MaxNodes)
     {
         var kids = new List<nint>();
         nint child = 0;
         if (Failed(Call(walker, 4, element, (nint)(&child)))) return kids;
-        while (child != 0 && kids.Count < MaxNodes)
+        while (child != 0 && kids.Count < max)
         {
             kids.Add(child);
             nint next = 0;
             if (Failed(Call(walker, 6, child, (nint)(&next)))) break;
             child = next;
         }
+        // One past the cap is still held.
+        if (child != 0 && kids.Count >= max && !kids.Contains(child)) Release(child);
         return kids;
     }
 
-    private static unsafe string BstrProperty(nint element, int slot)
+    internal static unsafe string BstrProperty(nint element, int slot)
     {
         nint bstr = 0;
         return Failed(Call(element, slot, (nint)(&bstr))) ? "" : TakeBstr(bstr);
     }
 
-    private static string TakeBstr(nint bstr)
+    internal static string TakeBstr(nint bstr)
     {
         if (bstr == 0) return "";
         string text = Marshal.PtrToStringBSTR(bstr);
