@@ -195,7 +195,7 @@ internal sealed class DefaultAppReader : IDefaultApps
     private static extern bool DrawIconEx(nint dc, int x, int y, nint icon, int width, int height, uint step, nint brush, uint flags);
 
     [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(nint icon);
+    internal static extern bool DestroyIcon(nint icon);
 
     [DllImport("gdi32.dll")]
     private static extern bool GdiFlush();

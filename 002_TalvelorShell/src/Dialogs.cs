@@ -7,7 +7,7 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
-// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+// The Windows SDK's global `Com` namespace would otherwise hide the helper class.
 using Com = Talvelor.Shell.Native.Com;
 
 internal static partial class Dialogs

@@ -5,7 +5,7 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
-// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+// The Windows SDK's global `Com` namespace would otherwise hide the helper class.
 using Com = Talvelor.Shell.Native.Com;
 
 // File manager source: the folder and the selection of an Explorer window, read over COM on a short-lived STA thread.

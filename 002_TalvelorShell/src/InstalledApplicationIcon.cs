@@ -8,7 +8,7 @@ using static Talvelor.Shell.ScreenCapture;
 
 namespace Talvelor.Shell;
 
-// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+// The Windows SDK's global `Com` namespace would otherwise hide the helper class.
 using Com = Talvelor.Shell.Native.Com;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Talvelor.Shell.Core.Native;
 using Talvelor.Shell.Native;
 
@@ -45,29 +44,12 @@ internal sealed class SelectionHost(ShellClipboard clipboard, Paste paste) : ISe
     public bool SelectAllInFocusedField() => FocusedField.SelectAll();
 
     /// <summary>
-    /// Puts hwnd frontmost, restored when minimised. Joining the foreground thread's input queue
-    /// lets SetForegroundWindow take effect from a process that is not in front.
+    /// Puts hwnd frontmost, restored when minimised, through WindowManager.Foreground.
     /// </summary>
     public static void Raise(nint hwnd)
     {
         if (hwnd == 0 || !NativeMethods.IsWindow(hwnd)) return;
         if (NativeMethods.IsIconic(hwnd)) NativeMethods.ShowWindow(hwnd, NativeMethods.SW_RESTORE);
-        var foreground = NativeMethods.GetForegroundWindow();
-        if (foreground == hwnd) return;
-        var self = GetCurrentThreadId();
-        var theirs = foreground != 0 ? NativeMethods.GetWindowThreadProcessId(foreground, out _) : 0u;
-        var attached = theirs != 0 && theirs != self && AttachThreadInput(self, theirs, true);
-        try
-        {
-            NativeMethods.BringWindowToTop(hwnd);
-            NativeMethods.SetForegroundWindow(hwnd);
-        }
-        finally
-        {
-            if (attached) AttachThreadInput(self, theirs, false);
-        }
+        if (NativeMethods.GetForegroundWindow() != hwnd) WindowManager.Foreground(hwnd);
     }
-
-    [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint attach, uint to, bool on);
-    [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
 }

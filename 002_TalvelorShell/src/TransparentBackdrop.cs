@@ -93,7 +93,7 @@ internal sealed class TransparentBackdrop : SystemBackdrop
     private static extern int FillRect(nint dc, ref ClientRect rect, nint brush);
 
     [DllImport("gdi32.dll")]
-    private static extern nint CreateRectRgn(int left, int top, int right, int bottom);
+    internal static extern nint CreateRectRgn(int left, int top, int right, int bottom);
 
     [DllImport("gdi32.dll")]
     private static extern nint CreateSolidBrush(uint color);

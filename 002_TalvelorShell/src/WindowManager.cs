@@ -6,7 +6,7 @@ using Talvelor.Shell.Native;
 
 namespace Talvelor.Shell;
 
-// the Windows SDK's global `Com` namespace would otherwise hide the helper class
+// The Windows SDK's global `Com` namespace would otherwise hide the helper class.
 using Com = Talvelor.Shell.Native.Com;
 
 internal sealed class WindowManager : IWindowManager
@@ -143,26 +143,35 @@ internal sealed class WindowManager : IWindowManager
         if (GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) == hwnd) return;
         Ui(() =>
         {
-            var foreground = NativeMethods.GetForegroundWindow();
-            var self = GetCurrentThreadId();
-            var theirThread = foreground != 0
-                ? (uint)NativeMethods.GetWindowThreadProcessId(foreground, out _) : 0u;
-            // Joining the foreground thread's input queue lets SetForegroundWindow take effect.
-            // The finally block always detaches, even if raising throws.
-            var attached = theirThread != 0 && theirThread != self
-                && AttachThreadInput(self, theirThread, true);
-            try
-            {
-                NativeMethods.BringWindowToTop(hwnd);
-                NativeMethods.SetForegroundWindow(hwnd);
-            }
-            finally
-            {
-                if (attached) AttachThreadInput(self, theirThread, false);
-            }
+            Foreground(hwnd);
             return true;
         });
         Wait(() => GetAncestor(NativeMethods.GetForegroundWindow(), GaRoot) == hwnd);
+    }
+
+    /// <summary>
+    /// Brings the window to the front from the calling thread, joined to the foreground thread's
+    /// input for as long as that takes.
+    /// </summary>
+    internal static void Foreground(nint hwnd)
+    {
+        var foreground = NativeMethods.GetForegroundWindow();
+        var self = GetCurrentThreadId();
+        var theirThread = foreground != 0
+            ? (uint)NativeMethods.GetWindowThreadProcessId(foreground, out _) : 0u;
+        // Joining the foreground thread's input queue lets SetForegroundWindow take effect.
+        // The finally block always detaches, even if raising throws.
+        var attached = theirThread != 0 && theirThread != self
+            && AttachThreadInput(self, theirThread, true);
+        try
+        {
+            NativeMethods.BringWindowToTop(hwnd);
+            NativeMethods.SetForegroundWindow(hwnd);
+        }
+        finally
+        {
+            if (attached) AttachThreadInput(self, theirThread, false);
+        }
     }
 
     public bool Fullscreen(long window)
