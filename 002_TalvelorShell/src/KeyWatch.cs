@@ -27,16 +27,16 @@ internal sealed class KeyWatch(string name, Action<TimeSpan, Action> after, TagL
 	private const int VkRWin = 92;
 
 	[DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", SetLastError = true)]
-	private static extern nint SetWindowsHookExW(int id, HookProc proc, nint module, uint thread);
+	internal static extern nint SetWindowsHookExW(int id, HookProc proc, nint module, uint thread);
 
 	[DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx")]
-	private static extern bool UnhookWindowsHookEx(nint hook);
+	internal static extern bool UnhookWindowsHookEx(nint hook);
 
 	[DllImport("user32.dll", EntryPoint = "CallNextHookEx")]
-	private static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
+	internal static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
 
 	[DllImport("user32.dll", EntryPoint = "GetMessageW")]
-	private static extern int GetMessageW(out Msg msg, nint hwnd, uint min, uint max);
+	internal static extern int GetMessageW(out Msg msg, nint hwnd, uint min, uint max);
 
 	[DllImport("user32.dll", EntryPoint = "PeekMessageW")]
 	private static extern bool PeekMessageW(out Msg msg, nint hwnd, uint min, uint max, uint remove);
@@ -61,9 +61,9 @@ internal sealed class KeyWatch(string name, Action<TimeSpan, Action> after, TagL
 		public Action? To;
 	}
 
-	private delegate nint HookProc(int code, nint wParam, nint lParam);
+	internal delegate nint HookProc(int code, nint wParam, nint lParam);
 
-	private struct KbdLlHookStruct
+	internal struct KbdLlHookStruct
 	{
 		public uint VkCode;
 		public uint ScanCode;
@@ -72,7 +72,7 @@ internal sealed class KeyWatch(string name, Action<TimeSpan, Action> after, TagL
 		public nint Extra;
 	}
 
-	private struct Msg
+	internal struct Msg
 	{
 		public nint Hwnd;
 		public uint Message;

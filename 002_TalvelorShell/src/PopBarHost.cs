@@ -36,7 +36,7 @@ internal sealed class PopBarHost : IPopBarHost
     // The app that had the foreground before a bar took it; it gets it back when the bar lets go.
     private nint prior;
     // Held in fields so the delegates outlive the hooks that call them.
-    private NativeMethods.HookProc? mouse, keys;
+    private KeyWatch.HookProc? mouse, keys;
 
     private PopBarHost(TagLog log, DispatcherQueue? ui)
     {
@@ -96,15 +96,15 @@ internal sealed class PopBarHost : IPopBarHost
     /// Sets low-level mouse and keyboard hooks and serves them with the calling thread's message loop
     /// for the life of the app; a hook that can't be set is logged with <paramref name="failed"/>.
     /// </summary>
-    internal static void Hooks(NativeMethods.HookProc mouse, NativeMethods.HookProc keys, TagLog log, string failed)
+    internal static void Hooks(KeyWatch.HookProc mouse, KeyWatch.HookProc keys, TagLog log, string failed)
     {
         var module = NativeMethods.GetModuleHandleW(null);
-        var mouseHook = SetWindowsHookExW(WhMouseLl, mouse, module, 0);
-        var keyHook = SetWindowsHookExW(WhKeyboardLl, keys, module, 0);
+        var mouseHook = KeyWatch.SetWindowsHookExW(WhMouseLl, mouse, module, 0);
+        var keyHook = KeyWatch.SetWindowsHookExW(WhKeyboardLl, keys, module, 0);
         if (mouseHook == 0 || keyHook == 0) log.Warn(failed, new() { ["error"] = Marshal.GetLastPInvokeError() });
-        while (GetMessageW(out _, 0, 0, 0) > 0) { }
-        if (mouseHook != 0) UnhookWindowsHookEx(mouseHook);
-        if (keyHook != 0) UnhookWindowsHookEx(keyHook);
+        while (KeyWatch.GetMessageW(out _, 0, 0, 0) > 0) { }
+        if (mouseHook != 0) KeyWatch.UnhookWindowsHookEx(mouseHook);
+        if (keyHook != 0) KeyWatch.UnhookWindowsHookEx(keyHook);
     }
 
     private nint Mouse(int code, nint wp, nint lp)
@@ -139,25 +139,25 @@ internal sealed class PopBarHost : IPopBarHost
                 }
             }
         }
-        return NativeMethods.CallNextHookEx(0, code, wp, lp);
+        return KeyWatch.CallNextHookEx(0, code, wp, lp);
     }
 
     private nint Keys(int code, nint wp, nint lp)
     {
         if (code >= 0 && (uint)wp is WmKeyDown or WmSysKeyDown)
         {
-            var k = Marshal.PtrToStructure<NativeMethods.KbdLlHookStruct>(lp);
+            var k = Marshal.PtrToStructure<KeyWatch.KbdLlHookStruct>(lp);
             // Our own keystrokes (a copy, a paste), modifiers alone and typing into the shell's own
             // windows (the bar's own field among them) close nothing.
             NativeMethods.GetWindowThreadProcessId(NativeMethods.GetForegroundWindow(), out var pid);
             if (k.Extra != NativeMethods.OwnKeystroke && pid != CurrentPid
-                && k.Vk is not (0x10 or 0x11 or 0x12 or 0x5B or 0x5C or >= 0xA0 and <= 0xA5))
+                && k.VkCode is not (0x10 or 0x11 or 0x12 or 0x5B or 0x5C or >= 0xA0 and <= 0xA5))
             {
-                var copy = KeyWatch.Held(VkControl) && k.Vk is VkC or VkInsert;
+                var copy = KeyWatch.Held(VkControl) && k.VkCode is VkC or VkInsert;
                 inputs.Add(new PopBarInput(copy ? PopBarInputKind.CopyKey : PopBarInputKind.Key, Ms: Environment.TickCount64));
             }
         }
-        return NativeMethods.CallNextHookEx(0, code, wp, lp);
+        return KeyWatch.CallNextHookEx(0, code, wp, lp);
     }
 
     // Feeds the gestures and ticks them when something is due; outputs go to the UI thread.
@@ -480,12 +480,6 @@ internal sealed class PopBarHost : IPopBarHost
     [StructLayout(LayoutKind.Sequential)]      // MSLLHOOKSTRUCT
     private struct MsLlHookStruct { public NativeMethods.Point Pt; public uint MouseData, Flags, Time; public nint Extra; }
 
-    [StructLayout(LayoutKind.Sequential)]      // MSG
-    private struct Msg { public nint Hwnd; public uint Message; public nint WParam, LParam; public uint Time; public NativeMethods.Point Pt; public uint Private; }
-
-    [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookExW(int id, NativeMethods.HookProc proc, nint module, uint thread);
-    [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hook);
-    [DllImport("user32.dll")] private static extern int GetMessageW(out Msg msg, nint hwnd, uint min, uint max);
     [DllImport("user32.dll")] private static extern nint WindowFromPoint(NativeMethods.Point pt);
     [DllImport("user32.dll")] private static extern uint GetDoubleClickTime();
     [DllImport("user32.dll")]

@@ -26,7 +26,7 @@ internal sealed class SnippetKeywordHost(Paste paste, TagLog log) : ISnippetKeyw
     private long serial;
     private Thread? thread;
     // Held in fields so the delegates outlive the hooks that call them.
-    private NativeMethods.HookProc? keys, mouse;
+    private KeyWatch.HookProc? keys, mouse;
 
     public void Watch(IReadOnlyList<string> keywords, Action<SnippetKeywordOutput> output)
     {
@@ -70,23 +70,23 @@ internal sealed class SnippetKeywordHost(Paste paste, TagLog log) : ISnippetKeyw
     {
         if (code >= 0 && (uint)wp is WmLButtonDown or WmRButtonDown or WmMButtonDown)
             lock (gate) Input(SnippetInputKind.Click, '\0', 0);
-        return NativeMethods.CallNextHookEx(0, code, wp, lp);
+        return KeyWatch.CallNextHookEx(0, code, wp, lp);
     }
 
     private nint Key(int code, nint wp, nint lp)
     {
         if (code >= 0 && (uint)wp is WmKeyDown or WmSysKeyDown)
         {
-            var k = Marshal.PtrToStructure<NativeMethods.KbdLlHookStruct>(lp);
+            var k = Marshal.PtrToStructure<KeyWatch.KbdLlHookStruct>(lp);
             // Our own keystrokes (a paste, a Backspace run) are not typing.
             if (k.Extra != NativeMethods.OwnKeystroke) Typed(k);
         }
-        return NativeMethods.CallNextHookEx(0, code, wp, lp);
+        return KeyWatch.CallNextHookEx(0, code, wp, lp);
     }
 
-    private void Typed(NativeMethods.KbdLlHookStruct k)
+    private void Typed(KeyWatch.KbdLlHookStruct k)
     {
-        var vk = (ushort)k.Vk;
+        var vk = (ushort)k.VkCode;
         if (vk is VkShift or VkControl or VkMenu or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5 or VkCapital) return;
         var window = NativeMethods.GetForegroundWindow();
         bool ctrl = KeyWatch.Held(VkControl), alt = KeyWatch.Held(VkMenu);
@@ -134,7 +134,7 @@ internal sealed class SnippetKeywordHost(Paste paste, TagLog log) : ISnippetKeyw
     }
 
     // The printable character the key makes in the window's keyboard layout, read without touching dead-key state.
-    private static char? Character(NativeMethods.KbdLlHookStruct k, nint window)
+    private static char? Character(KeyWatch.KbdLlHookStruct k, nint window)
     {
         var state = new byte[256];
         if (KeyWatch.Held(VkShift)) state[VkShift] = 0x80;
@@ -143,7 +143,7 @@ internal sealed class SnippetKeywordHost(Paste paste, TagLog log) : ISnippetKeyw
         if ((GetKeyState(VkCapital) & 1) != 0) state[VkCapital] = 1;
         var layout = GetKeyboardLayout(NativeMethods.GetWindowThreadProcessId(window, out _));
         var buffer = new char[4];
-        var n = ToUnicodeEx(k.Vk, k.Scan, state, buffer, buffer.Length, ToUnicodeKeepState, layout);
+        var n = ToUnicodeEx(k.VkCode, k.ScanCode, state, buffer, buffer.Length, ToUnicodeKeepState, layout);
         return n == 1 && !char.IsControl(buffer[0]) ? buffer[0] : null;
     }
 
