@@ -426,7 +426,7 @@ internal sealed class PopBarHost : IPopBarHost
     }
 
     // Whether UI Automation finds text at the point: an edit, a document, a text element or
-    // anything with the text pattern; null when it finds nothing.
+    // Anything with the text pattern; null when it finds nothing.
     private static unsafe bool? TextAt(int x, int y)
     {
         nint uia = Uia.Create(), element = 0;
