@@ -47,7 +47,7 @@ public sealed class PcmConverter
         // With silent set, frames is never read, and each lost frame adds a zero to the running
         // mean.
         var count = silent > 0 ? silent : frames.Length / bytes;
-        var output = new List<byte>(count * targetRate / format.SampleRate * 2 + 8);
+        var output = new List<byte>((int)((long)count * targetRate / format.SampleRate * 2 + 8));
         for (int f = 0; f < count; f++)
         {
             double sum = 0;

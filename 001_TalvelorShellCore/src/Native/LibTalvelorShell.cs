@@ -123,7 +123,7 @@ namespace Talvelor.Shell.Core.Native {
             // With silent set, the bytes are ignored and that many zero frames are counted
             // instead, which keeps the bins in step.
             var total = silent > 0 ? silent : frames.Length / block;
-            var output = new List<byte>(total * toRate / from.SampleRate * 2 + 8);
+            var output = new List<byte>((int)((long)total * toRate / from.SampleRate * 2 + 8));
             for (int i = 0; i < total; i++) {
                 // This frame's mono value; the field of the same name sums the open bin.
                 var sum = 0.0;

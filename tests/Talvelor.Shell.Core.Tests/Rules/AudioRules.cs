@@ -88,6 +88,14 @@ public sealed class AudioRules : IDisposable
         Assert.Equal(expected, Convert.ToHexString(output.ToArray()));
     }
 
+    // a second of lost frames at 48000 Hz, whose output capacity once overflowed an int
+    [Fact]
+    public void PcmConverter_ConvertsASecondAtAHighRate()
+    {
+        var converter = new PcmConverter(new PcmFormat(48000, 1, 16, false), 48000);
+        Assert.Equal(2 * 47999, converter.Convert([], 48000).Length);
+    }
+
     [Fact]
     public void WavWriter_FinishRewritesSizes()
     {
