@@ -66,6 +66,12 @@ public static class PopBarPath
                     throw new FormatException("path data starts with a number: " + data);
                 }
 
+                // A close takes no arguments, so a number after it has no command to belong to.
+                if (command is 'Z' or 'z')
+                {
+                    throw new FormatException("path data has a number after a close: " + data);
+                }
+
                 // After M or m a repeated pair means line: either run on L or l, which is the
                 // same rule a real interpreter applies.
                 if (command is 'M' or 'm')

@@ -51,6 +51,15 @@ public sealed class BarJobsTests
         Assert.Equal([null], pop.Last("Bar"));   // the host no longer skips a bar that is gone
     }
 
+    // numbers after a close have no command; the parse once looped on them for good
+    [Fact]
+    public void PopBarPath_RefusesNumbersAfterAClose()
+    {
+        var parse = Task.Run(() => PopBarPath.Figures("M0 0 L4 0 L4 4 Z 1 1"));
+        var failed = Assert.Throws<AggregateException>(() => parse.Wait(TimeSpan.FromSeconds(5)));
+        Assert.IsType<FormatException>(failed.InnerException);
+    }
+
     // job 17: the keywords watched, a typed keyword reported, then expanded once
     [Fact]
     public void Snippets_WatchReportsKeywordsAndExpandReplacesThem()
