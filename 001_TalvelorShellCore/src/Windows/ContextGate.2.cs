@@ -15,8 +15,10 @@ public sealed class ContextGate(Action<TimeSpan, Action> after, Action late) {
         if (!Stale) { fn(); return; }
         waiters.Add(fn);
         // Only the first deferred action starts the timer; later ones wait on that same timer.
-        if (waiters.Count == 1)
-            schedule(Wait, () => { if (Stale && waiters.Count > 0) { onLate(); Ready(); } });
+        if (waiters.Count == 1) {
+            var mine = waiters;
+            schedule(Wait, () => { if (Stale && ReferenceEquals(waiters, mine) && waiters.Count > 0) { onLate(); Ready(); } });
+        }
     }
 
     public void Ready() {
