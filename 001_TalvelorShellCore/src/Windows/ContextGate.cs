@@ -30,12 +30,13 @@ public sealed class ContextGate
         // Not navigating, so the action runs at once and is never queued.
         if (!this.Stale) { fn(); return; }
         this.waiters.Add(fn);
+        var held = this.waiters;
         // Only the first held action starts the timer, and later ones share it.
         if (this.waiters.Count == 1)
             this.after(Wait, () =>
             {
                 // Nothing to do if Ready already ran or the queue is empty.
-                if (!this.Stale || this.waiters.Count == 0) return;
+                if (!this.Stale || !ReferenceEquals(this.waiters, held) || this.waiters.Count == 0) return;
                 this.late();
                 this.Ready();
             });

@@ -282,6 +282,29 @@ public class WindowsRules
         Assert.False(gate.Stale);
     }
 
+    // the first navigation's timer fires while a second navigation holds an action
+    [Fact]
+    public void ContextGate_EarlierTimerLeavesALaterNavigationHeld()
+    {
+        var timers = new List<Action>();
+        var late = 0;
+        var ran = new List<string>();
+        var gate = new ContextGate((_, fire) => timers.Add(fire), () => late++);
+
+        gate.Navigating();
+        gate.When(() => ran.Add("a"));
+        gate.Ready();
+        gate.Navigating();
+        gate.When(() => ran.Add("b"));
+        timers[0]();
+        Assert.Equal(["a"], ran);
+        Assert.Equal(0, late);
+
+        timers[1]();
+        Assert.Equal(["a", "b"], ran);
+        Assert.Equal(1, late);
+    }
+
     [Theory]
     [InlineData("""{"c":"fieldLeft","b":{"frame":true}}""", true)]
     [InlineData("""{"c":"fieldLeft","b":{"frame":"true"}}""", false)]
