@@ -430,7 +430,6 @@ static partial class MenuWatch
                             if (open.Contains(root) || leaving.ContainsKey(root)) pending[root] = action;
                             else root.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => action());
                         }
-                        if (item is ToggleMenuFlyoutItem toggle) toggle.IsChecked = !toggle.IsChecked;
                     };
                 }
             }
