@@ -168,7 +168,7 @@ internal sealed class Paste
         // Keys are sent only after FocusDelay, so they reach the window just brought to the front.
         after(PasteTarget.FocusDelay, () =>
         {
-            if (o.Below)
+            if (o.Below && !(onlyInFront && NativeMethods.GetForegroundWindow() != origin))
             {
                 // End and then Shift+Enter open a new line below. NewLineDelay lets the target
                 // take it before Ctrl+V.
