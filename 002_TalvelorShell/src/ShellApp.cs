@@ -470,6 +470,7 @@ internal sealed class ShellApp : IShellPlatform
     private int envGeneration;
     private List<Action> envWaiters = new();
     private readonly Dictionary<string, Task<CoreWebView2Environment>> captureEnvironments = new();
+    private readonly SemaphoreSlim captureGate = new(1, 1);
 
     /// <summary>
     /// Creates the shared WebView2 environment once, with autoplay allowed without a gesture in
@@ -565,6 +566,8 @@ internal sealed class ShellApp : IShellPlatform
             "\" --autoplay-policy=no-user-gesture-required --disable-features=WebRtcHideLocalIpsWithMdns";
         // The variable is process-wide: it carries these arguments only while this environment is
         // created, and gets its earlier value back afterwards.
+        // One capture creation at a time, so each saves and restores the value from outside any other.
+        await captureGate.WaitAsync();
         var previous = System.Environment.GetEnvironmentVariable(BrowserArgumentsVariable);
         try
         {
@@ -589,6 +592,7 @@ internal sealed class ShellApp : IShellPlatform
             // This runs on success and on failure alike, so a failed creation never leaves the
             // capture arguments in place for the shared environment.
             System.Environment.SetEnvironmentVariable(BrowserArgumentsVariable, previous);
+            captureGate.Release();
         }
     }
 
