@@ -1047,11 +1047,12 @@ internal sealed class ShellWindow
         core = null;
         sidePanelPages?.Close();
         view.Close();
+        var hosted = window.Content == view;
         view = NewView();
         if (smartBar is not null) smartBar.SetWeb(view);
         else if (island is not null) island.SetWeb(view);
         else if (popBar is not null) { popBar.SetPage(view); popBarAttaching = false; }
-        else window.Content = view;
+        else if (hosted) window.Content = view;
         ApplyTheme(spec.Theme);
         app.ResetEnvironment();
         app.WhenEnvironment(Attach);

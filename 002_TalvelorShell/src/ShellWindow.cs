@@ -1219,6 +1219,7 @@ internal sealed partial class ShellWindow
             sidePanelPages?.Close();
             CloseClearPage();
             try { view.Close(); } catch (Exception e) when (e is COMException or InvalidOperationException) { }
+            var hosted = window.Content == view;
             view = NewView();
             if (!clearPage)
             {
@@ -1232,7 +1233,7 @@ internal sealed partial class ShellWindow
                     // cleared; otherwise Attach would return at its guard.
                     popBarAttaching = false;
                 }
-                else window.Content = view;
+                else if (hosted) window.Content = view;
             }
             ApplyTheme(spec.Theme);
             // The environment whose browser exited is reset before Attach waits for the next one.
