@@ -416,7 +416,7 @@ internal sealed partial class SmartBarView
 				};
 				probe.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
 				figure = probe.DesiredSize.Width > 0
-					? probe.DesiredSize.Width / WindowRadius
+					? probe.DesiredSize.Width / 20
 					: view.input.FontSize * 0.55;
 			}
 			return figure;
