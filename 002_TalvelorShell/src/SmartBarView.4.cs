@@ -302,14 +302,14 @@ internal sealed partial class SmartBarView
 		chevron.VerticalAlignment = VerticalAlignment.Center;
 		content.Children.Add(chevron);
 		InvokeBorder button = null;
-		button = new InvokeBorder(() => ShowEfforts(button, picker.Efforts.Select(effort => (effort.Title, effort.Selected, effort.Action))), role: InvokeBorder.Role.Button)
+		button = new InvokeBorder(() => ShowEfforts(button, picker.Efforts.Select(effort => (effort.Title, effort.Selected, "agentPick:" + effort.Action))), role: InvokeBorder.Role.Button)
 		{
 			Background = clear,
 			HorizontalAlignment = HorizontalAlignment.Center,
 			VerticalAlignment = VerticalAlignment.Center,
 			Child = content
 		};
-		button.Tapped += (_, e) => { e.Handled = true; ShowEfforts(button, picker.Efforts.Select(effort => (effort.Title, effort.Selected, effort.Action))); };
+		button.Tapped += AgentEffortsOnTap(button, picker);
 		AutomationProperties.SetName(button, picker.EffortsName);
 		return button;
 	}
