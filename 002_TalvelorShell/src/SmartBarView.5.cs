@@ -294,6 +294,7 @@ internal sealed partial class SmartBarView
                 lit.From = live ? 0.55 : 0;
                 lit.To = live ? 0.55 : 0;
                 lit.BeginAnimation();
+                remove.Visibility = Shows(live);
                 remove.Opacity = live ? 1 : 0;
                 grow.ScaleX = live ? 1 : 0;
                 grow.ScaleY = live ? 1 : 0;
