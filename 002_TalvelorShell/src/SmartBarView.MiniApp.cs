@@ -81,6 +81,7 @@ internal sealed partial class SmartBarView
     {
         var brush = loadingCompositor!.CreateLinearGradientBrush();
         brush.MappingMode = CompositionMappingMode.Absolute;
+        brush.ExtendMode = CompositionGradientExtendMode.Wrap;
         return brush;
     }
 
