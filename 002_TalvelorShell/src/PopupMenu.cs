@@ -46,14 +46,14 @@ internal static partial class PopupMenu
             int id;
             try
             {
-                id = NativeMethods.TrackPopupMenuEx(menu, 0x0002 | 0x0100, x, y, owner, 0);
+                id = NativeMethods.TrackPopupMenuEx(menu, NativeMethods.TpmRightButton | NativeMethods.TpmReturnCmd, x, y, owner, 0);
             }
             finally
             {
                 PopupMenu.Showing = false;
             }
             NativeMethods.PostMessageW(owner, 0, 0, 0);   // a null message to the owner once the menu is gone
-            if (previous is not 0 && previous != (nint)owner && NativeMethods.GetForegroundWindow() == owner)
+            if (previous is not 0 && previous != owner && NativeMethods.GetForegroundWindow() == owner)
             {
                 // Clicking inside the menu left the owner foreground: push the real foreground
                 // back through the host's selection path.
@@ -75,7 +75,7 @@ internal static partial class PopupMenu
         {
             if (item.Type == "separator")
             {
-                NativeMethods.AppendMenuW(menu, 0x0800, default, null);
+                NativeMethods.AppendMenuW(menu, NativeMethods.MfSeparator, default, null);
                 continue;
             }
 
