@@ -78,7 +78,7 @@ internal sealed class WindowManager : IWindowManager
             var bottom = rect.Bottom - current.Y - current.Height;
             // The async flag keeps SetWindowPos from blocking when another thread owns the window.
             // Without resize, SwpNoSize makes the width and height arguments ignored.
-            var flags = SwpAsyncWindowPos | (uint)(NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate
+            var flags = SwpAsyncWindowPos | (NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate
                 | (resize ? 0 : NativeMethods.SwpNoSize));
             NativeMethods.SetWindowPos(hwnd, 0, frame.X - dx, frame.Y - dy,
                 frame.Width + dx + right, frame.Height + dy + bottom, flags);
@@ -158,7 +158,7 @@ internal sealed class WindowManager : IWindowManager
         var foreground = NativeMethods.GetForegroundWindow();
         var self = GetCurrentThreadId();
         var theirThread = foreground != 0
-            ? (uint)NativeMethods.GetWindowThreadProcessId(foreground, out _) : 0u;
+            ? NativeMethods.GetWindowThreadProcessId(foreground, out _) : 0u;
         // Joining the foreground thread's input queue lets SetForegroundWindow take effect.
         // The finally block always detaches, even if raising throws.
         var attached = theirThread != 0 && theirThread != self
@@ -372,7 +372,7 @@ internal sealed class WindowManager : IWindowManager
     {
         var foreground = NativeMethods.GetForegroundWindow();
         // in-process or local server
-        if (foreground == 0 || Com.Failed(Com.CoCreateInstance(ClsidVirtualDesktopManager, 0, ClsctxLocalServer | 1u,
+        if (foreground == 0 || Com.Failed(Com.CoCreateInstance(ClsidVirtualDesktopManager, 0, ClsctxLocalServer | Com.ClsctxInprocServer,
                 IidVirtualDesktopManager, out var manager))) return -1;
         try
         {

@@ -60,7 +60,7 @@ internal static class ToastActivator
         callback = (IntPtr)callbackObject;
 
         // CLSCTX_LOCAL_SERVER: Windows starts or reaches this process for a toast click.
-        return CoRegisterClassObject(clsid, factory, 4, RegclsMultipleUse, out cookie);
+        return CoRegisterClassObject(clsid, factory, Com.ClsctxLocalServer, RegclsMultipleUse, out cookie);
     }
 
     // IUnknown and the object's own interface get the object itself; anything else gets
