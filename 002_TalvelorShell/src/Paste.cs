@@ -246,7 +246,7 @@ internal sealed class Paste
     {
         // Already in front: the window is neither restored nor refocused.
         if (NativeMethods.GetForegroundWindow() == hwnd) return;
-        if (NativeMethods.IsIconic(hwnd)) NativeMethods.ShowWindow(hwnd, 9); // SW_RESTORE
+        if (NativeMethods.IsIconic(hwnd)) NativeMethods.ShowWindow(hwnd, NativeMethods.SW_RESTORE);
         NativeMethods.SetForegroundWindow(hwnd);
     }
 

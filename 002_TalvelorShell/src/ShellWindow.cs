@@ -394,7 +394,7 @@ internal sealed partial class ShellWindow
         // Mix blends the near color over the far one at alpha. Light: R = round(244 + (15 − 244) ×
         // 0.2) = 198, G = 201, B = 206. Dark: R = round(20 + (255 − 20) × 0.13) = 51, G = 56, B =
         // 63.
-        int Mix(int g, int far) => (int)Math.Round(far + (g - far) * alpha);
+        int Mix(int channel, int far) => (int)Math.Round(far + (channel - far) * alpha);
         var (r, gr, b) = !dark
             ? ((Mix(near.R, 244), Mix(near.G, 245), Mix(near.B, 247)))
             : ((Mix(near.R, 20), Mix(near.G, 26), Mix(near.B, 34)));
@@ -639,8 +639,7 @@ internal sealed partial class ShellWindow
             // Hide first so the release's shell notifications see a window
             // that is gone, not one that merely changed its identity.
             identified = false;
-            // Command 0 hides the window.
-            NativeMethods.ShowWindow(Hwnd, 0);
+            NativeMethods.ShowWindow(Hwnd, NativeMethods.SW_HIDE);
             Identify(null);
         }
         // When Destroy runs from the Closed event, the window is already closed and is not closed
