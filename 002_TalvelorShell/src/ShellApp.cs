@@ -627,9 +627,9 @@ internal sealed class ShellApp : IShellPlatform
             return (null, false);
         // The DPI is read at the saved title bar's center. A frame at 100,200 that is 800 wide is
         // sampled at 500,216, and the minimum size is converted to pixels at that scale.
-        var h = Screens.MonitorDpi(saved.X + saved.Width / 2, saved.Y + TitleBarCenter);
+        var dpi = Screens.MonitorDpi(saved.X + saved.Width / 2, saved.Y + TitleBarCenter);
         return (Core.Frames.FrameRestore.Restore(saved, Screens.WorkAreas(),
-                spec.MinWidth.ToPx(h), spec.MinHeight.ToPx(h)),
+                spec.MinWidth.ToPx(dpi), spec.MinHeight.ToPx(dpi)),
             saved.Maximized);
     }
 
@@ -712,7 +712,7 @@ internal sealed class ShellApp : IShellPlatform
         var info = new MonitorInfo { Size = (uint)Marshal.SizeOf<MonitorInfo>() };
         if (monitor == 0 || !GetMonitorInfoW(monitor, ref info)) return;
         // The scale the panel and its placement are stated in: the monitor under the pointer.
-        var scale = GetDpiForMonitor(monitor, 0, out var dpix, out _) == 0 && dpix > 0 ? dpix / 96.0 : 1.0;
+        var scale = GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out var dpix, out _) == 0 && dpix > 0 ? dpix / 96.0 : 1.0;
         var work = info.Work;
         var rect = Core.Native.InlinePlan.Place(cursor.X, cursor.Y,
             new Rect(work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top), scale);
@@ -801,7 +801,7 @@ internal sealed class ShellApp : IShellPlatform
             ? new Rect(info.Work.Left, info.Work.Top, info.Work.Right - info.Work.Left, info.Work.Bottom - info.Work.Top)
             : new Rect(0, 0, 1920, 1040);
         // The monitor's scale, as InlineShow reads it; 1 where it cannot be read.
-        var scale = monitor != 0 && GetDpiForMonitor(monitor, 0, out var dpix, out _) == 0 && dpix > 0
+        var scale = monitor != 0 && GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out var dpix, out _) == 0 && dpix > 0
             ? dpix / 96.0 : 1.0;
         var rect = SignInCapsulePlan.Place(anchor, size.Width, size.Height, work, scale);
         w.PlaceAt(rect.X, rect.Y, rect.Width, rect.Height);
@@ -852,7 +852,7 @@ internal sealed class ShellApp : IShellPlatform
         // ShellExecute hands the scheme to Windows' default handler—any scheme, which is the
         // leak: an installer-registered custom scheme would be launched from a widget page.
         if (ExternalLinks.Allowed(url))
-            ShellExecuteW(0, "open", url, null, null, 1);
+            ShellExecuteW(0, "open", url, null, null, SW_SHOWNORMAL);
     }
 
     /// <summary>The app's theme: the chosen one, else the system's.</summary>
