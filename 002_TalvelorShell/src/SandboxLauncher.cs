@@ -102,10 +102,10 @@ Marshal.StructureToPtr(new NativeMethods.SidAndAttributes{Sid=sid,Attributes=4}
 ,capabilities,false);
 capabilityCount=1;
 }
-var raw2=new byte[container.BinaryLength];
-container.GetBinaryForm(raw2,0);
-var sidBytes=Alloc(raw2.Length);
-Marshal.Copy(raw2,0,sidBytes,raw2.Length);
+var containerBytes=new byte[container.BinaryLength];
+container.GetBinaryForm(containerBytes,0);
+var sidBytes=Alloc(containerBytes.Length);
+Marshal.Copy(containerBytes,0,sidBytes,containerBytes.Length);
 var securityCapabilities=Alloc(Marshal.SizeOf<NativeMethods.SecurityCapabilities>());
 Marshal.StructureToPtr(new NativeMethods.SecurityCapabilities{AppContainerSid=sidBytes
 ,Capabilities=capabilities,CapabilityCount=(uint)capabilityCount}
