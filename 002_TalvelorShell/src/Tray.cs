@@ -124,7 +124,7 @@ internal sealed class Tray
             case 0x0205: // WM_RBUTTONUP
                 // The pattern rejects both null and "", so an empty or cancelled choice sends
                 // nothing.
-                if (PopUp() is { Length: > 0 } copy) Events.Tray(copy);
+                if (PopUp() is { Length: > 0 } id) Events.Tray(id);
                 return;
             case 0x0405: // NIN_BALLOONUSERCLICK
                 // A balloon click is reported under the tag recorded at Notify, with the action
