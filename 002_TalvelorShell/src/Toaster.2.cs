@@ -51,10 +51,10 @@ internal sealed class Toaster
 
         var hr = ToastActivator.Register(Core.ShellIds.ToastActivator, arguments =>
         {
-            var (action, tag) = Core.App.Toasts.Clicked(arguments);
-            if (action != "")
+            var (tag, action) = Core.App.Toasts.Clicked(arguments);
+            if (tag != "")
             {
-                clicked(action, tag);
+                clicked(tag, action);
             }
         });
         if (hr < 0)

@@ -55,9 +55,9 @@ internal sealed class Toaster
 
         var code = ToastActivator.Register(ShellIds.ToastActivator, arguments =>
         {
-            // A click whose arguments give an empty protocol is dropped, not passed on.
-            var (protocol, id) = Toasts.Clicked(arguments);
-            if (protocol != "") clicked(protocol, id);
+            // A click whose arguments give an empty tag is dropped, not passed on.
+            var (tag, action) = Toasts.Clicked(arguments);
+            if (tag != "") clicked(tag, action);
         });
         // A negative HRESULT means clicks won't be routed back. Toasts are still created and
         // shown.
