@@ -107,10 +107,10 @@ internal sealed class Tray
 
     public void Notify(string title, string body, string tag)
     {
-        var (composed, empty) = Core.App.TrayMenu.Balloon(title, body);
+        var (heading, text) = Core.App.TrayMenu.Balloon(title, body);
         var data = Data(NativeMethods.NifInfo);
-        data.InfoTitle = Clip(composed, 64);
-        data.Info = Clip(empty, 256);
+        data.InfoTitle = Clip(heading, 64);
+        data.Info = Clip(text, 256);
         data.InfoFlags = 0;
         NativeMethods.Shell_NotifyIconW(NativeMethods.NimModify, ref data);
         balloons.Shown(tag, Environment.TickCount64);
