@@ -30,9 +30,9 @@ internal sealed partial class WindowManager(Paste paste, Action<Action> runOnUi)
 
         long style = GetWindowLongPtr(hwnd, GwlStyle);
         var screens = Screens();
-        bool reserved = (style & WsCaption) != WsCaption
+        bool fixedFrame = (style & WsCaption) != WsCaption
             && !IsZoomed(hwnd) && screens.Any(s => s.Frame == frame);
-        return new WmTarget(hwnd, frame, reserved, !reserved, (style & WsThickFrame) != 0, screens);
+        return new WmTarget(hwnd, frame, fixedFrame, !fixedFrame, (style & WsThickFrame) != 0, screens);
     }
 
     public WmRect? Place(long window, WmRect frame, bool resize)
@@ -90,8 +90,8 @@ internal sealed partial class WindowManager(Paste paste, Action<Action> runOnUi)
     {
         // Hide leaves the app the user is working in alone.
         var target = Ui(paste.Target);
-        uint foreground = 0;
-        if (target != 0) GetWindowThreadProcessId(GetAncestor(target, GaRoot), out foreground);
+        uint targetPid = 0;
+        if (target != 0) GetWindowThreadProcessId(GetAncestor(target, GaRoot), out targetPid);
 
         int count = 0;
         foreach (var (hwnd, pid) in AppWindows())
@@ -99,7 +99,7 @@ internal sealed partial class WindowManager(Paste paste, Action<Action> runOnUi)
             switch (action)
             {
                 case "hide":
-                    if (pid != foreground && !IsIconic(hwnd))
+                    if (pid != targetPid && !IsIconic(hwnd))
                     { ShowWindowAsync(hwnd, SwShowMinNoActive); count++; }
                     break;
                 case "show":
