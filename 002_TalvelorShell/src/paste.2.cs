@@ -273,7 +273,7 @@ namespace Talvelor.Shell
             Type = NativeMethods.INPUT_KEYBOARD,
             Vk = vk,
             Flags = flags,
-            Extra = 1164854127
+            Extra = NativeMethods.OwnKeystroke
         };
 
         /// <summary>The most steps the caret is moved back after a paste.</summary>
