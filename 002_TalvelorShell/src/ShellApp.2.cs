@@ -579,10 +579,10 @@ internal sealed partial class ShellApp : IShellPlatform
         var info = new NativeMethods.MonitorInfo { Size = (uint)Marshal.SizeOf<NativeMethods.MonitorInfo>() };
         if (monitor == 0 || !NativeMethods.GetMonitorInfoW(monitor, ref info)) return;
 
-        var dpi = NativeMethods.GetDpiForMonitor(monitor, 0, out var x, out _) == 0 && x > 0 ? x / 96.0 : 1;
+        var scale = NativeMethods.GetDpiForMonitor(monitor, NativeMethods.MDT_EFFECTIVE_DPI, out var dpix, out _) == 0 && dpix > 0 ? dpix / 96.0 : 1;
         var work = info.Work;
         var place = InlinePlan.Place(cursor.X, cursor.Y,
-            new WmRect(work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top), dpi);
+            new WmRect(work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top), scale);
         view.Show(op);
         var hwndRect = window.PlaceAt(place.X, place.Y, place.Width, place.Height);
         (inlineFollow ??= new InlineFollower(queue)).Start(window, paste.Target(),
@@ -673,9 +673,9 @@ internal sealed partial class ShellApp : IShellPlatform
                 info.Work.Right - info.Work.Left, info.Work.Bottom - info.Work.Top)
             : new WmRect(0, 0, 1920, 1040);
 
-        var dpi = monitor != 0 && NativeMethods.GetDpiForMonitor(monitor, 0, out var x, out _) == 0 && x > 0
-            ? x / 96.0 : 1;
-        var plan = SignInCapsulePlan.Place(anchor, size.Width, size.Height, work, dpi);
+        var scale = monitor != 0 && NativeMethods.GetDpiForMonitor(monitor, NativeMethods.MDT_EFFECTIVE_DPI, out var dpix, out _) == 0 && dpix > 0
+            ? dpix / 96.0 : 1;
+        var plan = SignInCapsulePlan.Place(anchor, size.Width, size.Height, work, scale);
         window.PlaceAt(plan.X, plan.Y, plan.Width, plan.Height);
     }
 
@@ -745,11 +745,11 @@ internal sealed partial class ShellApp : IShellPlatform
 
     private void Retheme()
     {
-        var app = Theme;
+        var resolved = Theme;
         foreach (var window in windows.Values)
         {
             if (window.SmartBar is not null) window.ApplyTheme(SmartBarTheme);
-            else if (window.FollowsSystemTheme) window.ApplyTheme(app);
+            else if (window.FollowsSystemTheme) window.ApplyTheme(resolved);
         }
     }
 
