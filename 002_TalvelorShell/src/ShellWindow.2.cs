@@ -203,20 +203,20 @@ internal sealed class ShellWindow
 
         // Frame: per-screen shells keep a size per monitor and reopen on the one with the pointer; the
         // panel is aligned on the work area; everything else restores its last frame.
-        var default_ = Screens.CenteredRect(spec.Width, spec.Height);
+        var initial = Screens.CenteredRect(spec.Width, spec.Height);
         bool maximizeOnShow = false;
         if (PerScreen)
         {
             if (Screens.PointerScreen() is { } screen)
             {
                 var (frame, maximized) = ScreenFrame(screen);
-                if (frame is { } found) default_ = found;
+                if (frame is { } found) initial = found;
                 maximizeOnShow = maximized;
             }
         }
         else if (app.RestoredFrame(spec) is var (restored, wasMaximized))
         {
-            if (restored is { } saved) default_ = saved;
+            if (restored is { } saved) initial = saved;
             maximizeOnShow = wasMaximized;
         }
         this.maximizeOnShow = maximizeOnShow;
@@ -235,7 +235,7 @@ internal sealed class ShellWindow
             NativeMethods.SetWindowLongPtr(Hwnd, NativeMethods.GWL_EXSTYLE,
                 (IntPtr)(ex | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TOPMOST));
 
-            if (default_ is { } screenFrame)
+            if (initial is { } screenFrame)
             {
                 var aligned = !spec.Left
                     ? screenFrame with
@@ -245,7 +245,7 @@ internal sealed class ShellWindow
                             : Screens.PanelTop(screenFrame.X, screenFrame.Y),
                     }
                     : screenFrame with { X = Screens.PanelLeft(screenFrame.X, screenFrame.Y) };
-                default_ = aligned;
+                initial = aligned;
             }
         }
         if (spec.Panel || spec.Hidden)
@@ -256,7 +256,7 @@ internal sealed class ShellWindow
         if (spec.Hidden)
         {
             // Parked off-screen right away, so it is never seen on the screen.
-            default_ = new FrameRect(-32000, -32000, default_?.Width ?? 400, default_?.Height ?? 300);
+            initial = new FrameRect(-32000, -32000, initial?.Width ?? 400, initial?.Height ?? 300);
             var ex = NativeMethods.GetWindowLongPtr(Hwnd, NativeMethods.GWL_EXSTYLE);
             NativeMethods.SetWindowLongPtr(Hwnd, NativeMethods.GWL_EXSTYLE,
                 (IntPtr)(ex | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE));
@@ -264,9 +264,9 @@ internal sealed class ShellWindow
         if (smartBar is not null)
         {
             // Parked off-screen until shown, so it never flashes onto the screen first.
-            default_ = new FrameRect(-32000, -32000, default_?.Width ?? spec.Width, default_?.Height ?? spec.Height);
+            initial = new FrameRect(-32000, -32000, initial?.Width ?? spec.Width, initial?.Height ?? spec.Height);
         }
-        if (default_ is { } f)
+        if (initial is { } f)
         {
             appWindow.MoveAndResize(new Windows.Graphics.RectInt32(f.X, f.Y, f.Width, f.Height));
         }
@@ -298,9 +298,9 @@ internal sealed class ShellWindow
         {
             // A mirror draws, it is never driven: LAYERED with TRANSPARENT lets every input fall through to
             // the window beneath, and TOOLWINDOW and NOACTIVATE keep it out of the way.
-            var mex = NativeMethods.GetWindowLongPtr(Hwnd, NativeMethods.GWL_EXSTYLE);
+            var mirrorEx = NativeMethods.GetWindowLongPtr(Hwnd, NativeMethods.GWL_EXSTYLE);
             NativeMethods.SetWindowLongPtr(Hwnd, NativeMethods.GWL_EXSTYLE,
-                (IntPtr)(mex | NativeMethods.WS_EX_LAYERED | NativeMethods.WS_EX_TRANSPARENT
+                (IntPtr)(mirrorEx | NativeMethods.WS_EX_LAYERED | NativeMethods.WS_EX_TRANSPARENT
                     | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE));
             NativeMethods.SetLayeredWindowAttributes(Hwnd, 0, 255, NativeMethods.LWA_ALPHA);
         }
