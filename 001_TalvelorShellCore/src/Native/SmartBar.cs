@@ -15,8 +15,8 @@ namespace Talvelor.Shell.Core.Native;
 /// </summary>
 public sealed class SmartBar
 {
-    private ISmartBarHost abp;
-    private TagLog abq;
+    private ISmartBarHost host;
+    private TagLog log;
     /// <summary>
     /// Queries less than this apart are deferred: see Search.
     /// </summary>
@@ -337,8 +337,8 @@ public sealed class SmartBar
 
     public SmartBar(ISmartBarHost host, TagLog log, Func<TimeSpan> clock = null)
     {
-        abp = host;
-        abq = log;
+        this.host = host;
+        this.log = log;
         // Without a clock, a stopwatch started now gives monotonic time for the quiet-time gate.
         now = clock ?? Clock();
         bars = new Dictionary<string, Bar>();
@@ -396,14 +396,14 @@ public sealed class SmartBar
         }
         // A toggle only hides when the bar is both shown and has the keyboard. A shown bar without
         // it is brought up again.
-        if (op.Toggle && abp.Shown(op.Window) && abp.HasKeyboard(op.Window))
+        if (op.Toggle && host.Shown(op.Window) && host.HasKeyboard(op.Window))
         {
             Hide(op.Window, bar);
             return;
         }
         // A full bar ignores any anchor kept from an earlier small show.
         var anchor = bar.Small ? bar.Anchor : null;
-        var monitors = abp.Monitors();
+        var monitors = host.Monitors();
         var monitor = anchor is not null
             ? monitors.FirstOrDefault(m => Contains(m.Bounds, anchor.X, anchor.Y))
             : null;
@@ -411,11 +411,11 @@ public sealed class SmartBar
         if (monitor is null)
         {
             // No anchor, or an anchor on no monitor: the monitor under the pointer.
-            monitor = Island.Pick(monitors, "automatic", abp.PointerMonitor(), "");
+            monitor = Island.Pick(monitors, "automatic", host.PointerMonitor(), "");
         }
         if (monitor is null)
         {
-            abq.Warn("smart bar has no monitor", new Dictionary<string, object>
+            log.Warn("smart bar has no monitor", new Dictionary<string, object>
             {
                 ["window"] = op.Window,
             });
@@ -442,7 +442,7 @@ public sealed class SmartBar
             var window = op.Window;
             // The capture may answer later. It is delivered only if the same Bar is still
             // registered and shown, and an empty selection is dropped.
-            abp.CaptureSelection(text =>
+            host.CaptureSelection(text =>
             {
                 if (text != "" && bars.TryGetValue(window, out var live) && ReferenceEquals(live, bar) && live.Shown)
                 {
@@ -453,7 +453,7 @@ public sealed class SmartBar
         if (op.Tab && (!wasShown || op.Toggle))
         {
             var window = op.Window;
-            abp.CaptureTab((address, title) =>
+            host.CaptureTab((address, title) =>
             {
                 if (address != "" && bars.TryGetValue(window, out var live) && ReferenceEquals(live, bar) && live.Shown)
                 {
@@ -464,7 +464,7 @@ public sealed class SmartBar
         if (op.Files && (!wasShown || op.Toggle))
         {
             var window = op.Window;
-            abp.CaptureFiles(paths =>
+            host.CaptureFiles(paths =>
             {
                 if (paths.Count > 0 && bars.TryGetValue(window, out var live)
                     && ReferenceEquals(live, bar) && live.Shown)
@@ -479,7 +479,7 @@ public sealed class SmartBar
         var (width, height) = SizeOf(bar);
         // A small bar with no new anchor stays where it is, or returns to where it was hidden.
         IslandRect? here = bar.Small && op.Anchor is null
-            ? (wasShown ? abp.Frame(op.Window) : bar.Left)
+            ? (wasShown ? host.Frame(op.Window) : bar.Left)
             : null;
         // The old frame is kept only if its top-left still lies on a connected monitor.
         var frame = here is { } previous && monitors.Any(m => Contains(m.Bounds, previous.X, previous.Y))
@@ -502,7 +502,7 @@ public sealed class SmartBar
         }
         // A full bar always takes the keyboard, a small one only when asked. A failed show leaves
         // the bar marked hidden.
-        if (!abp.Show(op.Window, frame, !bar.Small || op.Keyboard, bar.Small && bar.Mode == "page"))
+        if (!host.Show(op.Window, frame, !bar.Small || op.Keyboard, bar.Small && bar.Mode == "page"))
         {
             bar.Shown = false;
             return;
@@ -510,12 +510,12 @@ public sealed class SmartBar
         // The outside-click watch starts on the first show only. Hide stops it.
         if (bar.Small && !wasShown)
         {
-            abp.WatchClicks(op.Window, true);
+            host.WatchClicks(op.Window, true);
         }
         // The Escape watch is armed again for every new anchor.
         if (bar.Small && (op.Anchor is not null || !wasShown))
         {
-            abp.WatchEscape(op.Window, true);
+            host.WatchEscape(op.Window, true);
         }
         bar.Shown = true;
         // Record the size the window has now, so Fit only resizes on a real change.
@@ -768,7 +768,7 @@ public sealed class SmartBar
         if (bar.Small && bar.Shown && !ReferenceEquals(bar.Results, kept)
             && (keptEnter || PrimaryEnter(bar.Results)))
         {
-            abp.WatchEnter(op.Window, PrimaryEnter(bar.Results));
+            host.WatchEnter(op.Window, PrimaryEnter(bar.Results));
         }
         if (op.Command is { } command)
         {
@@ -835,9 +835,9 @@ public sealed class SmartBar
         {
             // Opening the model panel takes the keyboard for the window first.
             if (panel.Picker is not null && bar.ModelPanel is null && bar.Shown
-                && abp.Frame(op.Window) is { } grown)
+                && host.Frame(op.Window) is { } grown)
             {
-                abp.Show(op.Window, grown, true, false);
+                host.Show(op.Window, grown, true, false);
             }
             bar.ModelPanel = panel.Picker is not null ? panel : null;
         }
@@ -910,11 +910,11 @@ public sealed class SmartBar
             {
                 // The draft is made once per dictation, from the text and selection at its start,
                 // and revised with each partial result.
-                bar.Draft ??= new DictationDraft(bar.Text, abp.InputSelection(op.Window));
+                bar.Draft ??= new DictationDraft(bar.Text, host.InputSelection(op.Window));
                 if (bar.Draft.Live(bar.Text, dictation.Text) is { } live)
                 {
                     bar.Text = live;
-                    abp.SetText(op.Window, live, bar.Draft.Caret);
+                    host.SetText(op.Window, live, bar.Draft.Caret);
                 }
             }
         }
@@ -977,7 +977,7 @@ public sealed class SmartBar
             && (op.IfText is null || op.IfText == bar.Text))
         {
             bar.Text = given;
-            abp.SetText(op.Window, given);
+            host.SetText(op.Window, given);
             typed = true;
         }
         if (op.Mention is { } token && token.Length > 0)
@@ -989,11 +989,11 @@ public sealed class SmartBar
         {
             bar.Draft = null;
             // The final text replaces the live draft's, and the caret goes where the draft put it.
-            var final = draft.Final(bar.Text, dictated, abp.InputSelection(op.Window));
+            var final = draft.Final(bar.Text, dictated, host.InputSelection(op.Window));
             if (final != bar.Text)
             {
                 bar.Text = final;
-                abp.SetText(op.Window, final, draft.Caret);
+                host.SetText(op.Window, final, draft.Caret);
                 typed = true;
             }
         }
@@ -1003,8 +1003,8 @@ public sealed class SmartBar
             if (appended.Trim() != "")
             {
                 var fresh = new DictationDraft(bar.Text, null);
-                bar.Text = fresh.Final(bar.Text, appended, abp.InputSelection(op.Window));
-                abp.SetText(op.Window, bar.Text, fresh.Caret);
+                bar.Text = fresh.Final(bar.Text, appended, host.InputSelection(op.Window));
+                host.SetText(op.Window, bar.Text, fresh.Caret);
                 typed = true;
             }
         }
@@ -1017,7 +1017,7 @@ public sealed class SmartBar
                 : char.IsWhiteSpace(bar.Text[^1])
                     ? bar.Text + tail
                     : bar.Text + " " + tail;
-            abp.SetText(op.Window, bar.Text);
+            host.SetText(op.Window, bar.Text);
             typed = true;
         }
         // Changed text re-reads the trigger first. Only when no trigger or picker handled it does
@@ -1114,7 +1114,7 @@ public sealed class SmartBar
         {
             if (op.Control == "pageMore" && items.Count > 0 && bars.TryGetValue(op.Window, out var owner) && owner.Shown)
             {
-                abp.ControlMenu(op.Window, items, op.Control, action => done(new(action)));
+                host.ControlMenu(op.Window, items, op.Control, action => done(new(action)));
                 return;
             }
             done(new(""));
@@ -1129,7 +1129,7 @@ public sealed class SmartBar
             done(new(""));
             return;
         }
-        abp.Menu(op.Window, items, op.Left.GetValueOrDefault(), op.Bottom.GetValueOrDefault(),
+        host.Menu(op.Window, items, op.Left.GetValueOrDefault(), op.Bottom.GetValueOrDefault(),
             anchored ? op.Dx : null, anchored ? op.Dy : null, action => done(new(action)));
     }
 
@@ -1473,7 +1473,7 @@ public sealed class SmartBar
                 CloseRowActions(bar);
                 Render(window, bar);
             }
-            abq.Info("smart bar row action", new Dictionary<string, object>
+            log.Info("smart bar row action", new Dictionary<string, object>
             {
                 ["action"] = "configure",
             });
@@ -1823,9 +1823,9 @@ public sealed class SmartBar
         if (bar.Small)
         {
             // A small show does not take the keyboard; the panel needs it.
-            if (abp.Frame(window) is { } frame)
+            if (host.Frame(window) is { } frame)
             {
-                abp.Show(window, frame, true, false);
+                host.Show(window, frame, true, false);
             }
         }
         bar.ActionsRow = ResultsPanel;
@@ -1936,7 +1936,7 @@ public sealed class SmartBar
             ChooseRow(window, bar, "enter");
             return;
         }
-        abq.Info("smart bar row action", new Dictionary<string, object>
+        log.Info("smart bar row action", new Dictionary<string, object>
         {
             ["action"] = action.Id,
         });
@@ -1966,7 +1966,7 @@ public sealed class SmartBar
         if (bars.TryGetValue(window, out var bar) && bar.Shown
             && (bar.Small || bar.Mode == "chat"))
         {
-            abp.Drag(window);
+            host.Drag(window);
         }
     }
 
@@ -1985,7 +1985,7 @@ public sealed class SmartBar
     public void Dragged(string window)
     {
         if (!bars.TryGetValue(window, out var bar) || !bar.Shown
-            || abp.Frame(window) is not { } frame)
+            || host.Frame(window) is not { } frame)
         {
             return;
         }
@@ -2026,7 +2026,7 @@ public sealed class SmartBar
     public void Resized(string window)
     {
         if (!bars.TryGetValue(window, out var bar) || !bar.Shown
-            || abp.Frame(window) is not { } frame)
+            || host.Frame(window) is not { } frame)
         {
             return;
         }
@@ -2059,7 +2059,7 @@ public sealed class SmartBar
     /// <summary>The monitor a window's top edge belongs to, or the nearest one.</summary>
     private IslandMonitor MonitorOf(IslandRect frame)
     {
-        var monitors = abp.Monitors();
+        var monitors = host.Monitors();
         // The monitor is judged by a point one pixel below the middle of the top edge. A window
         // hanging off the bottom of a monitor still counts as being on it.
         var top = (X: frame.X + frame.Width / 2, Y: frame.Y + 1);
@@ -2201,16 +2201,16 @@ public sealed class SmartBar
         }
         // A restore still pending counts as the source to come back to. A fast hide and show
         // therefore keeps the user's own source rather than the bar's.
-        var current = pendingInput ?? abp.InputSource();
+        var current = pendingInput ?? host.InputSource();
         if (current == "")
         {
             return;
         }
         // No switch is made when the bar's source is already current, but the original is still
         // remembered so it is restored later.
-        if (abp.InputSource() != bar.InputSource && !abp.SelectInputSource(bar.InputSource))
+        if (host.InputSource() != bar.InputSource && !host.SelectInputSource(bar.InputSource))
         {
-            abq.Warn("smart bar input source switch failed", new Dictionary<string, object>
+            log.Warn("smart bar input source switch failed", new Dictionary<string, object>
             {
                 ["target"] = bar.InputSource,
             });
@@ -2220,7 +2220,7 @@ public sealed class SmartBar
         // checks it when it runs.
         pendingInput = null;
         previousInput = current;
-        abq.Info("smart bar input source switched", new Dictionary<string, object>
+        log.Info("smart bar input source switched", new Dictionary<string, object>
         {
             ["from"] = current,
             ["to"] = bar.InputSource,
@@ -2240,7 +2240,7 @@ public sealed class SmartBar
         // before the restore has run.
         previousInput = null;
         pendingInput = source;
-        abp.After(TimeSpan.Zero, () =>
+        host.After(TimeSpan.Zero, () =>
         {
             var pending = pendingInput;
             if (pending is null)
@@ -2249,10 +2249,10 @@ public sealed class SmartBar
             }
             pendingInput = null;
             // No switch when the current source already matches.
-            if (abp.InputSource() != pending)
+            if (host.InputSource() != pending)
             {
-                var ok = abp.SelectInputSource(pending);
-                abq.Info("smart bar input source restored", new Dictionary<string, object>
+                var ok = host.SelectInputSource(pending);
+                log.Info("smart bar input source restored", new Dictionary<string, object>
                 {
                     ["to"] = pending,
                     ["ok"] = ok,
@@ -2291,8 +2291,8 @@ public sealed class SmartBar
     {
         if (!bars.TryGetValue(window, out var bar) || !bar.Small
             || !bar.Shown || bar.Pinned
-            || abp.HasKeyboard(window)
-            || abp.Frame(window) is { } frame && Contains(frame, x, y))
+            || host.HasKeyboard(window)
+            || host.Frame(window) is { } frame && Contains(frame, x, y))
         {
             return;
         }
@@ -2656,7 +2656,7 @@ public sealed class SmartBar
         bar.Quitting = true;
         var ask = ++quitAsks;
         Render(window, bar);
-        abp.After(QuitConfirmTime, () =>
+        host.After(QuitConfirmTime, () =>
         {
             // Only the newest ask's timer disarms, and only if quitting was not already confirmed
             // or cancelled.
@@ -2678,7 +2678,7 @@ public sealed class SmartBar
             return;
         }
         var ask = ++digitAsks;
-        abp.After(DigitsDelay, () =>
+        host.After(DigitsDelay, () =>
         {
             // Only the newest modifier change counts, and a render only happens when the hint
             // state would change.
@@ -2838,7 +2838,7 @@ public sealed class SmartBar
         Act?.Invoke(window, "copyAnswer");
         Typed(bar, "");
         // Copying clears the field; the bar then searches again from empty.
-        abp.SetText(window, "");
+        host.SetText(window, "");
         if (Searching(bar))
         {
             Search(window, bar, true);
@@ -2914,7 +2914,7 @@ public sealed class SmartBar
             Sent(bar, text);
             Send?.Invoke(window, text, bar.Command!.Key, false, [], null);
             bar.Text = "";
-            abp.SetText(window, "");
+            host.SetText(window, "");
             Update(window, bar);
             return;
         }
@@ -2942,7 +2942,7 @@ public sealed class SmartBar
         bar.Contexts = [];
         bar.Results = [];
         bar.Text = "";
-        abp.SetText(window, "");
+        host.SetText(window, "");
         // The bar switches to chat and shows running before the host confirms.
         bar.Mode = "chat";
         bar.Running = true;
@@ -2990,7 +2990,7 @@ public sealed class SmartBar
         if (bar.Command is not null && bar.Mode == "search")
         {
             bar.Text = "";
-            abp.SetText(window, "");
+            host.SetText(window, "");
             ClearCommand(window, bar);
             return;
         }
@@ -2998,7 +2998,7 @@ public sealed class SmartBar
         {
             EndTrigger(bar);
             bar.Text = "";
-            abp.SetText(window, "");
+            host.SetText(window, "");
             bar.Rows = [];
             if (Searching(bar) && bar.Layout == "full")
             {
@@ -3074,7 +3074,7 @@ public sealed class SmartBar
             text = target;
         }
         Typed(bar, text);
-        abp.SetText(window, text);
+        host.SetText(window, text);
         if (!Retrigger(window, bar, true) && Searching(bar))
         {
             Search(window, bar, true);
@@ -3116,7 +3116,7 @@ public sealed class SmartBar
         if (bar.Text != "")
         {
             bar.Text = "";
-            abp.SetText(window, "");
+            host.SetText(window, "");
         }
         if (bar.Shown && bar.Layout == "full")
         {
@@ -3135,13 +3135,13 @@ public sealed class SmartBar
     private void Hide(string window, Bar bar)
     {
         // "hidden" goes out only for a bar that was actually shown.
-        var fired = bar.Shown || abp.Shown(window);
+        var fired = bar.Shown || host.Shown(window);
         if (bar.Small && bar.Shown)
         {
-            abp.WatchClicks(window, false);
-            abp.WatchEscape(window, false);
+            host.WatchClicks(window, false);
+            host.WatchEscape(window, false);
             // A small bar remembers its frame so the next show without an anchor returns there.
-            bar.Left = abp.Frame(window);
+            bar.Left = host.Frame(window);
         }
         bar.Shown = false;
         bar.Composing = false;
@@ -3173,7 +3173,7 @@ public sealed class SmartBar
             RestoreInputLater();
         }
         bar.Keyboard = false;
-        abp.Hide(window);
+        host.Hide(window);
         if (fired)
         {
             Act?.Invoke(window, "hidden");
@@ -3256,7 +3256,7 @@ public sealed class SmartBar
         }
         bar.Walk = step.Position;
         Typed(bar, step.Text);
-        abp.SetText(window, step.Text);
+        host.SetText(window, step.Text);
         if (!Retrigger(window, bar, true) && Searching(bar))
         {
             Search(window, bar, true);
@@ -3293,7 +3293,7 @@ public sealed class SmartBar
         }
         var text = prompts[index];
         Typed(bar, text);
-        abp.SetText(window, text);
+        host.SetText(window, text);
         Search(window, bar, true);
         Update(window, bar);
     }
@@ -3526,7 +3526,7 @@ public sealed class SmartBar
         }
         // The deferred query reads the text, trigger and command as they are when it fires, and
         // only if this serial is still the newest and the bar still searches.
-        abp.After(Settle, () =>
+        host.After(Settle, () =>
         {
             // ReferenceEquals rejects a Bar that was forgotten and recreated under the same window
             // id in the meantime.
@@ -3755,7 +3755,7 @@ public sealed class SmartBar
     {
         EndTrigger(bar);
         Typed(bar, "");
-        abp.SetText(window, "");
+        host.SetText(window, "");
         bar.Held = false;
         // Picker and Trigger both carry the picker's name. That keeps Searches true and lets
         // EndTrigger close the picker.
@@ -3771,7 +3771,7 @@ public sealed class SmartBar
     {
         EndTrigger(bar);
         Typed(bar, "");
-        abp.SetText(window, "");
+        host.SetText(window, "");
         if (search && bar.Shown && Searching(bar) && bar.Layout == "full")
         {
             Search(window, bar, true);
@@ -3802,7 +3802,7 @@ public sealed class SmartBar
         }
         EndTrigger(bar);
         bar.Text = tokened;
-        abp.SetText(window, tokened);
+        host.SetText(window, tokened);
     }
 
     private static bool Searching(Bar bar) =>
@@ -3963,7 +3963,7 @@ public sealed class SmartBar
         if (bar.Shown && (height != bar.Height || width != bar.Width))
         {
             (bar.Width, bar.Height) = (width, height);
-            abp.Resize(window, width, height);
+            host.Resize(window, width, height);
         }
     }
 
@@ -3977,7 +3977,7 @@ public sealed class SmartBar
         // Calculation runs on every render, so any text change reaches the calculator without a
         // separate hook.
         Calculation(window, bar);
-        abp.Render(window, Look(bar));
+        host.Render(window, Look(bar));
     }
 
     private void Calculation(string window, Bar bar)
