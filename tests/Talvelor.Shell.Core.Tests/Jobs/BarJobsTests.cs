@@ -4,12 +4,12 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests.Jobs;
 
-// jobs 16, 17, 20 and 21: the pop bar, snippet keywords, the smart bar and the inline bar
+// the pop bar, snippet keywords, the smart bar and the inline bar
 public sealed class BarJobsTests
 {
     private static string Str(JsonElement e, string name) => e.GetProperty(name).GetString()!;
 
-    // job 16: watching selections, showing the bar by them, reading, the site, the menu, focus, hiding
+    // watching selections, showing the bar by them, reading, the site, the menu, focus, hiding
     [Fact]
     public void PopBar_WatchShowReadSiteMenuFocusHide()
     {
@@ -60,7 +60,7 @@ public sealed class BarJobsTests
         Assert.IsType<FormatException>(failed.InnerException);
     }
 
-    // job 17: the keywords watched, a typed keyword reported, then expanded once
+    // the keywords watched, a typed keyword reported, then expanded once
     [Fact]
     public void Snippets_WatchReportsKeywordsAndExpandReplacesThem()
     {
@@ -83,7 +83,7 @@ public sealed class BarJobsTests
         Assert.Equal(1, snippets.Count("Replace"));
     }
 
-    // job 20: showing the bar asks for its rows, the rows are drawn, a menu answers, hiding
+    // showing the bar asks for its rows, the rows are drawn, a menu answers, hiding
     [Fact]
     public void SmartBar_ShowQueriesResultsMenuHide()
     {
@@ -108,7 +108,7 @@ public sealed class BarJobsTests
         Assert.Equal("hidden", Str(h.Events("smartbar.action")[^1], "action"));
     }
 
-    // job 21: the inline bar shown, its sign-in capsule, hidden; a window with no name is ignored
+    // the inline bar shown, its sign-in capsule, hidden; a window with no name is ignored
     [Fact]
     public void Inline_ShowSignInHide()
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests.Jobs;
 
-// jobs 12 and 13: screenshots and computer use. Both save into the shared screenshot folder, so
+// screenshots and computer use. Both save into the shared screenshot folder, so
 // they sit in one class and never run at once.
 public sealed class CaptureJobsTests : IDisposable
 {
@@ -21,7 +21,7 @@ public sealed class CaptureJobsTests : IDisposable
         return BinaryPrimitives.ReadInt32BigEndian(File.ReadAllBytes(saved[^1]).AsSpan(16, 4));
     }
 
-    // job 12: displays, a display, a window (then flown to the island), an area pick
+    // displays, a display, a window (then flown to the island), an area pick
     [Fact]
     public void Screenshot_DisplaysScreenWindowSelect()
     {
@@ -66,7 +66,7 @@ public sealed class CaptureJobsTests : IDisposable
         Assert.StartsWith("area-", Path.GetFileName(area.GetString()));
     }
 
-    // job 13: listing, capturing, input, the element tree, an element action and the guide
+    // listing, capturing, input, the element tree, an element action and the guide
     [Fact]
     public void ComputerUse_WindowsCaptureInputTreeActGuide()
     {

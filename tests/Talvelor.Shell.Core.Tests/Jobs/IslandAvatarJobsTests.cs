@@ -4,12 +4,12 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests.Jobs;
 
-// jobs 18 and 19: the island windows, the avatar and its music
+// the island windows, the avatar and its music
 public sealed class IslandAvatarJobsTests
 {
     private static string Str(JsonElement e, string name) => e.GetProperty(name).GetString()!;
 
-    // job 18: placing a window at the top of its monitor, its click areas, clicks outside them,
+    // placing a window at the top of its monitor, its click areas, clicks outside them,
     // cover by full-screen windows, focus, the displays, hiding
     [Fact]
     public void Island_PlaceClipWatchFocusDisplaysHide()
@@ -49,7 +49,7 @@ public sealed class IslandAvatarJobsTests
         Assert.Equal(["island", null], island.Last("WatchFullScreen"));
     }
 
-    // job 19: placing the avatar, its clip, the pointer fed to it by the poll, focus, its menu, hiding
+    // placing the avatar, its clip, the pointer fed to it by the poll, focus, its menu, hiding
     [Fact]
     public void Avatar_PlaceFramePointerFocusMenuHide()
     {
@@ -85,7 +85,7 @@ public sealed class IslandAvatarJobsTests
         Assert.Equal(2, avatar.Count("After"));
     }
 
-    // job 19: dance along turned on follows the playing app, hears it, and turns off; without the
+    // dance along turned on follows the playing app, hears it, and turns off; without the
     // system support it refuses
     [Fact]
     public void AvatarMusic_FollowsThePlayingAppAndStops()

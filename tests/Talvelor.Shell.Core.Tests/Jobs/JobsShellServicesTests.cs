@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests;
 
-/// <summary>Jobs 4-7: tray and app chrome, hotkeys, notifications, dialogs.</summary>
+/// <summary>Tray and app chrome, hotkeys, notifications, dialogs.</summary>
 public sealed class JobsShellServicesTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests;
 
-/// <summary>Jobs 1-3: starting the host, the pipe peer, windows and pages.</summary>
+/// <summary>Starting the host, the pipe peer, windows and pages.</summary>
 public sealed class JobsStartWindowsTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests;
 
-/// <summary>Jobs 8-11: clipboard, system queries, input, recording.</summary>
+/// <summary>Clipboard, system queries, input, recording.</summary>
 public sealed class JobsSystemTests
 {
     [Fact]

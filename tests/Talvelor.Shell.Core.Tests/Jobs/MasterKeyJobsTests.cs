@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests.Jobs;
 
-// job 22: init names the master key file; the platform loads (or first makes) the sealed key
+// init names the master key file; the platform loads (or first makes) the sealed key
 // there, and Ready carries it to the host, or says why there is none
 public sealed class MasterKeyJobsTests
 {

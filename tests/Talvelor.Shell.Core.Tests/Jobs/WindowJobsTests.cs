@@ -4,10 +4,10 @@ using Xunit;
 
 namespace Talvelor.Shell.Core.Tests.Jobs;
 
-// jobs 14 and 15: other programs' windows, and the system's apps, files and previews
+// other programs' windows, and the system's apps, files and previews
 public sealed class WindowJobsTests
 {
-    // job 14: a window's text, the window under the pointer, placing, fullscreen, desktops,
+    // a window's text, the window under the pointer, placing, fullscreen, desktops,
     // every app at once, and what is on screen
     [Fact]
     public void Window_ContentTargetPlaceFullscreenDesktopAppsOnScreen()
@@ -48,7 +48,7 @@ public sealed class WindowJobsTests
         Assert.Equal("Notes", Assert.Single(h.Value(7).EnumerateArray()).GetString());
     }
 
-    // job 15: running apps, installed apps, launching, icons, default apps, thumbnails, PDF pages
+    // running apps, installed apps, launching, icons, default apps, thumbnails, PDF pages
     // and the file manager's selection
     [Fact]
     public void System_AppsLaunchIconsDefaultsPreviewsAndFileManager()
