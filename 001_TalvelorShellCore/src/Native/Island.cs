@@ -23,7 +23,7 @@ public sealed class Island
     /// Areas stay in DIPs beside the DPI they were last painted at, so Place can repaint after a
     /// move to a monitor of another DPI and Outside tests at the same scale that was painted.
     /// </summary>
-    private readonly Dictionary<string, (List<IslandArea> Rects, int Dps)> clips = new();
+    private readonly Dictionary<string, (List<IslandArea> Rects, int Dpi)> clips = new();
     private readonly HashSet<string> clickWatchers = [];
     private Action<string>? clickedOutside;
     private readonly HashSet<string> escapeWatchers = [];
@@ -64,7 +64,7 @@ public sealed class Island
         }
         // Repaint before showing so the clip's pixels match the new monitor's scale; the stored
         // DIP areas are reused.
-        if (clips.TryGetValue(op.Window, out var clip) && clip.Dps != monitor.Dpi)
+        if (clips.TryGetValue(op.Window, out var clip) && clip.Dpi != monitor.Dpi)
         {
             ApplyClip(op.Window, clip.Rects, monitor.Dpi);
         }
@@ -203,7 +203,7 @@ public sealed class Island
         // right or bottom edge pixel is outside.
         var cx = x - rect.X;
         var cy = y - rect.Y;
-        return !clip.Rects.Select(r => ToPx(r, clip.Dps)).Any(r => cx >= r.X && cx < r.Right
+        return !clip.Rects.Select(r => ToPx(r, clip.Dpi)).Any(r => cx >= r.X && cx < r.Right
                                                                                && cy >= r.Y && cy < r.Bottom);
     }
 
