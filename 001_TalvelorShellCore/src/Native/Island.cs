@@ -60,7 +60,7 @@ public sealed class Island
             log.Warn("island has no monitor", new Dictionary<string, object?> { ["window"] = op.Window });
             // With no monitor nothing is shown, and the result carries no frame, the base 96 DPI
             // and an empty monitor id.
-            return new IslandPlaced(null, 96, "");
+            return new IslandPlaced(null, dip, "");
         }
         // Repaint before showing so the clip's pixels match the new monitor's scale; the stored
         // DIP areas are reused.
