@@ -565,12 +565,12 @@ public sealed partial class Dispatcher
                 }
                 break;
             case "clipboard.readText":
-                if (DecodeOrAnswer<ReadTextOp>(op) is not { } hover) return;
-                if (hover.Primary)
+                if (DecodeOrAnswer<ReadTextOp>(op) is not { } read) return;
+                if (read.Primary)
                 {
                     // Reading the primary selection may block, so it runs off the UI thread. Plain
                     // clipboard reads fall through to Answer.
-                    Later(op, () => selection.Read(true, hover.SelectAllInField));
+                    Later(op, () => selection.Read(true, read.SelectAllInField));
                     return;
                 }
                 break;
