@@ -122,14 +122,14 @@ public static class ClipboardFormats
 
         // the whole document where the writer gave its range, else the fragment
         var start = At("StartHTML") >= 0 ? At("StartHTML") : At("StartFragment");
-        var end2 = At("StartHTML") >= 0 ? At("EndHTML") : At("EndFragment");
+        var rangeEnd = At("StartHTML") >= 0 ? At("EndHTML") : At("EndFragment");
         // Offsets are UTF-8 byte positions. A start past the data gives null; an end absent,
         // before start or past the data becomes the data's end.
         if (start < 0 || start > length)
             return null;
-        if (end2 < start || end2 > length)
-            end2 = length;
-        return Encoding.UTF8.GetString(data, start, end2 - start);
+        if (rangeEnd < start || rangeEnd > length)
+            rangeEnd = length;
+        return Encoding.UTF8.GetString(data, start, rangeEnd - start);
     }
 
     public static string RtfText(byte[] data)
