@@ -85,8 +85,7 @@ public static partial class SidePanelPagePolicy
         // Values go in as one JSON array, matched to names by position. The body sits on its own
         // lines so a trailing // comment cannot swallow the closing brace. Errors thrown by the
         // body come back as ok false with a message; a non-string result becomes ''.
-        var body2 = $"(async () => {{ try {{ const v = await (async function({string.Join(", ", names)}) {{\n{body}\n}}).apply(undefined, {JsonSerializer.Serialize(values)}); return {{ ok: true, value: typeof v === 'string' ? v : '' }}; }} catch (e) {{ return {{ ok: false, message: String((e && e.message) || e) }}; }} }})()";
-        return body2;
+        return $"(async () => {{ try {{ const v = await (async function({string.Join(", ", names)}) {{\n{body}\n}}).apply(undefined, {JsonSerializer.Serialize(values)}); return {{ ok: true, value: typeof v === 'string' ? v : '' }}; }} catch (e) {{ return {{ ok: false, message: String((e && e.message) || e) }}; }} }})()";
     }
 
     /// <summary>The page frame's id in that FrameTree.</summary>
