@@ -210,8 +210,8 @@ public static partial class SidePanelPagePolicy
         // either viewport is missing, or the CSS width is not positive, scale is 1.
         if (doc.RootElement.TryGetProperty("visualViewport", out var visual) &&
             doc.RootElement.TryGetProperty("cssVisualViewport", out var cssVisual) &&
-            cssVisual.GetProperty("clientWidth").GetDouble() is { } base1 and > 0)
-            scale = visual.GetProperty("clientWidth").GetDouble() / base1;
+            cssVisual.GetProperty("clientWidth").GetDouble() is { } cssWidth and > 0)
+            scale = visual.GetProperty("clientWidth").GetDouble() / cssWidth;
         else
             scale = 1;
         // A non-positive scale falls back to 1, so Screenshot never divides by zero.
