@@ -323,7 +323,7 @@ public static partial class SidePanelPagePolicy
         // width and height at 16 and 20.
         if (png.Length < 24
             || !png.AsSpan(0, 8).SequenceEqual(signature)
-            || png[12] != (byte)'I' || png[13] != (byte)'H' || png[14] != (byte)'D' || png[15] != (byte)'R')
+            || png[12] != 'I' || png[13] != 'H' || png[14] != 'D' || png[15] != 'R')
             return null;
         // Big-endian, as PNG stores it. A value with the top bit set reads as negative and is
         // refused below.
