@@ -86,7 +86,7 @@ public sealed class Selection
         this.gate.Wait();
         // Set once the late-copy watch owns the history pause and the gate, so the finally blocks
         // below leave both alone.
-        bool background = false;
+        bool handedOff = false;
         try
         {
         if (!this.host.HasTarget) { return ""; }
@@ -170,12 +170,12 @@ public sealed class Selection
                 this.gate.Release();
             }
         });
-        background = true;
+        handedOff = true;
         return "";
         }
         finally
         {
-            if (!background)
+            if (!handedOff)
             {
                 pause?.Dispose();
             }
@@ -183,7 +183,7 @@ public sealed class Selection
         }
         finally
         {
-            if (!background)
+            if (!handedOff)
             {
                 this.gate.Release();
             }
