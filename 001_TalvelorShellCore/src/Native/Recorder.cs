@@ -67,7 +67,7 @@ public sealed class Recorder
     /// </remarks>
     private void CheckInputs(string slot, State state)
     {
-        string? keep;
+        string? source;
         lock (gate)
         {
             // Stop or Abort may have removed this take, or a newer take may hold the slot, so an
@@ -86,15 +86,15 @@ public sealed class Recorder
             // Marked under the lock so that the loss is reported only once.
             state.Ended = true;
             // When both sources have failed, the microphone is the one reported.
-            keep = microphoneFailed ? "microphone" : "system";
+            source = microphoneFailed ? "microphone" : "system";
         }
 
         log.Warn("recording source lost", new Dictionary<string, object?>
         {
             ["slot"] = slot,
-            ["source"] = keep,
+            ["source"] = source,
         });
-        ended?.Invoke(slot, keep);
+        ended?.Invoke(slot, source);
     }
 
     /// <summary>
