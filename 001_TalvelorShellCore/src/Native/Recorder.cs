@@ -218,7 +218,7 @@ public sealed class Recorder
             ["slot"] = slot,
         });
         // Nothing was heard at all: a file the size of its header.
-        if (bytes <= 44)
+        if (bytes <= WavWriter.HeaderSize)
         {
             // This also covers a file that could not be written, which Finish reports as 0 bytes.
             throw new ShellException("unavailable");
