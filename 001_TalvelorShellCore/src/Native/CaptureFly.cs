@@ -125,9 +125,9 @@ public static partial class CaptureFly
         }
 
         // Runs from 0 at GatherMs to 1 at DoneMs.
-        double t3 = (ms - GatherMs) / TravelMs;
+        double travelT = (ms - GatherMs) / TravelMs;
         double x, y;
-        (x, y) = Along(plan.X, plan.Y, landX, landY, Ease(t3, TravelEase),
+        (x, y) = Along(plan.X, plan.Y, landX, landY, Ease(travelT, TravelEase),
                        scale);
 
         // The resize arrives on its own springs rather than a declared
@@ -136,12 +136,12 @@ public static partial class CaptureFly
         // With stiffness 240 and damping 20, zeta is about 0.65, so both springs overshoot 1
         // before settling. About 1% is left after the 0.45 s of travel.
         var arriveT = Spring(s, 20, 240, 0.30);
-        var hT = Spring(s, 20, 240, 0.2);
+        var radiusT = Spring(s, 20, 240, 0.2);
         double w = Lerp(gatherWidth, arriveWidth, arriveT);
         double h = Lerp(gatherHeight, arriveHeight, arriveT);
         // The overshoot can carry the radius past arriveRadius and below zero, which the floor
         // stops.
-        double r = Math.Max(0, Lerp(gatherRadius, arriveRadius, hT));
+        double r = Math.Max(0, Lerp(gatherRadius, arriveRadius, radiusT));
         return new(x, y, w, h, r, arriveOpacity);
     }
 
