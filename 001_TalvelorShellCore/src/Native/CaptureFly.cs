@@ -311,23 +311,23 @@ public static partial class CaptureFly
         {
             return 1;
         }
-        double solvedAt = 0;
-        double at = 1;
+        double low = 0;
+        double high = 1;
         // 24 halvings narrow the parameter to 2^-24 of the range, about 6e-8. Bisection needs the
         // x curve to rise, which holds while X1 and X2 are within 0..1, as in every ease here.
         for (int i = 0; i < 24; i++)
         {
-            double mid = (solvedAt + at) / 2;
+            double mid = (low + high) / 2;
             if (Bezier(mid, c.X1, c.X2) < t)
             {
-                solvedAt = mid;
+                low = mid;
             }
             else
             {
-                at = mid;
+                high = mid;
             }
         }
-        double solved = (solvedAt + at) / 2;
+        double solved = (low + high) / 2;
         return Bezier(solved, c.Y1, c.Y2);
     }
 
