@@ -240,7 +240,7 @@ public static partial class CaptureFly
         // An empty or negative size gets a 96×64 tile.
         if (width <= 0 || height <= 0)
         {
-            return (TileHeight, 64);
+            return (96, 64);
         }
         var aspect = width / height;
         double w = width * 0.1;
