@@ -207,9 +207,9 @@ public static class CaptureFlyArt
         // box with r 16 gives d = -16 at its centre.
         var qx = Math.Abs(px - (x + w / 2)) - (w / 2 - r);
         var qy = Math.Abs(py - (y + h / 2)) - (h / 2 - r);
-        var near = Math.Max(qx, 0);
-        var far = Math.Max(qy, 0);
-        return Math.Sqrt(near * near + far * far) + Math.Min(Math.Max(qx, qy), 0) - r;
+        var outsideX = Math.Max(qx, 0);
+        var outsideY = Math.Max(qy, 0);
+        return Math.Sqrt(outsideX * outsideX + outsideY * outsideY) + Math.Min(Math.Max(qx, qy), 0) - r;
     }
 
     static double Coverage(double d) => Math.Clamp(0.5 - d, 0, 1);
