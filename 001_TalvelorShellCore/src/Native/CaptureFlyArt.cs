@@ -164,8 +164,8 @@ public static class CaptureFlyArt
     }
 
     public static (int W, int H) ChipSize(double scale) =>
-        ((int)Math.Round(124 * scale),
-         (int)Math.Round(32 * scale));
+        ((int)Math.Round(CaptureFly.ChipWidth * scale),
+         (int)Math.Round(CaptureFly.ChipHeight * scale));
 
     // bilinear
     public static Pixels Scale(Pixels art, int w, int h)
