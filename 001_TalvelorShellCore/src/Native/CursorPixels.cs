@@ -49,7 +49,7 @@ public static class CursorPixels
         var id = Convert.ToHexString(SHA256.HashData(key.ToArray()), 0, 8).ToLowerInvariant();
         var png = Png.Encode(image, alpha: true);
         // The limit is 49,152 bytes, exclusive.
-        var data = png.Length < 48 * 1024 ? Convert.ToBase64String(png) : "";
+        var data = png.Length < RemoteCursor.MaxPngBytes ? Convert.ToBase64String(png) : "";
         return new CursorShape(id, data, hotX, hotY, image.Width, image.Height);
     }
 }
