@@ -17,13 +17,13 @@ public sealed class SidePanelPageChanged : Exception
 public sealed class SidePanelPage(ISidePanelPageHost host, TagLog log)
 {
     /// <summary>How long running an op waits, beyond its own wait, for the page to answer.</summary>
-    public double RunLimitMs { get; init; } = 30000;
+    public double RunLimitMs { get; init; } = SidePanelPagePolicy.RunLimitMs;
 
     /// <summary>How long a snapshot waits for the frame to load.</summary>
-    public double SnapshotWaitMs { get; init; } = 3000;
+    public double SnapshotWaitMs { get; init; } = SidePanelPagePolicy.SnapshotWaitMs;
 
     /// <summary>How long WebView2 gets to take a snapshot, per try.</summary>
-    public double SnapshotLimitMs { get; init; } = 10000;
+    public double SnapshotLimitMs { get; init; } = SidePanelPagePolicy.SnapshotLimitMs;
 
     /// <summary>Runs a frame op's script on the panel's page, waiting out a page that's still loading.</summary>
     public async Task<object> Eval(FrameEvalOp op)
@@ -79,7 +79,7 @@ public sealed class SidePanelPage(ISidePanelPageHost host, TagLog log)
             {
                 return SidePanelPagePolicy.Failure("frame_not_loaded");
             }
-            await Task.Delay(250);
+            await Task.Delay(SidePanelPagePolicy.RetryMs);
         }
     }
 
@@ -118,7 +118,7 @@ public sealed class SidePanelPage(ISidePanelPageHost host, TagLog log)
             {
                 return SidePanelPagePolicy.Failure("frame_not_loaded");
             }
-            await Task.Delay(250);
+            await Task.Delay(SidePanelPagePolicy.RetryMs);
         }
     }
 
