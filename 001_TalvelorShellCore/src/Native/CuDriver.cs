@@ -130,7 +130,7 @@ public sealed class ComputerUse
         // Window 0 is refused before the guard runs.
         if (window == 0) throw new ShellException("no_target_app");
         CuAccess.Guard(host, window, hide);
-        var watch = DateTime.UtcNow;
+        var started = DateTime.UtcNow;
         var tree = host.Tree(window);
         // Role counts go to the log only, and the tree is returned unchanged.
         var roles = tree.Nodes.GroupBy(n => n.Role).ToDictionary(g => g.Key, g => (object?)g.Count());
@@ -139,7 +139,7 @@ public sealed class ComputerUse
             ["roles"] = roles,
             ["nodes"] = tree.Nodes.Count,
             ["truncated"] = tree.Truncated,
-            ["ms"] = (int)(DateTime.UtcNow - watch).TotalMilliseconds
+            ["ms"] = (int)(DateTime.UtcNow - started).TotalMilliseconds
         });
         return tree;
     }
