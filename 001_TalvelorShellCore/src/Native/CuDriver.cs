@@ -354,10 +354,10 @@ public sealed class ComputerUse
             path.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0) return false;
         // The colon search starts at index 2, past the drive colon, so C:\a:b fails.
         if (char.IsAsciiLetter(path[0]) && path[1] == ':' && path[2] == '\\') return path.IndexOf(':', 2) < 0;
-        var host = path.StartsWith("\\\\", StringComparison.Ordinal) ? path.IndexOf('\\', 2) : -1;
-        // host is the backslash that ends the server name. It must leave a non-empty server and at
-        // least one character after it: \\srv\pub gives 5 and passes, while \\srv\ fails.
-        return host > 2 && host < path.Length - 1 && path.IndexOf(':') < 0;
+        var serverEnd = path.StartsWith("\\\\", StringComparison.Ordinal) ? path.IndexOf('\\', 2) : -1;
+        // serverEnd is the backslash that ends the server name. It must leave a non-empty server
+        // and at least one character after it: \\srv\pub gives 5 and passes, while \\srv\ fails.
+        return serverEnd > 2 && serverEnd < path.Length - 1 && path.IndexOf(':') < 0;
     }
 
     /// <summary>
