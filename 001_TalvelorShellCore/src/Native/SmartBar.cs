@@ -1653,25 +1653,25 @@ public sealed class SmartBar
         });
         switch (vk)
         {
-            case 0x0D:
+            case VkEnter:
                 Key("Enter", "Enter");
                 return true;
-            case 0x26:
+            case VkUp:
                 Key("ArrowUp", "ArrowUp");
                 return true;
-            case 0x28:
+            case VkDown:
                 Key("ArrowDown", "ArrowDown");
                 return true;
-            case 0x21:
+            case VkPageUp:
                 Key("PageUp", "PageUp");
                 return true;
-            case 0x22:
+            case VkPageDown:
                 Key("PageDown", "PageDown");
                 return true;
-            case 0x1B when !ctrl && !shift && !alt:
+            case VkEscape when !ctrl && !shift && !alt:
                 MiniAppSearch?.Invoke(window, new Dictionary<string, object> { ["escape"] = true });
                 return true;
-            case 0x08 when !ctrl && !shift && !alt && !repeat && bar.MiniAppText == "":
+            case VkBack when !ctrl && !shift && !alt && !repeat && bar.MiniAppText == "":
                 MiniAppSearch?.Invoke(window, new Dictionary<string, object> { ["leave"] = true });
                 return true;
             case 0x4B when ctrl && !alt && !shift:
