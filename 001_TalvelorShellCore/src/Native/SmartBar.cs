@@ -1693,8 +1693,8 @@ public sealed class SmartBar
         return true;
     }
 
-    private void MiniAppAction(string window, string index) =>
-        Act?.Invoke(window, "miniAppRun " + index);
+    private void MiniAppAction(string window, string id) =>
+        Act?.Invoke(window, "miniAppRun " + id);
 
     /// <summary>Runs a page's first action when it is marked primary.</summary>
     public void MiniAppPrimary(string window)
