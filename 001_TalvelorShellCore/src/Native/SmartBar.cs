@@ -815,9 +815,9 @@ public sealed class SmartBar
         {
             bar.Agent = agent.Key != "" ? agent : null;
         }
-        if (op.ChatCommand is { } selection)
+        if (op.ChatCommand is { } chatCommand)
         {
-            bar.ChatCommand = selection.Key != "" ? selection : null;
+            bar.ChatCommand = chatCommand.Key != "" ? chatCommand : null;
         }
         if (op.Alert is { } alert)
         {
