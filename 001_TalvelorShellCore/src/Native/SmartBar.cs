@@ -4026,7 +4026,7 @@ public sealed class SmartBar
         var intro = search && !lists && bar.Command is { } pending && !bar.Running
             ? new SmartBarIntro(W(bar, "Hi, I am %@").Replace("%@", pending.Title), pending.Description, bar.Text.Trim() != "")
             : null;
-        var headline = FocusedSuggestion(bar);
+        var suggested = FocusedSuggestion(bar);
         var recommending = lists && search && options is null && help is null || intro is not null;
         // The open panel's actions (rows, the answer's results or a page's).
         var panel = bar.ActionsRow is null ? null : PanelActions(bar);
@@ -4068,10 +4068,10 @@ public sealed class SmartBar
         return new(bar.Mode, bar.Mode == "page", !search, bar.Mode != "page", lists, Placeholder(bar), bar.Running,
             search && bar.Picker == "" ? bar.Command : null,
             lists && help is null ? bar.Rows : new List<SmartBarRow>(),
-            headline >= 0 ? -1 : bar.Selected, bar.Pinned, defaults ? W(bar, SendHint) : "", contexts, prompts,
+            suggested >= 0 ? -1 : bar.Selected, bar.Pinned, defaults ? W(bar, SendHint) : "", contexts, prompts,
             promptsShown ? bar.EmptyView : "", lists ? bar.Trigger : "", lists ? TriggerTitle(bar) : "",
             bar.Mode == "chat" || SearchRow(bar) ? bar.Actions : null, TasksCharacter(bar), calculator,
-            suggestions, headline, bar.SuggestionsSerial, bar.Mode != "page" ? bar.Picker : "", preview,
+            suggestions, suggested, bar.SuggestionsSerial, bar.Mode != "page" ? bar.Picker : "", preview,
             bar.Mode == "chat" ? bar.SidePanel : null, options, options is not null ? bar.OptionFocus : "",
             recommending, recommending && ActionRow(bar) is not null ? bar.Vim ? "Ctrl Shift K" : "Ctrl K" : "",
             RowActionsLook(bar, panel), IsExpanded(bar), bar.Quitting, lists && help is null && bar.Digits,
@@ -4079,7 +4079,7 @@ public sealed class SmartBar
             bar.Mode == "page" ? bar.MiniApp : null,
             bar.Mode == "page" && bar.MiniApp?.Search is not null ? bar.MiniAppText : "",
             recommending ? bar.Update : "",
-            recommending && lists && help is null && headline < 0
+            recommending && lists && help is null && suggested < 0
                 && bar.Selected >= 0 && bar.Selected < bar.Rows.Count
                 ? bar.Rows[bar.Selected].Indicator : null,
             search && bar.Mode != "page" && bar.Picker == "" && bar.Command == null ? bar.Agent : null,
