@@ -3542,9 +3542,9 @@ public sealed class SmartBar
     {
         // Side effect: remembers the context ids sent, newline-joined, so Update can tell when the
         // chips changed since the last query.
-        var fragments = bar.Contexts.Select(c => c.Id).ToList();
-        bar.Queried = string.Join("\n", fragments);
-        return fragments;
+        var ids = bar.Contexts.Select(c => c.Id).ToList();
+        bar.Queried = string.Join("\n", ids);
+        return ids;
     }
 
     /// <summary>Re-reads the trigger in the text after a change and searches
