@@ -3489,11 +3489,11 @@ public sealed class SmartBar
         && (bar.Groups.Count > 0 || bar.PromptsLoading || bar.PromptsRead);
 
     /// <summary>
-    /// Queries the current text. 'at' sends the query now; otherwise a query
+    /// Queries the current text. 'atOnce' sends the query now; otherwise a query
     /// within the quiet time of the last one waits for the settle delay and
     /// goes only if no newer query replaced it.
     /// </summary>
-    private void Search(string window, Bar bar, bool at)
+    private void Search(string window, Bar bar, bool atOnce)
     {
         // Every call takes a new serial, so a reply or a deferred query from an earlier call no
         // longer matches bar.Serial and is dropped.
@@ -3506,7 +3506,7 @@ public sealed class SmartBar
         // keystrokes at 0, 100, 250 and 500 ms, the first goes at once. The next two wait the 30
         // ms settle because they come 100 and 150 ms after the last query. The one at 500 ms goes
         // at once (250 ms).
-        var immediate = at || bar.Typed is not { } notBefore || now - notBefore >= Quiet;
+        var immediate = atOnce || bar.Typed is not { } notBefore || now - notBefore >= Quiet;
         // Stamped on every call, immediate or not, so a steady stream of typing keeps deferring.
         bar.Typed = now;
         var keyword = bar.Trigger != "" ? Keyword(bar) : bar.Text;
@@ -3550,14 +3550,14 @@ public sealed class SmartBar
     /// <summary>Re-reads the trigger in the text after a change and searches
     /// its list.</summary>
     /// <returns>Whether a picker or trigger handled the text.</returns>
-    private bool Retrigger(string window, Bar bar, bool at)
+    private bool Retrigger(string window, Bar bar, bool atOnce)
     {
         // An open picker searches its whole text as the keyword and never looks for trigger
         // symbols.
         if (bar.Picker != "")
         {
             bar.Selected = 0;
-            Search(window, bar, at);
+            Search(window, bar, atOnce);
             return true;
         }
         // While a run is going only the tasks symbol opens a list.
@@ -3591,7 +3591,7 @@ public sealed class SmartBar
         // The end covers symbol and word in UTF-16 units. A one-char symbol at 3 with word "ab"
         // gives TriggerEnd 6.
         bar.TriggerEnd = start + ModeSymbol(bar, mode).Length + word.Length;
-        Search(window, bar, at || changed);
+        Search(window, bar, atOnce || changed);
         return true;
     }
 
