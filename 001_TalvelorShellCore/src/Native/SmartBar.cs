@@ -4192,13 +4192,13 @@ public sealed class SmartBar
         var h = Math.Min(Px(height, monitor.Dpi), Math.Max(area.Height, 1));
         // The vertical slack is what the work area leaves under the expanded height, never
         // negative.
-        var share = Math.Max(area.Height - Px(expanded, monitor.Dpi), 0);
+        var slack = Math.Max(area.Height - Px(expanded, monitor.Dpi), 0);
         return at is not null
             ? new(
                 Math.Clamp(area.X + Px(at.X, monitor.Dpi), area.X, area.X + area.Width - w),
                 Math.Clamp(area.Y + Px(at.Y, monitor.Dpi), area.Y, Math.Max(area.Y, area.Y + area.Height - Math.Min(h, Px(MinExpandedHeight, monitor.Dpi)))),
                 w, h)
-            : new(area.X + (area.Width - w) / 2, area.Y + (int)Math.Round(share * 0.2), w, h);
+            : new(area.X + (area.Width - w) / 2, area.Y + (int)Math.Round(slack * 0.2), w, h);
     }
 
     /// <summary>The frame of a small bar next to its anchor: below it unless
