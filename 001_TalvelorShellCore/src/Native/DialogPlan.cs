@@ -107,10 +107,10 @@ public static class DialogPlan {
         var bytes = new byte[ConfigSize];
         var span = bytes.AsSpan();
         // The offsets follow a packed layout: after the 4-byte size, every 8-byte pointer sits at
-        // 4 mod 8. Offset 12 happens to equal ButtonSize.
+        // 4 mod 8.
         BinaryPrimitives.WriteUInt32LittleEndian(span[..4], ConfigSize);
         BinaryPrimitives.WriteInt64LittleEndian(span[4..], owner);
-        BinaryPrimitives.WriteInt64LittleEndian(span[ButtonSize..], instance);
+        BinaryPrimitives.WriteInt64LittleEndian(span[12..], instance);
         BinaryPrimitives.WriteUInt32LittleEndian(span[20..], flags);
         BinaryPrimitives.WriteInt64LittleEndian(span[28..], title);
         // The icon field holds either a handle or a resource number, so the stock icon number goes
