@@ -40,10 +40,9 @@ public sealed class AppAudio : IAppAudio
     /// <summary>A bare executable name: it ends in .exe and carries no separator, volume or surrounding spaces.</summary>
     public static bool Valid(string app)
     {
-        var count = app.Length;
         // A length over 4 leaves at least one character before ".exe", and the trim check turns
         // away leading or trailing whitespace.
-        return count is > 4 and <= 260 &&
+        return app.Length is > 4 and <= 260 &&
             app.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) &&
             app.IndexOfAny(new[] { '\\', '/', ':', '\0' }) < 0 &&
             app.Trim() == app;
