@@ -115,7 +115,7 @@ public static class ScreenFrames
             return new FrameRect(work.X + (work.Width - w) / 2, work.Y + (work.Height - h) / 2, w, h);
         }
 
-        // Line 100 keeps w within work.Width, so Clamp's upper bound is never below its lower
+        // The cap above keeps w within work.Width, so Clamp's upper bound is never below its lower
         // bound.
         return new FrameRect(
             Math.Clamp(s.X, work.X, work.X + work.Width - w),
