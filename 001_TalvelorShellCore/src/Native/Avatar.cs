@@ -20,8 +20,7 @@ public sealed class Avatar
 	public const double Grow = 3;
 
 	/// <summary>
-	/// Serves twice: it is the least distance in DIPs the pointer must move before Feed reports
-	/// again, and the cell size the silhouette is cut into for the clip.
+	/// The least distance in DIPs the pointer must move before Feed reports again.
 	/// </summary>
 	private const double FeedStep = 3;
 
@@ -342,7 +341,7 @@ public sealed class Avatar
 		}
 		if (!full && s.Mask is { } mask)
 		{
-			return mask.Areas(FeedStep).Concat(s.Regions);
+			return mask.Areas(Grow).Concat(s.Regions);
 		}
 		return new[] { s.Rect }.Concat(s.Regions);
 	}
