@@ -125,9 +125,9 @@ public static partial class CaptureFly
         }
 
         // Runs from 0 at GatherMs to 1 at DoneMs.
-        double t3 = (ms - GatherMs) / TravelMs;
+        double travelT = (ms - GatherMs) / TravelMs;
         double x, y;
-        (x, y) = Along(plan.X, plan.Y, landX, landY, Ease(t3, TravelEase),
+        (x, y) = Along(plan.X, plan.Y, landX, landY, Ease(travelT, TravelEase),
                        scale);
 
         // The resize arrives on its own springs rather than a declared
@@ -136,12 +136,12 @@ public static partial class CaptureFly
         // With stiffness 240 and damping 20, zeta is about 0.65, so both springs overshoot 1
         // before settling. About 1% is left after the 0.45 s of travel.
         var arriveT = Spring(s, 20, 240, 0.30);
-        var hT = Spring(s, 20, 240, 0.2);
+        var radiusT = Spring(s, 20, 240, 0.2);
         double w = Lerp(gatherWidth, arriveWidth, arriveT);
         double h = Lerp(gatherHeight, arriveHeight, arriveT);
         // The overshoot can carry the radius past arriveRadius and below zero, which the floor
         // stops.
-        double r = Math.Max(0, Lerp(gatherRadius, arriveRadius, hT));
+        double r = Math.Max(0, Lerp(gatherRadius, arriveRadius, radiusT));
         return new(x, y, w, h, r, arriveOpacity);
     }
 
@@ -240,7 +240,7 @@ public static partial class CaptureFly
         // An empty or negative size gets a 96×64 tile.
         if (width <= 0 || height <= 0)
         {
-            return (TileHeight, 64);
+            return (96, 64);
         }
         var aspect = width / height;
         double w = width * 0.1;
@@ -311,23 +311,23 @@ public static partial class CaptureFly
         {
             return 1;
         }
-        double solvedAt = 0;
-        double at = 1;
+        double low = 0;
+        double high = 1;
         // 24 halvings narrow the parameter to 2^-24 of the range, about 6e-8. Bisection needs the
         // x curve to rise, which holds while X1 and X2 are within 0..1, as in every ease here.
         for (int i = 0; i < 24; i++)
         {
-            double mid = (solvedAt + at) / 2;
+            double mid = (low + high) / 2;
             if (Bezier(mid, c.X1, c.X2) < t)
             {
-                solvedAt = mid;
+                low = mid;
             }
             else
             {
-                at = mid;
+                high = mid;
             }
         }
-        double solved = (solvedAt + at) / 2;
+        double solved = (low + high) / 2;
         return Bezier(solved, c.Y1, c.Y2);
     }
 

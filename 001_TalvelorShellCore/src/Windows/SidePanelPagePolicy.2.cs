@@ -85,8 +85,7 @@ public static partial class SidePanelPagePolicy
         // Values go in as one JSON array, matched to names by position. The body sits on its own
         // lines so a trailing // comment cannot swallow the closing brace. Errors thrown by the
         // body come back as ok false with a message; a non-string result becomes ''.
-        var body2 = $"(async () => {{ try {{ const v = await (async function({string.Join(", ", names)}) {{\n{body}\n}}).apply(undefined, {JsonSerializer.Serialize(values)}); return {{ ok: true, value: typeof v === 'string' ? v : '' }}; }} catch (e) {{ return {{ ok: false, message: String((e && e.message) || e) }}; }} }})()";
-        return body2;
+        return $"(async () => {{ try {{ const v = await (async function({string.Join(", ", names)}) {{\n{body}\n}}).apply(undefined, {JsonSerializer.Serialize(values)}); return {{ ok: true, value: typeof v === 'string' ? v : '' }}; }} catch (e) {{ return {{ ok: false, message: String((e && e.message) || e) }}; }} }})()";
     }
 
     /// <summary>The page frame's id in that FrameTree.</summary>
@@ -211,8 +210,8 @@ public static partial class SidePanelPagePolicy
         // either viewport is missing, or the CSS width is not positive, scale is 1.
         if (doc.RootElement.TryGetProperty("visualViewport", out var visual) &&
             doc.RootElement.TryGetProperty("cssVisualViewport", out var cssVisual) &&
-            cssVisual.GetProperty("clientWidth").GetDouble() is { } base1 and > 0)
-            scale = visual.GetProperty("clientWidth").GetDouble() / base1;
+            cssVisual.GetProperty("clientWidth").GetDouble() is { } cssWidth and > 0)
+            scale = visual.GetProperty("clientWidth").GetDouble() / cssWidth;
         else
             scale = 1;
         // A non-positive scale falls back to 1, so Screenshot never divides by zero.
