@@ -8,13 +8,13 @@ using System;
 namespace Talvelor.Shell;
 
 sealed class InvokeBorder : Grid {
-	Action ze;
+	Action invoke;
 	readonly Func<bool>? on;
 	readonly Role role;
 	bool enabled;
 	public InvokeBorder(Action invoke, Func<bool>? on = null,
 		Role role = Role.Button) {
-		ze = invoke;
+		this.invoke = invoke;
 		this.on = on;
 		this.role = role;
 		enabled = true;
@@ -35,7 +35,7 @@ sealed class InvokeBorder : Grid {
 				.FromElement(this)?.InvalidatePeer();
 		}
 	}
-	public void Invoke() => ze();
+	public void Invoke() => invoke();
 	public void Toggled(bool was) {
 		if (on is null || FrameworkElementAutomationPeer.FromElement(this) is not { } p)
 			return;
