@@ -14,11 +14,11 @@ namespace Talvelor.Shell;
 // Every frame is produced by the shared drawing code and composed by the OS per-pixel.
 sealed class HudOverlay
 {
-    readonly TagLog yv;
+    readonly TagLog log;
 
     public HudOverlay(TagLog log)
     {
-        yv = log;
+        this.log = log;
         scale = 1;
     }
 
@@ -73,7 +73,7 @@ sealed class HudOverlay
         if (monitor == 0 || !N.GetMonitorInfoW(monitor, ref display)) return;
         scale = N.GetDpiForMonitor(monitor, 0, out uint x, out _) == 0 && x > 0 ? x / 96d : 1;
 
-        if (!Draw(text, dark, style)) { yv.Warn("hud art failed", null); return; }
+        if (!Draw(text, dark, style)) { log.Warn("hud art failed", null); return; }
         var bounds = display.Monitor;
         // Anchored to the monitor's full bounds rather than the work area.
         var anchor = HudArt.At(new W(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top), width, scale);
@@ -95,7 +95,7 @@ sealed class HudOverlay
         _ = N.RegisterClassExW(ref c);
         hwnd = N.CreateWindowExW((uint)(WsExLayered | WsExTransparent | N.WsExTopmost | N.WsExToolWindow | N.WsExNoActivate), ClassName, "",
             unchecked((uint)N.WsPopup), 0, 0, 1, 1, 0, 0, N.Instance, 0);
-        if (hwnd == 0) yv.Warn("hud window failed", new() { ["error"] = Marshal.GetLastPInvokeError() });
+        if (hwnd == 0) log.Warn("hud window failed", new() { ["error"] = Marshal.GetLastPInvokeError() });
         return hwnd != 0;
     }
 
