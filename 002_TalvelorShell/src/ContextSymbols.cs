@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
 using Talvelor.Shell.Core.Native;
-using MicaMath = System.Math;
 using UIColor = Windows.UI.Color;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 
@@ -295,7 +294,7 @@ internal static class ContextSymbols
     };
 
     private static UIColor Argb(double alpha, byte r, byte g, byte b) =>
-        UIColor.FromArgb((byte)MicaMath.Round(alpha * 255), r, g, b);
+        UIColor.FromArgb((byte)Math.Round(alpha * 255), r, g, b);
 
     private static LinearGradientBrush Gradient(params UIColor[] colors)
     {
