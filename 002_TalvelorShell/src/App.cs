@@ -55,10 +55,10 @@ public sealed class App : Application, IXamlMetadataProvider
 
     Style Unscaled(Type type, DependencyProperty property)
     {
-        var resources = new Style(type);
-        if (Resources.TryGetValue(type, out var resource) && resource is Style style) resources.BasedOn = style;
-        resources.Setters.Add(new Setter(property, false));
-        return resources;
+        var unscaled = new Style(type);
+        if (Resources.TryGetValue(type, out var resource) && resource is Style style) unscaled.BasedOn = style;
+        unscaled.Setters.Add(new Setter(property, false));
+        return unscaled;
     }
 
     public IXamlType GetXamlType(Type type) => controls.GetXamlType(type);
