@@ -71,13 +71,12 @@ sealed class HudOverlay
         var monitor = N.MonitorFromPoint(cursor, N.MonitorDefaultToNearest);
         var display = new N.MonitorInfo { Size = (uint)Marshal.SizeOf<N.MonitorInfo>() };
         if (monitor == 0 || !N.GetMonitorInfoW(monitor, ref display)) return;
-        scale = N.GetDpiForMonitor(monitor, 0, out uint x, out _) == 0 && x > 0 ? x / 96d : 1;
+        scale = N.GetDpiForMonitor(monitor, N.DpiTypeEffective, out uint x, out _) == 0 && x > 0 ? x / 96d : 1;
 
         if (!Draw(text, dark, style)) { log.Warn("hud art failed", null); return; }
         var bounds = display.Monitor;
         // Anchored to the monitor's full bounds rather than the work area.
-        var anchor = HudArt.At(new W(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top), width, scale);
-        (restX, restY) = anchor;
+        (restX, restY) = HudArt.At(new W(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top), width, scale);
         phase = Phase.Rise;
         shownAt = phaseAt = Stopwatch.GetTimestamp();
         _ = N.SetTimer(hwnd, FrameTimer, FrameMs, 0);
@@ -94,7 +93,7 @@ sealed class HudOverlay
         c.Size = (uint)Marshal.SizeOf<N.WndClassEx>();
         _ = N.RegisterClassExW(ref c);
         hwnd = N.CreateWindowExW((uint)(WsExLayered | WsExTransparent | N.WsExTopmost | N.WsExToolWindow | N.WsExNoActivate), ClassName, "",
-            unchecked((uint)N.WsPopup), 0, 0, 1, 1, 0, 0, N.Instance, 0);
+            N.WsPopup, 0, 0, 1, 1, 0, 0, N.Instance, 0);
         if (hwnd == 0) log.Warn("hud window failed", new() { ["error"] = Marshal.GetLastPInvokeError() });
         return hwnd != 0;
     }
