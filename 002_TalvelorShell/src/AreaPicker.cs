@@ -7,7 +7,7 @@ using NativeRect = Talvelor.Shell.Native.NativeMethods.Rect;
 
 namespace Talvelor.Shell;
 
-// The interactive region flow (ADR 0011). Pointer/key input still belongs to
+// The interactive region flow. Pointer/key input still belongs to
 // the shell's private Win32 adapter, but coordinates, dimming, crop graph, and
 // result are owned by Talvelor.Shell.Core.Native.Area and Pixels.
 internal sealed class AreaPicker
