@@ -84,8 +84,7 @@ internal sealed class AreaPicker
         }
         finally { ScreenCapture.ReleaseDC(0, like); }
         open = this;
-        // WS_EX_TOPMOST | WS_EX_TOOLWINDOW, WS_POPUP
-        hwnd = NativeMethods.CreateWindowExW(0x00000088, ClassName, "Talvelor screenshot", 0x80000000,
+        hwnd = NativeMethods.CreateWindowExW((uint)(NativeMethods.WsExTopmost | NativeMethods.WsExToolWindow), ClassName, "Talvelor screenshot", NativeMethods.WsPopup,
             left, top, screen.Width, screen.Height, 0, 0, NativeMethods.Instance, 0);
         if (hwnd == 0)
         {
@@ -93,7 +92,7 @@ internal sealed class AreaPicker
             Free();
             throw new Core.App.ShellException("unavailable");
         }
-        NativeMethods.ShowWindow(hwnd, 5); // SW_SHOW
+        NativeMethods.ShowWindow(hwnd, NativeMethods.SW_SHOW);
         NativeMethods.SetForegroundWindow(hwnd);
         SetFocus(hwnd);
     }
@@ -169,11 +168,11 @@ internal sealed class AreaPicker
             case WmKeyDown:
                 if (wp == VkEscape) { Finish(null); return 0; }
                 break;
-            case 0x0006: // WM_ACTIVATE
+            case NativeMethods.WM_ACTIVATE:
                 if ((wp & 0xFFFF) == 0) { if (active) Finish(null); }
                 else active = true;
                 return null;
-            case 0x0010: // WM_CLOSE
+            case NativeMethods.WM_CLOSE:
                 Finish(null);
                 return 0;
         }
