@@ -35,7 +35,7 @@ internal sealed class ClickWatch {
 
     private void Run(Hook h, ManualResetEventSlim started) {
         h.Thread = GetCurrentThreadId();
-        PeekMessageW(out _, 0, 0, 0, 0);                        // create the queue before the caller posts
+        PeekMessageW(out _, 0, 0, 0, PmNoRemove);               // create the queue before the caller posts
         h.Proc = (code, wp, lp) => Pressed(h, code, wp, lp);
         var hook = SetWindowsHookExW(WhMouseLl, h.Proc, NativeMethods.GetModuleHandleW(null), 0);
         started.Set();
