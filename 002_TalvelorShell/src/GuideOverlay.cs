@@ -114,7 +114,7 @@ internal sealed class GuideOverlay
     {
         try
         {
-            PeekMessageW(out _, nint.Zero, 0, 0, 0); // create the thread message queue
+            PeekMessageW(out _, nint.Zero, 0, 0, PmNoRemove); // create the thread message queue
             threadId = GetCurrentThreadId();
             Register();
             arrow = Create(); bubble = Create();
@@ -139,7 +139,7 @@ internal sealed class GuideOverlay
         classProc = (h, msg, wp, lp) => msg switch
         {
             WmNcHitTest => HtTransparent,
-            0x0021 => 3, // WM_MOUSEACTIVATE: MA_NOACTIVATE
+            NativeMethods.WmMouseActivate => NativeMethods.MaNoActivate,
             WmDpiChanged => 0,
             _ => NativeMethods.DefWindowProcW(h, msg, wp, lp),
         };
@@ -250,7 +250,7 @@ internal sealed class GuideOverlay
 
     // Scale of the display itself; effective: what the app draws on that display.
     private static double Scale(nint monitor) =>
-        monitor != 0 && NativeMethods.GetDpiForMonitor(monitor, 0, out var dpiX, out _) == 0 && dpiX > 0
+        monitor != 0 && NativeMethods.GetDpiForMonitor(monitor, MdtEffectiveDpi, out var dpiX, out _) == 0 && dpiX > 0
             ? dpiX / 96.0
             : 1;
 
