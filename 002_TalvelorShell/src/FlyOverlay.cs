@@ -63,9 +63,9 @@ internal sealed class FlyOverlay
         var (tileX, tileY) = target is { } t ? (t.X, t.Y) : Fallback(b, scale);
         plan = new CaptureFlyPlan(b.X + b.Width / 2.0, b.Y + b.Height / 2.0, b.Width, b.Height,
             tileX, tileY, scale, target?.Width ?? 124, target?.Height ?? 32, target?.Radius ?? 16);
-        var title = shot.App.Trim();
-        this.title = shot.Title.Trim() is { Length: > 0 } window ? window : title;
-        subtitle = title.Length > 0 ? title : "Window";
+        var app = shot.App.Trim();
+        title = shot.Title.Trim() is { Length: > 0 } window ? window : app;
+        subtitle = app.Length > 0 ? app : "Window";
         this.done = done;
 
         var image = shot.Image;
