@@ -203,8 +203,8 @@ internal sealed class FlyOverlay
     private bool Ensure()
     {
         IntPtr Make() => NativeMethods.CreateWindowExW(
-            (uint)(0x0800_0000 | WsExLayered | WsExTransparent | 0x80 | 0x8), ClassName, "",
-            0x8000_0000, 0, 0, 1, 1, 0, 0, NativeMethods.Instance, 0);
+            (uint)(NativeMethods.WsExNoActivate | WsExLayered | WsExTransparent | NativeMethods.WsExToolWindow | NativeMethods.WsExTopmost), ClassName, "",
+            NativeMethods.WsPopup, 0, 0, 1, 1, 0, 0, NativeMethods.Instance, 0);
 
         if (snapshotWindow != 0 && chipWindow != 0)
         {
