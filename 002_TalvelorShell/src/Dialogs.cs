@@ -122,10 +122,10 @@ internal static partial class Dialogs
 
     static void StopRaising()
     {
-        if (raiseTimer != (nuint)0)
+        if (raiseTimer != 0)
         {
             NativeMethods.KillTimer(0, raiseTimer);
-            raiseTimer = (nuint)0;
+            raiseTimer = 0;
         }
         raiseOwner = 0;
     }
@@ -145,7 +145,7 @@ internal static partial class Dialogs
 
     static nint Create(Guid clsid, Guid iid)
     {
-        return !Com.Failed(Com.CoCreateInstance(clsid, 0, 1, iid, out nint dlg)) ? dlg : (nint)0;
+        return !Com.Failed(Com.CoCreateInstance(clsid, 0, Com.ClsctxInprocServer, iid, out nint dlg)) ? dlg : 0;
     }
 
     static unsafe void Setup(
