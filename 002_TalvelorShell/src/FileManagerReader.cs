@@ -121,7 +121,7 @@ internal sealed partial class FileManagerReader : IFileManagerReader
     // whose window is the root's ShellTabWindowClass child wins, falling back to the first.
     private static unsafe nint ActiveView(nint root)
     {
-        if (Com.Failed(Com.CoCreateInstance(ClsidShellWindows, 0, ClsctxLocalServer | 1, IidShellWindows, out nint windows)))
+        if (Com.Failed(Com.CoCreateInstance(ClsidShellWindows, 0, ClsctxLocalServer | Com.ClsctxInprocServer, IidShellWindows, out nint windows)))
             throw new ShellException("file_manager_unavailable");
         List<(nint Browser, nint Hwnd)> browsers = [];
         try
@@ -179,7 +179,7 @@ internal sealed partial class FileManagerReader : IFileManagerReader
     // IShellWindows.Item: the window at an index, given as a VT_I4 variant.
     private static unsafe nint BrowserAt(nint windows, int index)
     {
-        Variant at = new() { Vt = 3, Value = index };
+        Variant at = new() { Vt = VtI4, Value = index };
         nint item;
         if (Com.Failed(Com.Call(windows, 8, (nint)(&at), (nint)(&item))) || item == 0) return 0;
         return BrowserOf(item);
