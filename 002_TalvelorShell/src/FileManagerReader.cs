@@ -109,10 +109,9 @@ internal sealed partial class FileManagerReader : IFileManagerReader
         if (view == 0) return new FileManagerAnswer(app, []);
         try
         {
-            FileManagerAnswer result = selected
+            return selected
                 ? new FileManagerAnswer(app, Selected(view))
                 : new FileManagerAnswer(app, []) { Directory = Folder(view) };
-            return result;
         }
         finally { Com.Release(view); }
     }
@@ -171,8 +170,8 @@ internal sealed partial class FileManagerReader : IFileManagerReader
         Variant empty = default;
         int hwndValue;
         nint item;
-        if (Com.Failed(Com.Call(windows, 15, (nint)(&none), (nint)(&empty), (nint)SwcDesktop,
-            (nint)(&hwndValue), (nint)SwfoNeedDispatch, (nint)(&item))) || item == 0) return 0;
+        if (Com.Failed(Com.Call(windows, 15, (nint)(&none), (nint)(&empty), SwcDesktop,
+            (nint)(&hwndValue), SwfoNeedDispatch, (nint)(&item))) || item == 0) return 0;
         return BrowserOf(item);
     }
 
