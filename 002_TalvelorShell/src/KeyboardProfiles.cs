@@ -66,7 +66,7 @@ internal static partial class KeyboardProfiles
 				unsafe
 				{
 					Guid clsid = profile.Clsid, guid = profile.GuidProfile;
-					done = Call(manager, 3, (nint)profile.ProfileType, (ushort)profile.LangId, (nint)(&clsid), (nint)(&guid), profile.Hkl, (nint)flags) >= 0;
+					done = Call(manager, 3, (nint)profile.ProfileType, profile.LangId, (nint)(&clsid), (nint)(&guid), profile.Hkl, (nint)flags) >= 0;
 				}
 			});
 			return true;
