@@ -96,9 +96,8 @@ internal sealed class KeyWatch(string name, Action<TimeSpan, Action> after, TagL
 		}
 		if (escape is { } first)
 		{
-			Hook created = new() { To = first };
-			created.Armed = true;
-			Hook h = created;
+			Hook h = new() { To = first };
+			h.Armed = true;
 			ManualResetEventSlim started = new();
 			new Thread(() => Run(h, started)) { IsBackground = true, Name = name + " escape" }.Start();
 			started.Wait(TimeSpan.FromSeconds(2));
