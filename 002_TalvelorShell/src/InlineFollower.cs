@@ -59,11 +59,10 @@ internal sealed class InlineFollower
 		var window = pill;
 		if (window == null) { Stop(); return; }
 		var attached = IsWindow(host);
-		WmRect hostRect; NativeMethods.Rect raw;
-		var hostFrame = attached && GetWindowRect(host, out raw)
+		NativeMethods.Rect raw;
+		var hostRect = attached && GetWindowRect(host, out raw)
 			? new WmRect(raw.Left, raw.Top, raw.Right - raw.Left, raw.Bottom - raw.Top)
 			: new WmRect(0, 0, 0, 0);
-		hostRect = hostFrame;
 		var foreground = GetAncestor(Talvelor.Shell.Native.NativeMethods.GetForegroundWindow(), GaRoot);
 		var state = new Talvelor.Shell.Core.Native.InlineHost(
 			attached,
@@ -96,7 +95,7 @@ internal sealed class InlineFollower
 			var child = GetWindow(host, GwHwndPrev);
 			if (moved || child != window.Hwnd)
 			{
-				var order = child != 0 && (GetWindowLongPtr(child, GwlExStyle) & (long)ExTopmost) == 0
+				var order = child != 0 && (GetWindowLongPtr(child, GwlExStyle) & ExTopmost) == 0
 					? child : 0;
 				SetWindowPos(window.Hwnd, order, step.X, step.Y, 0, 0,
 					SwpNoSize | SwpNoActivate | (child == window.Hwnd ? SwpNoZOrder : 0));
