@@ -829,7 +829,7 @@ internal sealed partial class IslandView
         foreach (var chip in block.Chips ?? []) items.Children.Add(PillButton(chip.Title, () => Click(chip.Id)));
         foreach (var tile in block.Tiles ?? [])
         {
-            var glyph = tile.D != "" ? Lucide(tile.D, 22, 1.8, Ink(0.85)) : (FrameworkElement)Spinner(16);
+            var glyph = tile.D != "" ? Lucide(tile.D, 22, 1.8, Ink(0.85)) : Spinner(16);
             if (tile.Flip) glyph.RenderTransform = new ScaleTransform { ScaleX = -1, CenterX = 11 };
             var face = Pressable(glyph, () => Click(tile.Id));
             face.Width = face.Height = 44;
