@@ -106,8 +106,8 @@ internal sealed class FormWindow
         if (owner != 0) NativeMethods.SetWindowLongPtr(hwnd, GwlpHwndParent, owner);
         if (icon != 0)
         {
-            _ = NativeMethods.SendMessageW(hwnd, NativeMethods.WmSeticon, 0, icon);
-            _ = NativeMethods.SendMessageW(hwnd, NativeMethods.WmSeticon, 1, icon);
+            _ = NativeMethods.SendMessageW(hwnd, NativeMethods.WmSeticon, NativeMethods.ICON_SMALL, icon);
+            _ = NativeMethods.SendMessageW(hwnd, NativeMethods.WmSeticon, NativeMethods.ICON_BIG, icon);
         }
         if (Screens.CenteredRect((int)FormWidth, 240) is { } frame)
             window.AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(frame.X, frame.Y, frame.Width, frame.Height));
