@@ -169,10 +169,10 @@ internal sealed class ContextPreviewCard(
                 word(web ? "Open link" : "Show in File Explorer"),
                 () => {
                     if (web)
-                        NativeMethods.ShellExecuteW(0, "open", url, null, null, 1);
+                        NativeMethods.ShellExecuteW(0, "open", url, null, null, NativeMethods.SW_SHOWNORMAL);
                     else
                         NativeMethods.ShellExecuteW(0, "open", "explorer.exe",
-                            "/select,\"" + url.Replace("\"", "") + "\"", null, 1);
+                            "/select,\"" + url.Replace("\"", "") + "\"", null, NativeMethods.SW_SHOWNORMAL);
                 }, 0.8, 0.08));
         }
         actions.Children.Add(CardButton("doc.on.doc", word("Copy"), () =>

@@ -106,7 +106,7 @@ internal sealed partial class InstalledApplicationReader : IInstalledApplication
         else if (!IsExe(path) || Scan().ProgramEntry(path) is null) return false;
         else if (files.Count > 0) return Open(path, files);
         // ShellExecuteW signals success with a value above 32.
-        return NativeMethods.ShellExecuteW(0, "open", path, null, null, 1) > 32;
+        return NativeMethods.ShellExecuteW(0, "open", path, null, null, NativeMethods.SW_SHOWNORMAL) > 32;
     }
 
     private static bool IsExe(string path) =>
@@ -114,7 +114,7 @@ internal sealed partial class InstalledApplicationReader : IInstalledApplication
         Path.IsPathFullyQualified(path) && File.Exists(path);
 
     private static bool Open(string exe, IReadOnlyList<string> files) =>
-        NativeMethods.ShellExecuteW(0, "open", exe, Sandbox.CommandLine(files), null, 1) > 32;
+        NativeMethods.ShellExecuteW(0, "open", exe, Sandbox.CommandLine(files), null, NativeMethods.SW_SHOWNORMAL) > 32;
 
     private static bool ActivateForFiles(string aumid, IReadOnlyList<string> files)
     {
