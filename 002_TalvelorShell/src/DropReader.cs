@@ -137,7 +137,7 @@ internal static class DropReader
                 await encoder.FlushAsync();
             }
             var size = new FileInfo(path).Length;
-            if (size > 0 && size <= 26214400)
+            if (size > 0 && size <= IslandDrop.MaxCopyBytes)
             {
                 return new IslandDroppedFile(path, "image.png", "image/png", size, true);
             }
@@ -176,7 +176,7 @@ internal static class DropReader
         // No real path: we hold a temporary that goes back once the
         // lane has the file, so it lives somewhere we control. The size
         // check is a guess and the copy checks for real afterwards.
-        if (size > 26214400)
+        if (size > IslandDrop.MaxCopyBytes)
         {
             return null;
         }
@@ -199,14 +199,14 @@ internal static class DropReader
                         break;
                     }
                     copied += read;
-                    if (copied > 26214400)
+                    if (copied > IslandDrop.MaxCopyBytes)
                     {
                         break;
                     }
                     await output.WriteAsync(buffer.AsMemory(0, read));
                 }
             }
-            if (copied > 0 && copied <= 26214400)
+            if (copied > 0 && copied <= IslandDrop.MaxCopyBytes)
             {
                 return new IslandDroppedFile(source, file.Name, contentType, copied, true);
             }
