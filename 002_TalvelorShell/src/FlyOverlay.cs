@@ -62,7 +62,7 @@ internal sealed class FlyOverlay
         var scale = ScaleAt(b);
         var (tileX, tileY) = target is { } t ? (t.X, t.Y) : Fallback(b, scale);
         plan = new CaptureFlyPlan(b.X + b.Width / 2.0, b.Y + b.Height / 2.0, b.Width, b.Height,
-            tileX, tileY, scale, target?.Width ?? 124, target?.Height ?? 32, target?.Radius ?? 16);
+            tileX, tileY, scale, target?.Width ?? CaptureFly.ChipWidth, target?.Height ?? CaptureFly.ChipHeight, target?.Radius ?? CaptureFly.ChipRadius);
         var app = shot.App.Trim();
         title = shot.Title.Trim() is { Length: > 0 } window ? window : app;
         subtitle = app.Length > 0 ? app : "Window";
@@ -114,16 +114,16 @@ internal sealed class FlyOverlay
         double tileW, tileH;
         if (pill is { } tile && OnMonitorOf(b, tile.X, tile.Y))
         {
-            (tileW, tileH) = CaptureFly.Fit(image.Width, image.Height, 154 * tile.Scale, 96 * tile.Scale);
+            (tileW, tileH) = CaptureFly.Fit(image.Width, image.Height, CaptureFly.TileWidth * tile.Scale, CaptureFly.TileHeight * tile.Scale);
             landPlan = new CaptureLandPlan(b.X + b.Width / 2.0, b.Y + b.Height / 2.0, b.Width, b.Height,
-                tile.X, tile.Y, tileW, tileH, 10 * tile.Scale, scale);
+                tile.X, tile.Y, tileW, tileH, CaptureFly.TileRadius * tile.Scale, scale);
         }
         else
         {
-            (tileW, tileH) = CaptureFly.Fit(image.Width, image.Height, 48 * scale, 30 * scale);
+            (tileW, tileH) = CaptureFly.Fit(image.Width, image.Height, CaptureFly.MarkWidth * scale, CaptureFly.MarkHeight * scale);
             var (centerX, baseY) = Fallback(b, scale);
             landPlan = new CaptureLandPlan(b.X + b.Width / 2.0, b.Y + b.Height / 2.0, b.Width, b.Height,
-                centerX, baseY - 57 * scale, tileW, tileH, 4 * scale, scale);
+                centerX, baseY - 57 * scale, tileW, tileH, CaptureFly.MarkRadius * scale, scale);
         }
 
         this.done = done;
@@ -263,7 +263,7 @@ internal sealed class FlyOverlay
             return;
         }
 
-        var elapsed = Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds - 500;
+        var elapsed = Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds - CaptureFly.DelayMs;
         if (elapsed < 0)
         {
             return;
@@ -297,13 +297,13 @@ internal sealed class FlyOverlay
         }
 
         // Completion is the caller's cue to drop the real window.
-        if (elapsed >= 950 && done is { } drop)
+        if (elapsed >= CaptureFly.DoneMs && done is { } drop)
         {
             done = null;
             drop(true);
         }
 
-        if (elapsed >= 1230)
+        if (elapsed >= CaptureFly.EndMs)
         {
             End(true);
         }
@@ -326,7 +326,7 @@ internal sealed class FlyOverlay
         PaintSnapshot(CaptureFly.Land(p, elapsed), p.Scale);
 
         // The caller drops the real window shortly before the fold ends.
-        if (elapsed >= 460 && done is { } drop)
+        if (elapsed >= CaptureFly.LandMs && done is { } drop)
         {
             done = null;
             drop(true);
