@@ -102,7 +102,7 @@ sealed class HudOverlay
     {
         switch (msg)
         {
-            case N.WmTimer when wp == 1: Frame(); return 0;
+            case N.WmTimer when (nuint)wp == FrameTimer: Frame(); return 0;
             // A HUD must never steal input from the window beneath it.
             case WmNcHitTest: return HtTransparent;
             case N.WmMouseActivate: return N.MaNoActivate;
