@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using TagLog = Talvelor.Shell.Core.TagLog;
 using HudArt = Talvelor.Shell.Core.Native.HudArt;
-using HudMotion = Talvelor.Shell.Core.Native.HudPlan;
+using HudPlan = Talvelor.Shell.Core.Native.HudPlan;
 using HudStyle = Talvelor.Shell.Core.Native.HudStyle;
 using N = Talvelor.Shell.Native.NativeMethods;
 using W = Talvelor.Shell.Core.Native.WmRect;
@@ -118,12 +118,12 @@ sealed class HudOverlay
         switch (phase)
         {
             case Phase.Rise:
-                if (HudMotion.Settled(elapsedMs)) { Place(0); phase = Phase.Hold; Hold(); break; }
-                Place(HudMotion.Offset(elapsedMs, true)); break;
+                if (HudPlan.Settled(elapsedMs)) { Place(0); phase = Phase.Hold; Hold(); break; }
+                Place(HudPlan.Offset(elapsedMs, true)); break;
             case Phase.Hold: Hold(); break;
             case Phase.Drop:
-                if (HudMotion.Settled(elapsedMs)) { End(); break; }
-                Place(HudMotion.Offset(elapsedMs, false)); break;
+                if (HudPlan.Settled(elapsedMs)) { End(); break; }
+                Place(HudPlan.Offset(elapsedMs, false)); break;
             default: _ = N.KillTimer(hwnd, FrameTimer); break;
         }
     }
