@@ -109,10 +109,9 @@ internal sealed partial class FileManagerReader : IFileManagerReader
         if (view == 0) return new FileManagerAnswer(app, []);
         try
         {
-            FileManagerAnswer result = selected
+            return selected
                 ? new FileManagerAnswer(app, Selected(view))
                 : new FileManagerAnswer(app, []) { Directory = Folder(view) };
-            return result;
         }
         finally { Com.Release(view); }
     }
@@ -121,7 +120,7 @@ internal sealed partial class FileManagerReader : IFileManagerReader
     // whose window is the root's ShellTabWindowClass child wins, falling back to the first.
     private static unsafe nint ActiveView(nint root)
     {
-        if (Com.Failed(Com.CoCreateInstance(ClsidShellWindows, 0, ClsctxLocalServer | 1, IidShellWindows, out nint windows)))
+        if (Com.Failed(Com.CoCreateInstance(ClsidShellWindows, 0, ClsctxLocalServer | Com.ClsctxInprocServer, IidShellWindows, out nint windows)))
             throw new ShellException("file_manager_unavailable");
         List<(nint Browser, nint Hwnd)> browsers = [];
         try
@@ -171,15 +170,15 @@ internal sealed partial class FileManagerReader : IFileManagerReader
         Variant empty = default;
         int hwndValue;
         nint item;
-        if (Com.Failed(Com.Call(windows, 15, (nint)(&none), (nint)(&empty), (nint)SwcDesktop,
-            (nint)(&hwndValue), (nint)SwfoNeedDispatch, (nint)(&item))) || item == 0) return 0;
+        if (Com.Failed(Com.Call(windows, 15, (nint)(&none), (nint)(&empty), SwcDesktop,
+            (nint)(&hwndValue), SwfoNeedDispatch, (nint)(&item))) || item == 0) return 0;
         return BrowserOf(item);
     }
 
     // IShellWindows.Item: the window at an index, given as a VT_I4 variant.
     private static unsafe nint BrowserAt(nint windows, int index)
     {
-        Variant at = new() { Vt = 3, Value = index };
+        Variant at = new() { Vt = VtI4, Value = index };
         nint item;
         if (Com.Failed(Com.Call(windows, 8, (nint)(&at), (nint)(&item))) || item == 0) return 0;
         return BrowserOf(item);

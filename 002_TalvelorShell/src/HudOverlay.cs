@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using TagLog = Talvelor.Shell.Core.TagLog;
 using HudArt = Talvelor.Shell.Core.Native.HudArt;
-using HudMotion = Talvelor.Shell.Core.Native.HudPlan;
+using HudPlan = Talvelor.Shell.Core.Native.HudPlan;
 using HudStyle = Talvelor.Shell.Core.Native.HudStyle;
 using N = Talvelor.Shell.Native.NativeMethods;
 using W = Talvelor.Shell.Core.Native.WmRect;
@@ -14,11 +14,11 @@ namespace Talvelor.Shell;
 // Every frame is produced by the shared drawing code and composed by the OS per-pixel.
 sealed class HudOverlay
 {
-    readonly TagLog yv;
+    readonly TagLog log;
 
     public HudOverlay(TagLog log)
     {
-        yv = log;
+        this.log = log;
         scale = 1;
     }
 
@@ -71,13 +71,12 @@ sealed class HudOverlay
         var monitor = N.MonitorFromPoint(cursor, N.MonitorDefaultToNearest);
         var display = new N.MonitorInfo { Size = (uint)Marshal.SizeOf<N.MonitorInfo>() };
         if (monitor == 0 || !N.GetMonitorInfoW(monitor, ref display)) return;
-        scale = N.GetDpiForMonitor(monitor, 0, out uint x, out _) == 0 && x > 0 ? x / 96d : 1;
+        scale = N.GetDpiForMonitor(monitor, N.DpiTypeEffective, out uint x, out _) == 0 && x > 0 ? x / 96d : 1;
 
-        if (!Draw(text, dark, style)) { yv.Warn("hud art failed", null); return; }
+        if (!Draw(text, dark, style)) { log.Warn("hud art failed", null); return; }
         var bounds = display.Monitor;
         // Anchored to the monitor's full bounds rather than the work area.
-        var anchor = HudArt.At(new W(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top), width, scale);
-        (restX, restY) = anchor;
+        (restX, restY) = HudArt.At(new W(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top), width, scale);
         phase = Phase.Rise;
         shownAt = phaseAt = Stopwatch.GetTimestamp();
         _ = N.SetTimer(hwnd, FrameTimer, FrameMs, 0);
@@ -94,8 +93,8 @@ sealed class HudOverlay
         c.Size = (uint)Marshal.SizeOf<N.WndClassEx>();
         _ = N.RegisterClassExW(ref c);
         hwnd = N.CreateWindowExW((uint)(WsExLayered | WsExTransparent | N.WsExTopmost | N.WsExToolWindow | N.WsExNoActivate), ClassName, "",
-            unchecked((uint)N.WsPopup), 0, 0, 1, 1, 0, 0, N.Instance, 0);
-        if (hwnd == 0) yv.Warn("hud window failed", new() { ["error"] = Marshal.GetLastPInvokeError() });
+            N.WsPopup, 0, 0, 1, 1, 0, 0, N.Instance, 0);
+        if (hwnd == 0) log.Warn("hud window failed", new() { ["error"] = Marshal.GetLastPInvokeError() });
         return hwnd != 0;
     }
 
@@ -103,7 +102,7 @@ sealed class HudOverlay
     {
         switch (msg)
         {
-            case N.WmTimer when wp == 1: Frame(); return 0;
+            case N.WmTimer when (nuint)wp == FrameTimer: Frame(); return 0;
             // A HUD must never steal input from the window beneath it.
             case WmNcHitTest: return HtTransparent;
             case N.WmMouseActivate: return N.MaNoActivate;
@@ -119,12 +118,12 @@ sealed class HudOverlay
         switch (phase)
         {
             case Phase.Rise:
-                if (HudMotion.Settled(elapsedMs)) { Place(0); phase = Phase.Hold; Hold(); break; }
-                Place(HudMotion.Offset(elapsedMs, true)); break;
+                if (HudPlan.Settled(elapsedMs)) { Place(0); phase = Phase.Hold; Hold(); break; }
+                Place(HudPlan.Offset(elapsedMs, true)); break;
             case Phase.Hold: Hold(); break;
             case Phase.Drop:
-                if (HudMotion.Settled(elapsedMs)) { End(); break; }
-                Place(HudMotion.Offset(elapsedMs, false)); break;
+                if (HudPlan.Settled(elapsedMs)) { End(); break; }
+                Place(HudPlan.Offset(elapsedMs, false)); break;
             default: _ = N.KillTimer(hwnd, FrameTimer); break;
         }
     }
