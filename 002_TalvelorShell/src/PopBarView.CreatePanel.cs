@@ -46,9 +46,9 @@ internal sealed partial class PopBarView
       {
          if (settingText || !shows())
             return;
-         string str = Lines(sender.Text);
-         createTyped[sender] = str;
-         Send(PopBarAction.Text(field, str));
+         string text = Lines(sender.Text);
+         createTyped[sender] = text;
+         Send(PopBarAction.Text(field, text));
       };
       box.Loaded += (_, __) => HideDeleteButton(box);
       box.TextCompositionStarted += (_, __) => composing = true;
@@ -58,9 +58,9 @@ internal sealed partial class PopBarView
 
    private static void CentreLine(TextBox box, double height, double size)
    {
-      double num = (height - Math.Ceiling(size * 4.0 / 3.0)) / 2.0;
+      double pad = (height - Math.Ceiling(size * 4.0 / 3.0)) / 2.0;
       box.Height = height;
-      box.Padding = new Thickness(box.Padding.Left, num, box.Padding.Right, num);
+      box.Padding = new Thickness(box.Padding.Left, pad, box.Padding.Right, pad);
    }
 
    /// <summary>
@@ -69,9 +69,9 @@ internal sealed partial class PopBarView
    /// </summary>
    private void SetCreateText(TextBox box, string text, string placeholder)
    {
-      string str;
-      this.createTyped.TryGetValue(box, out str);
-      if (str == null || str == text)
+      string typedText;
+      this.createTyped.TryGetValue(box, out typedText);
+      if (typedText == null || typedText == text)
       {
          this.createTyped[box] = null;
          if (Lines(box.Text) != text)
@@ -117,15 +117,15 @@ internal sealed partial class PopBarView
    private void BuildCreate(PopBarCreateLook card)
    {
       PopBarView.CreateParts create = this.MakeCreate();
-      string str = PopBarView.CreateStepOf(card);
-      if (this.createLaidOut != str || create.Panel.Children.Count == 0)
+      string step = PopBarView.CreateStepOf(card);
+      if (this.createLaidOut != step || create.Panel.Children.Count == 0)
       {
-         string step = create.Panel.Children.Count > 0 ? this.createLaidOut : null;
-         this.LayOutCreate(create, str);
-         if (step != null && step != str)
-            this.CrossfadeStep(create, PopBarView.CreateBodyOf(create, step), PopBarView.CreateBodyOf(create, str));
+         string laidOut = create.Panel.Children.Count > 0 ? this.createLaidOut : null;
+         this.LayOutCreate(create, step);
+         if (laidOut != null && laidOut != step)
+            this.CrossfadeStep(create, PopBarView.CreateBodyOf(create, laidOut), PopBarView.CreateBodyOf(create, step));
       }
-      this.createLaidOut = str;
+      this.createLaidOut = step;
       create.Header.Foreground = Primary(1.0);
       foreach (Microsoft.UI.Xaml.Controls.Border frame in create.Frames)
       {
@@ -133,9 +133,9 @@ internal sealed partial class PopBarView
          frame.BorderBrush = Primary(0.1);
       }
       create.Header.Text = card.Title;
-      create.HeaderRow.Padding = new Thickness(str == "icon" ? 10.0 : 20.0, 0.0, 20.0, 0.0);
-      create.Back.Visibility = str == "icon" ? Visibility.Visible : Visibility.Collapsed;
-      if (str != "icon")
+      create.HeaderRow.Padding = new Thickness(step == "icon" ? 10.0 : 20.0, 0.0, 20.0, 0.0);
+      create.Back.Visibility = step == "icon" ? Visibility.Visible : Visibility.Collapsed;
+      if (step != "icon")
       {
          this.pageUrl = null;
          create.PageHost.Opacity = 0.0;
@@ -266,21 +266,21 @@ internal sealed partial class PopBarView
    /// </summary>
    private double CreateHeight()
    {
-      double num = 800.0 * 96.0 / 96.0;
+      double workHeight = 800.0 * 96.0 / 96.0;
       nint hwnd;
 
       NativeMethods.Rect rect;
-      ValueTuple<FrameRect, int>? nullable;
+      ValueTuple<FrameRect, int>? workArea;
       if ((hwnd = this.hwnd()) != 0 && NativeMethods.GetWindowRect(hwnd, out rect))
       {
-         nullable = Screens.WorkAreaAt((rect.Left + rect.Right) / 2, rect.Top);
-         if (nullable.HasValue)
+         workArea = Screens.WorkAreaAt((rect.Left + rect.Right) / 2, rect.Top);
+         if (workArea.HasValue)
          {
-            ValueTuple<FrameRect, int> valueTuple = nullable.GetValueOrDefault();
-            num = valueTuple.Item1.Height * 96.0 / valueTuple.Item2;
+            ValueTuple<FrameRect, int> area = workArea.GetValueOrDefault();
+            workHeight = area.Item1.Height * 96.0 / area.Item2;
          }
       }
-      return Math.Max(Math.Min(720.0, num - 48.0), 440.0);
+      return Math.Max(Math.Min(720.0, workHeight - 48.0), 440.0);
    }
 
    /// <summary>
@@ -299,28 +299,28 @@ internal sealed partial class PopBarView
       this.SetCreateText(parts.Text, describe.Text, describe.Placeholder);
       parts.Text.IsReadOnly = describe.Drafting;
       parts.Frames[0].Opacity = describe.Drafting ? 0.6 : 1.0;
-      StackPanel child1 = new StackPanel()
+      StackPanel chips = new StackPanel()
       {
          Orientation = Orientation.Horizontal,
          Spacing = 6.0,
          Opacity = describe.Drafting ? 0.5 : 1.0
       };
       double availableWidth = 540.0;
-      double num = 0.0;
+      double used = 0.0;
       for (int index = 0; index < describe.Examples.Count; ++index)
       {
-         FrameworkElement frameworkElement = this.ExampleChip($"createExample:{index}", describe.Examples[index], !describe.Drafting);
-         frameworkElement.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-         double width = frameworkElement.DesiredSize.Width + (index > 0 ? 6.0 : 0.0);
-         if (num + width > availableWidth)
+         FrameworkElement chip = this.ExampleChip($"createExample:{index}", describe.Examples[index], !describe.Drafting);
+         chip.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+         double width = chip.DesiredSize.Width + (index > 0 ? 6.0 : 0.0);
+         if (used + width > availableWidth)
             break;
-         num += width;
-         child1.Children.Add(frameworkElement);
+         used += width;
+         chips.Children.Add(chip);
       }
-      parts.Examples.Child = child1;
+      parts.Examples.Child = chips;
       parts.DescribeError.Child = create.Error != "" ? ErrorLine(create.Error, new Thickness(0.0, 12.0, 0.0, 0.0)) : null;
-      FrameworkElement child2 = describe.Drafting ? CardButton("createDraft", describe.Draft, "spinner", true, null, true, true) : CardButton("createDraft", describe.Draft, "sparkles", true, "↵", describe.CanDraft);
-      parts.Footer.Child = CardFooter(CardLink("createWriteMyself", describe.WriteMyself, "pencil", true), CardButton("createCancel", describe.Cancel), child2);
+      FrameworkElement draft = describe.Drafting ? CardButton("createDraft", describe.Draft, "spinner", true, null, true, true) : CardButton("createDraft", describe.Draft, "sparkles", true, "↵", describe.CanDraft);
+      parts.Footer.Child = CardFooter(CardLink("createWriteMyself", describe.WriteMyself, "pencil", true), CardButton("createCancel", describe.Cancel), draft);
    }
 
    /// <summary>
@@ -330,7 +330,7 @@ internal sealed partial class PopBarView
    private FrameworkElement ExampleChip(string id, string title, bool enabled)
    {
       TextBlock textBlock = PopBarView.Label(title, 12.5, Microsoft.UI.Text.FontWeights.Normal, Primary(0.7));
-      Microsoft.UI.Xaml.Controls.Border border1 = new Border()
+      Microsoft.UI.Xaml.Controls.Border body = new Border()
       {
          Height = 28.0,
          Padding = new Thickness(11.0, 0.0, 11.0, 0.0),
@@ -338,13 +338,13 @@ internal sealed partial class PopBarView
       };
       if (!enabled)
       {
-         InvokeBorder overlay = this.Pressable(title, null, InvokeBorder.Role.Button);
-         overlay.Enabled = false;
-         overlay.Children.Add(ControlRest(14.0));
-         overlay.Children.Add(border1);
-         return overlay;
+         InvokeBorder disabledChip = this.Pressable(title, null, InvokeBorder.Role.Button);
+         disabledChip.Enabled = false;
+         disabledChip.Children.Add(ControlRest(14.0));
+         disabledChip.Children.Add(body);
+         return disabledChip;
       }
-      Grid grid = this.Button(new PopBarItemLook() { Id = id }, border1, ControlRest(14.0), ControlLit(14.0), false, false, on =>
+      Grid grid = this.Button(new PopBarItemLook() { Id = id }, body, ControlRest(14.0), ControlLit(14.0), false, false, on =>
      {
         textBlock.Foreground = Primary(on ? 0.9 : 0.7);
      });
@@ -361,12 +361,12 @@ internal sealed partial class PopBarView
   PopBarCreateLook create,
   PopBarCreateFormLook form)
    {
-      bool flag = form.Icon.StartsWith("glyph:", StringComparison.Ordinal);
+      bool isGlyph = form.Icon.StartsWith("glyph:", StringComparison.Ordinal);
       parts.Tile.Background = Primary(0.06);
       parts.Tile.BorderThickness = new Thickness(1.0);
       parts.Tile.BorderBrush = Primary(0.1);
       Microsoft.UI.Xaml.Controls.Grid grid = new Microsoft.UI.Xaml.Controls.Grid();
-      grid.Children.Add(PopBarView.Centered<FrameworkElement>(this.Icon(form.Icon, flag ? 37 : 74, flag ? SuggestedBlue() : Ink(0.85), false), true));
+      grid.Children.Add(PopBarView.Centered<FrameworkElement>(this.Icon(form.Icon, isGlyph ? 37 : 74, isGlyph ? SuggestedBlue() : Ink(0.85), false), true));
       Microsoft.UI.Xaml.Controls.Border pencil = new Border()
       {
          Width = 18.0,
@@ -413,8 +413,8 @@ internal sealed partial class PopBarView
       parts.Redraft.Child = form.Revising ? CardButton("createRedraft", form.Redraft, "spinner", false, null, true, true) : CardButton("createRedraft", form.Redraft, "wand", false, null, form.CanRevise && !form.Saving);
       parts.Placement.Child = this.CreatePlacement(form);
       parts.FormError.Child = create.Error != "" ? ErrorLine(create.Error, new Thickness(20.0, 10.0, 20.0, 10.0)) : null;
-      FrameworkElement child = form.Saving ? CardButton("createSave", form.Save, "spinner", true, null, true, true) : CardButton("createSave", form.Save, null, true, "Ctrl ↵", form.CanSave);
-      parts.Footer.Child = CardFooter(CardLink("createDescribe", form.DescribeInstead, "sparkles", !form.Saving), CardButton("createCancel", form.Cancel, enabled: !form.Saving), child);
+      FrameworkElement save = form.Saving ? CardButton("createSave", form.Save, "spinner", true, null, true, true) : CardButton("createSave", form.Save, null, true, "Ctrl ↵", form.CanSave);
+      parts.Footer.Child = CardFooter(CardLink("createDescribe", form.DescribeInstead, "sparkles", !form.Saving), CardButton("createCancel", form.Cancel, enabled: !form.Saving), save);
    }
 
    /// <summary>
@@ -434,28 +434,28 @@ internal sealed partial class PopBarView
       }
       else
       {
-         StackPanel child1 = new StackPanel()
+         StackPanel links = new StackPanel()
          {
             Orientation = Orientation.Horizontal,
             Spacing = 12.0
          };
-         child1.Children.Add(this.TextLink("createUndoChange", changes.Undo, enabled: !form.Revising));
-         child1.Children.Add(this.TextLink("createEditInstructions", changes.Edit));
-         parts.ChangeLinks.Child = child1;
-         StackPanel child2 = new StackPanel()
+         links.Children.Add(this.TextLink("createUndoChange", changes.Undo, enabled: !form.Revising));
+         links.Children.Add(this.TextLink("createEditInstructions", changes.Edit));
+         parts.ChangeLinks.Child = links;
+         StackPanel note = new StackPanel()
          {
             Orientation = Orientation.Horizontal,
             Spacing = 6.0
          };
-         child2.Children.Add(PopBarView.Centered<FrameworkElement>(Glyph("check_circle", 12.0, Green(1.0), out Action<bool> _), false));
-         child2.Children.Add(PopBarView.Label(changes.Note, 12.0, Microsoft.UI.Text.FontWeights.Normal, Secondary()));
-         parts.ChangeNote.Child = child2;
+         note.Children.Add(PopBarView.Centered<FrameworkElement>(Glyph("check_circle", 12.0, Green(1.0), out Action<bool> _), false));
+         note.Children.Add(PopBarView.Label(changes.Note, 12.0, Microsoft.UI.Text.FontWeights.Normal, Secondary()));
+         parts.ChangeNote.Child = note;
          StackPanel content = new StackPanel() { Padding = new Thickness(12.0, 10.0, 12.0, 10.0) };
          foreach (PopBarPromptLine line in changes.Lines)
          {
             bool removed = line.Kind == "removed";
             bool added = line.Kind == "added";
-            TextBlock child3 =  new TextBlock()
+            TextBlock text =  new TextBlock()
             {
                Text = line.Text == "" ? " " : line.Text,
                FontFamily = new FontFamily("Cascadia Mono, Consolas"),
@@ -470,7 +470,7 @@ internal sealed partial class PopBarView
             {
                CornerRadius = new CornerRadius(3.0),
                Background = removed ? Red(0.1) : (added ? Green(0.14) : Clear()),
-               Child = child3
+               Child = text
             });
          }
          ScrollViewer changesScroller =  PopBarView.Scroller(true);
