@@ -199,9 +199,9 @@ internal sealed partial class PopBarView
 
         // Secondary buttons use the control surfaces. Primary buttons use the
         // action-colour fill instead.
-        var rest = (FrameworkElement)(primary
+        var rest = primary
             ? new Border { CornerRadius = new CornerRadius(10), Background = PrimaryFill(false) }
-            : ControlRest(10));
+            : ControlRest(10);
         if (!enabled || busy)
         {
             var button = Pressable(title, null, InvokeBorder.Role.Button);
@@ -211,9 +211,9 @@ internal sealed partial class PopBarView
             button.Children.Add(content);
             return button;
         }
-        var lit = (FrameworkElement)(primary
+        var lit = primary
             ? new Border { CornerRadius = new CornerRadius(10), Background = PrimaryFill(true) }
-            : ControlLit(10));
+            : ControlLit(10);
         var grid = Button(new PopBarItemLook { Id = id }, content, rest, lit);
         AutomationProperties.SetName(grid, title);
         return grid;

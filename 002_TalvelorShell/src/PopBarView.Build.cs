@@ -344,7 +344,7 @@ namespace Talvelor.Shell
             if (item.Copy)
                 text.Children.Add(Glyph("copy", 10.5, Primary(0.88), out _));
 
-            var button = (FrameworkElement)Button(item, text, ControlRest(13), ControlLit(13), false, false, null);
+            var button = Button(item, text, ControlRest(13), ControlLit(13), false, false, null);
             button.Height = 30;
             return button;
         }
@@ -366,9 +366,9 @@ namespace Talvelor.Shell
                 {
                     Width = 20, Height = 20, CornerRadius = new CornerRadius(7),
                     Background = Brush(PopBarGlyphs.Argb(0.16, 255, 255, 255))!,
-                    Child = Centered((FrameworkElement)Glyph("copy", 10.5, (Microsoft.UI.Xaml.Media.Brush?)ink, out _), true),
+                    Child = Centered(Glyph("copy", 10.5, ink, out _), true),
                 });
-                var rowButton = (FrameworkElement)SuggestedButton(item, rowLine, 13);
+                var rowButton = SuggestedButton(item, rowLine, 13);
                 rowButton.Height = 30;
                 return rowButton;
             }
@@ -380,9 +380,9 @@ namespace Talvelor.Shell
                 VerticalAlignment = VerticalAlignment.Center,
             };
             if (item.Icon != "")
-                line.Children.Add(Icon(item.Icon, 16, (Microsoft.UI.Xaml.Media.Brush?)ink, true));
+                line.Children.Add(Icon(item.Icon, 16, ink, true));
             line.Children.Add(Title(item.Title, ink, double.PositiveInfinity));
-            var button = (FrameworkElement)SuggestedButton(item, line, 13);
+            var button = SuggestedButton(item, line, 13);
             button.Height = 30;
             return button;
         }

@@ -206,8 +206,8 @@ internal sealed partial class PopBarView
       parts.Panel.Children.Add(gone);
       if (this.compositor == null)
          this.compositor = CompositionTarget.GetCompositorForCurrentThread();
-      CompositionEasingFunction ease = this.compositor.CreateCubicBezierEasingFunction(new System.Numerics.Vector2(0.25f, 0.1f), new System.Numerics.Vector2(0.25f, 1.0f));
-      void CrossFade(FrameworkElement element, float from, float to, float fromY, float toY) => new CreateMotion { owner = this, ease = (CubicBezierEasingFunction)ease }.Animate(element, from, to, fromY, toY);
+      CubicBezierEasingFunction ease = this.compositor.CreateCubicBezierEasingFunction(new System.Numerics.Vector2(0.25f, 0.1f), new System.Numerics.Vector2(0.25f, 1.0f));
+      void CrossFade(FrameworkElement element, float from, float to, float fromY, float toY) => new CreateMotion { owner = this, ease = ease }.Animate(element, from, to, fromY, toY);
       CrossFade(gone, 1f, 0f, 0f, 6f);
       CrossFade(coming, 0f, 1f, 6f, 0f);
       DispatcherQueueTimer timer =  parts .Panel .DispatcherQueue.CreateTimer();
@@ -349,7 +349,7 @@ internal sealed partial class PopBarView
         textBlock.Foreground = Primary(on ? 0.9 : 0.7);
      });
       AutomationProperties.SetName(  grid, title);
-      return ( FrameworkElement ) grid;
+      return grid;
    }
 
    /// <summary>
