@@ -103,8 +103,7 @@ internal sealed partial class PopBarView
 			if (pointer != null)
 				host.CapturePointer(pointer);
 		}
-		// SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE.
-		NativeMethods.SetWindowPos(hwnd, 0, left + dx, top + dy, 0, 0, 0x1u | 0x4u | 0x10u);
+		NativeMethods.SetWindowPos(hwnd, 0, left + dx, top + dy, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
 	}
 
 	private void EndBarDrag()

@@ -193,7 +193,7 @@ sealed partial class PopBarView
         NativeMethods.SetWindowPos(cardWindow.Hwnd, 0, b.Left + (int)Math.Round(left * scale),
             b.Bottom + (int)Math.Round(CardGap * scale),
             (int)Math.Ceiling(cardHolder.ActualWidth * card),
-            (int)Math.Ceiling(cardHolder.ActualHeight * card), 20u);
+            (int)Math.Ceiling(cardHolder.ActualHeight * card), NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     bool OverCard(NativeMethods.Point at) =>
