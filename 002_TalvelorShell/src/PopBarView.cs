@@ -173,12 +173,12 @@ sealed partial class PopBarView
 
     void PlaceCard()
     {
-        XamlRoot xr = cardRoot?.XamlRoot;
-        if (cardWindow == null || xr == null) return;
+        XamlRoot cardXamlRoot = cardRoot?.XamlRoot;
+        if (cardWindow == null || cardXamlRoot == null) return;
         nint anchor = hwnd();
         if (cardHolder == null || look?.Submenu is not { } sub
             || !owners.TryGetValue(sub.Owner, out FrameworkElement owner)
-            || root.XamlRoot is not { } rx
+            || root.XamlRoot is not { } barXamlRoot
             || anchor == 0 || !NativeMethods.IsWindowVisible(anchor)
             || !NativeMethods.GetWindowRect(anchor, out NativeMethods.Rect b)
             || b.Left <= -30000 || cardHolder.ActualWidth <= 0)
@@ -187,13 +187,13 @@ sealed partial class PopBarView
             cardWindow.Park();
             return;
         }
-        double scale = rx.RasterizationScale;
+        double scale = barXamlRoot.RasterizationScale;
         double left = Math.Max(0, owner.TransformToVisual(root).TransformPoint(new Point(0, 0)).X - 5);
-        double card = xr.RasterizationScale;
+        double cardScale = cardXamlRoot.RasterizationScale;
         NativeMethods.SetWindowPos(cardWindow.Hwnd, 0, b.Left + (int)Math.Round(left * scale),
             b.Bottom + (int)Math.Round(CardGap * scale),
-            (int)Math.Ceiling(cardHolder.ActualWidth * card),
-            (int)Math.Ceiling(cardHolder.ActualHeight * card), NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
+            (int)Math.Ceiling(cardHolder.ActualWidth * cardScale),
+            (int)Math.Ceiling(cardHolder.ActualHeight * cardScale), NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     bool OverCard(NativeMethods.Point at) =>
@@ -264,11 +264,11 @@ sealed partial class PopBarView
         fields.Children.Add(frames[1]);
         fields.Children.Add(frames[2]);
         Grid.SetColumn(fields, 1);
-        Grid headerRow = new() { ColumnSpacing = 14 };
-        headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        headerRow.Children.Add(tile);
-        headerRow.Children.Add(fields);
+        Grid tileRow = new() { ColumnSpacing = 14 };
+        tileRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        tileRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        tileRow.Children.Add(tile);
+        tileRow.Children.Add(fields);
 
         TextBlock instructionsLabel = new()
             { FontFamily = Text, FontSize = 13, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
@@ -286,17 +286,17 @@ sealed partial class PopBarView
         StackPanel changesStack = new() { Spacing = 8, Margin = new Thickness(0, SurfaceRadius, 0, 0) };
         changesStack.Children.Add(changesHeader); changesStack.Children.Add(note); changesStack.Children.Add(changesField);
 
-        Border next = new() { Margin = new Thickness(0, SurfaceRadius, 0, 0) };
+        Border trySection = new() { Margin = new Thickness(0, SurfaceRadius, 0, 0) };
         Border redraft = new() { VerticalAlignment = VerticalAlignment.Center };
-        Grid recorderStack = new() { ColumnSpacing = 8, Margin = new Thickness(0, 12, 0, 0) };
-        recorderStack.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        recorderStack.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        recorderStack.Children.Add(frames[4]);
-        Grid.SetColumn(redraft, 1); recorderStack.Children.Add(redraft);
+        Grid followUpRow = new() { ColumnSpacing = 8, Margin = new Thickness(0, 12, 0, 0) };
+        followUpRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        followUpRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        followUpRow.Children.Add(frames[4]);
+        Grid.SetColumn(redraft, 1); followUpRow.Children.Add(redraft);
 
         Border place = new() { Margin = new Thickness(0, SurfaceRadius, 0, 0) };
         StackPanel form = new() { Padding = new Thickness(20, SurfaceRadius, 20, SurfaceRadius) };
-        foreach (FrameworkElement c in new FrameworkElement[] { headerRow, changesStack, next, recorderStack, place })
+        foreach (FrameworkElement c in new FrameworkElement[] { tileRow, changesStack, trySection, followUpRow, place })
             form.Children.Add(c);
         ScrollViewer scroller = Scroller(true);
         scroller.Content = form;
@@ -341,7 +341,7 @@ sealed partial class PopBarView
             ChangeNote = note,
             Changes = changesEditor,
             Redraft = redraft,
-            Try = next,
+            Try = trySection,
             Placement = place,
             FormError = new Border(),
             RecorderBody = new Border { Padding = new Thickness(16) },
