@@ -14,8 +14,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Windows.UI;
 using Windows.UI.ViewManagement;
 using Com = Microsoft.UI.Composition;
-using Nv = System.Numerics.Vector2;
-using Nv3 = System.Numerics.Vector3;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Talvelor.Shell;
@@ -81,16 +79,16 @@ internal sealed partial class PopBarView
     void SlideThumb(FrameworkElement thumb, double offset, double scale, double ms)
     {
         compositor ??= Microsoft.UI.Xaml.Media.CompositionTarget.GetCompositorForCurrentThread();
-        var spline = compositor.CreateCubicBezierEasingFunction(new Nv(0.25f, 0.1f), new Nv(0.25f, 1f));
+        var spline = compositor.CreateCubicBezierEasingFunction(new Vector2(0.25f, 0.1f), new Vector2(0.25f, 1f));
         var t = compositor.CreateVector3KeyFrameAnimation();
-        t.InsertKeyFrame(0f, new Nv3((float)offset, 0, 0));
-        t.InsertKeyFrame(1f, Nv3.Zero, spline);
+        t.InsertKeyFrame(0f, new Vector3((float)offset, 0, 0));
+        t.InsertKeyFrame(1f, Vector3.Zero, spline);
         t.Duration = TimeSpan.FromMilliseconds(ms);
         t.Target = "Translation";
         thumb.StartAnimation(t);
         var s = compositor.CreateVector3KeyFrameAnimation();
-        s.InsertKeyFrame(0f, new Nv3((float)scale, 1, 1));
-        s.InsertKeyFrame(1f, Nv3.One, spline);
+        s.InsertKeyFrame(0f, new Vector3((float)scale, 1, 1));
+        s.InsertKeyFrame(1f, Vector3.One, spline);
         s.Duration = TimeSpan.FromMilliseconds(ms);
         s.Target = "Scale";
         thumb.StartAnimation(s);
