@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Web.WebView2.Core;
 using Windows.UI;
-using EShape = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Talvelor.Shell;
 

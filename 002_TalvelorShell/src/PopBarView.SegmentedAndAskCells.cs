@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.UI;
 using Windows.UI.ViewManagement;
-using Com = Microsoft.UI.Composition;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Talvelor.Shell;

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using Shapes = Microsoft.UI.Xaml.Shapes.Shape;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI.Core;
