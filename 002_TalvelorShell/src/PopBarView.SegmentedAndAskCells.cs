@@ -97,17 +97,17 @@ internal sealed partial class PopBarView
 
     void AskSendButton(PopBarAskSendLook send)
     {
-        var look = (C(PrimaryArgb(send.Enabled ? 0.9 : 0.08)),
+        var colors = (C(PrimaryArgb(send.Enabled ? 0.9 : 0.08)),
                     C(send.Enabled ? (dark ? PopBarGlyphs.Argb(1, 11, 15, 20) : PopBarGlyphs.Argb(1, 255, 255, 255))
                                     : PrimaryArgb(0.32)));
-        if (askSendTo is not { } previous || !previous.Equals(look))
+        if (askSendTo is not { } previous || !previous.Equals(colors))
         {
             // Flipping enabled eases the fill and arrow to their new colours; any other change snaps.
             if (askSendTo is not null && askSendEnabled != send.Enabled &&
                 new UISettings().AnimationsEnabled)
             {
                 var tints = new Storyboard();
-                foreach (var (brush, color) in new[] { (askSendFill, look.Item1), (askSendArrow, look.Item2) })
+                foreach (var (brush, color) in new[] { (askSendFill, colors.Item1), (askSendArrow, colors.Item2) })
                 {
                     var tint = new ColorAnimationUsingKeyFrames();
                     // First key PINNED to the current colour.
@@ -118,7 +118,7 @@ internal sealed partial class PopBarView
                     tints.Children.Add(tint);
                 }
                 askSendTint?.Stop();
-                (askSendFill.Color, askSendArrow.Color) = look;   // settle at once; the brush animates its own local value
+                (askSendFill.Color, askSendArrow.Color) = colors;   // settle at once; the brush animates its own local value
                 askSendTint = tints;
                 tints.Begin();
             }
@@ -126,14 +126,14 @@ internal sealed partial class PopBarView
             {
                 askSendTint?.Stop();
                 askSendTint = null;
-                (askSendFill.Color, askSendArrow.Color) = look;
+                (askSendFill.Color, askSendArrow.Color) = colors;
             }
         }
-        askSendTo = look;
+        askSendTo = colors;
         askSendEnabled = send.Enabled;
         askSend.Background = askSendFill;
-        var fill = Centered(Glyph("arrowUp", 13, askSendArrow, out _), true)!;
-        askSend.Child = fill;
+        var arrow = Centered(Glyph("arrowUp", 13, askSendArrow, out _), true)!;
+        askSend.Child = arrow;
         askSend.Opacity = send.Enabled && lit.Contains("askSend") ? 0.85 : 1;
         Tip(askSend, send.Tip);
         AutomationProperties.SetName(askSend, send.Tip);
