@@ -153,9 +153,7 @@ internal sealed partial class PopBarView
     private void SlideLit((ScrollViewer?, Windows.Foundation.Rect)? from)
     {
         if (panelLight is null || from is not var (fromScroller, fromFrame) || LitFrame() is not var (toScroller, toFrame) || fromScroller != toScroller) return;
-        var hop = fromFrame;
-        var to = toFrame;
-        if (Math.Abs(hop.X - to.X) < 0.5 && Math.Abs(hop.Y - to.Y) < 0.5 && Math.Abs(hop.Width - to.Width) < 0.5 && Math.Abs(hop.Height - to.Height) < 0.5) return;
+        if (Math.Abs(fromFrame.X - toFrame.X) < 0.5 && Math.Abs(fromFrame.Y - toFrame.Y) < 0.5 && Math.Abs(fromFrame.Width - toFrame.Width) < 0.5 && Math.Abs(fromFrame.Height - toFrame.Height) < 0.5) return;
         if (!new Windows.UI.ViewManagement.UISettings().AnimationsEnabled) return;  //no sliding when animations are turned off
         var line = panelLight;
         if (VisualTreeHelper.GetParent(line) is not Panel host) return;
@@ -169,8 +167,8 @@ internal sealed partial class PopBarView
         var ease = new Microsoft.UI.Xaml.Media.Animation.QuarticEase { EasingMode = Microsoft.UI.Xaml.Media.Animation.EasingMode.EaseOut };
         foreach (var (target, property, easeFrom, easeTo) in new (DependencyObject, string, double, double)[]
         {
-            (glide, "X", hop.X - to.X, 0), (glide, "Y", hop.Y - to.Y, 0),  //undo the jump, settle to 0
-            (line, "Width", hop.Width, to.Width), (line, "Height", hop.Height, to.Height),
+            (glide, "X", fromFrame.X - toFrame.X, 0), (glide, "Y", fromFrame.Y - toFrame.Y, 0),  //undo the jump, settle to 0
+            (line, "Width", fromFrame.Width, toFrame.Width), (line, "Height", fromFrame.Height, toFrame.Height),
         })
         {
             var tween = new Microsoft.UI.Xaml.Media.Animation.DoubleAnimation
