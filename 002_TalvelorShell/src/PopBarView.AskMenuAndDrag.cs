@@ -259,24 +259,24 @@ internal sealed partial class PopBarView
         editList = chipList;
 
         //vertical: the list scroller, at most 400 high; horizontal: the chip scroller, at most 800 wide.
-        ScrollViewer wing;
+        ScrollViewer scroller;
         if (vertical)
         {
-            wing = editListScroller;
-            wing.MaxHeight = 400;
-            wing.Content = new Border { Padding = new Thickness(6), Child = chipList };
+            scroller = editListScroller;
+            scroller.MaxHeight = 400;
+            scroller.Content = new Border { Padding = new Thickness(6), Child = chipList };
         }
         else
         {
-            wing = editScroller;
-            wing.MaxWidth = 800;
-            wing.Content = new Border { Padding = new Thickness(5, 6, 9, 6), Child = chipList };
+            scroller = editScroller;
+            scroller.MaxWidth = 800;
+            scroller.Content = new Border { Padding = new Thickness(5, 6, 9, 6), Child = chipList };
         }
         //Under the chips: the options when there are any, otherwise the footer.
-        var scroll = new EditColumn { Least = edit.Width, Fixed = vertical };
-        scroll.Children.Add(wing);
-        scroll.Children.Add(TopLine(edit.Options is { } editOptions ? EditOptions(editOptions, edit) : EditFooter(edit.Footer ?? new PopBarEditFooterLook(), vertical), new Thickness(0)));
-        content.Children.Add(scroll);
+        var column = new EditColumn { Least = edit.Width, Fixed = vertical };
+        column.Children.Add(scroller);
+        column.Children.Add(TopLine(edit.Options is { } editOptions ? EditOptions(editOptions, edit) : EditFooter(edit.Footer ?? new PopBarEditFooterLook(), vertical), new Thickness(0)));
+        content.Children.Add(column);
     }
 
     /// <summary>The chip list's mark: a thin separator and a down chevron, centered, with a tip.</summary>
