@@ -82,15 +82,15 @@ internal sealed partial class PopBarView
         return track;
     }
 
-    /// Whether the row's titled options plus the reorder button overflow the row; records the untitled state once they do.
+    /// Whether the row's titled options plus the Done button overflow the row; records the untitled state once they do.
     private bool FitEditOptions()
     {
-        if (editBottom is not var (row, texts, reorder, untitled)
+        if (editBottom is not var (row, texts, done, untitled)
             || untitled == editUntitled || texts.Count == 0) return false;
         var pad = row.Padding;
-        var glyphs = texts.Sum(b => b.DesiredSize.Width);
+        var textWidths = texts.Sum(b => b.DesiredSize.Width);
         var spacing = row.ColumnSpacing * (texts.Count + 1);
-        if (pad.Left + pad.Right + glyphs + reorder.DesiredSize.Width + 8 + spacing <= row.ActualWidth + 1) return false;
+        if (pad.Left + pad.Right + textWidths + done.DesiredSize.Width + 8 + spacing <= row.ActualWidth + 1) return false;
         editUntitled = untitled;
         return true;
     }
