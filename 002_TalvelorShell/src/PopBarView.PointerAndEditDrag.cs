@@ -215,8 +215,7 @@ internal sealed partial class PopBarView
     private Grid Button(PopBarItemLook item, FrameworkElement body, FrameworkElement? rest, FrameworkElement litLayer,
         bool open = false, bool lockLit = false, Action<bool>? also = null)
     {
-        var element = item.Id;
-        var inLit = lit.Contains(element);
+        var inLit = lit.Contains(item.Id);
         var host = Pressable(item.Title != "" ? item.Title : item.Tip, null);
         host.Background = Clear();
         if (rest != null)
@@ -232,7 +231,7 @@ internal sealed partial class PopBarView
         also?.Invoke(inLit);
         Tip(host, item.Tip);
         owners[item.Id] = host;
-        AddSpot(new Spot(host, element)
+        AddSpot(new Spot(host, item.Id)
         {
             Click = item.Id,
             Hover = item.Hover ? item.Id : null,
