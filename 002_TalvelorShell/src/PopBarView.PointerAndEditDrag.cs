@@ -365,8 +365,8 @@ internal sealed partial class PopBarView
                     var menu = PopBarAction.ContextMenu(row.Context!);
                     if (row.Context!.StartsWith("a:", StringComparison.Ordinal))
                     {
-                        var x = e.GetCurrentPoint(askPanel).Position;           // in the ask panel's own frame
-                        menu.At(x.X, x.Y);
+                        var at = e.GetCurrentPoint(askPanel).Position;           // in the ask panel's own frame
+                        menu.At(at.X, at.Y);
                     }
                     Send(menu);
                 }
