@@ -153,13 +153,13 @@ internal sealed partial class PopBarView
 		if (editing && e.Key is VirtualKey.Up or VirtualKey.Down && !ctrl && !alt && !AskCaretOnEdgeLine(e.Key == VirtualKey.Down))
 			return;
 		var more = look.More != null ? moreBox.Text : null;
-		var asked = resultBox.FocusState != FocusState.Unfocused && resultBox.SelectionLength > 0;
-		if (name != null && PopBarKeys.Takes(look, name, ctrl, shift, alt, asked, more))
+		var selection = resultBox.FocusState != FocusState.Unfocused && resultBox.SelectionLength > 0;
+		if (name != null && PopBarKeys.Takes(look, name, ctrl, shift, alt, selection, more))
 		{
 			e.Handled = true;
 			typed = null;
 			resultTyped = null;
-			Send(PopBarAction.Key(name, ctrl, shift, alt, asked));
+			Send(PopBarAction.Key(name, ctrl, shift, alt, selection));
 		}
 		else if (e.Key == VirtualKey.Tab && look.Mode != "create")
 			e.Handled = true;
