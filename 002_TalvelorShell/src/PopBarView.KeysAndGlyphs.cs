@@ -369,7 +369,6 @@ internal sealed partial class PopBarView
 			canvas.RenderTransform = new ScaleTransform { ScaleX = glyph.Fit, ScaleY = glyph.Fit };
 		}
 		var viewbox = new Microsoft.UI.Xaml.Controls.Viewbox { Width = height * glyph.Width / glyph.Height, Height = height, Stretch = Stretch.Uniform, Child = canvas };
-		var round = 0;
 		var wasLit = false;
 		lit = on =>
 		{
