@@ -224,32 +224,32 @@ internal sealed partial class PopBarView {
         }
         var had = previous?.Seq == look.Seq ? LitFrame() : null;
         // Which boxes held focus, captured before the rebuild.
-        var morePeeked = moreBox.FocusState != FocusState.Unfocused;
-        var resultPeeked = resultBox.FocusState != FocusState.Unfocused;
-        var askPeeked = askBox.FocusState != FocusState.Unfocused;
-        var resultLiveEditing = previous?.Result?.Editing == true;
+        var moreFocused = moreBox.FocusState != FocusState.Unfocused;
+        var resultFocused = resultBox.FocusState != FocusState.Unfocused;
+        var askFocused = askBox.FocusState != FocusState.Unfocused;
+        var resultWasEditing = previous?.Result?.Editing == true;
         moreEntering = look.More != null && previous?.More == null;
         SwappedIcons(previous, look);
         Build(look);
-        if (look.More != null && active && (previous?.More == null || !morePeeked)) {
+        if (look.More != null && active && (previous?.More == null || !moreFocused)) {
             moreBox.Focus(FocusState.Programmatic);
         }
-        else if (look.Ask != null && active && (previous?.Ask == null || !askPeeked)) {
+        else if (look.Ask != null && active && (previous?.Ask == null || !askFocused)) {
             askBox.Focus(FocusState.Programmatic);
             if (previous?.Ask == null) {
                 askBox.SelectionStart = askBox.Text.Length;
             }
         }
-        else if (look is { Result.Editing: true } && active && (!resultLiveEditing || !resultPeeked)) {
+        else if (look is { Result.Editing: true } && active && (!resultWasEditing || !resultFocused)) {
             resultBox.Focus(FocusState.Programmatic);
-            if (!resultLiveEditing) {
+            if (!resultWasEditing) {
                 resultBox.SelectionStart = resultBox.Text.Length;
             }
         }
         else if (look.Create is not null) {
             FocusCreate(previous);
         }
-        else if (look.More == null && morePeeked || look.Result == null && resultPeeked || look.Ask == null && askPeeked || CreateFocused()) {
+        else if (look.More == null && moreFocused || look.Result == null && resultFocused || look.Ask == null && askFocused || CreateFocused()) {
             root.Focus(FocusState.Programmatic);
         }
         // A composer-free look this look's predecessor left the record of
