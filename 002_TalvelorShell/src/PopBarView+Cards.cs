@@ -174,7 +174,7 @@ internal sealed partial class PopBarView
     private FrameworkElement CardButton(
         string id, string title, string? glyph = null, bool primary = false, string? keys = null, bool enabled = true, bool busy = false, bool small = false)
     {
-        var fillLike = primary ? (dark ? Brush(PopBarGlyphs.Argb(1, 11, 15, 20)) : White()) : Primary(enabled || busy ? 0.85 : 0.35);
+        var ink = primary ? (dark ? Brush(PopBarGlyphs.Argb(1, 11, 15, 20)) : White()) : Primary(enabled || busy ? 0.85 : 0.35);
         var content = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -183,14 +183,14 @@ internal sealed partial class PopBarView
         };
         if (glyph != null)
         {
-            var art = Centered(Glyph(glyph, 11, fillLike, out _));
+            var art = Centered(Glyph(glyph, 11, ink, out _));
             art.Margin = new Thickness(0, 0, 6, 0);
             content.Children.Add(art);
         }
-        content.Children.Add(Label(title, small ? 12 : 13, FontWeights.Medium, fillLike));
+        content.Children.Add(Label(title, small ? 12 : 13, FontWeights.Medium, ink));
         if (keys != null)
         {
-            var keycap = Label(keys, 11, FontWeights.Medium, fillLike);
+            var keycap = Label(keys, 11, FontWeights.Medium, ink);
             keycap.Opacity = 0.55;
             keycap.Margin = new Thickness(8, 0, 0, 0);
             content.Children.Add(keycap);

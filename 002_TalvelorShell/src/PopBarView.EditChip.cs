@@ -26,7 +26,7 @@ internal sealed partial class PopBarView
 			litLayer;
 		bool lifted = editHold is { Started: true } held && held.Id == chip.Id;
 		int radius = row ? 12 : chip.Round ? 15 : 13;
-		Brush icy = Primary(menu ? 0.75 : 0.88);
+		Brush ink = Primary(menu ? 0.75 : 0.88);
 		FrameworkElement? icon = null, grip = null;
 		Action<bool>? glyphLit = null;
 		Grid holder = new()
@@ -122,7 +122,7 @@ internal sealed partial class PopBarView
 			Grid tile = new() { Width = 17, Height = 17, VerticalAlignment = VerticalAlignment.Center };
 			if (chip.Icon != "")
 			{
-				icon = Icon(chip.Icon, 17, icy);
+				icon = Icon(chip.Icon, 17, ink);
 				tile.Children.Add(icon);
 			}
 			if (chip.Title != "")
@@ -132,8 +132,8 @@ internal sealed partial class PopBarView
 				tile.Children.Add(grip);
 			}
 			TextBlock? name = chip.Title == "" ? null
-				: row ? Middle(Label(chip.Title, 13, FontWeights.SemiBold, icy))
-				: Title(chip.Title, icy, chip.TitleWidth ?? (chip.Place == "bar" ? double.PositiveInfinity : 180));
+				: row ? Middle(Label(chip.Title, 13, FontWeights.SemiBold, ink))
+				: Title(chip.Title, ink, chip.TitleWidth ?? (chip.Place == "bar" ? double.PositiveInfinity : 180));
 			if (row)
 			{
 				Grid inner = new() { Padding = new Thickness(10, 0, 10, 0) };
