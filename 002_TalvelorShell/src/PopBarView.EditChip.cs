@@ -325,7 +325,7 @@ internal sealed partial class PopBarView
 			return strip;
 		}
 		// In a tall bar the gear and Done sit in a row under the note.
-		StackPanel vertical_ = new()
+		StackPanel stack = new()
 		{
 			MinHeight = 40,
 			Padding = new Thickness(14, 10, 7, 7),
@@ -339,8 +339,8 @@ internal sealed partial class PopBarView
 		if (gear is not null) foot.Children.Add(gear);
 		Grid.SetColumn(done, 2);
 		foot.Children.Add(done);
-		vertical_.Children.Add(foot);
-		return vertical_;
+		stack.Children.Add(foot);
+		return stack;
 	}
 
 	/// The selected pill's settings group: the show-as and inline rows, then
