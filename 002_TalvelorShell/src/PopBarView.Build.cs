@@ -233,10 +233,10 @@ namespace Talvelor.Shell
             };
             var (rest, tint) = ToneLayers(item.Style);
 
-            var bars = Button(item, wrap, null, tint, false, false, spin);
-            bars.Children.Insert(0, rest);
-            bars.Height = 30;
-            return bars;
+            var button = Button(item, wrap, null, tint, false, false, spin);
+            button.Children.Insert(0, rest);
+            button.Height = 30;
+            return button;
         }
 
         // The rest layer and the tinted layer of a tool's tone.
