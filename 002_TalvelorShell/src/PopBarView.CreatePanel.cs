@@ -280,7 +280,7 @@ internal sealed partial class PopBarView
             workHeight = area.Item1.Height * 96.0 / area.Item2;
          }
       }
-      return Math.Max(Math.Min(720.0, workHeight - 48.0), 440.0);
+      return Math.Max(Math.Min(CreateFormHeight, workHeight - 48.0), CreateMinFormHeight);
    }
 
    /// <summary>
