@@ -172,7 +172,7 @@ internal sealed partial class PopBarView
         })
         {
             var tween = new Microsoft.UI.Xaml.Media.Animation.DoubleAnimation
-            { From = easeFrom, To = easeTo, Duration = TimeSpan.FromMilliseconds(180), EasingFunction = ease, EnableDependentAnimation = true };  //Width/Height are dependent animations
+            { From = easeFrom, To = easeTo, Duration = TimeSpan.FromMilliseconds(LitSlideMs), EasingFunction = ease, EnableDependentAnimation = true };  //Width/Height are dependent animations
             Microsoft.UI.Xaml.Media.Animation.Storyboard.SetTarget(tween, target);
             Microsoft.UI.Xaml.Media.Animation.Storyboard.SetTargetProperty(tween, property);
             run.Children.Add(tween);
