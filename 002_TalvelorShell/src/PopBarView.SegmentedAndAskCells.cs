@@ -258,16 +258,16 @@ internal sealed partial class PopBarView
 
     static Grid CellGrid(int count)
     {
-        var g = new Grid { ColumnSpacing = 2, RowSpacing = 2 };
-        for (int i = 0; i < 3; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        for (int i = 0; i < (count + 3 - 1) / 3; i++) g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var g = new Grid { ColumnSpacing = AskGap, RowSpacing = AskGap };
+        for (int i = 0; i < AskColumns; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        for (int i = 0; i < (count + AskColumns - 1) / AskColumns; i++) g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         return g;
     }
 
     static void Place(Grid grid, FrameworkElement cell, int index)
     {
-        Grid.SetRow(cell, index / 3);
-        Grid.SetColumn(cell, index % 3);
+        Grid.SetRow(cell, index / AskColumns);
+        Grid.SetColumn(cell, index % AskColumns);
         grid.Children.Add(cell);
     }
 
