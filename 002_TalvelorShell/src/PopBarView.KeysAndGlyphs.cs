@@ -103,8 +103,7 @@ internal sealed partial class PopBarView
 			if (pointer != null)
 				host.CapturePointer(pointer);
 		}
-		// SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE.
-		NativeMethods.SetWindowPos(hwnd, 0, left + dx, top + dy, 0, 0, 0x1u | 0x4u | 0x10u);
+		NativeMethods.SetWindowPos(hwnd, 0, left + dx, top + dy, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
 	}
 
 	private void EndBarDrag()
@@ -154,13 +153,13 @@ internal sealed partial class PopBarView
 		if (editing && e.Key is VirtualKey.Up or VirtualKey.Down && !ctrl && !alt && !AskCaretOnEdgeLine(e.Key == VirtualKey.Down))
 			return;
 		var more = look.More != null ? moreBox.Text : null;
-		var asked = resultBox.FocusState != FocusState.Unfocused && resultBox.SelectionLength > 0;
-		if (name != null && PopBarKeys.Takes(look, name, ctrl, shift, alt, asked, more))
+		var selection = resultBox.FocusState != FocusState.Unfocused && resultBox.SelectionLength > 0;
+		if (name != null && PopBarKeys.Takes(look, name, ctrl, shift, alt, selection, more))
 		{
 			e.Handled = true;
 			typed = null;
 			resultTyped = null;
-			Send(PopBarAction.Key(name, ctrl, shift, alt, asked));
+			Send(PopBarAction.Key(name, ctrl, shift, alt, selection));
 		}
 		else if (e.Key == VirtualKey.Tab && look.Mode != "create")
 			e.Handled = true;
@@ -370,7 +369,6 @@ internal sealed partial class PopBarView
 			canvas.RenderTransform = new ScaleTransform { ScaleX = glyph.Fit, ScaleY = glyph.Fit };
 		}
 		var viewbox = new Microsoft.UI.Xaml.Controls.Viewbox { Width = height * glyph.Width / glyph.Height, Height = height, Stretch = Stretch.Uniform, Child = canvas };
-		var round = 0;
 		var wasLit = false;
 		lit = on =>
 		{

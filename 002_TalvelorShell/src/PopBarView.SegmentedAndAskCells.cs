@@ -13,9 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.UI;
 using Windows.UI.ViewManagement;
-using Com = Microsoft.UI.Composition;
-using Nv = System.Numerics.Vector2;
-using Nv3 = System.Numerics.Vector3;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Talvelor.Shell;
@@ -81,16 +78,16 @@ internal sealed partial class PopBarView
     void SlideThumb(FrameworkElement thumb, double offset, double scale, double ms)
     {
         compositor ??= Microsoft.UI.Xaml.Media.CompositionTarget.GetCompositorForCurrentThread();
-        var spline = compositor.CreateCubicBezierEasingFunction(new Nv(0.25f, 0.1f), new Nv(0.25f, 1f));
+        var spline = compositor.CreateCubicBezierEasingFunction(new Vector2(0.25f, 0.1f), new Vector2(0.25f, 1f));
         var t = compositor.CreateVector3KeyFrameAnimation();
-        t.InsertKeyFrame(0f, new Nv3((float)offset, 0, 0));
-        t.InsertKeyFrame(1f, Nv3.Zero, spline);
+        t.InsertKeyFrame(0f, new Vector3((float)offset, 0, 0));
+        t.InsertKeyFrame(1f, Vector3.Zero, spline);
         t.Duration = TimeSpan.FromMilliseconds(ms);
         t.Target = "Translation";
         thumb.StartAnimation(t);
         var s = compositor.CreateVector3KeyFrameAnimation();
-        s.InsertKeyFrame(0f, new Nv3((float)scale, 1, 1));
-        s.InsertKeyFrame(1f, Nv3.One, spline);
+        s.InsertKeyFrame(0f, new Vector3((float)scale, 1, 1));
+        s.InsertKeyFrame(1f, Vector3.One, spline);
         s.Duration = TimeSpan.FromMilliseconds(ms);
         s.Target = "Scale";
         thumb.StartAnimation(s);
@@ -100,17 +97,17 @@ internal sealed partial class PopBarView
 
     void AskSendButton(PopBarAskSendLook send)
     {
-        var look = (C(PrimaryArgb(send.Enabled ? 0.9 : 0.08)),
+        var colors = (C(PrimaryArgb(send.Enabled ? 0.9 : 0.08)),
                     C(send.Enabled ? (dark ? PopBarGlyphs.Argb(1, 11, 15, 20) : PopBarGlyphs.Argb(1, 255, 255, 255))
                                     : PrimaryArgb(0.32)));
-        if (askSendTo is not { } previous || !previous.Equals(look))
+        if (askSendTo is not { } previous || !previous.Equals(colors))
         {
             // Flipping enabled eases the fill and arrow to their new colours; any other change snaps.
             if (askSendTo is not null && askSendEnabled != send.Enabled &&
                 new UISettings().AnimationsEnabled)
             {
                 var tints = new Storyboard();
-                foreach (var (brush, color) in new[] { (askSendFill, look.Item1), (askSendArrow, look.Item2) })
+                foreach (var (brush, color) in new[] { (askSendFill, colors.Item1), (askSendArrow, colors.Item2) })
                 {
                     var tint = new ColorAnimationUsingKeyFrames();
                     // First key PINNED to the current colour.
@@ -121,7 +118,7 @@ internal sealed partial class PopBarView
                     tints.Children.Add(tint);
                 }
                 askSendTint?.Stop();
-                (askSendFill.Color, askSendArrow.Color) = look;   // settle at once; the brush animates its own local value
+                (askSendFill.Color, askSendArrow.Color) = colors;   // settle at once; the brush animates its own local value
                 askSendTint = tints;
                 tints.Begin();
             }
@@ -129,14 +126,14 @@ internal sealed partial class PopBarView
             {
                 askSendTint?.Stop();
                 askSendTint = null;
-                (askSendFill.Color, askSendArrow.Color) = look;
+                (askSendFill.Color, askSendArrow.Color) = colors;
             }
         }
-        askSendTo = look;
+        askSendTo = colors;
         askSendEnabled = send.Enabled;
         askSend.Background = askSendFill;
-        var fill = Centered(Glyph("arrowUp", 13, askSendArrow, out _), true)!;
-        askSend.Child = fill;
+        var arrow = Centered(Glyph("arrowUp", 13, askSendArrow, out _), true)!;
+        askSend.Child = arrow;
         askSend.Opacity = send.Enabled && lit.Contains("askSend") ? 0.85 : 1;
         Tip(askSend, send.Tip);
         AutomationProperties.SetName(askSend, send.Tip);
@@ -261,16 +258,16 @@ internal sealed partial class PopBarView
 
     static Grid CellGrid(int count)
     {
-        var g = new Grid { ColumnSpacing = 2, RowSpacing = 2 };
-        for (int i = 0; i < 3; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        for (int i = 0; i < (count + 3 - 1) / 3; i++) g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var g = new Grid { ColumnSpacing = AskGap, RowSpacing = AskGap };
+        for (int i = 0; i < AskColumns; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        for (int i = 0; i < (count + AskColumns - 1) / AskColumns; i++) g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         return g;
     }
 
     static void Place(Grid grid, FrameworkElement cell, int index)
     {
-        Grid.SetRow(cell, index / 3);
-        Grid.SetColumn(cell, index % 3);
+        Grid.SetRow(cell, index / AskColumns);
+        Grid.SetColumn(cell, index % AskColumns);
         grid.Children.Add(cell);
     }
 

@@ -153,9 +153,7 @@ internal sealed partial class PopBarView
     private void SlideLit((ScrollViewer?, Windows.Foundation.Rect)? from)
     {
         if (panelLight is null || from is not var (fromScroller, fromFrame) || LitFrame() is not var (toScroller, toFrame) || fromScroller != toScroller) return;
-        var hop = fromFrame;
-        var to = toFrame;
-        if (Math.Abs(hop.X - to.X) < 0.5 && Math.Abs(hop.Y - to.Y) < 0.5 && Math.Abs(hop.Width - to.Width) < 0.5 && Math.Abs(hop.Height - to.Height) < 0.5) return;
+        if (Math.Abs(fromFrame.X - toFrame.X) < 0.5 && Math.Abs(fromFrame.Y - toFrame.Y) < 0.5 && Math.Abs(fromFrame.Width - toFrame.Width) < 0.5 && Math.Abs(fromFrame.Height - toFrame.Height) < 0.5) return;
         if (!new Windows.UI.ViewManagement.UISettings().AnimationsEnabled) return;  //no sliding when animations are turned off
         var line = panelLight;
         if (VisualTreeHelper.GetParent(line) is not Panel host) return;
@@ -169,12 +167,12 @@ internal sealed partial class PopBarView
         var ease = new Microsoft.UI.Xaml.Media.Animation.QuarticEase { EasingMode = Microsoft.UI.Xaml.Media.Animation.EasingMode.EaseOut };
         foreach (var (target, property, easeFrom, easeTo) in new (DependencyObject, string, double, double)[]
         {
-            (glide, "X", hop.X - to.X, 0), (glide, "Y", hop.Y - to.Y, 0),  //undo the jump, settle to 0
-            (line, "Width", hop.Width, to.Width), (line, "Height", hop.Height, to.Height),
+            (glide, "X", fromFrame.X - toFrame.X, 0), (glide, "Y", fromFrame.Y - toFrame.Y, 0),  //undo the jump, settle to 0
+            (line, "Width", fromFrame.Width, toFrame.Width), (line, "Height", fromFrame.Height, toFrame.Height),
         })
         {
             var tween = new Microsoft.UI.Xaml.Media.Animation.DoubleAnimation
-            { From = easeFrom, To = easeTo, Duration = TimeSpan.FromMilliseconds(180), EasingFunction = ease, EnableDependentAnimation = true };  //Width/Height are dependent animations
+            { From = easeFrom, To = easeTo, Duration = TimeSpan.FromMilliseconds(LitSlideMs), EasingFunction = ease, EnableDependentAnimation = true };  //Width/Height are dependent animations
             Microsoft.UI.Xaml.Media.Animation.Storyboard.SetTarget(tween, target);
             Microsoft.UI.Xaml.Media.Animation.Storyboard.SetTargetProperty(tween, property);
             run.Children.Add(tween);
@@ -261,24 +259,24 @@ internal sealed partial class PopBarView
         editList = chipList;
 
         //vertical: the list scroller, at most 400 high; horizontal: the chip scroller, at most 800 wide.
-        ScrollViewer wing;
+        ScrollViewer scroller;
         if (vertical)
         {
-            wing = editListScroller;
-            wing.MaxHeight = 400;
-            wing.Content = new Border { Padding = new Thickness(6), Child = chipList };
+            scroller = editListScroller;
+            scroller.MaxHeight = 400;
+            scroller.Content = new Border { Padding = new Thickness(6), Child = chipList };
         }
         else
         {
-            wing = editScroller;
-            wing.MaxWidth = 800;
-            wing.Content = new Border { Padding = new Thickness(5, 6, 9, 6), Child = chipList };
+            scroller = editScroller;
+            scroller.MaxWidth = 800;
+            scroller.Content = new Border { Padding = new Thickness(5, 6, 9, 6), Child = chipList };
         }
         //Under the chips: the options when there are any, otherwise the footer.
-        var scroll = new EditColumn { Least = edit.Width, Fixed = vertical };
-        scroll.Children.Add(wing);
-        scroll.Children.Add(TopLine(edit.Options is { } editOptions ? EditOptions(editOptions, edit) : EditFooter(edit.Footer ?? new PopBarEditFooterLook(), vertical), new Thickness(0)));
-        content.Children.Add(scroll);
+        var column = new EditColumn { Least = edit.Width, Fixed = vertical };
+        column.Children.Add(scroller);
+        column.Children.Add(TopLine(edit.Options is { } editOptions ? EditOptions(editOptions, edit) : EditFooter(edit.Footer ?? new PopBarEditFooterLook(), vertical), new Thickness(0)));
+        content.Children.Add(column);
     }
 
     /// <summary>The chip list's mark: a thin separator and a down chevron, centered, with a tip.</summary>

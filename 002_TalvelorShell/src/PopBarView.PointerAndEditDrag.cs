@@ -82,15 +82,15 @@ internal sealed partial class PopBarView
         return track;
     }
 
-    /// Whether the row's titled options plus the reorder button overflow the row; records the untitled state once they do.
+    /// Whether the row's titled options plus the Done button overflow the row; records the untitled state once they do.
     private bool FitEditOptions()
     {
-        if (editBottom is not var (row, texts, reorder, untitled)
+        if (editBottom is not var (row, texts, done, untitled)
             || untitled == editUntitled || texts.Count == 0) return false;
         var pad = row.Padding;
-        var glyphs = texts.Sum(b => b.DesiredSize.Width);
+        var textWidths = texts.Sum(b => b.DesiredSize.Width);
         var spacing = row.ColumnSpacing * (texts.Count + 1);
-        if (pad.Left + pad.Right + glyphs + reorder.DesiredSize.Width + 8 + spacing <= row.ActualWidth + 1) return false;
+        if (pad.Left + pad.Right + textWidths + done.DesiredSize.Width + 8 + spacing <= row.ActualWidth + 1) return false;
         editUntitled = untitled;
         return true;
     }
@@ -215,8 +215,7 @@ internal sealed partial class PopBarView
     private Grid Button(PopBarItemLook item, FrameworkElement body, FrameworkElement? rest, FrameworkElement litLayer,
         bool open = false, bool lockLit = false, Action<bool>? also = null)
     {
-        var element = item.Id;
-        var inLit = lit.Contains(element);
+        var inLit = lit.Contains(item.Id);
         var host = Pressable(item.Title != "" ? item.Title : item.Tip, null);
         host.Background = Clear();
         if (rest != null)
@@ -232,7 +231,7 @@ internal sealed partial class PopBarView
         also?.Invoke(inLit);
         Tip(host, item.Tip);
         owners[item.Id] = host;
-        AddSpot(new Spot(host, element)
+        AddSpot(new Spot(host, item.Id)
         {
             Click = item.Id,
             Hover = item.Hover ? item.Id : null,
@@ -366,8 +365,8 @@ internal sealed partial class PopBarView
                     var menu = PopBarAction.ContextMenu(row.Context!);
                     if (row.Context!.StartsWith("a:", StringComparison.Ordinal))
                     {
-                        var x = e.GetCurrentPoint(askPanel).Position;           // in the ask panel's own frame
-                        menu.At(x.X, x.Y);
+                        var at = e.GetCurrentPoint(askPanel).Position;           // in the ask panel's own frame
+                        menu.At(at.X, at.Y);
                     }
                     Send(menu);
                 }
