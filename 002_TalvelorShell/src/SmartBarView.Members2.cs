@@ -16,7 +16,7 @@ using Color = Windows.UI.Color;
 
 namespace Talvelor.Shell;
 
-/// <summary>The fields and helpers of the bar's later parts (.10 to .19).</summary>
+/// <summary>The fields and helpers of the bar's later parts.</summary>
 internal sealed partial class SmartBarView
 {
     // White copies of template icons for the dark palette, by size and address (LoadWhite).
