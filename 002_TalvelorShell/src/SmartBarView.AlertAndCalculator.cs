@@ -177,9 +177,9 @@ internal sealed partial class SmartBarView
             BackgroundSizing = BackgroundSizing.OuterBorderEdge,
             Margin = new Thickness(12, 0, 12, 0)
         };
-        calculatorCard.PointerEntered += (_, _) => ahc(CursorOver(calculatorCard));
-        calculatorCard.PointerMoved += (_, _) => ahc(CursorOver(calculatorCard));
-        Leaves(calculatorCard, () => ahc(false));
+        calculatorCard.PointerEntered += (_, _) => HoverCalculator(CursorOver(calculatorCard));
+        calculatorCard.PointerMoved += (_, _) => HoverCalculator(CursorOver(calculatorCard));
+        Leaves(calculatorCard, () => HoverCalculator(false));
         calculatorCard.Tapped += (_, e) =>
         {
             e.Handled = true;
@@ -244,12 +244,12 @@ internal sealed partial class SmartBarView
         }, "Copy Answer"));
         stack.Children.Add(BarKey("Enter"));
         copyAnswer = BarButton(stack);
-        copyAnswer.PointerEntered += (_, _) => ahi(CursorOver(copyAnswer));
-        copyAnswer.PointerMoved += (_, _) => ahi(CursorOver(copyAnswer));
-        Leaves(copyAnswer, () => ahi(false));
+        copyAnswer.PointerEntered += (_, _) => HoverCopyAnswer(CursorOver(copyAnswer));
+        copyAnswer.PointerMoved += (_, _) => HoverCopyAnswer(CursorOver(copyAnswer));
+        Leaves(copyAnswer, () => HoverCopyAnswer(false));
         // A click clears the hover state, then copies the answer.
         copyAnswer.Tapped += (_, e) =>
-        { e.Handled = true; ahi(false); bar.CopyAnswer(id); };
+        { e.Handled = true; HoverCopyAnswer(false); bar.CopyAnswer(id); };
         Label("Copy Answer", word => AutomationProperties.SetName(copyAnswer, word));
         Label("Copy Answer (Enter)", word => ToolTipService.SetToolTip(copyAnswer, word));
         var group = GlassGroup(copyAnswer, 40, 6);

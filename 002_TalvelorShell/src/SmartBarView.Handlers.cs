@@ -22,29 +22,29 @@ namespace Talvelor.Shell;
 
 internal sealed partial class SmartBarView
 {
-    private sealed partial class rp
+    private sealed partial class RowGearHandlers
     {
         internal void GearEntered(object a, PointerRoutedEventArgs b)
         {
-            gear.Background = (Brush)this.cuz.Ink(.08);
-            glyph.Stroke = this.cuz.foreground;
+            gear.Background = (Brush)this.view.Ink(.08);
+            glyph.Stroke = this.view.foreground;
         }
 
         internal void GearExited()
         {
-            gear.Background = (Brush)this.cuz.clear;
-            glyph.Stroke = this.cuz.muted;
+            gear.Background = (Brush)this.view.clear;
+            glyph.Stroke = this.view.muted;
         }
 
         internal void GearTapped(object a, TappedRoutedEventArgs e)
         {
             e.Handled = true;
-            this.cuz.bar.RowSettings(this.cuz.id, this.index);
+            this.view.bar.RowSettings(this.view.id, this.index);
         }
 
         internal void OpenRowSettings()
         {
-            this.cuz.bar.RowSettings(this.cuz.id, this.index);
+            this.view.bar.RowSettings(this.view.id, this.index);
         }
     }
 
@@ -1016,7 +1016,7 @@ internal sealed partial class SmartBarView
     }
 
     /// <summary>Hosts one suggestion's add affordance.</summary>
-    private sealed partial class uc
+    private sealed partial class SuggestionRowHandlers
     {
         public SmartBarView view;
 

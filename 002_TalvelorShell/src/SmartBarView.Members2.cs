@@ -137,9 +137,9 @@ internal sealed partial class SmartBarView
     }
 
     /// <summary>The row settings gear's handlers (RowGear): its face, its glyph, the view and the row.</summary>
-    private sealed partial class rp
+    private sealed partial class RowGearHandlers
     {
-        public SmartBarView cuz;
+        public SmartBarView view;
         public int index;
         public Border gear;
         public Microsoft.UI.Xaml.Shapes.Path glyph;
