@@ -83,8 +83,8 @@ internal sealed partial class SmartBarView {
             fillAndEdge = (bareFill, bareEdge);
         }
         var (fill, edge) = fillAndEdge;
-        var from = fill is LinearGradientBrush from2 ? from2.GradientStops[0].Color : ((SolidColorBrush)fill).Color;
-        var to = fill is LinearGradientBrush to2 ? to2.GradientStops[^1].Color : from;
+        var from = fill is LinearGradientBrush fromGradient ? fromGradient.GradientStops[0].Color : ((SolidColorBrush)fill).Color;
+        var to = fill is LinearGradientBrush toGradient ? toGradient.GradientStops[^1].Color : from;
         if (!buttonLooks.TryGetValue(button, out var look)) {
             look = buttonLooks[button] = new ButtonLook { Active = active, Hover = hover };
             button.Background = look.Fill;
@@ -373,8 +373,8 @@ internal sealed partial class SmartBarView {
         }
         tile.Background = PlainInk(0.06);
         var symbol = ContextSymbols.For(icon);
-        tile.Child = symbol is null && Talvelor.Shell.Core.Native.SmartBar.Glyph(icon) is { Length: > 0 } glyphHost
-            ? new FontIcon { Glyph = glyphHost, FontFamily = Fluent, FontSize = 11, Foreground = PlainInk(0.72) }
+        tile.Child = symbol is null && Talvelor.Shell.Core.Native.SmartBar.Glyph(icon) is { Length: > 0 } glyph
+            ? new FontIcon { Glyph = glyph, FontFamily = Fluent, FontSize = 11, Foreground = PlainInk(0.72) }
             : ContextSymbols.Draw(symbol ?? "text.alignleft", 12, PlainInk(0.72));
         return tile;
     }

@@ -301,12 +301,12 @@ internal sealed partial class SmartBarView
     /// <summary>Wraps content in a glass capsule of the given height.</summary>
     GlassCapsule GlassGroup(UIElement content, double height, double inset)
     {
-        var bar = new GlassCapsule(new Thickness(inset, 0, inset, 0))
+        var capsule = new GlassCapsule(new Thickness(inset, 0, inset, 0))
         {
             Child = content, Height = height, VerticalAlignment = VerticalAlignment.Center,
         };
-        GlassBead(bar, height / 2);
-        return bar;
+        GlassBead(capsule, height / 2);
+        return capsule;
     }
 
     /// <summary>Paints a control for its rest: a bare control's fill and edge, or a glass control's body, edge and shade.</summary>

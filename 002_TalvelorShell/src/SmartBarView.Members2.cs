@@ -47,7 +47,7 @@ internal sealed partial class SmartBarView
     private readonly RotateTransform toolPinTurn = new() { CenterX = 7.9, CenterY = 7.9 };
 
     // The select card's rows: face, dot, title and the lit row's hint (PaintSelectRow).
-    private readonly List<(Border button, Ellipse dot, TextBlock text, TextBlock text2)> selectFaces = new();
+    private readonly List<(Border button, Ellipse dot, TextBlock text, TextBlock enterHint)> selectFaces = new();
 
     // The sign-in card's drawn state (ShowSignIn).
     private string shownSignIn = "";

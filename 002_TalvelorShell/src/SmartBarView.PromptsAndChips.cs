@@ -41,11 +41,11 @@ internal sealed partial class SmartBarView
             _ => null,
         };
         if (brush == null) return null;
-        var control = new Ellipse { Width = 7, Height = 7, Fill = brush, Stroke = Ink(0.12), StrokeThickness = 1 };
-        control.Margin = new Thickness(2, 0, 0, 0);
-        control.VerticalAlignment = VerticalAlignment.Center;
-        AutomationProperties.SetName(control, Word(status switch { "unread" => "Unread", "running" => "Running", "failed" => "Failed", _ => "Waiting for input" }));
-        return control;
+        var statusDot = new Ellipse { Width = 7, Height = 7, Fill = brush, Stroke = Ink(0.12), StrokeThickness = 1 };
+        statusDot.Margin = new Thickness(2, 0, 0, 0);
+        statusDot.VerticalAlignment = VerticalAlignment.Center;
+        AutomationProperties.SetName(statusDot, Word(status switch { "unread" => "Unread", "running" => "Running", "failed" => "Failed", _ => "Waiting for input" }));
+        return statusDot;
     }
 
     private static FrameworkElement Tipped(FrameworkElement element, string tip)

@@ -31,20 +31,20 @@ internal sealed partial class SmartBarView
             BorderThickness = new Thickness(0.5),
         };
         var glyphBrush = Themed(Color.FromArgb(255, 30, 30, 30), WhiteColor(1));
-        var column = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        column.Children.Add(Cap(new TextBlock
+        var keycaps = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        keycaps.Children.Add(Cap(new TextBlock
         {
             Text = "Ctrl", FontSize = 10, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
             Foreground = glyphBrush, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
         }));
-        column.Children.Add(Cap(Centered(IslandView.Lucide(ReturnTall, 12.06, 2.49, glyphBrush))));
+        keycaps.Children.Add(Cap(Centered(IslandView.Lucide(ReturnTall, 12.06, 2.49, glyphBrush))));
         var button = new ButtonBox(() => bar.SendToAi(id))
         {
             Width = 64, Height = GlyphFade, CornerRadius = new CornerRadius(AgentPickerBarSide),
             Background = Themed(WhiteColor(0.847), InkColor(0.847)),
             VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed, Opacity = 0, Tag = "button",
         };
-        button.Children.Add(column);
+        button.Children.Add(keycaps);
         Flexes(button);
         button.Tapped += (_, e) => { e.Handled = true; bar.SendToAi(id); };
         Tip(button, "Send to AI");

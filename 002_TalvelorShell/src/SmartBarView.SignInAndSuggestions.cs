@@ -30,12 +30,12 @@ internal sealed partial class SmartBarView
 {
     void PaintSelectRow(int index, bool lit)
     {
-        var (button, dot, text, text2) = selectFaces[index];
+        var (button, dot, text, enterHint) = selectFaces[index];
         button.Background = new SolidColorBrush(WhiteColor(lit ? 0.10 : 0));
         dot.Fill = lit ? new SolidColorBrush(Windows.UI.Color.FromArgb(0xCC, 0x00, 0x91, 0xFF))
             : new SolidColorBrush(Windows.UI.Color.FromArgb(0x4D, 0x80, 0x80, 0x80));
         text.Foreground = new SolidColorBrush(WhiteColor(lit ? 1.0 : 0.85));
-        text2.Visibility = Shows(lit);
+        enterHint.Visibility = Shows(lit);
     }
 
     void RenderSidePanel(Talvelor.Shell.Core.Native.SmartBarLook look)
