@@ -9,7 +9,6 @@ using Input = Microsoft.UI.Xaml.Input;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 using Animation = Microsoft.UI.Xaml.Media.Animation;
 using ViewManagement = Windows.UI.ViewManagement;
-using ACW = Microsoft.UI.Text;
 
 namespace Talvelor.Shell;
 
@@ -155,7 +154,7 @@ internal sealed partial class SmartBarView
         miniAppFilterTitle = new()
         {
             FontSize = 13,
-            FontWeight = ACW.FontWeights.Medium,
+            FontWeight = Microsoft.UI.Text.FontWeights.Medium,
             Foreground = ForegroundAt(SwitchSpringDamping),
             VerticalAlignment = WinUI.VerticalAlignment.Center,
             MaxWidth = 160,
@@ -449,7 +448,7 @@ internal sealed partial class SmartBarView
         };
         capsule.Children.Add(new Controls.TextBlock
         {
-            Text = title, FontSize = 13, FontWeight = ACW.FontWeights.Medium,
+            Text = title, FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.Medium,
             Foreground = primary ? foreground : ForegroundAt(0.88), MaxLines = 1,
             TextTrimming = WinUI.TextTrimming.CharacterEllipsis,
             Margin = new(0, 0, keys.Length != 0 ? 4 : 0, 0),

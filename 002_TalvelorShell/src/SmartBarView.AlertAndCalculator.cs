@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Talvelor.Shell.Core;
 using Talvelor.Shell.Core.Native;
-using CoreWindow = Microsoft.UI.Windowing.AppWindow;
 using Panel = Microsoft.UI.Xaml.Controls.Panel;
 using Point = Talvelor.Shell.Native.NativeMethods.Point;
 using UWColor = Windows.UI.Color;
