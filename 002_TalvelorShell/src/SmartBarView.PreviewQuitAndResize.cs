@@ -38,7 +38,7 @@ internal sealed partial class SmartBarView
 
     // PLACEMENT BY OPEN STATE — WinUI moves a popup's clip to the surface's rectangle every
     // time its position changes and exempts nothing, so "creep toward a target" or animating
-    // DComp brushes cannot avoid a clip transition (i586).
+    // DComp brushes cannot avoid a clip transition.
     private void PlaceGlassPanels()
     {
         var behindFilter = alertOverlay?.Visibility == Visibility.Visible || selectPanel?.Visibility == Visibility.Visible || quitAsked;
@@ -46,9 +46,9 @@ internal sealed partial class SmartBarView
         if (panel)
         {
             // No flip: the panel sits directly above the "Actions" link, right edges aligned
-            // — overflowing the bar rather than jumping to the other side (i608).
+            // — overflowing the bar rather than jumping to the other side.
             // Popup offsets snap to the compositor's raster grid, or the clipped corners
-            // shimmer a pixel as the panel's height changes (i589); DIP geometry then rides
+            // shimmer a pixel as the panel's height changes; DIP geometry then rides
             // a pixel-perfect transform.
             var anchor = rowActions.TransformToVisual(root).TransformPoint(new Point(0, 0));
             rowActionsPopup.HorizontalOffset = OnPixel(anchor.X + rowActions.ActualWidth - 10 - rowActionsPanel.Width);
@@ -60,7 +60,7 @@ internal sealed partial class SmartBarView
         if (open)
         {
             // Grown toward the previous, still-unclipped geometry; the next layout pass
-            // settles it snug (GlassPopup, i554).
+            // settles it snug (GlassPopup).
             if (!overlayPopup.IsOpen)
             {
                 overlayGlass.Measure(new Size(overlayGlass.Width, overlayGlass.MaxHeight));
@@ -72,17 +72,17 @@ internal sealed partial class SmartBarView
         overlayPopup.IsOpen = open;
     }
 
-    /// <summary>Snaps a DIP offset onto the compositor's raster grid (i589).</summary>
+    /// <summary>Snaps a DIP offset onto the compositor's raster grid.</summary>
     private double OnPixel(double dip)
     {
         var scale = root.XamlRoot?.RasterizationScale ?? 1;
         return Math.Round(dip * scale) / scale;
     }
 
-    // THEMES (i583): every token, appearance-dependent or not, rides a brush that
+    // THEMES: every token, appearance-dependent or not, rides a brush that
     // SetAppearance toggles in place. Host-side, because only the host interrogates the
     // Windows setting the moment someone is looking — and the paper pair is hand-mixed
-    // onto neutral mid-grey (colorTokens.ts, i566), so no standard themed resource fits.
+    // onto neutral mid-grey (colorTokens.ts), so no standard themed resource fits.
     private SolidColorBrush PlainInk(double alpha) => Themed(WhiteColor(alpha), InkColor(alpha));
 
     private LinearGradientBrush PlainGradient(double top, double bottom) => ThemedGradient(
@@ -118,7 +118,7 @@ internal sealed partial class SmartBarView
     }
 
     /// <summary>Pops a suggested-actions card directly above its chip — the slideDown-only
-    /// popover (i384), re-anchored on each new pill (<c>SmartBarModels.tsx</c>).</summary>
+    /// popover, re-anchored on each new pill (<c>SmartBarModels.tsx</c>).</summary>
     private void RenderPreview(SmartBarLook look)
     {
         var card = look.Preview;
@@ -134,13 +134,13 @@ internal sealed partial class SmartBarView
             case var _ when ReferenceEquals(card, shownPreview):
                 break;
             // The chip's other pill: "Details"/"Copy" to "Downloading",
-            // "Launch" to "How to launch it" (i587) — the open card retargets.
+            // "Launch" to "How to launch it" — the open card retargets.
             case var _ when shownPreview?.Context == card.Context && previewCard is { IsOpen: true }:
                 shownPreview = card;
                 previewCard.Content = PreviewContent(card);
                 break;
             // Another chip's pill: the bar closes its card and asks for this one
-            // (i382, SmartBar.tsx) — settling on the flyout's Closed.
+            // (SmartBar.tsx) — settling on the flyout's Closed.
             case var _ when chipBoxes.TryGetValue(card.Context, out var chip):
                 previewCard?.Hide();
                 shownPreview = card;
@@ -156,7 +156,7 @@ internal sealed partial class SmartBarView
                 flyout.Closed += (_, _) =>
                 {
                     // A superseded flyout must not wipe its successor's state, and closing
-                    // always reports — OpensAuto asks for the one now hovered (i530).
+                    // always reports — OpensAuto asks for the one now hovered.
                     if (ReferenceEquals(previewCard, flyout))
                     {
                         previewCard = null;
@@ -165,7 +165,7 @@ internal sealed partial class SmartBarView
                     bar.ClosePreview(id, cardContext);
                     // No code path focuses the input while the flyout is open; its
                     // 240 ms settle runs after Closed, so rejoin the input here or no
-                    // toolbar action can claim a window the user is mid-typing in (i405).
+                    // toolbar action can claim a window the user is mid-typing in.
                     if (!parking && this.look?.Input == true) FocusInput();
                 };
                 previewCard = flyout;
@@ -183,7 +183,7 @@ internal sealed partial class SmartBarView
             Word
         ).Content(card, look?.Contexts.FirstOrDefault(c => c.Id == card.Context)?.Icon ?? "");
 
-    /// <summary>Closes every open flyout before the window leaves the screen (i447); while
+    /// <summary>Closes every open flyout before the window leaves the screen; while
     /// parking, a closing preview leaves the input unfocused.</summary>
     public void Parked()
     {
@@ -202,7 +202,7 @@ internal sealed partial class SmartBarView
     private void BuildQuit()
     {
         var word = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-        // The warning glyph's optical family (i24): hollow like search/delete.
+        // The warning glyph's optical family: hollow like search/delete.
         var warning = IslandView.Lucide(
             MarkQuitWarning,
             WindowRadius,
@@ -295,12 +295,12 @@ internal sealed partial class SmartBarView
             HorizontalAlignment = h,
             VerticalAlignment = v,
             // The thin axis, well within the canvas border's own reach — a grip wider than ~6
-            // overlaps the input and its send arrow (i21).
+            // overlaps the input and its send arrow.
             Width = corner ? 12 : h == HorizontalAlignment.Stretch ? double.NaN : 5,
             Height = corner ? 12 : v == VerticalAlignment.Stretch ? double.NaN : 5
         };
         try { GripCursor?.SetValue(grip, InputSystemCursor.Create(shape)); } catch (Exception) { }
-        // Pressed, not held (i17); capture pulls the move stream from the bar for the whole drag.
+        // Pressed, not held; capture pulls the move stream from the bar for the whole drag.
         grip.PointerPressed += (_, e) =>
         {
             if (e.GetCurrentPoint(grip).Properties.IsLeftButtonPressed) StartResize(e, grip, edges);
@@ -310,7 +310,7 @@ internal sealed partial class SmartBarView
         grip.PointerCaptureLost += (_, _) => EndResize(grip);
         Grid.SetRowSpan(grip, root.RowDefinitions.Count);
         // Over every other layer: the live panels paint their own backdrops, which the
-        // window edge cannot outdraw (i13).
+        // window edge cannot outdraw.
         Canvas.SetZIndex(grip, 1000);
         root.Children.Add(grip);
         grips.Add((grip, edges));
@@ -338,7 +338,7 @@ internal sealed partial class SmartBarView
         grip.CapturePointer(e.Pointer);
     }
 
-    /// <summary>Reshapes the window under the drag — lossless against raster shifts (i18): WinUI
+    /// <summary>Reshapes the window under the drag — lossless against raster shifts: WinUI
     /// only writes window coordinates on layout changes, and a rounding shift changes none.</summary>
     private void FollowResize()
     {
@@ -427,7 +427,7 @@ internal sealed partial class SmartBarView
         if (look.ResultsKey != "")
         {
             results.Children.Add(ResultsLine());
-            // The companion (i539): Actions beside the action, one layer up its chain.
+            // The companion: Actions beside the action, one layer up its chain.
             results.Children.Add(
                 ResultButton(
                     Word("Actions"),

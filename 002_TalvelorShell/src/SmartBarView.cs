@@ -325,7 +325,7 @@ internal sealed partial class SmartBarView
     private Storyboard loadingFade;
     private bool miniAppFilterHovered;
     private bool miniAppFilterOpen;
-    // The moment the panel last closed, for the anchor's open gap (§5.20),
+    // The moment the panel last closed, for the anchor's open gap,
     // priced like the tasks panel's own.
     private long miniAppFilterClosed;
     private bool settingMiniAppText;
