@@ -270,13 +270,13 @@ internal sealed partial class SmartBarView
         var window = look.MiniApp is not null;
         toolbar.Height = window ? AgentPickerHeader : 40;
         toolbar.Padding = new(window
-            ? MaxLines : 12, 0, (double)(window ? 16 : 14), 0);
+            ? MaxLines : 12, 0, window ? 16 : 14, 0);
         foreach (var button in new[] { homeButton, pageMoreButton })
         {
             button.Width = button.Height = window ? 32 : 28;
-            button.CornerRadius = new((double)(window ? 16 : 14));
+            button.CornerRadius = new(window ? 16 : 14);
         }
-        miniAppSearch.Margin = new((double)(window ? 8 : MaxLines), 0, 12, 0);
+        miniAppSearch.Margin = new(window ? 8 : MaxLines, 0, 12, 0);
         if (search is null) return;
         miniAppPlaceholder.Text = search.Placeholder;
         AutomationProperties.SetName(miniAppField, search.Placeholder);

@@ -26,13 +26,13 @@ internal sealed partial class SmartBarView
     {
         internal void GearEntered(object a, PointerRoutedEventArgs b)
         {
-            gear.Background = (Brush)this.view.Ink(.08);
+            gear.Background = this.view.Ink(.08);
             glyph.Stroke = this.view.foreground;
         }
 
         internal void GearExited()
         {
-            gear.Background = (Brush)this.view.clear;
+            gear.Background = this.view.clear;
             glyph.Stroke = this.view.muted;
         }
 
@@ -371,7 +371,7 @@ internal sealed partial class SmartBarView
 
         internal void CastSizeChanged(object a, SizeChangedEventArgs e)
         {
-            ((Visual)this.cast).Size = new Vector2((float)e.NewSize.Width, (float)e.NewSize.Height);
+            this.cast.Size = new Vector2((float)e.NewSize.Width, (float)e.NewSize.Height);
         }
 
         internal void FitLayers()
@@ -397,7 +397,7 @@ internal sealed partial class SmartBarView
         {
             this.outline.Size = new Vector2((float)width, (float)height);
 
-            ((Visual)this.shapes).Size = new Vector2((float)width + 2, (float)height + 2);
+            this.shapes.Size = new Vector2((float)width + 2, (float)height + 2);
         }
 
         internal void BeadSizeChanged(object a, SizeChangedEventArgs e)

@@ -319,7 +319,7 @@ internal sealed partial class SmartBarView
             return;
         }
         if (!beads.TryGetValue(control, out var bead)) return;
-        ((Shape)bead.Glass).Fill = GlassBody(lit, active);
+        bead.Glass.Fill = GlassBody(lit, active);
         bead.Lit = lit;
         bead.Active = active;
         bead.Edge.Color = EdgeColor(active);

@@ -192,7 +192,7 @@ namespace Talvelor.Shell
             var style = Presenter(typeof(FlyoutPresenter), light);
             style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
             style.Setters.Add(new Setter(Control.BackgroundProperty, fill ?? (light ? Solid(245, 252, 252, 253) : Solid(245, 30, 30, 36))));
-            style.Setters.Add(new Setter(Control.BorderBrushProperty, light ? (Brush)new SolidColorBrush(InkColor(0.10)) : White(0.10)));
+            style.Setters.Add(new Setter(Control.BorderBrushProperty, light ? new SolidColorBrush(InkColor(0.10)) : White(0.10)));
             style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(rim)));
             style.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(corner)));
             style.Setters.Add(new Setter(FrameworkElement.MaxWidthProperty, maxWidth));

@@ -324,7 +324,7 @@ internal sealed partial class SmartBarView
     {
         var icon = IslandView.Lucide(ActionPin, 15.8, 1.56, ink);
         icon.RenderTransform = toolPinTurn;
-        toolPinShape = (Microsoft.UI.Xaml.Shapes.Path)((Canvas)((Viewbox)icon).Child).Children[0];
+        toolPinShape = (Microsoft.UI.Xaml.Shapes.Path)((Canvas)icon.Child).Children[0];
         return icon;
     }
 

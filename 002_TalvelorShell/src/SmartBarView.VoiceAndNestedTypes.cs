@@ -205,13 +205,13 @@ internal sealed partial class SmartBarView
 	{
 		var dictation = row.Dictation;
 		voiceAction!.Button.Visibility = Shows(row.Voice && dictation is null);
-		((UIElement)voiceCapsule!).Visibility = Shows(dictation is not null);
+		voiceCapsule!.Visibility = Shows(dictation is not null);
 		var working = dictation?.Processing ?? false;
 		VoiceFrames(dictation is not null && !working);
 		voiceProgress.Show(working);
-		((UIElement)voiceCancel!).Visibility = Shows(!working);
-		((UIElement)voiceStop!).Visibility = Shows(!working);
-		((UIElement)voiceBars!).Visibility = Shows(!working);
+		voiceCancel!.Visibility = Shows(!working);
+		voiceStop!.Visibility = Shows(!working);
+		voiceBars!.Visibility = Shows(!working);
 	}
 
 	private void VoiceFrames(bool on)
