@@ -227,7 +227,7 @@ internal sealed partial class SmartBarView
         BuildVoice(right);
         sendToAi = BuildSendToAi();
         right.Children.Add(sendToAi);
-        var homeAction = this.homeAction =
+        homeAction =
             RowButton("Back Home (Alt+K)", () => bar.Toolbar(id, "home"), Rest.Bead);
         SetActionGlyph(
             homeAction,

@@ -53,7 +53,6 @@ internal sealed partial class SmartBarView
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             CornerRadius = new CornerRadius(12)
         };
-        var scroll = alertScroll;
         (alertCancelBox, alertCancel) = AlertButton(() => bar.AnswerAlert(id, "cancel"), false);
         (alertConfirmBox, alertConfirm) = AlertButton(() => bar.AnswerAlert(id, "confirm"), true);
         alertButtons = new StackPanel
@@ -65,7 +64,7 @@ internal sealed partial class SmartBarView
         alertButtons.Children.Add(alertConfirmBox);
         var dialog = new StackPanel { Spacing = WindowRadius };
         dialog.Children.Add(alertTitle);
-        dialog.Children.Add(scroll);
+        dialog.Children.Add(alertScroll);
         dialog.Children.Add(alertButtons);
         var card = new Border
         {

@@ -73,14 +73,11 @@ internal sealed partial class SmartBarView {
             : hover ? fullInk.Color : active ? Blue(1) : muted.Color;
         (Microsoft.UI.Xaml.Media.Brush fill, SolidColorBrush edge) fillAndEdge;
         if (!bareButtons.Contains(button)) {
-            var pair = active ? (this.activeFill, activeStroke)
+            fillAndEdge = active ? (this.activeFill, activeStroke)
             : hover ? (controlHoverFill, controlHoverStroke)
             : (controlFill, controlStroke);
-            fillAndEdge = (pair.Item1, pair.Item2);
         } else {
-            var bareFill = BareFill(hover, active);
-            var bareEdge = BareEdge(active);
-            fillAndEdge = (bareFill, bareEdge);
+            fillAndEdge = (BareFill(hover, active), BareEdge(active));
         }
         var (fill, edge) = fillAndEdge;
         var from = fill is LinearGradientBrush fromGradient ? fromGradient.GradientStops[0].Color : ((SolidColorBrush)fill).Color;

@@ -193,13 +193,12 @@ sealed partial class SmartBarView
 
         if (agent != null)
         {
-            var current = agent;
-            if (settingsForCommand + current.Key + current.Icon + current.Title != shownAgent)
+            if (settingsForCommand + agent.Key + agent.Icon + agent.Title != shownAgent)
             {
-                shownAgent = settingsForCommand + current.Key + current.Icon + current.Title;
-                agentButton.Child = Icon(current.Icon, WindowRadius);
+                shownAgent = settingsForCommand + agent.Key + agent.Icon + agent.Title;
+                agentButton.Child = Icon(agent.Icon, WindowRadius);
                 var kind = Word(settingsForCommand ? "Command Settings" : "Default Agent");
-                ToolTipService.SetToolTip(agentButton, $"{kind}: {current.Title}");
+                ToolTipService.SetToolTip(agentButton, $"{kind}: {agent.Title}");
                 AutomationProperties.SetName(agentSlot, kind);
             }
         }
