@@ -25,7 +25,7 @@ internal sealed partial class SmartBarView
         liveLit.Background = litFill;
         liveTint.Background = Themed(Blue(0.14), Blue(0.14));
         liveTint.BorderBrush = Themed(
-            Blue(SwitchSpringResponse), Blue(SwitchSpringResponse));
+            Blue(0.3), Blue(0.3));
         (double Lit, double Tint, Windows.UI.Color Ink) target = (
             lit && !on ? 1.0 : 0.0, on ? 1.0 : 0.0,
             on ? IslandView.ActionBlue : muted.Color);
@@ -155,7 +155,7 @@ internal sealed partial class SmartBarView
         {
             FontSize = 13,
             FontWeight = Microsoft.UI.Text.FontWeights.Medium,
-            Foreground = ForegroundAt(SwitchSpringDamping),
+            Foreground = ForegroundAt(0.8),
             VerticalAlignment = WinUI.VerticalAlignment.Center,
             MaxWidth = 160,
             TextTrimming = WinUI.TextTrimming.CharacterEllipsis,
@@ -270,13 +270,13 @@ internal sealed partial class SmartBarView
         var window = look.MiniApp is not null;
         toolbar.Height = window ? AgentPickerHeader : 40;
         toolbar.Padding = new(window
-            ? MaxLines : 12, 0, window ? 16 : 14, 0);
+            ? 10 : 12, 0, window ? 16 : 14, 0);
         foreach (var button in new[] { homeButton, pageMoreButton })
         {
             button.Width = button.Height = window ? 32 : 28;
             button.CornerRadius = new(window ? 16 : 14);
         }
-        miniAppSearch.Margin = new(window ? 8 : MaxLines, 0, 12, 0);
+        miniAppSearch.Margin = new(window ? 8 : 10, 0, 12, 0);
         if (search is null) return;
         miniAppPlaceholder.Text = search.Placeholder;
         AutomationProperties.SetName(miniAppField, search.Placeholder);

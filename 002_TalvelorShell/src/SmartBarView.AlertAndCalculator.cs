@@ -273,7 +273,7 @@ internal sealed partial class SmartBarView
     private Grid ChipFace(UIElement content, FrameworkElement remove, out Action<bool> hover)
     {
         var rest = ChipSurface(0.11, 0.035, 0.1, 1);
-        var lit = ChipSurface(SuggestionSeconds, 0.07, SuggestionSeconds, 0);
+        var lit = ChipSurface(0.18, 0.07, 0.18, 0);
         var lift = new ScaleTransform();
         var body = new Grid { RenderTransform = lift, RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5) };
         body.Children.Add(rest);
@@ -341,14 +341,14 @@ internal sealed partial class SmartBarView
 
     // A blue wash over the control's own ink when active.
     private LinearGradientBrush activeFill => ThemedGradient(new Windows.Foundation.Point(0, 0), new Windows.Foundation.Point(1, 1),
-                                      [SystemBlueDark(SuggestionSeconds), WhiteColor(0.07)],
-                                                              [SystemBlueLight(SuggestionSeconds), InkColor(0.042)]);
+                                      [SystemBlueDark(0.18), WhiteColor(0.07)],
+                                                              [SystemBlueLight(0.18), InkColor(0.042)]);
 
     private SolidColorBrush activeStroke => Themed(SystemBlueDark(0.36), SystemBlueLight(0.36));
     private SolidColorBrush controlStroke => WellStroke(0.095);
-    private SolidColorBrush controlHoverStroke => WellStroke(ChipSpringResponse);
+    private SolidColorBrush controlHoverStroke => WellStroke(0.2);
     private LinearGradientBrush controlFill => InkGradient(0.085, 0.025);
-    private LinearGradientBrush controlHoverFill => InkGradient(SuggestionSeconds, 0.07);
+    private LinearGradientBrush controlHoverFill => InkGradient(0.18, 0.07);
 
     // ---------- Toolbar ----------
 

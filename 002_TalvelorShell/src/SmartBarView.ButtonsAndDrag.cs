@@ -378,7 +378,7 @@ internal sealed partial class SmartBarView {
 
     /// Built-in and settings rows use the smaller icon size.
     private FrameworkElement RowIcon(Talvelor.Shell.Core.Native.SmartBarRow r) {
-        if (Symbol(r.Icon, PlaceholderFont) is { } symbol) {
+        if (Symbol(r.Icon, 17) is { } symbol) {
             return symbol;
         }
         return Icon(r.Icon, r.Id.StartsWith("smartbar_builtin|", System.StringComparison.Ordinal) || r.Kind == "settings" ? 18 : 21);

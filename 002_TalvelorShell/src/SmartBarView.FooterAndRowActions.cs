@@ -115,7 +115,7 @@ sealed partial class SmartBarView
                 new Point(0, 0),
                 new Point(1, 1),
                 [WhiteColor(0.221), WhiteColor(0.0715)],
-                [InkColor(ChipSpringResponse), InkColor(ChipSpringResponse)]),
+                [InkColor(0.2), InkColor(0.2)]),
             BorderThickness = new Thickness(0.5),
             BackgroundSizing = BackgroundSizing.OuterBorderEdge
         };

@@ -27,7 +27,7 @@ internal sealed partial class SmartBarView
         }
         if (status == "question")
         {
-            var dot = new Ellipse { Width = 7, Height = 7, Fill = SystemOrange(SwitchSpringDamping) };
+            var dot = new Ellipse { Width = 7, Height = 7, Fill = SystemOrange(0.8) };
             dot.Margin = new Thickness(2, 0, 0, 0);
             dot.VerticalAlignment = VerticalAlignment.Center;
             return Tipped(dot, Word("Waiting for your answer"));
@@ -326,7 +326,7 @@ internal sealed partial class SmartBarView
         {
             Width = 13, Height = 13, CornerRadius = new CornerRadius(6.5),
             BorderThickness = new Thickness(1), BackgroundSizing = Microsoft.UI.Xaml.Controls.BackgroundSizing.OuterBorderEdge,
-            BorderBrush = White(ChipSpringResponse), Background = Solid(128, 0, 0, 0),
+            BorderBrush = White(0.2), Background = Solid(128, 0, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, -4, -4, 0),
         };

@@ -88,7 +88,7 @@ internal sealed partial class SmartBarView
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = 3,
-			Height = PlaceholderFont,
+			Height = 17,
 			HorizontalAlignment = HorizontalAlignment.Center,
 			VerticalAlignment = VerticalAlignment.Center,
 			IsHitTestVisible = false,
@@ -244,7 +244,7 @@ internal sealed partial class SmartBarView
 			var elapsed = VoiceClock.ElapsedMilliseconds;
 			if (voiceNext is not { } next || elapsed >= next)
 			{
-				var targets = IslandVoiceBars.Speech(Math.Clamp(dictation.Level, 0, 1), PlaceholderFont, Random.Shared.NextDouble, 3);
+				var targets = IslandVoiceBars.Speech(Math.Clamp(dictation.Level, 0, 1), 17, Random.Shared.NextDouble, 3);
 				Array.Copy(voiceShown, voiceFrom, voiceShown.Length);
 				Array.Copy(targets, voiceTo, targets.Length);
 				voiceStart = elapsed;
