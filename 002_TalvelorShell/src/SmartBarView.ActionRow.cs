@@ -120,7 +120,7 @@ internal sealed partial class SmartBarView
             () =>
                 IslandView.Lucide(
                     ActionScribble,
-                    WindowRadius,
+                    20,
                     1.8,
                     muted
                 )
@@ -201,7 +201,7 @@ internal sealed partial class SmartBarView
         };
         modelChevron = IslandView.Lucide(
             MarkModelChevron,
-            AgentPickerBarSide,
+            14,
             2.86,
             foreground
         );
@@ -235,7 +235,7 @@ internal sealed partial class SmartBarView
             () =>
                 IslandView.Lucide(
                     ActionHouse,
-                    BarKeycap,
+                    22,
                     1.5,
                     muted
                 )

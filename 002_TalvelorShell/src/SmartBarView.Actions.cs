@@ -268,7 +268,7 @@ internal sealed partial class SmartBarView
         miniAppSearchFade?.Show(search is not null);
         closeButton.Visibility = Shows(look.MiniApp is null);
         var window = look.MiniApp is not null;
-        toolbar.Height = window ? AgentPickerHeader : 40;
+        toolbar.Height = window ? 56 : 40;
         toolbar.Padding = new(window
             ? 10 : 12, 0, window ? 16 : 14, 0);
         foreach (var button in new[] { homeButton, pageMoreButton })
@@ -357,7 +357,7 @@ internal sealed partial class SmartBarView
         if (rowActionsOverChat)
         {
             rowActionsFoot = app is null
-                ? 6 : AgentPickerHeader;
+                ? 6 : 56;
             PlaceGlassPanels();
         }
         RenderMiniAppSearch(look, previous);
@@ -376,7 +376,7 @@ internal sealed partial class SmartBarView
                 true, () => bar.MiniAppPrimary(id)));
             miniAppButtons.Children.Add(new WinUI.Controls.Border
             {
-                Width = 1, Height = AgentPickerBarSide,
+                Width = 1, Height = 14,
                 Margin = new(4, 0, 4, 0),
                 Background = PlainInk(0.1),
                 VerticalAlignment = WinUI.VerticalAlignment.Center,
@@ -410,10 +410,10 @@ internal sealed partial class SmartBarView
                 _ => new WinUI.Controls.ProgressRing
                 {
                     IsActive = true,
-                    Width = AgentPickerBarSide,
-                    Height = AgentPickerBarSide,
-                    MinWidth = AgentPickerBarSide,
-                    MinHeight = AgentPickerBarSide,
+                    Width = 14,
+                    Height = 14,
+                    MinWidth = 14,
+                    MinHeight = 14,
                     Foreground = Ink(0.6),
                 },
             };
@@ -423,7 +423,7 @@ internal sealed partial class SmartBarView
             return leading;
         }
         if (app.Icon != "")
-            Add(Icon(app.Icon, PanelRadius), false);
+            Add(Icon(app.Icon, 18), false);
         var name = app.Title != "" ? app.Title : app.Plugin;
         Add(MiniAppText(name, 13, foreground), true);
         if (app.Subtitle != "")

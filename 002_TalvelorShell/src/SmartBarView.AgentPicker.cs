@@ -139,7 +139,7 @@ internal sealed partial class SmartBarView
 		var header = new Grid { ColumnSpacing = 10, Padding = new Thickness(AgentPickerBarSide, 0, AgentPickerBarSide, 0) };
 		header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 		header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-		FrameworkElement mark = Icon(picker.Mark, BarKeycap);
+		FrameworkElement mark = Icon(picker.Mark, 22);
 		mark.Margin = new Thickness(3);
 		mark.VerticalAlignment = VerticalAlignment.Center;
 		header.Children.Add(mark);

@@ -62,7 +62,7 @@ internal sealed partial class SmartBarView
         };
         alertButtons.Children.Add(alertCancelBox);
         alertButtons.Children.Add(alertConfirmBox);
-        var dialog = new StackPanel { Spacing = WindowRadius };
+        var dialog = new StackPanel { Spacing = 20 };
         dialog.Children.Add(alertTitle);
         dialog.Children.Add(alertScroll);
         dialog.Children.Add(alertButtons);
@@ -138,8 +138,8 @@ internal sealed partial class SmartBarView
     {
         if (alertOverlay is not { Visibility: Visibility.Visible, ActualHeight: > 0 }
             || alertScroll is null || alertTitle is null || alertButtons is null) return;
-        var titleBlock = alertTitle.Visibility == Visibility.Visible ? alertTitle.DesiredSize.Height + WindowRadius : 0;
-        var room = alertOverlay.ActualHeight - 80 - 32 - titleBlock - WindowRadius - alertButtons.DesiredSize.Height;
+        var titleBlock = alertTitle.Visibility == Visibility.Visible ? alertTitle.DesiredSize.Height + 20 : 0;
+        var room = alertOverlay.ActualHeight - 80 - 32 - titleBlock - 20 - alertButtons.DesiredSize.Height;
         alertScroll.Height = Math.Clamp(room, 0, 180);
     }
 
@@ -161,7 +161,7 @@ internal sealed partial class SmartBarView
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.Children.Add(CalculatorSide(0, out calculatorExpression, out calculatorOperation));
-        var arrow = IslandView.Lucide(MarkArrowRight, WindowRadius, 2.3, muted);
+        var arrow = IslandView.Lucide(MarkArrowRight, 20, 2.3, muted);
         Grid.SetColumn(arrow, 1);
         grid.Children.Add(arrow);
         grid.Children.Add(CalculatorSide(2, out calculatorResult, out calculatorResultLabel));
@@ -193,7 +193,7 @@ internal sealed partial class SmartBarView
     {
         text = new TextBlock
         {
-            FontSize = GlyphFade, LineHeight = 33.4, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
+            FontSize = 28, LineHeight = 33.4, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             FontWeight = FontWeights.Medium, Foreground = foreground,
             TextWrapping = TextWrapping.NoWrap
         };

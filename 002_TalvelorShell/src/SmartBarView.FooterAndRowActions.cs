@@ -48,7 +48,7 @@ sealed partial class SmartBarView
 
         var controls = new StackPanel {Orientation = Controls.Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center};
         var settings = footerGear = Button("Settings (Ctrl+,)", () => bar.Toolbar(id, "settings"), true);
-        SetChild(settings, Centered(IslandView.Lucide(ActionGear, WindowRadius, 1.8, gearInk)));
+        SetChild(settings, Centered(IslandView.Lucide(ActionGear, 20, 1.8, gearInk)));
         Label("Settings", word => AutomationProperties.SetName(settings, word));
         controls.Children.Add(Slot(settings));
         footerPin = Button("Pin Window (Ctrl+P)", () => bar.Toolbar(id, "pin"), true);
@@ -147,7 +147,7 @@ sealed partial class SmartBarView
         actionsSearch = new TextBox
         {
             PlaceholderText = Word("Search actions..."),
-            FontSize = AgentPickerBarSide,
+            FontSize = 14,
             Padding = new Thickness(0),
             MinHeight = 0,
             IsSpellCheckEnabled = false,
@@ -225,8 +225,8 @@ sealed partial class SmartBarView
         Media.Brush fill = new Media.SolidColorBrush(rest);
         var pill = new Border
         {
-            Height = WindowRadius,
-            MinWidth = BottomBarHeight,
+            Height = 20,
+            MinWidth = 44,
             Padding = new Thickness(8, 0, 8, 0),
             CornerRadius = new CornerRadius(10),
             Background = fill,

@@ -341,7 +341,7 @@ internal sealed partial class SmartBarView
     {
         var keycap = Themed(WhiteColor(0.9), InkColor(0.9));
         var lit = Themed(WhiteColor(1), InkColor(1));
-        var button = new ButtonBox(() => bar.SendButton(id)) { Width = GlyphFade, Height = GlyphFade,
+        var button = new ButtonBox(() => bar.SendButton(id)) { Width = 28, Height = 28,
             CornerRadius = new CornerRadius(14), Background = keycap,
             VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed, Tag = "button" };
         button.Children.Add(Centered(IslandView.Lucide(ArrowUp, 18, 2.4, Themed(

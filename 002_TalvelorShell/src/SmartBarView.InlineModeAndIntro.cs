@@ -24,7 +24,7 @@ internal sealed partial class SmartBarView
     {
         Microsoft.UI.Xaml.Controls.Border Glass() => new()
         {
-            CornerRadius = new(AgentPickerBarSide),
+            CornerRadius = new(14),
             BorderThickness = IslandView.CrystalEdge
         };
         var outline = new Microsoft.UI.Xaml.Media.GeometryGroup();
@@ -96,7 +96,7 @@ internal sealed partial class SmartBarView
         };
         var track = new Microsoft.UI.Xaml.Controls.Border
         {
-            Width = WindowRadius,
+            Width = 20,
             Height = 12,
             CornerRadius = new(6),
             Padding = new(2),
@@ -118,8 +118,8 @@ internal sealed partial class SmartBarView
         inlineButton = new InvokeBorder(() => bar.Toolbar(id, "inlineMode"), InlineModeEnabled,
             InvokeBorder.Role.Button)
         {
-            Height = GlyphFade,
-            CornerRadius = new(AgentPickerBarSide),
+            Height = 28,
+            CornerRadius = new(14),
             // Transparent fill keeps the hit region across the whole pill; the two
             // glasses supply every pixel of fill and ring.
             Background = clear,
@@ -231,20 +231,20 @@ internal sealed partial class SmartBarView
         intro.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
         introTitle = new()
         {
-            FontSize = BarKeycap,
+            FontSize = 22,
             LineHeight = 26.2,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             FontWeight = Microsoft.UI.Text.FontWeights.Bold,
             Foreground = foreground,
             TextWrapping = TextWrapping.Wrap,
-            Margin = new(WindowRadius, 24, WindowRadius, 16)
+            Margin = new(20, 24, 20, 16)
         };
         intro.Children.Add(introTitle);
         var body = new Microsoft.UI.Xaml.Controls.Grid();
         // Both states centred in the body row; the description wraps.
         introDescription = new()
         {
-            FontSize = AgentPickerBarSide,
+            FontSize = 14,
             LineHeight = 16.7,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             Foreground = muted,
@@ -253,7 +253,7 @@ internal sealed partial class SmartBarView
             TextWrapping = TextWrapping.Wrap,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new(WindowRadius, 0, WindowRadius, 0)
+            Margin = new(20, 0, 20, 0)
         };
         // Typed state: the return keycap above the "Press Enter to send" hint.
         introTyped = new()
@@ -265,7 +265,7 @@ internal sealed partial class SmartBarView
         introTyped.Children.Add(ReturnHint());
         introHint = new()
         {
-            FontSize = AgentPickerBarSide,
+            FontSize = 14,
             Foreground = muted,
             Opacity = 0.6,
             HorizontalAlignment = HorizontalAlignment.Center
@@ -455,21 +455,21 @@ internal sealed partial class SmartBarView
     private FrameworkElement LiveScreenFace()
     {
         liveScreenAction.Button.BorderThickness = new(0);
-        liveLit = new() { CornerRadius = new(AgentPickerBarSide), Opacity = 0 };
+        liveLit = new() { CornerRadius = new(14), Opacity = 0 };
         liveTint = new()
         {
-            CornerRadius = new(AgentPickerBarSide),
+            CornerRadius = new(14),
             BorderThickness = IslandView.CrystalEdge,
             BackgroundSizing = BackgroundSizing.OuterBorderEdge,
             Opacity = 0 // the idle face starts at the unlit rest slot of its fade
         };
-        var face = IslandView.Lucide(ActionDisplay, BarKeycap, 1.5, liveInk);
+        var face = IslandView.Lucide(ActionDisplay, 22, 1.5, liveInk);
         face.HorizontalAlignment = HorizontalAlignment.Center;
         face.VerticalAlignment = VerticalAlignment.Center;
         liveFace = new()
         {
-            Width = GlyphFade,
-            Height = GlyphFade,
+            Width = 28,
+            Height = 28,
             // Layers: the lit plate, the glass tint, then the mark.
             Children = { liveLit, liveTint, face }
         };

@@ -64,7 +64,7 @@ internal sealed partial class SmartBarView
     private readonly double[] voiceFrom = new double[IslandVoiceBars.Count];
     private readonly double[] voiceTo = new double[IslandVoiceBars.Count];
     // The transcribing fill over the dictation capsule, its pill's radius.
-    private readonly TranscribingBar voiceProgress = new(AgentPickerBarSide);
+    private readonly TranscribingBar voiceProgress = new(14);
 
     /// <summary>Whether a press is the element's to take: a primary press, not a right click.</summary>
     private static bool Consumes(object sender, PointerRoutedEventArgs e) =>
@@ -96,7 +96,7 @@ internal sealed partial class SmartBarView
     private void PlaceRowActions(bool overChat)
     {
         rowActionsOverChat = overChat;
-        rowActionsFoot = overChat && look?.MiniApp is not null ? AgentPickerHeader : 6;
+        rowActionsFoot = overChat && look?.MiniApp is not null ? 56 : 6;
     }
 
     /// <summary>One row of the row actions panel: its title and its keys; the pointer hovers it

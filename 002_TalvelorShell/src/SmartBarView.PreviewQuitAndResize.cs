@@ -205,7 +205,7 @@ internal sealed partial class SmartBarView
         // The warning glyph's optical family: hollow like search/delete.
         var warning = IslandView.Lucide(
             MarkQuitWarning,
-            WindowRadius,
+            20,
             2.1,
             Themed(Color.FromArgb(255, 0xFF, 0xD6, 0x00), Color.FromArgb(255, 0xFF, 0xCC, 0x00))
         );
@@ -215,7 +215,7 @@ internal sealed partial class SmartBarView
         word.Children.Add(
             Said(new TextBlock
             {
-                FontSize = AgentPickerBarSide,
+                FontSize = 14,
                 LineHeight = 16.7,
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                 FontWeight = FontWeights.Medium,
@@ -242,7 +242,7 @@ internal sealed partial class SmartBarView
         var panel = new Border
         {
             MaxWidth = 300,
-            Padding = new(WindowRadius, 16, WindowRadius, 16),
+            Padding = new(20, 16, 20, 16),
             CornerRadius = new(10),
             Background = Themed(Color.FromArgb(255, 0x1E, 0x1E, 0x1E), Color.FromArgb(255, 0xFF, 0xFF, 0xFF)),
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -171,7 +171,7 @@ internal sealed partial class SmartBarView
             if (index > 0)
                 promptList.Children.Add(new Microsoft.UI.Xaml.Controls.Border
                 {
-                    Height = 0.5, Background = PlainInk(0.1), Margin = new Thickness(WindowRadius, 0, WindowRadius, 0),
+                    Height = 0.5, Background = PlainInk(0.1), Margin = new Thickness(20, 0, 20, 0),
                 });
             var row = PromptRow(prompts[index], index);
             promptRows.Add(row);
@@ -196,7 +196,7 @@ internal sealed partial class SmartBarView
             });
         content.Children.Add(new TextBlock
         {
-            Text = group.Name, FontSize = AgentPickerBarSide, LineHeight = 16.7,
+            Text = group.Name, FontSize = 14, LineHeight = 16.7,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight, FontWeight = FontWeights.Medium,
             VerticalAlignment = VerticalAlignment.Center,
         });

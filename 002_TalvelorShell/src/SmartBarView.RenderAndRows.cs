@@ -196,7 +196,7 @@ sealed partial class SmartBarView
             if (settingsForCommand + agent.Key + agent.Icon + agent.Title != shownAgent)
             {
                 shownAgent = settingsForCommand + agent.Key + agent.Icon + agent.Title;
-                agentButton.Child = Icon(agent.Icon, WindowRadius);
+                agentButton.Child = Icon(agent.Icon, 20);
                 var kind = Word(settingsForCommand ? "Command Settings" : "Default Agent");
                 ToolTipService.SetToolTip(agentButton, $"{kind}: {agent.Title}");
                 AutomationProperties.SetName(agentSlot, kind);
@@ -402,7 +402,7 @@ sealed partial class SmartBarView
 
         var subtitle = r.Subtitle == "" ? null : new TextBlock
         {
-            Text = r.Subtitle, FontSize = AgentPickerBarSide, Foreground = muted,
+            Text = r.Subtitle, FontSize = 14, Foreground = muted,
             TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1,
         };
         // Title and subtitle share one line while the subtitle is short; a long
@@ -416,12 +416,12 @@ sealed partial class SmartBarView
         };
         line.Children.Add(new TextBlock
         {
-            Text = r.Title, FontSize = AgentPickerBarSide, Foreground = foreground,
+            Text = r.Title, FontSize = 14, Foreground = foreground,
             TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1,
         });
         if (r.Mark != "")
         {
-            var mark = Icon(r.Mark, AgentPickerBarSide);
+            var mark = Icon(r.Mark, 14);
             mark.VerticalAlignment = VerticalAlignment.Center;
             line.Children.Add(mark);
         }

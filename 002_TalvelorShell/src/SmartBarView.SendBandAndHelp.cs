@@ -40,7 +40,7 @@ internal sealed partial class SmartBarView
         keycaps.Children.Add(Cap(Centered(IslandView.Lucide(ReturnTall, 12.06, 2.49, glyphBrush))));
         var button = new ButtonBox(() => bar.SendToAi(id))
         {
-            Width = 64, Height = GlyphFade, CornerRadius = new CornerRadius(AgentPickerBarSide),
+            Width = 64, Height = 28, CornerRadius = new CornerRadius(14),
             Background = Themed(WhiteColor(0.847), InkColor(0.847)),
             VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed, Opacity = 0, Tag = "button",
         };
@@ -73,7 +73,7 @@ internal sealed partial class SmartBarView
         var lit = Themed(WhiteColor(1), InkColor(1));
         var button = new ButtonBox(() => bar.Key(id, 27, false, false, false, false))
         {
-            Width = GlyphFade, Height = GlyphFade, CornerRadius = new CornerRadius(AgentPickerBarSide),
+            Width = 28, Height = 28, CornerRadius = new CornerRadius(14),
             Background = face, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed, Tag = "button",
         };
         button.Children.Add(new Border
@@ -96,7 +96,7 @@ internal sealed partial class SmartBarView
     }
 
     /// <summary>A fixed-size slot holding one control.</summary>
-    static Grid Slot(UIElement control) => new() { Width = AgentPickerRow, Height = 32, Children = { control } };
+    static Grid Slot(UIElement control) => new() { Width = 38, Height = 32, Children = { control } };
 
     /// <summary>A bar button: padded content on a transparent plate that flexes when pressed.</summary>
     static Border BarButton(UIElement content)
@@ -222,7 +222,7 @@ internal sealed partial class SmartBarView
         help.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         help.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         help.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
-        helpColumns = new Grid { ColumnSpacing = 24, Margin = new Thickness(WindowRadius, 0, WindowRadius, 0) };
+        helpColumns = new Grid { ColumnSpacing = 24, Margin = new Thickness(20, 0, 20, 0) };
         Grid.SetRow(helpColumns, 1);
         help.Children.Add(helpColumns);
         Grid.SetRow(help, 1);

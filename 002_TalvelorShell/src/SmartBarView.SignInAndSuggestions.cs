@@ -82,7 +82,7 @@ internal sealed partial class SmartBarView
     {
         double w = signInSlot.ActualWidth, h = signInSlot.ActualHeight;
         if (w <= 0 || h <= 0) return (460, false, 12);
-        return (Math.Max(w - 24, 200), h < 170, Math.Min(12, Math.Max((h - AgentPickerHeader) / 2, 0)));
+        return (Math.Max(w - 24, 200), h < 170, Math.Min(12, Math.Max((h - 56) / 2, 0)));
     }
 
     void ShowSignIn(Talvelor.Shell.Core.Native.SmartBarSignIn signIn)
@@ -110,7 +110,7 @@ internal sealed partial class SmartBarView
         suggestions.Children.Add(Said(new TextBlock
         {
             FontSize = 12, LineHeight = 12 + 2.3, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
-            FontWeight = FontWeights.Medium, Foreground = muted, Margin = new Thickness(BarKeycap, 10, 10, 4),
+            FontWeight = FontWeights.Medium, Foreground = muted, Margin = new Thickness(22, 10, 10, 4),
         }, "Suggested Context"));
         suggestionRows = new StackPanel { Margin = new Thickness(10, 0, 10, 6) };
         suggestions.Children.Add(suggestionRows);
@@ -314,8 +314,8 @@ internal sealed partial class SmartBarView
         homeIsBack = back;
         var ink = toolInks[homeButton];
         SetChild(homeButton, Centered(back
-            ? IslandView.Lucide(ToolBack, PanelRadius, 2.56, ink)
-            : IslandView.Lucide(ToolHome, AgentPickerBarSide, 1.69, ink)));
+            ? IslandView.Lucide(ToolBack, 18, 2.56, ink)
+            : IslandView.Lucide(ToolHome, 14, 1.69, ink)));
     }
 
     /// <summary>The pin button's glyph: its shape is kept so the fill can follow the pinned

@@ -35,8 +35,8 @@ internal sealed partial class SmartBarView
 	{
 		var canvas = new Microsoft.UI.Xaml.Controls.Canvas
 		{
-			Width = WindowRadius,
-			Height = WindowRadius,
+			Width = 20,
+			Height = 20,
 		};
 		var path = new Microsoft.UI.Xaml.Shapes.Path
 		{
@@ -117,12 +117,12 @@ internal sealed partial class SmartBarView
 		voiceCapsule = new SmartBarView.GlassCapsule(new Thickness(0))
 		{
 			Width = 98,
-			Height = GlyphFade,
+			Height = 28,
 			VerticalAlignment = VerticalAlignment.Center,
 			Visibility = Visibility.Collapsed,
 			Child = content,
 		};
-		GlassBead(voiceCapsule, AgentPickerBarSide);
+		GlassBead(voiceCapsule, 14);
 		Label("Voice Input", word => AutomationProperties.SetName(voiceCapsule, word));
 		var glass = new GlassBackdrop(light);
 		var menu = new MenuFlyout
