@@ -66,8 +66,8 @@ internal sealed partial class SmartBarView
             SystemBackdrop = moreGlass,
             MenuFlyoutPresenterStyle = MenuPresenter(light),
         };
-        moreMenu.Items.Add(MenuItem("Screen Shot", "\uE722", "screenshot"));
-        moreMenu.Items.Add(MenuItem("Upload File", "\uE898", "upload"));
+        moreMenu.Items.Add(MenuItem("Screen Shot", ScreenShotGlyph, "screenshot"));
+        moreMenu.Items.Add(MenuItem("Upload File", UploadGlyph, "upload"));
         MenuWatch.Track(moreMenu);
         moreMenu.Closed += (_, _) =>
         {

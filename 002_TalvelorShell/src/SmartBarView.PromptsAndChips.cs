@@ -61,7 +61,7 @@ internal sealed partial class SmartBarView
         {
             Width = BarKeycap, Height = BarKeycap, CornerRadius = new CornerRadius(11), BorderThickness = IslandView.CrystalEdge,
             BackgroundSizing = Microsoft.UI.Xaml.Controls.BackgroundSizing.OuterBorderEdge, Background = controlFill,
-            BorderBrush = controlStroke, Child = Centered(IslandView.Lucide("M2.8 12 h.01 M12 12 h.01 M21.2 12 h.01", 15.5, 4.58, foreground)),
+            BorderBrush = controlStroke, Child = Centered(IslandView.Lucide(MarkRowMore, 15.5, 4.58, foreground)),
         };
         dots.PointerEntered += delegate { hovered = index; PaintRow(index); };
         Leaves(dots, delegate { hovered = -1; PaintRow(index); });

@@ -82,7 +82,7 @@ internal sealed partial class SmartBarView
 		{
 			Width = GridLength.Auto,
 		});
-		voiceCancel = CapsuleButton("M18 6 L6 18 M6 6 L18 18", "Cancel (Esc)", "voiceCancel");
+		voiceCancel = CapsuleButton(XGlyph, "Cancel (Esc)", "voiceCancel");
 		capsuleRow.Children.Add(voiceCancel);
 		voiceBars = new StackPanel
 		{
@@ -131,8 +131,8 @@ internal sealed partial class SmartBarView
 			SystemBackdrop = glass,
 			MenuFlyoutPresenterStyle = MenuPresenter(light),
 		};
-		menu.Items.Add(MenuItem("Settings", "\uE713", "voiceSettings"));
-		menu.Items.Add(MenuItem("History", "\uE81C", "voiceHistory"));
+		menu.Items.Add(MenuItem("Settings", SettingsGlyph, "voiceSettings"));
+		menu.Items.Add(MenuItem("History", HistoryGlyph, "voiceHistory"));
 		MenuWatch.Track(menu);
 		retints.Add(() =>
 		{
