@@ -311,7 +311,7 @@ internal sealed partial class SmartBarView
             return;
         e.Handled = true;
         glyphScroll.ChangeView(
-            glyphScroll.HorizontalOffset - props.MouseWheelDelta / 120d * 48,
+            glyphScroll.HorizontalOffset - props.MouseWheelDelta / 120d * GlyphWheelStep,
             null,
             null
         );

@@ -44,10 +44,10 @@ internal sealed partial class SmartBarView
             || !new ViewManagement.UISettings().AnimationsEnabled) return;
         var board = new Animation.Storyboard();
         SpringFrames.Add(board, liveLit, "Opacity", from.Lit, target.Lit,
-            0.15, 1, true, false);
+            LiveSpringResponse, LiveSpringDamping, true, false);
         SpringFrames.Add(board, liveTint, "Opacity", from.Tint, target.Tint,
-            0.15, 1, true, false);
-        SpringFrames.AddColor(board, liveInk, from.Ink, target.Ink, 0.15, 1);
+            LiveSpringResponse, LiveSpringDamping, true, false);
+        SpringFrames.AddColor(board, liveInk, from.Ink, target.Ink, LiveSpringResponse, LiveSpringDamping);
         board.Completed += (_, _) =>
         {
             if (liveRun == board) liveRun = null;
@@ -268,7 +268,7 @@ internal sealed partial class SmartBarView
         miniAppSearchFade?.Show(search is not null);
         closeButton.Visibility = Shows(look.MiniApp is null);
         var window = look.MiniApp is not null;
-        toolbar.Height = window ? 56 : 40;
+        toolbar.Height = window ? 56 : ToolbarHeight;
         toolbar.Padding = new(window
             ? 10 : 12, 0, window ? 16 : 14, 0);
         foreach (var button in new[] { homeButton, pageMoreButton })
@@ -341,7 +341,7 @@ internal sealed partial class SmartBarView
             Orientation = WinUI.Controls.Orientation.Horizontal,
             Spacing = 6, VerticalAlignment = WinUI.VerticalAlignment.Center,
         };
-        miniAppButtonsCapsule = GlassGroup(miniAppButtons, 40, 6);
+        miniAppButtonsCapsule = GlassGroup(miniAppButtons, BottomCapsule, 6);
         miniAppButtonsCapsule.HorizontalAlignment = WinUI.HorizontalAlignment.Right;
         WinUI.Controls.Grid.SetColumn(miniAppButtonsCapsule, 1);
         miniAppBar.Children.Add(miniAppButtonsCapsule);

@@ -103,7 +103,7 @@ internal sealed partial class SmartBarView
 		var content = new Grid();
 		content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(AgentPickerHeader) });
 		content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-		content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(48) });
+		content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(AgentPickerBar) });
 		content.Children.Add(AgentHeader(picker));
 		agentRows = new StackPanel { Spacing = 4, Padding = new Thickness(8, 6, 8, 6) };
 		var rows = new ScrollViewer
@@ -256,7 +256,7 @@ internal sealed partial class SmartBarView
 			};
 			var button = new InvokeBorder(() => PickAgent(effort.Action), () => effort.Selected, InvokeBorder.Role.Radio)
 			{
-				Height = 26,
+				Height = AgentPickerSegment,
 				CornerRadius = new CornerRadius(8),
 				Padding = new Thickness(compact ? 7 : 10, 0, compact ? 7 : 10, 0),
 				BorderThickness = new Thickness(1),

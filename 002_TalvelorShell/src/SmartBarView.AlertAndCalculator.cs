@@ -250,7 +250,7 @@ internal sealed partial class SmartBarView
         { e.Handled = true; HoverCopyAnswer(false); bar.CopyAnswer(id); };
         Label("Copy Answer", word => AutomationProperties.SetName(copyAnswer, word));
         Label("Copy Answer (Enter)", word => ToolTipService.SetToolTip(copyAnswer, word));
-        var group = GlassGroup(copyAnswer, 40, 6);
+        var group = GlassGroup(copyAnswer, BottomCapsule, 6);
         group.HorizontalAlignment = HorizontalAlignment.Right;
         copyAnswerBar = new Grid { Height = BottomBarHeight, Margin = new Thickness(8, 0, 8, 8), Visibility = Visibility.Collapsed, Children = { group } };
         return copyAnswerBar;

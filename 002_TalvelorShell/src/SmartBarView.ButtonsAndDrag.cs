@@ -100,11 +100,11 @@ internal sealed partial class SmartBarView {
         }
         var story = new Storyboard();
         if (glyph is not null) {
-            CurveFrames.AddColor(story, glyph, start.Item1, glyphColor, 0.15, CurveFrames.EaseIn, false);
+            CurveFrames.AddColor(story, glyph, start.Item1, glyphColor, ButtonEaseSeconds, CurveFrames.EaseIn, false);
         }
-        CurveFrames.AddColor(story, stops[0], start.Item2, from, 0.15, CurveFrames.EaseIn, true);
-        CurveFrames.AddColor(story, stops[1], start.Item3, to, 0.15, CurveFrames.EaseIn, true);
-        CurveFrames.AddColor(story, look.Edge, start.Item4, edge.Color, 0.15, CurveFrames.EaseIn, false);
+        CurveFrames.AddColor(story, stops[0], start.Item2, from, ButtonEaseSeconds, CurveFrames.EaseIn, true);
+        CurveFrames.AddColor(story, stops[1], start.Item3, to, ButtonEaseSeconds, CurveFrames.EaseIn, true);
+        CurveFrames.AddColor(story, look.Edge, start.Item4, edge.Color, ButtonEaseSeconds, CurveFrames.EaseIn, false);
         look.Run = story;
         story.Begin();
     }
@@ -172,7 +172,7 @@ internal sealed partial class SmartBarView {
                 pressed = null;
                 return;
             }
-            if (Math.Abs(p.Position.X - origin.X) + Math.Abs(p.Position.Y - origin.Y) < 4) {
+            if (Math.Abs(p.Position.X - origin.X) + Math.Abs(p.Position.Y - origin.Y) < DragSlop) {
                 return;
             }
             pressed = null;
@@ -239,7 +239,7 @@ internal sealed partial class SmartBarView {
             return;
         }
         // VK_RBUTTON when the mouse buttons are swapped, else VK_LBUTTON.
-        var button = NativeMethods.GetSystemMetrics(SmSwapButton) != 0 ? 2 : 1;
+        var button = NativeMethods.GetSystemMetrics(SmSwapButton) != 0 ? VkRButton : VkLButton;
         dragFrom = (start.X, start.Y, from.Left, from.Top);
         dragMoved = false;
         var poll = root.DispatcherQueue.CreateTimer();

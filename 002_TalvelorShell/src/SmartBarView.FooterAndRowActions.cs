@@ -62,7 +62,7 @@ sealed partial class SmartBarView
         Label("Pin Window", word => AutomationProperties.SetName(footerPin, word));
         controls.Children.Add(Slot(footerPin));
         controls.Children.Add(footerUpdate = UpdateButton());
-        var footerGroup = GlassGroup(controls, 40, 4);
+        var footerGroup = GlassGroup(controls, BottomCapsule, 4);
         footerGroup.HorizontalAlignment = HorizontalAlignment.Left;
         footerControls = footerGroup;
         footer.Children.Add(footerGroup);
@@ -81,7 +81,7 @@ sealed partial class SmartBarView
         actionsButton = BarButton(action);
         actionsButtonBox = new ButtonBox(() => bar.ActionsButton(id)) {VerticalAlignment = VerticalAlignment.Center};
         actionsButtonBox.Children.Add(actionsButton);
-        actionsCapsule = GlassGroup(actionsButtonBox, 40, 6);
+        actionsCapsule = GlassGroup(actionsButtonBox, BottomCapsule, 6);
         actionsCapsule.HorizontalAlignment = HorizontalAlignment.Right;
         actionsCapsule.Visibility = Visibility.Collapsed;
         actionsButton.PointerEntered += (_, _) => PaintBarButton(actionsButton, true);

@@ -24,7 +24,7 @@ internal sealed partial class SmartBarView
     {
         miniAppLoading = new Grid
         {
-            Height = 12,
+            Height = LoadingGlow,
             Margin = new Thickness(0, -6, 0, 0),
             VerticalAlignment = VerticalAlignment.Top,
             IsHitTestVisible = false,

@@ -179,8 +179,8 @@ namespace Talvelor.Shell
         {
             var style = Presenter(typeof(MenuFlyoutPresenter), light);
             style.Setters.Add(new Setter(Control.BackgroundProperty, ClearFill));
-            style.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(12)));
-            style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0, 4, 0, 4)));
+            style.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(SystemMenuRadius)));
+            style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0, SystemMenuPadding, 0, SystemMenuPadding)));
             style.Setters.Add(new Setter(FrameworkElement.MinWidthProperty, 0d));
             style.Setters.Add(new Setter(FrameworkElement.MinHeightProperty, 0d));
             return style;
