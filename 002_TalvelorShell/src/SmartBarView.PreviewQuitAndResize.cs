@@ -275,20 +275,20 @@ internal sealed partial class SmartBarView
     // A suggest-mode expansion is the content's own size, not the user's choice, so its grips stay down.
     private void BuildGrips()
     {
-        Grip(1, HorizontalAlignment.Left, VerticalAlignment.Stretch, InputSystemCursorShape.SizeWestEast);
-        Grip(4, HorizontalAlignment.Right, VerticalAlignment.Stretch, InputSystemCursorShape.SizeWestEast);
-        Grip(2, HorizontalAlignment.Stretch, VerticalAlignment.Top, InputSystemCursorShape.SizeNorthSouth);
-        Grip(8, HorizontalAlignment.Stretch, VerticalAlignment.Bottom, InputSystemCursorShape.SizeNorthSouth);
-        Grip(3, HorizontalAlignment.Left, VerticalAlignment.Top, InputSystemCursorShape.SizeNorthwestSoutheast);
-        Grip(12, HorizontalAlignment.Right, VerticalAlignment.Bottom, InputSystemCursorShape.SizeNorthwestSoutheast);
-        Grip(6, HorizontalAlignment.Right, VerticalAlignment.Top, InputSystemCursorShape.SizeNortheastSouthwest);
-        Grip(9, HorizontalAlignment.Left, VerticalAlignment.Bottom, InputSystemCursorShape.SizeNortheastSouthwest);
+        Grip(EdgeLeft, HorizontalAlignment.Left, VerticalAlignment.Stretch, InputSystemCursorShape.SizeWestEast);
+        Grip(EdgeRight, HorizontalAlignment.Right, VerticalAlignment.Stretch, InputSystemCursorShape.SizeWestEast);
+        Grip(EdgeTop, HorizontalAlignment.Stretch, VerticalAlignment.Top, InputSystemCursorShape.SizeNorthSouth);
+        Grip(EdgeBottom, HorizontalAlignment.Stretch, VerticalAlignment.Bottom, InputSystemCursorShape.SizeNorthSouth);
+        Grip(EdgeLeft | EdgeTop, HorizontalAlignment.Left, VerticalAlignment.Top, InputSystemCursorShape.SizeNorthwestSoutheast);
+        Grip(EdgeRight | EdgeBottom, HorizontalAlignment.Right, VerticalAlignment.Bottom, InputSystemCursorShape.SizeNorthwestSoutheast);
+        Grip(EdgeRight | EdgeTop, HorizontalAlignment.Right, VerticalAlignment.Top, InputSystemCursorShape.SizeNortheastSouthwest);
+        Grip(EdgeLeft | EdgeBottom, HorizontalAlignment.Left, VerticalAlignment.Bottom, InputSystemCursorShape.SizeNortheastSouthwest);
     }
 
     private void Grip(int edges, HorizontalAlignment h, VerticalAlignment v, InputSystemCursorShape shape)
     {
         // Corners over the sides where both cross (the tauri cursor zones).
-        var corner = (edges & 5) != 0 && (edges & 10) != 0;
+        var corner = (edges & (EdgeLeft | EdgeRight)) != 0 && (edges & (EdgeTop | EdgeBottom)) != 0;
         var grip = new Border
         {
             Background = clear,
@@ -296,8 +296,8 @@ internal sealed partial class SmartBarView
             VerticalAlignment = v,
             // The thin axis, well within the canvas border's own reach — a grip wider than ~6
             // overlaps the input and its send arrow.
-            Width = corner ? 12 : h == HorizontalAlignment.Stretch ? double.NaN : 5,
-            Height = corner ? 12 : v == VerticalAlignment.Stretch ? double.NaN : 5
+            Width = corner ? CornerGrip : h == HorizontalAlignment.Stretch ? double.NaN : EdgeGrip,
+            Height = corner ? CornerGrip : v == VerticalAlignment.Stretch ? double.NaN : EdgeGrip
         };
         try { GripCursor?.SetValue(grip, InputSystemCursor.Create(shape)); } catch (Exception) { }
         // Pressed, not held; capture pulls the move stream from the bar for the whole drag.
@@ -322,7 +322,7 @@ internal sealed partial class SmartBarView
     {
         foreach (var (grip, edges) in grips)
         {
-            grip.Visibility = Shows(tall || (edges & 10) == 0);
+            grip.Visibility = Shows(tall || (edges & (EdgeTop | EdgeBottom)) == 0);
         }
     }
 
@@ -351,10 +351,10 @@ internal sealed partial class SmartBarView
         var (left, top, right, bottom) = (frame.Left, frame.Top, frame.Right, frame.Bottom);
         var dx = at.X - startX;
         var dy = at.Y - startY;
-        if ((edges & 1) != 0) left = Math.Clamp(left + dx, Math.Min(work.Left, right - minWidth), right - minWidth);
-        if ((edges & 4) != 0) right = Math.Clamp(right + dx, left + minWidth, Math.Max(work.Right, left + minWidth));
-        if ((edges & 2) != 0) top = Math.Clamp(top + dy, Math.Min(work.Top, bottom - minHeight), bottom - minHeight);
-        if ((edges & 8) != 0) bottom = Math.Clamp(bottom + dy, top + minHeight, Math.Max(work.Bottom, top + minHeight));
+        if ((edges & EdgeLeft) != 0) left = Math.Clamp(left + dx, Math.Min(work.Left, right - minWidth), right - minWidth);
+        if ((edges & EdgeRight) != 0) right = Math.Clamp(right + dx, left + minWidth, Math.Max(work.Right, left + minWidth));
+        if ((edges & EdgeTop) != 0) top = Math.Clamp(top + dy, Math.Min(work.Top, bottom - minHeight), bottom - minHeight);
+        if ((edges & EdgeBottom) != 0) bottom = Math.Clamp(bottom + dy, top + minHeight, Math.Max(work.Bottom, top + minHeight));
         var size = (left, top, right, bottom);
         if (size == (resizedTo ?? (frame.Left, frame.Top, frame.Right, frame.Bottom))) return;
         resizedTo = size;
