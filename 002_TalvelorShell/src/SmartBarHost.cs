@@ -144,7 +144,7 @@ sealed class SmartBarHost(
         // SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE
         NativeMethods.SetWindowPos(win.Hwnd, 0, 0, 0,
             NativeMethods.ToPx(width, dpi), NativeMethods.ToPx(height, dpi),
-            0x16);
+            NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     // Windows has no hide verb: parking is the whole mechanism.
@@ -172,9 +172,9 @@ sealed class SmartBarHost(
             || NativeMethods.IsIconic(hwnd)) return false;
         uint pid;
         NativeMethods.GetWindowThreadProcessId(hwnd, out pid);
-        long ex = NativeMethods.GetWindowLongPtr(hwnd, unchecked((int)0xFFFFFFEC));
+        long ex = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE);
         // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW
-        return pid == CurrentPid && (ex & 0x0800_0080) == 0
+        return pid == CurrentPid && (ex & (NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TOOLWINDOW)) == 0
             && NativeMethods.GetWindowRect(hwnd, out var r) && r.Left > -30000;
     }
 
@@ -197,8 +197,8 @@ sealed class SmartBarHost(
         if (hwnd == 0) return false;
         uint pid;
         NativeMethods.GetWindowThreadProcessId(hwnd, out pid);
-        long ex = NativeMethods.GetWindowLongPtr(hwnd, unchecked((int)0xFFFFFFEC));
-        return pid == CurrentPid && (ex & 0x0800_0000) != 0 && (ex & 0x20) == 0;
+        long ex = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE);
+        return pid == CurrentPid && (ex & NativeMethods.WS_EX_NOACTIVATE) != 0 && (ex & NativeMethods.WS_EX_TRANSPARENT) == 0;
     }
 
     // Dismissal Escape: a watch per bar, fed while on.

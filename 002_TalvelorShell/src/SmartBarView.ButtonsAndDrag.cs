@@ -225,7 +225,7 @@ internal sealed partial class SmartBarView {
         }
         dragMoved = true;
         // SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE
-        NativeMethods.SetWindowPos(window, 0, left + deltaX, top + deltaY, 0, 0, 0x0001 | 0x0004 | 0x0010);
+        NativeMethods.SetWindowPos(window, 0, left + deltaX, top + deltaY, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     /// Drag for surfaces that cannot capture the pointer themselves: polls

@@ -331,7 +331,7 @@ internal sealed partial class SmartBarView
         var window = hwnd();
         if (window == 0 || !NativeMethods.GetCursorPos(out var at) || !NativeMethods.GetWindowRect(window, out var frame)) return;
         var info = new NativeMethods.MonitorInfo { Size = (uint)Marshal.SizeOf<NativeMethods.MonitorInfo>() };
-        if (!NativeMethods.GetMonitorInfoW(NativeMethods.MonitorFromWindow(window, 2u), ref info)) return;
+        if (!NativeMethods.GetMonitorInfoW(NativeMethods.MonitorFromWindow(window, NativeMethods.MONITOR_DEFAULTTONEAREST), ref info)) return;
         e.Handled = true;
         resizeFrom = (at.X, at.Y, frame, edges, info.Work);
         resizedTo = null;
@@ -358,7 +358,7 @@ internal sealed partial class SmartBarView
         var size = (left, top, right, bottom);
         if (size == (resizedTo ?? (frame.Left, frame.Top, frame.Right, frame.Bottom))) return;
         resizedTo = size;
-        NativeMethods.SetWindowPos(window, IntPtr.Zero, left, top, right - left, bottom - top, 20u);
+        NativeMethods.SetWindowPos(window, IntPtr.Zero, left, top, right - left, bottom - top, NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     private void EndResize(UIElement grip)
