@@ -109,12 +109,12 @@ sealed class SmartBarHost(
         NativeMethods.GetWindowThreadProcessId(front, out pid);
         if (front == 0 || pid == 0 || pid == CurrentPid) return;
         var buf = new char[512];
-        string window = new string(buf, 0, Math.Max(GetWindowText(front, buf, buf.Length), 0));
+        string windowText = new string(buf, 0, Math.Max(GetWindowText(front, buf, buf.Length), 0));
         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
         {
             var (address, title) = readTab(front);
             if (string.IsNullOrWhiteSpace(address)) return;
-            string name = Core.Native.SmartBar.TabTitle(title ?? "", window);
+            string name = Core.Native.SmartBar.TabTitle(title ?? "", windowText);
             runOnUi(() => done(address.Trim(), name));
         });
     }
