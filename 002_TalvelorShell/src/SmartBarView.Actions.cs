@@ -9,7 +9,6 @@ using Input = Microsoft.UI.Xaml.Input;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 using Animation = Microsoft.UI.Xaml.Media.Animation;
 using ViewManagement = Windows.UI.ViewManagement;
-using ACW = Microsoft.UI.Text;
 
 namespace Talvelor.Shell;
 
@@ -26,7 +25,7 @@ internal sealed partial class SmartBarView
         liveLit.Background = litFill;
         liveTint.Background = Themed(Blue(0.14), Blue(0.14));
         liveTint.BorderBrush = Themed(
-            Blue(SwitchSpringResponse), Blue(SwitchSpringResponse));
+            Blue(0.3), Blue(0.3));
         (double Lit, double Tint, Windows.UI.Color Ink) target = (
             lit && !on ? 1.0 : 0.0, on ? 1.0 : 0.0,
             on ? IslandView.ActionBlue : muted.Color);
@@ -45,10 +44,10 @@ internal sealed partial class SmartBarView
             || !new ViewManagement.UISettings().AnimationsEnabled) return;
         var board = new Animation.Storyboard();
         SpringFrames.Add(board, liveLit, "Opacity", from.Lit, target.Lit,
-            0.15, 1, true, false);
+            LiveSpringResponse, LiveSpringDamping, true, false);
         SpringFrames.Add(board, liveTint, "Opacity", from.Tint, target.Tint,
-            0.15, 1, true, false);
-        SpringFrames.AddColor(board, liveInk, from.Ink, target.Ink, 0.15, 1);
+            LiveSpringResponse, LiveSpringDamping, true, false);
+        SpringFrames.AddColor(board, liveInk, from.Ink, target.Ink, LiveSpringResponse, LiveSpringDamping);
         board.Completed += (_, _) =>
         {
             if (liveRun == board) liveRun = null;
@@ -155,8 +154,8 @@ internal sealed partial class SmartBarView
         miniAppFilterTitle = new()
         {
             FontSize = 13,
-            FontWeight = ACW.FontWeights.Medium,
-            Foreground = ForegroundAt(SwitchSpringDamping),
+            FontWeight = Microsoft.UI.Text.FontWeights.Medium,
+            Foreground = ForegroundAt(0.8),
             VerticalAlignment = WinUI.VerticalAlignment.Center,
             MaxWidth = 160,
             TextTrimming = WinUI.TextTrimming.CharacterEllipsis,
@@ -269,15 +268,15 @@ internal sealed partial class SmartBarView
         miniAppSearchFade?.Show(search is not null);
         closeButton.Visibility = Shows(look.MiniApp is null);
         var window = look.MiniApp is not null;
-        toolbar.Height = window ? AgentPickerHeader : 40;
+        toolbar.Height = window ? 56 : ToolbarHeight;
         toolbar.Padding = new(window
-            ? MaxLines : 12, 0, (double)(window ? 16 : 14), 0);
+            ? 10 : 12, 0, window ? 16 : 14, 0);
         foreach (var button in new[] { homeButton, pageMoreButton })
         {
             button.Width = button.Height = window ? 32 : 28;
-            button.CornerRadius = new((double)(window ? 16 : 14));
+            button.CornerRadius = new(window ? 16 : 14);
         }
-        miniAppSearch.Margin = new((double)(window ? 8 : MaxLines), 0, 12, 0);
+        miniAppSearch.Margin = new(window ? 8 : 10, 0, 12, 0);
         if (search is null) return;
         miniAppPlaceholder.Text = search.Placeholder;
         AutomationProperties.SetName(miniAppField, search.Placeholder);
@@ -342,7 +341,7 @@ internal sealed partial class SmartBarView
             Orientation = WinUI.Controls.Orientation.Horizontal,
             Spacing = 6, VerticalAlignment = WinUI.VerticalAlignment.Center,
         };
-        miniAppButtonsCapsule = GlassGroup(miniAppButtons, 40, 6);
+        miniAppButtonsCapsule = GlassGroup(miniAppButtons, BottomCapsule, 6);
         miniAppButtonsCapsule.HorizontalAlignment = WinUI.HorizontalAlignment.Right;
         WinUI.Controls.Grid.SetColumn(miniAppButtonsCapsule, 1);
         miniAppBar.Children.Add(miniAppButtonsCapsule);
@@ -358,7 +357,7 @@ internal sealed partial class SmartBarView
         if (rowActionsOverChat)
         {
             rowActionsFoot = app is null
-                ? 6 : AgentPickerHeader;
+                ? 6 : 56;
             PlaceGlassPanels();
         }
         RenderMiniAppSearch(look, previous);
@@ -377,7 +376,7 @@ internal sealed partial class SmartBarView
                 true, () => bar.MiniAppPrimary(id)));
             miniAppButtons.Children.Add(new WinUI.Controls.Border
             {
-                Width = 1, Height = AgentPickerBarSide,
+                Width = 1, Height = 14,
                 Margin = new(4, 0, 4, 0),
                 Background = PlainInk(0.1),
                 VerticalAlignment = WinUI.VerticalAlignment.Center,
@@ -411,10 +410,10 @@ internal sealed partial class SmartBarView
                 _ => new WinUI.Controls.ProgressRing
                 {
                     IsActive = true,
-                    Width = AgentPickerBarSide,
-                    Height = AgentPickerBarSide,
-                    MinWidth = AgentPickerBarSide,
-                    MinHeight = AgentPickerBarSide,
+                    Width = 14,
+                    Height = 14,
+                    MinWidth = 14,
+                    MinHeight = 14,
                     Foreground = Ink(0.6),
                 },
             };
@@ -424,7 +423,7 @@ internal sealed partial class SmartBarView
             return leading;
         }
         if (app.Icon != "")
-            Add(Icon(app.Icon, PanelRadius), false);
+            Add(Icon(app.Icon, 18), false);
         var name = app.Title != "" ? app.Title : app.Plugin;
         Add(MiniAppText(name, 13, foreground), true);
         if (app.Subtitle != "")
@@ -449,7 +448,7 @@ internal sealed partial class SmartBarView
         };
         capsule.Children.Add(new Controls.TextBlock
         {
-            Text = title, FontSize = 13, FontWeight = ACW.FontWeights.Medium,
+            Text = title, FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.Medium,
             Foreground = primary ? foreground : ForegroundAt(0.88), MaxLines = 1,
             TextTrimming = WinUI.TextTrimming.CharacterEllipsis,
             Margin = new(0, 0, keys.Length != 0 ? 4 : 0, 0),

@@ -16,7 +16,7 @@ using Color = Windows.UI.Color;
 
 namespace Talvelor.Shell;
 
-/// <summary>The fields and helpers of the bar's later parts (.10 to .19).</summary>
+/// <summary>The fields and helpers of the bar's later parts.</summary>
 internal sealed partial class SmartBarView
 {
     // White copies of template icons for the dark palette, by size and address (LoadWhite).
@@ -47,7 +47,7 @@ internal sealed partial class SmartBarView
     private readonly RotateTransform toolPinTurn = new() { CenterX = 7.9, CenterY = 7.9 };
 
     // The select card's rows: face, dot, title and the lit row's hint (PaintSelectRow).
-    private readonly List<(Border button, Ellipse dot, TextBlock text, TextBlock text2)> selectFaces = new();
+    private readonly List<(Border button, Ellipse dot, TextBlock text, TextBlock enterHint)> selectFaces = new();
 
     // The sign-in card's drawn state (ShowSignIn).
     private string shownSignIn = "";
@@ -64,7 +64,7 @@ internal sealed partial class SmartBarView
     private readonly double[] voiceFrom = new double[IslandVoiceBars.Count];
     private readonly double[] voiceTo = new double[IslandVoiceBars.Count];
     // The transcribing fill over the dictation capsule, its pill's radius.
-    private readonly TranscribingBar voiceProgress = new(AgentPickerBarSide);
+    private readonly TranscribingBar voiceProgress = new(14);
 
     /// <summary>Whether a press is the element's to take: a primary press, not a right click.</summary>
     private static bool Consumes(object sender, PointerRoutedEventArgs e) =>
@@ -96,7 +96,7 @@ internal sealed partial class SmartBarView
     private void PlaceRowActions(bool overChat)
     {
         rowActionsOverChat = overChat;
-        rowActionsFoot = overChat && look?.MiniApp is not null ? AgentPickerHeader : 6;
+        rowActionsFoot = overChat && look?.MiniApp is not null ? 56 : 6;
     }
 
     /// <summary>One row of the row actions panel: its title and its keys; the pointer hovers it
@@ -137,9 +137,9 @@ internal sealed partial class SmartBarView
     }
 
     /// <summary>The row settings gear's handlers (RowGear): its face, its glyph, the view and the row.</summary>
-    private sealed partial class rp
+    private sealed partial class RowGearHandlers
     {
-        public SmartBarView cuz;
+        public SmartBarView view;
         public int index;
         public Border gear;
         public Microsoft.UI.Xaml.Shapes.Path glyph;

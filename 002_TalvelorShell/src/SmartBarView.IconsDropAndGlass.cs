@@ -301,12 +301,12 @@ internal sealed partial class SmartBarView
     /// <summary>Wraps content in a glass capsule of the given height.</summary>
     GlassCapsule GlassGroup(UIElement content, double height, double inset)
     {
-        var bar = new GlassCapsule(new Thickness(inset, 0, inset, 0))
+        var capsule = new GlassCapsule(new Thickness(inset, 0, inset, 0))
         {
             Child = content, Height = height, VerticalAlignment = VerticalAlignment.Center,
         };
-        GlassBead(bar, height / 2);
-        return bar;
+        GlassBead(capsule, height / 2);
+        return capsule;
     }
 
     /// <summary>Paints a control for its rest: a bare control's fill and edge, or a glass control's body, edge and shade.</summary>
@@ -319,7 +319,7 @@ internal sealed partial class SmartBarView
             return;
         }
         if (!beads.TryGetValue(control, out var bead)) return;
-        ((Shape)bead.Glass).Fill = GlassBody(lit, active);
+        bead.Glass.Fill = GlassBody(lit, active);
         bead.Lit = lit;
         bead.Active = active;
         bead.Edge.Color = EdgeColor(active);
@@ -341,7 +341,7 @@ internal sealed partial class SmartBarView
     {
         var keycap = Themed(WhiteColor(0.9), InkColor(0.9));
         var lit = Themed(WhiteColor(1), InkColor(1));
-        var button = new ButtonBox(() => bar.SendButton(id)) { Width = GlyphFade, Height = GlyphFade,
+        var button = new ButtonBox(() => bar.SendButton(id)) { Width = 28, Height = 28,
             CornerRadius = new CornerRadius(14), Background = keycap,
             VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed, Tag = "button" };
         button.Children.Add(Centered(IslandView.Lucide(ArrowUp, 18, 2.4, Themed(

@@ -48,7 +48,7 @@ sealed partial class SmartBarView
 
         var controls = new StackPanel {Orientation = Controls.Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center};
         var settings = footerGear = Button("Settings (Ctrl+,)", () => bar.Toolbar(id, "settings"), true);
-        SetChild(settings, Centered(IslandView.Lucide(ActionGear, WindowRadius, 1.8, gearInk)));
+        SetChild(settings, Centered(IslandView.Lucide(ActionGear, 20, 1.8, gearInk)));
         Label("Settings", word => AutomationProperties.SetName(settings, word));
         controls.Children.Add(Slot(settings));
         footerPin = Button("Pin Window (Ctrl+P)", () => bar.Toolbar(id, "pin"), true);
@@ -62,7 +62,7 @@ sealed partial class SmartBarView
         Label("Pin Window", word => AutomationProperties.SetName(footerPin, word));
         controls.Children.Add(Slot(footerPin));
         controls.Children.Add(footerUpdate = UpdateButton());
-        var footerGroup = GlassGroup(controls, 40, 4);
+        var footerGroup = GlassGroup(controls, BottomCapsule, 4);
         footerGroup.HorizontalAlignment = HorizontalAlignment.Left;
         footerControls = footerGroup;
         footer.Children.Add(footerGroup);
@@ -81,7 +81,7 @@ sealed partial class SmartBarView
         actionsButton = BarButton(action);
         actionsButtonBox = new ButtonBox(() => bar.ActionsButton(id)) {VerticalAlignment = VerticalAlignment.Center};
         actionsButtonBox.Children.Add(actionsButton);
-        actionsCapsule = GlassGroup(actionsButtonBox, 40, 6);
+        actionsCapsule = GlassGroup(actionsButtonBox, BottomCapsule, 6);
         actionsCapsule.HorizontalAlignment = HorizontalAlignment.Right;
         actionsCapsule.Visibility = Visibility.Collapsed;
         actionsButton.PointerEntered += (_, _) => PaintBarButton(actionsButton, true);
@@ -115,7 +115,7 @@ sealed partial class SmartBarView
                 new Point(0, 0),
                 new Point(1, 1),
                 [WhiteColor(0.221), WhiteColor(0.0715)],
-                [InkColor(ChipSpringResponse), InkColor(ChipSpringResponse)]),
+                [InkColor(0.2), InkColor(0.2)]),
             BorderThickness = new Thickness(0.5),
             BackgroundSizing = BackgroundSizing.OuterBorderEdge
         };
@@ -147,7 +147,7 @@ sealed partial class SmartBarView
         actionsSearch = new TextBox
         {
             PlaceholderText = Word("Search actions..."),
-            FontSize = AgentPickerBarSide,
+            FontSize = 14,
             Padding = new Thickness(0),
             MinHeight = 0,
             IsSpellCheckEnabled = false,
@@ -225,8 +225,8 @@ sealed partial class SmartBarView
         Media.Brush fill = new Media.SolidColorBrush(rest);
         var pill = new Border
         {
-            Height = WindowRadius,
-            MinWidth = BottomBarHeight,
+            Height = 20,
+            MinWidth = 44,
             Padding = new Thickness(8, 0, 8, 0),
             CornerRadius = new CornerRadius(10),
             Background = fill,

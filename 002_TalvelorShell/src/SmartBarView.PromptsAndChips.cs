@@ -27,7 +27,7 @@ internal sealed partial class SmartBarView
         }
         if (status == "question")
         {
-            var dot = new Ellipse { Width = 7, Height = 7, Fill = SystemOrange(SwitchSpringDamping) };
+            var dot = new Ellipse { Width = 7, Height = 7, Fill = SystemOrange(0.8) };
             dot.Margin = new Thickness(2, 0, 0, 0);
             dot.VerticalAlignment = VerticalAlignment.Center;
             return Tipped(dot, Word("Waiting for your answer"));
@@ -41,11 +41,11 @@ internal sealed partial class SmartBarView
             _ => null,
         };
         if (brush == null) return null;
-        var control = new Ellipse { Width = 7, Height = 7, Fill = brush, Stroke = Ink(0.12), StrokeThickness = 1 };
-        control.Margin = new Thickness(2, 0, 0, 0);
-        control.VerticalAlignment = VerticalAlignment.Center;
-        AutomationProperties.SetName(control, Word(status switch { "unread" => "Unread", "running" => "Running", "failed" => "Failed", _ => "Waiting for input" }));
-        return control;
+        var statusDot = new Ellipse { Width = 7, Height = 7, Fill = brush, Stroke = Ink(0.12), StrokeThickness = 1 };
+        statusDot.Margin = new Thickness(2, 0, 0, 0);
+        statusDot.VerticalAlignment = VerticalAlignment.Center;
+        AutomationProperties.SetName(statusDot, Word(status switch { "unread" => "Unread", "running" => "Running", "failed" => "Failed", _ => "Waiting for input" }));
+        return statusDot;
     }
 
     private static FrameworkElement Tipped(FrameworkElement element, string tip)
@@ -61,7 +61,7 @@ internal sealed partial class SmartBarView
         {
             Width = BarKeycap, Height = BarKeycap, CornerRadius = new CornerRadius(11), BorderThickness = IslandView.CrystalEdge,
             BackgroundSizing = Microsoft.UI.Xaml.Controls.BackgroundSizing.OuterBorderEdge, Background = controlFill,
-            BorderBrush = controlStroke, Child = Centered(IslandView.Lucide("M2.8 12 h.01 M12 12 h.01 M21.2 12 h.01", 15.5, 4.58, foreground)),
+            BorderBrush = controlStroke, Child = Centered(IslandView.Lucide(MarkRowMore, 15.5, 4.58, foreground)),
         };
         dots.PointerEntered += delegate { hovered = index; PaintRow(index); };
         Leaves(dots, delegate { hovered = -1; PaintRow(index); });
@@ -171,7 +171,7 @@ internal sealed partial class SmartBarView
             if (index > 0)
                 promptList.Children.Add(new Microsoft.UI.Xaml.Controls.Border
                 {
-                    Height = 0.5, Background = PlainInk(0.1), Margin = new Thickness(WindowRadius, 0, WindowRadius, 0),
+                    Height = 0.5, Background = PlainInk(0.1), Margin = new Thickness(20, 0, 20, 0),
                 });
             var row = PromptRow(prompts[index], index);
             promptRows.Add(row);
@@ -196,7 +196,7 @@ internal sealed partial class SmartBarView
             });
         content.Children.Add(new TextBlock
         {
-            Text = group.Name, FontSize = AgentPickerBarSide, LineHeight = 16.7,
+            Text = group.Name, FontSize = 14, LineHeight = 16.7,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight, FontWeight = FontWeights.Medium,
             VerticalAlignment = VerticalAlignment.Center,
         });
@@ -326,7 +326,7 @@ internal sealed partial class SmartBarView
         {
             Width = 13, Height = 13, CornerRadius = new CornerRadius(6.5),
             BorderThickness = new Thickness(1), BackgroundSizing = Microsoft.UI.Xaml.Controls.BackgroundSizing.OuterBorderEdge,
-            BorderBrush = White(ChipSpringResponse), Background = Solid(128, 0, 0, 0),
+            BorderBrush = White(0.2), Background = Solid(128, 0, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, -4, -4, 0),
         };

@@ -73,18 +73,15 @@ internal sealed partial class SmartBarView {
             : hover ? fullInk.Color : active ? Blue(1) : muted.Color;
         (Microsoft.UI.Xaml.Media.Brush fill, SolidColorBrush edge) fillAndEdge;
         if (!bareButtons.Contains(button)) {
-            var pair = active ? (this.activeFill, activeStroke)
+            fillAndEdge = active ? (this.activeFill, activeStroke)
             : hover ? (controlHoverFill, controlHoverStroke)
             : (controlFill, controlStroke);
-            fillAndEdge = (pair.Item1, pair.Item2);
         } else {
-            var bareFill = BareFill(hover, active);
-            var bareEdge = BareEdge(active);
-            fillAndEdge = (bareFill, bareEdge);
+            fillAndEdge = (BareFill(hover, active), BareEdge(active));
         }
         var (fill, edge) = fillAndEdge;
-        var from = fill is LinearGradientBrush from2 ? from2.GradientStops[0].Color : ((SolidColorBrush)fill).Color;
-        var to = fill is LinearGradientBrush to2 ? to2.GradientStops[^1].Color : from;
+        var from = fill is LinearGradientBrush fromGradient ? fromGradient.GradientStops[0].Color : ((SolidColorBrush)fill).Color;
+        var to = fill is LinearGradientBrush toGradient ? toGradient.GradientStops[^1].Color : from;
         if (!buttonLooks.TryGetValue(button, out var look)) {
             look = buttonLooks[button] = new ButtonLook { Active = active, Hover = hover };
             button.Background = look.Fill;
@@ -103,11 +100,11 @@ internal sealed partial class SmartBarView {
         }
         var story = new Storyboard();
         if (glyph is not null) {
-            CurveFrames.AddColor(story, glyph, start.Item1, glyphColor, 0.15, CurveFrames.EaseIn, false);
+            CurveFrames.AddColor(story, glyph, start.Item1, glyphColor, ButtonEaseSeconds, CurveFrames.EaseIn, false);
         }
-        CurveFrames.AddColor(story, stops[0], start.Item2, from, 0.15, CurveFrames.EaseIn, true);
-        CurveFrames.AddColor(story, stops[1], start.Item3, to, 0.15, CurveFrames.EaseIn, true);
-        CurveFrames.AddColor(story, look.Edge, start.Item4, edge.Color, 0.15, CurveFrames.EaseIn, false);
+        CurveFrames.AddColor(story, stops[0], start.Item2, from, ButtonEaseSeconds, CurveFrames.EaseIn, true);
+        CurveFrames.AddColor(story, stops[1], start.Item3, to, ButtonEaseSeconds, CurveFrames.EaseIn, true);
+        CurveFrames.AddColor(story, look.Edge, start.Item4, edge.Color, ButtonEaseSeconds, CurveFrames.EaseIn, false);
         look.Run = story;
         story.Begin();
     }
@@ -175,7 +172,7 @@ internal sealed partial class SmartBarView {
                 pressed = null;
                 return;
             }
-            if (Math.Abs(p.Position.X - origin.X) + Math.Abs(p.Position.Y - origin.Y) < 4) {
+            if (Math.Abs(p.Position.X - origin.X) + Math.Abs(p.Position.Y - origin.Y) < DragSlop) {
                 return;
             }
             pressed = null;
@@ -228,7 +225,7 @@ internal sealed partial class SmartBarView {
         }
         dragMoved = true;
         // SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE
-        NativeMethods.SetWindowPos(window, 0, left + deltaX, top + deltaY, 0, 0, 0x0001 | 0x0004 | 0x0010);
+        NativeMethods.SetWindowPos(window, 0, left + deltaX, top + deltaY, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     /// Drag for surfaces that cannot capture the pointer themselves: polls
@@ -242,7 +239,7 @@ internal sealed partial class SmartBarView {
             return;
         }
         // VK_RBUTTON when the mouse buttons are swapped, else VK_LBUTTON.
-        var button = NativeMethods.GetSystemMetrics(SmSwapButton) != 0 ? 2 : 1;
+        var button = NativeMethods.GetSystemMetrics(SmSwapButton) != 0 ? VkRButton : VkLButton;
         dragFrom = (start.X, start.Y, from.Left, from.Top);
         dragMoved = false;
         var poll = root.DispatcherQueue.CreateTimer();
@@ -373,15 +370,15 @@ internal sealed partial class SmartBarView {
         }
         tile.Background = PlainInk(0.06);
         var symbol = ContextSymbols.For(icon);
-        tile.Child = symbol is null && Talvelor.Shell.Core.Native.SmartBar.Glyph(icon) is { Length: > 0 } glyphHost
-            ? new FontIcon { Glyph = glyphHost, FontFamily = Fluent, FontSize = 11, Foreground = PlainInk(0.72) }
+        tile.Child = symbol is null && Talvelor.Shell.Core.Native.SmartBar.Glyph(icon) is { Length: > 0 } glyph
+            ? new FontIcon { Glyph = glyph, FontFamily = Fluent, FontSize = 11, Foreground = PlainInk(0.72) }
             : ContextSymbols.Draw(symbol ?? "text.alignleft", 12, PlainInk(0.72));
         return tile;
     }
 
     /// Built-in and settings rows use the smaller icon size.
     private FrameworkElement RowIcon(Talvelor.Shell.Core.Native.SmartBarRow r) {
-        if (Symbol(r.Icon, PlaceholderFont) is { } symbol) {
+        if (Symbol(r.Icon, 17) is { } symbol) {
             return symbol;
         }
         return Icon(r.Icon, r.Id.StartsWith("smartbar_builtin|", System.StringComparison.Ordinal) || r.Kind == "settings" ? 18 : 21);

@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Talvelor.Shell.Core;
 using Talvelor.Shell.Core.Native;
-using CoreWindow = Microsoft.UI.Windowing.AppWindow;
 using Panel = Microsoft.UI.Xaml.Controls.Panel;
 using Point = Talvelor.Shell.Native.NativeMethods.Point;
 using UWColor = Windows.UI.Color;
@@ -54,7 +53,6 @@ internal sealed partial class SmartBarView
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             CornerRadius = new CornerRadius(12)
         };
-        var scroll = alertScroll;
         (alertCancelBox, alertCancel) = AlertButton(() => bar.AnswerAlert(id, "cancel"), false);
         (alertConfirmBox, alertConfirm) = AlertButton(() => bar.AnswerAlert(id, "confirm"), true);
         alertButtons = new StackPanel
@@ -64,9 +62,9 @@ internal sealed partial class SmartBarView
         };
         alertButtons.Children.Add(alertCancelBox);
         alertButtons.Children.Add(alertConfirmBox);
-        var dialog = new StackPanel { Spacing = WindowRadius };
+        var dialog = new StackPanel { Spacing = 20 };
         dialog.Children.Add(alertTitle);
-        dialog.Children.Add(scroll);
+        dialog.Children.Add(alertScroll);
         dialog.Children.Add(alertButtons);
         var card = new Border
         {
@@ -140,8 +138,8 @@ internal sealed partial class SmartBarView
     {
         if (alertOverlay is not { Visibility: Visibility.Visible, ActualHeight: > 0 }
             || alertScroll is null || alertTitle is null || alertButtons is null) return;
-        var titleBlock = alertTitle.Visibility == Visibility.Visible ? alertTitle.DesiredSize.Height + WindowRadius : 0;
-        var room = alertOverlay.ActualHeight - 80 - 32 - titleBlock - WindowRadius - alertButtons.DesiredSize.Height;
+        var titleBlock = alertTitle.Visibility == Visibility.Visible ? alertTitle.DesiredSize.Height + 20 : 0;
+        var room = alertOverlay.ActualHeight - 80 - 32 - titleBlock - 20 - alertButtons.DesiredSize.Height;
         alertScroll.Height = Math.Clamp(room, 0, 180);
     }
 
@@ -163,7 +161,7 @@ internal sealed partial class SmartBarView
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.Children.Add(CalculatorSide(0, out calculatorExpression, out calculatorOperation));
-        var arrow = IslandView.Lucide(MarkArrowRight, WindowRadius, 2.3, muted);
+        var arrow = IslandView.Lucide(MarkArrowRight, 20, 2.3, muted);
         Grid.SetColumn(arrow, 1);
         grid.Children.Add(arrow);
         grid.Children.Add(CalculatorSide(2, out calculatorResult, out calculatorResultLabel));
@@ -177,9 +175,9 @@ internal sealed partial class SmartBarView
             BackgroundSizing = BackgroundSizing.OuterBorderEdge,
             Margin = new Thickness(12, 0, 12, 0)
         };
-        calculatorCard.PointerEntered += (_, _) => ahc(CursorOver(calculatorCard));
-        calculatorCard.PointerMoved += (_, _) => ahc(CursorOver(calculatorCard));
-        Leaves(calculatorCard, () => ahc(false));
+        calculatorCard.PointerEntered += (_, _) => HoverCalculator(CursorOver(calculatorCard));
+        calculatorCard.PointerMoved += (_, _) => HoverCalculator(CursorOver(calculatorCard));
+        Leaves(calculatorCard, () => HoverCalculator(false));
         calculatorCard.Tapped += (_, e) =>
         {
             e.Handled = true;
@@ -195,7 +193,7 @@ internal sealed partial class SmartBarView
     {
         text = new TextBlock
         {
-            FontSize = GlyphFade, LineHeight = 33.4, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
+            FontSize = 28, LineHeight = 33.4, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             FontWeight = FontWeights.Medium, Foreground = foreground,
             TextWrapping = TextWrapping.NoWrap
         };
@@ -244,15 +242,15 @@ internal sealed partial class SmartBarView
         }, "Copy Answer"));
         stack.Children.Add(BarKey("Enter"));
         copyAnswer = BarButton(stack);
-        copyAnswer.PointerEntered += (_, _) => ahi(CursorOver(copyAnswer));
-        copyAnswer.PointerMoved += (_, _) => ahi(CursorOver(copyAnswer));
-        Leaves(copyAnswer, () => ahi(false));
+        copyAnswer.PointerEntered += (_, _) => HoverCopyAnswer(CursorOver(copyAnswer));
+        copyAnswer.PointerMoved += (_, _) => HoverCopyAnswer(CursorOver(copyAnswer));
+        Leaves(copyAnswer, () => HoverCopyAnswer(false));
         // A click clears the hover state, then copies the answer.
         copyAnswer.Tapped += (_, e) =>
-        { e.Handled = true; ahi(false); bar.CopyAnswer(id); };
+        { e.Handled = true; HoverCopyAnswer(false); bar.CopyAnswer(id); };
         Label("Copy Answer", word => AutomationProperties.SetName(copyAnswer, word));
         Label("Copy Answer (Enter)", word => ToolTipService.SetToolTip(copyAnswer, word));
-        var group = GlassGroup(copyAnswer, 40, 6);
+        var group = GlassGroup(copyAnswer, BottomCapsule, 6);
         group.HorizontalAlignment = HorizontalAlignment.Right;
         copyAnswerBar = new Grid { Height = BottomBarHeight, Margin = new Thickness(8, 0, 8, 8), Visibility = Visibility.Collapsed, Children = { group } };
         return copyAnswerBar;
@@ -275,7 +273,7 @@ internal sealed partial class SmartBarView
     private Grid ChipFace(UIElement content, FrameworkElement remove, out Action<bool> hover)
     {
         var rest = ChipSurface(0.11, 0.035, 0.1, 1);
-        var lit = ChipSurface(SuggestionSeconds, 0.07, SuggestionSeconds, 0);
+        var lit = ChipSurface(0.18, 0.07, 0.18, 0);
         var lift = new ScaleTransform();
         var body = new Grid { RenderTransform = lift, RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5) };
         body.Children.Add(rest);
@@ -343,14 +341,14 @@ internal sealed partial class SmartBarView
 
     // A blue wash over the control's own ink when active.
     private LinearGradientBrush activeFill => ThemedGradient(new Windows.Foundation.Point(0, 0), new Windows.Foundation.Point(1, 1),
-                                      [SystemBlueDark(SuggestionSeconds), WhiteColor(0.07)],
-                                                              [SystemBlueLight(SuggestionSeconds), InkColor(0.042)]);
+                                      [SystemBlueDark(0.18), WhiteColor(0.07)],
+                                                              [SystemBlueLight(0.18), InkColor(0.042)]);
 
     private SolidColorBrush activeStroke => Themed(SystemBlueDark(0.36), SystemBlueLight(0.36));
     private SolidColorBrush controlStroke => WellStroke(0.095);
-    private SolidColorBrush controlHoverStroke => WellStroke(ChipSpringResponse);
+    private SolidColorBrush controlHoverStroke => WellStroke(0.2);
     private LinearGradientBrush controlFill => InkGradient(0.085, 0.025);
-    private LinearGradientBrush controlHoverFill => InkGradient(SuggestionSeconds, 0.07);
+    private LinearGradientBrush controlHoverFill => InkGradient(0.18, 0.07);
 
     // ---------- Toolbar ----------
 

@@ -193,13 +193,12 @@ sealed partial class SmartBarView
 
         if (agent != null)
         {
-            var current = agent;
-            if (settingsForCommand + current.Key + current.Icon + current.Title != shownAgent)
+            if (settingsForCommand + agent.Key + agent.Icon + agent.Title != shownAgent)
             {
-                shownAgent = settingsForCommand + current.Key + current.Icon + current.Title;
-                agentButton.Child = Icon(current.Icon, WindowRadius);
+                shownAgent = settingsForCommand + agent.Key + agent.Icon + agent.Title;
+                agentButton.Child = Icon(agent.Icon, 20);
                 var kind = Word(settingsForCommand ? "Command Settings" : "Default Agent");
-                ToolTipService.SetToolTip(agentButton, $"{kind}: {current.Title}");
+                ToolTipService.SetToolTip(agentButton, $"{kind}: {agent.Title}");
                 AutomationProperties.SetName(agentSlot, kind);
             }
         }
@@ -403,7 +402,7 @@ sealed partial class SmartBarView
 
         var subtitle = r.Subtitle == "" ? null : new TextBlock
         {
-            Text = r.Subtitle, FontSize = AgentPickerBarSide, Foreground = muted,
+            Text = r.Subtitle, FontSize = 14, Foreground = muted,
             TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1,
         };
         // Title and subtitle share one line while the subtitle is short; a long
@@ -417,12 +416,12 @@ sealed partial class SmartBarView
         };
         line.Children.Add(new TextBlock
         {
-            Text = r.Title, FontSize = AgentPickerBarSide, Foreground = foreground,
+            Text = r.Title, FontSize = 14, Foreground = foreground,
             TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1,
         });
         if (r.Mark != "")
         {
-            var mark = Icon(r.Mark, AgentPickerBarSide);
+            var mark = Icon(r.Mark, 14);
             mark.VerticalAlignment = VerticalAlignment.Center;
             line.Children.Add(mark);
         }

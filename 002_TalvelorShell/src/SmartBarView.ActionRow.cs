@@ -66,8 +66,8 @@ internal sealed partial class SmartBarView
             SystemBackdrop = moreGlass,
             MenuFlyoutPresenterStyle = MenuPresenter(light),
         };
-        moreMenu.Items.Add(MenuItem("Screen Shot", "\uE722", "screenshot"));
-        moreMenu.Items.Add(MenuItem("Upload File", "\uE898", "upload"));
+        moreMenu.Items.Add(MenuItem("Screen Shot", ScreenShotGlyph, "screenshot"));
+        moreMenu.Items.Add(MenuItem("Upload File", UploadGlyph, "upload"));
         MenuWatch.Track(moreMenu);
         moreMenu.Closed += (_, _) =>
         {
@@ -120,7 +120,7 @@ internal sealed partial class SmartBarView
             () =>
                 IslandView.Lucide(
                     ActionScribble,
-                    WindowRadius,
+                    20,
                     1.8,
                     muted
                 )
@@ -201,7 +201,7 @@ internal sealed partial class SmartBarView
         };
         modelChevron = IslandView.Lucide(
             MarkModelChevron,
-            AgentPickerBarSide,
+            14,
             2.86,
             foreground
         );
@@ -227,7 +227,7 @@ internal sealed partial class SmartBarView
         BuildVoice(right);
         sendToAi = BuildSendToAi();
         right.Children.Add(sendToAi);
-        var homeAction = this.homeAction =
+        homeAction =
             RowButton("Back Home (Alt+K)", () => bar.Toolbar(id, "home"), Rest.Bead);
         SetActionGlyph(
             homeAction,
@@ -235,7 +235,7 @@ internal sealed partial class SmartBarView
             () =>
                 IslandView.Lucide(
                     ActionHouse,
-                    BarKeycap,
+                    22,
                     1.5,
                     muted
                 )
@@ -311,7 +311,7 @@ internal sealed partial class SmartBarView
             return;
         e.Handled = true;
         glyphScroll.ChangeView(
-            glyphScroll.HorizontalOffset - props.MouseWheelDelta / 120d * 48,
+            glyphScroll.HorizontalOffset - props.MouseWheelDelta / 120d * GlyphWheelStep,
             null,
             null
         );

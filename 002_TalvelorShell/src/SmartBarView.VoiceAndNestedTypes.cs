@@ -35,8 +35,8 @@ internal sealed partial class SmartBarView
 	{
 		var canvas = new Microsoft.UI.Xaml.Controls.Canvas
 		{
-			Width = WindowRadius,
-			Height = WindowRadius,
+			Width = 20,
+			Height = 20,
 		};
 		var path = new Microsoft.UI.Xaml.Shapes.Path
 		{
@@ -82,13 +82,13 @@ internal sealed partial class SmartBarView
 		{
 			Width = GridLength.Auto,
 		});
-		voiceCancel = CapsuleButton("M18 6 L6 18 M6 6 L18 18", "Cancel (Esc)", "voiceCancel");
+		voiceCancel = CapsuleButton(XGlyph, "Cancel (Esc)", "voiceCancel");
 		capsuleRow.Children.Add(voiceCancel);
 		voiceBars = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = 3,
-			Height = PlaceholderFont,
+			Height = 17,
 			HorizontalAlignment = HorizontalAlignment.Center,
 			VerticalAlignment = VerticalAlignment.Center,
 			IsHitTestVisible = false,
@@ -117,12 +117,12 @@ internal sealed partial class SmartBarView
 		voiceCapsule = new SmartBarView.GlassCapsule(new Thickness(0))
 		{
 			Width = 98,
-			Height = GlyphFade,
+			Height = 28,
 			VerticalAlignment = VerticalAlignment.Center,
 			Visibility = Visibility.Collapsed,
 			Child = content,
 		};
-		GlassBead(voiceCapsule, AgentPickerBarSide);
+		GlassBead(voiceCapsule, 14);
 		Label("Voice Input", word => AutomationProperties.SetName(voiceCapsule, word));
 		var glass = new GlassBackdrop(light);
 		var menu = new MenuFlyout
@@ -131,8 +131,8 @@ internal sealed partial class SmartBarView
 			SystemBackdrop = glass,
 			MenuFlyoutPresenterStyle = MenuPresenter(light),
 		};
-		menu.Items.Add(MenuItem("Settings", "\uE713", "voiceSettings"));
-		menu.Items.Add(MenuItem("History", "\uE81C", "voiceHistory"));
+		menu.Items.Add(MenuItem("Settings", SettingsGlyph, "voiceSettings"));
+		menu.Items.Add(MenuItem("History", HistoryGlyph, "voiceHistory"));
 		MenuWatch.Track(menu);
 		retints.Add(() =>
 		{
@@ -205,13 +205,13 @@ internal sealed partial class SmartBarView
 	{
 		var dictation = row.Dictation;
 		voiceAction!.Button.Visibility = Shows(row.Voice && dictation is null);
-		((UIElement)voiceCapsule!).Visibility = Shows(dictation is not null);
+		voiceCapsule!.Visibility = Shows(dictation is not null);
 		var working = dictation?.Processing ?? false;
 		VoiceFrames(dictation is not null && !working);
 		voiceProgress.Show(working);
-		((UIElement)voiceCancel!).Visibility = Shows(!working);
-		((UIElement)voiceStop!).Visibility = Shows(!working);
-		((UIElement)voiceBars!).Visibility = Shows(!working);
+		voiceCancel!.Visibility = Shows(!working);
+		voiceStop!.Visibility = Shows(!working);
+		voiceBars!.Visibility = Shows(!working);
 	}
 
 	private void VoiceFrames(bool on)
@@ -244,7 +244,7 @@ internal sealed partial class SmartBarView
 			var elapsed = VoiceClock.ElapsedMilliseconds;
 			if (voiceNext is not { } next || elapsed >= next)
 			{
-				var targets = IslandVoiceBars.Speech(Math.Clamp(dictation.Level, 0, 1), PlaceholderFont, Random.Shared.NextDouble, 3);
+				var targets = IslandVoiceBars.Speech(Math.Clamp(dictation.Level, 0, 1), 17, Random.Shared.NextDouble, 3);
 				Array.Copy(voiceShown, voiceFrom, voiceShown.Length);
 				Array.Copy(targets, voiceTo, targets.Length);
 				voiceStart = elapsed;
