@@ -273,7 +273,7 @@ sealed partial class PopBarView
         TextBlock instructionsLabel = new()
             { FontFamily = Text, FontSize = 13, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         Border links = new();
-        Grid changesHeader = new() { Height = SurfaceRadius };
+        Grid changesHeader = new() { Height = 18 };
         changesHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         changesHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         changesHeader.Children.Add(instructionsLabel);
@@ -283,10 +283,10 @@ sealed partial class PopBarView
         Border note = new();
         Border changesEditor = new() { Height = 150, CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Visibility = Visibility.Collapsed };
         Grid changesField = new(); changesField.Children.Add(frames[3]); changesField.Children.Add(changesEditor);
-        StackPanel changesStack = new() { Spacing = 8, Margin = new Thickness(0, SurfaceRadius, 0, 0) };
+        StackPanel changesStack = new() { Spacing = 8, Margin = new Thickness(0, 18, 0, 0) };
         changesStack.Children.Add(changesHeader); changesStack.Children.Add(note); changesStack.Children.Add(changesField);
 
-        Border trySection = new() { Margin = new Thickness(0, SurfaceRadius, 0, 0) };
+        Border trySection = new() { Margin = new Thickness(0, 18, 0, 0) };
         Border redraft = new() { VerticalAlignment = VerticalAlignment.Center };
         Grid followUpRow = new() { ColumnSpacing = 8, Margin = new Thickness(0, 12, 0, 0) };
         followUpRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -294,8 +294,8 @@ sealed partial class PopBarView
         followUpRow.Children.Add(frames[4]);
         Grid.SetColumn(redraft, 1); followUpRow.Children.Add(redraft);
 
-        Border place = new() { Margin = new Thickness(0, SurfaceRadius, 0, 0) };
-        StackPanel form = new() { Padding = new Thickness(20, SurfaceRadius, 20, SurfaceRadius) };
+        Border place = new() { Margin = new Thickness(0, 18, 0, 0) };
+        StackPanel form = new() { Padding = new Thickness(20, 18, 20, 18) };
         foreach (FrameworkElement c in new FrameworkElement[] { tileRow, changesStack, trySection, followUpRow, place })
             form.Children.Add(c);
         ScrollViewer scroller = Scroller(true);
