@@ -210,7 +210,7 @@ sealed partial class PopBarView
 
         TextBox name = CreateBox("createTitle", 15, false, () => look?.Create?.Form != null);
         name.FontWeight = FontWeights.SemiBold;
-        CentreLine(name, WindowMinHeight, 15);
+        CentreLine(name, 38, 15);
 
         TextBox summary = CreateBox("createSummary", 13, false, () => look?.Create?.Form != null);
         CentreLine(summary, 32, 13);
