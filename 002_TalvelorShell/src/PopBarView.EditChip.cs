@@ -355,7 +355,7 @@ internal sealed partial class PopBarView
 			{
 				("editLookIcon", show.Icon, show.Value == "icon"),
 				("editLookName", show.Name, show.Value != "icon"),
-			}, AskLineBox, ""), false));
+			}, 22, ""), false));
 		}
 		PopBarEditInlineLook? inline = options.Inline;
 		if (inline is not null)
