@@ -282,10 +282,10 @@ internal sealed partial class PopBarView
     /// <summary>The chip list's mark: a thin separator and a down chevron, centered, with a tip.</summary>
     private Grid EditMark(string tip)
     {
-        var mark = new Grid { Width = 26, Height = AskCellHeight, Background = Clear(), VerticalAlignment = VerticalAlignment.Center };
+        var mark = new Grid { Width = 26, Height = 30, Background = Clear(), VerticalAlignment = VerticalAlignment.Center };
         var separator = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         separator.Children.Add(new Border { Width = 1, Height = 18, Background = Primary(0.15), VerticalAlignment = VerticalAlignment.Center });  //the separator line
-        var glyphBox = new Grid { Width = 18, Height = AskCellHeight };
+        var glyphBox = new Grid { Width = 18, Height = 30 };
         glyphBox.Children.Add(Centered(Glyph("chevronDown", 12, Primary(0.6), out _), true));
         separator.Children.Add(glyphBox);
         mark.Children.Add(separator);

@@ -35,7 +35,7 @@ internal sealed partial class PopBarView
 			Background = Clear(),
 			VerticalAlignment = VerticalAlignment.Center,
 		};
-		if (chip.Round) holder.Width = AskCellHeight;
+		if (chip.Round) holder.Width = 30;
 		if (!row) holder.Margin = new Thickness(chip.Lead, 0, 0, 0);
 		if (row)
 		{
