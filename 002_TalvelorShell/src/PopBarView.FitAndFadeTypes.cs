@@ -134,14 +134,14 @@ internal sealed partial class PopBarView
             ScalarKeyFrameAnimation fade = this.owner.compositor.CreateScalarKeyFrameAnimation();
             fade.InsertKeyFrame(0f, from);
             fade.InsertKeyFrame(1f, to, this.ease);
-            fade.Duration = TimeSpan.FromMilliseconds(240);
+            fade.Duration = TimeSpan.FromMilliseconds(this.owner.StepFadeMs);
             fade.Target = "Opacity";
             element.StartAnimation(fade);
 
             Vector3KeyFrameAnimation drift = this.owner.compositor.CreateVector3KeyFrameAnimation();
             drift.InsertKeyFrame(0f, new Vector3(0, fromY, 0));
             drift.InsertKeyFrame(1f, new Vector3(0, toY, 0), this.ease);
-            drift.Duration = TimeSpan.FromMilliseconds(240);
+            drift.Duration = TimeSpan.FromMilliseconds(this.owner.StepFadeMs);
             drift.Target = "Translation";
             element.StartAnimation(drift);
         }
