@@ -183,10 +183,10 @@ internal sealed partial class PopBarView
     //The yours drag model: cell N sits at (N%3)·(width+2), (N/3)·32 with width =
     //(panel width − 16px padding − 4px spacing) / 3.
     private double CellWidth() => ((look?.Ask?.Width ?? 480d) - 16d - 4d) / AskColumns;
-    private static Windows.Foundation.Point Origin(int index, double width) => new(index % AskColumns * (width + 2d), index / AskColumns * 32d);
+    private static Windows.Foundation.Point Origin(int index, double width) => new(index % AskColumns * (width + AskGap), index / AskColumns * 32d);
     private static int IndexAt(Windows.Foundation.Point at, int count, double width)
     {
-        var column = Math.Clamp((int)Math.Floor(at.X / (width + 2d)), 0, 2);
+        var column = Math.Clamp((int)Math.Floor(at.X / (width + AskGap)), 0, 2);
         var row = Math.Max((int)Math.Floor(at.Y / 32d), 0);
         return Math.Min(row * AskColumns + column, count - 1);
     }
