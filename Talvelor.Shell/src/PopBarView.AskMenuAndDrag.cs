@@ -182,13 +182,13 @@ internal sealed partial class PopBarView
 
     //The yours drag model: cell N sits at (N%3)·(width+2), (N/3)·32 with width =
     //(panel width − 16px padding − 4px spacing) / 3.
-    private double CellWidth() => ((look?.Ask?.Width ?? 480d) - 16d - 4d) / 3d;
-    private static Windows.Foundation.Point Origin(int index, double width) => new(index % 3 * (width + 2d), index / 3 * 32d);
+    private double CellWidth() => ((look?.Ask?.Width ?? 480d) - 16d - 4d) / AskColumns;
+    private static Windows.Foundation.Point Origin(int index, double width) => new(index % AskColumns * (width + AskGap), index / AskColumns * 32d);
     private static int IndexAt(Windows.Foundation.Point at, int count, double width)
     {
-        var column = Math.Clamp((int)Math.Floor(at.X / (width + 2d)), 0, 2);
+        var column = Math.Clamp((int)Math.Floor(at.X / (width + AskGap)), 0, 2);
         var row = Math.Max((int)Math.Floor(at.Y / 32d), 0);
-        return Math.Min(row * 3 + column, count - 1);
+        return Math.Min(row * AskColumns + column, count - 1);
     }
 
     /// <summary>Sets the lifted cell's translation so it follows the cursor from its grid slot.</summary>
@@ -282,10 +282,10 @@ internal sealed partial class PopBarView
     /// <summary>The chip list's mark: a thin separator and a down chevron, centered, with a tip.</summary>
     private Grid EditMark(string tip)
     {
-        var mark = new Grid { Width = 26, Height = AskCellHeight, Background = Clear(), VerticalAlignment = VerticalAlignment.Center };
+        var mark = new Grid { Width = 26, Height = 30, Background = Clear(), VerticalAlignment = VerticalAlignment.Center };
         var separator = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         separator.Children.Add(new Border { Width = 1, Height = 18, Background = Primary(0.15), VerticalAlignment = VerticalAlignment.Center });  //the separator line
-        var glyphBox = new Grid { Width = 18, Height = AskCellHeight };
+        var glyphBox = new Grid { Width = 18, Height = 30 };
         glyphBox.Children.Add(Centered(Glyph("chevronDown", 12, Primary(0.6), out _), true));
         separator.Children.Add(glyphBox);
         mark.Children.Add(separator);

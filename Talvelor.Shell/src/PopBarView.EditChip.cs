@@ -35,7 +35,7 @@ internal sealed partial class PopBarView
 			Background = Clear(),
 			VerticalAlignment = VerticalAlignment.Center,
 		};
-		if (chip.Round) holder.Width = AskCellHeight;
+		if (chip.Round) holder.Width = 30;
 		if (!row) holder.Margin = new Thickness(chip.Lead, 0, 0, 0);
 		if (row)
 		{
@@ -355,7 +355,7 @@ internal sealed partial class PopBarView
 			{
 				("editLookIcon", show.Icon, show.Value == "icon"),
 				("editLookName", show.Name, show.Value != "icon"),
-			}, AskLineBox, ""), false));
+			}, 22, ""), false));
 		}
 		PopBarEditInlineLook? inline = options.Inline;
 		if (inline is not null)
