@@ -106,7 +106,7 @@ internal sealed partial class PopBarView
             probe.Text = "Ag";
             probe.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             double line = probe.DesiredSize.Height;
-            int lowest = 1, highest = full.Length - 1;
+            int lowest = 1, highest = full.Length;
             while (lowest < highest)
             {
                 int half = (lowest + highest + 1) / 2;
@@ -146,7 +146,13 @@ internal sealed partial class PopBarView
             double width = text.ActualWidth;
             if (width <= 0 || width == fitted) return;
             fitted = width;
-            int lowest = 1, highest = full.Length - 1;
+            probe.FontFamily = text.FontFamily;
+            probe.FontSize = text.FontSize;
+            probe.FontWeight = text.FontWeight;
+            probe.Text = "Ag";
+            probe.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            double line = probe.DesiredSize.Height;
+            int lowest = 1, highest = full.Length;
             while (lowest < highest)
             {
                 int half = (lowest + highest + 1) / 2;
@@ -157,7 +163,7 @@ internal sealed partial class PopBarView
                 probe.MaxWidth = double.IsFinite(text.MaxWidth) ? text.MaxWidth : width;
                 probe.Text = text.Text;
                 probe.Measure(new Size(probe.MaxWidth, double.PositiveInfinity));
-                if (probe.DesiredSize.Height <= 20.0 * lines + 0.5) lowest = half;
+                if (probe.DesiredSize.Height <= line * lines + 0.5) lowest = half;
                 else highest = half - 1;
             }
             (int best, int tailEnd) = CutAt(full, lowest);
@@ -263,9 +269,11 @@ internal sealed partial class PopBarView
 
     /// <summary>CharacterEllipsis's own cut, computed: the kept characters split across the
     /// two ends, surrogate pairs kept whole, reported as the gap [head, tail) the dim ellipsis
-    /// should span: TrimEnd and TrimStart already hand every adjacent space to the gap.</summary>
+    /// should span: TrimEnd and TrimStart already hand every adjacent space to the gap. Keeping
+    /// every character leaves no gap.</summary>
     static (int Head, int Tail) CutAt(string full, int keep)
     {
+        if (keep >= full.Length) return (full.Length, full.Length);
         int head = (keep + 1) / 2, tail = full.Length - (keep - head);
         if (head > 0 && char.IsHighSurrogate(full[head - 1])) head--;
         if (tail < full.Length && char.IsLowSurrogate(full[tail])) tail++;
